@@ -1,0 +1,160 @@
+using System;
+using System.Linq;
+using Microsoft.Xrm.Sdk;
+using Microsoft.Xrm.Sdk.Query;
+using TelriNia.Xrm.Common;
+using System.ServiceModel;
+using System.IO;
+using TelriNia.Xrm.PowerPack.PowerMailChimp.ExtensionPlugin.PMC;
+using TelriNia.Xrm.PowerPack.PowerMailChimp.ExtensionPlugin.PMC.Cloud;
+
+namespace TelriNia.Xrm.PowerPack.PowerMailChimp.ExtensionPlugin
+{
+    /// <summary>
+    /// Sends a contact's marketing list synchronization request to the cloud service.
+    /// </summary>
+    public class SyncMarketingList : POExtension
+    {
+
+        public SyncMarketingList()
+        {
+        }
+
+
+        /// <summary>
+        /// Main Execution
+        /// </summary>
+        public override string Execute(string strParams, IServiceProvider context, IOrganizationService service)
+        {
+            string ret = string.Empty;
+            try
+            {
+                var pluginContext = (IPluginExecutionContext)context.GetService(typeof(IPluginExecutionContext));
+
+                if (string.IsNullOrWhiteSpace(strParams))
+                    throw new POExtensionException("Invalid parameters. e.g. listId=<mailchimp lsit id>|contactGuid=<contact guis>");
+
+                // Each '|'-separated pair is split on '='. A pair without '=' or a repeated key
+                // throws, and the catch below turns that into MC_Contact_Update_Error text. A
+                // value with its own '=' keeps only the part before the second '='.
+                var paramarray = strParams.Split('|').Select(a => a.Split('=')).ToDictionary(b => b[0], b => b[1]);
+                // A missing listId or contactGuid key throws KeyNotFoundException, which is
+                // returned as error text rather than thrown.
+                var mcListId = paramarray["listId"].ToString();
+                var contactGuid = paramarray["contactGuid"].ToString();
+
+                // An empty contactGuid skips both calls, so the method returns an empty string.
+                if (!string.IsNullOrEmpty(contactGuid))
+                {
+                    // new Guid throws FormatException on malformed text, which the outer catch
+                    // reports. Any non-empty check result is returned as is, and the sync is not
+                    // called.
+                    string check = CheckContactConnection(service, new Guid(contactGuid));
+                    if (!string.IsNullOrWhiteSpace(check))
+                        return check;
+
+                    return SyncMarketingListToAzure(new Guid(contactGuid), mcListId, pluginContext);
+                }
+
+            }
+            catch (Exception exc)
+            {
+                ret = "MC_Contact_Update_Error:" + exc.Message;
+            }
+            return ret;
+        }
+
+
+        /// <summary>
+        /// Returns a skip message when the query finds any row, or "Account_Check_Error:" text if
+        /// the query fails. Only an empty string lets the caller go on to the sync.
+        /// </summary>
+        private string CheckContactConnection(IOrganizationService s, Guid contactGuid)
+        {
+            try
+            {
+                QueryExpression query = new QueryExpression();
+                query.EntityName = "contact";
+                query.ColumnSet.AddColumns("contactid", "telrinia_mailchimp_pmc_groupuid");
+                LinkEntity link = new LinkEntity();
+                link.LinkFromEntityName = "contact";
+                link.LinkFromAttributeName = "contactid";
+                link.LinkToEntityName = "account";
+                link.LinkToAttributeName = "accountid";
+                var attr = new ConditionExpression();
+                attr.Operator = ConditionOperator.NotNull;
+                attr.AttributeName = "telrinia_mailchimp_pmc_groupuid";
+
+                var condition = new ConditionExpression();
+                condition.Operator = ConditionOperator.Equal;
+                condition.AttributeName = "accountid";
+                // The link criteria compare the linked account's accountid with the guid passed in
+                // as contactGuid.
+                condition.Values.Add(contactGuid);
+
+                var filter = new FilterExpression();
+                filter.FilterOperator = LogicalOperator.And;
+                filter.Conditions.Add(condition);
+
+                link.LinkCriteria = filter;
+                query.LinkEntities.Add(link);
+
+                FilterExpression filter2 = new FilterExpression();
+                filter2.Conditions.Add(attr);
+
+                // Top-level criteria keep only contacts whose telrinia_mailchimp_pmc_groupuid is
+                // not null.
+                query.Criteria = filter2;
+
+                EntityCollection entity = s.RetrieveMultiple(query);
+
+                // One matching row is enough to return the skip message.
+                if (entity.Entities != null && entity.Entities.Count > 0)
+                    return "Skipping contact sync, Account for this contact is not linked with MC Group.";
+            }
+            catch (Exception exception)
+            {
+                return "Account_Check_Error:" + exception.Message;
+            }
+            return string.Empty;
+        }
+
+
+        /// <summary>
+        /// Failures come back as "Error while processing:" text, never as an exception. Success
+        /// returns Constants.CloudServiceMessage.
+        /// </summary>
+        private string SyncMarketingListToAzure(Guid contactGuid, string mcListId, IPluginExecutionContext pluginContext)
+        {
+            try
+            {
+                OrgToken orgToken = new OrgToken(pluginContext.OrganizationId, pluginContext.OrganizationName);
+
+                // The address is the base URL and the list id joined by string concatenation.
+                // Path.Combine gets a single argument, so it adds no separator.
+                Uri uri = new Uri(Path.Combine(Constants.CloudServiceBaseURL + mcListId));
+                System.ServiceModel.BasicHttpSecurityMode securityMode = BasicHttpSecurityMode.Transport;
+                var httpBinding = new BasicHttpBinding(securityMode);
+                var identity = EndpointIdentity.CreateSpnIdentity(Constants.KyID);
+                var endpoint = new EndpointAddress(uri, identity);
+                // All four binding timeouts are six hours.
+                httpBinding.OpenTimeout = new TimeSpan(6, 0, 0);
+                httpBinding.CloseTimeout = new TimeSpan(6, 0, 0);
+                httpBinding.ReceiveTimeout = new TimeSpan(6, 0, 0);
+                httpBinding.SendTimeout = new TimeSpan(6, 0, 0);
+
+                MCIntegration2013Client service = new MCIntegration2013Client(httpBinding, endpoint);
+                service.SynchronizeMarketingList(contactGuid, orgToken.ToTokenString());
+
+                return Constants.CloudServiceMessage;
+            }
+            catch (Exception exception)
+            {
+                var msg = "Error while processing:";
+                return msg + exception.Message;
+            }
+        }
+
+
+    }
+}

@@ -1,0 +1,24 @@
+namespace TelriNia.PowerMailChimp
+{
+    /// <summary>
+    /// Holds one merge field name; the value is stored as given, with no checks.
+    /// </summary>
+    public sealed class MergeTags
+    {
+        #region Constructor(s)
+
+        public MergeTags(string mergeTagField)
+        {
+            // Null and empty values are accepted unchanged.
+            MergeTagField = mergeTagField;
+        }
+
+        #endregion Constructor(s)
+
+        #region Properties
+
+        public string MergeTagField { get; set; }
+
+        #endregion Properties
+    }
+}
