@@ -13,21 +13,6 @@ namespace TelriNia.Xrm.PowerPack.Service
         {
         }
 
-        public Registration2Client(string endpointConfigurationName) :
-                base(endpointConfigurationName)
-        {
-        }
-
-        public Registration2Client(string endpointConfigurationName, string remoteAddress) :
-                base(endpointConfigurationName, remoteAddress)
-        {
-        }
-
-        public Registration2Client(string endpointConfigurationName, System.ServiceModel.EndpointAddress remoteAddress) :
-                base(endpointConfigurationName, remoteAddress)
-        {
-        }
-
         public Registration2Client(System.ServiceModel.Channels.Binding binding, System.ServiceModel.EndpointAddress remoteAddress) :
                 base(binding, remoteAddress)
         {
