@@ -38,8 +38,8 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.ExtensionPlugin
                     return JsonConvert.SerializeObject(ret);
                 }
 
-                var conv = new HtmlConverter();
-                string strPlaintxt = conv.ConvertHTML2Text(ret.Contents);
+                var conv = new POHtmlToText();
+                string strPlaintxt = conv.Convert(ret.Contents);
 
                 // Output is capped at 4000 characters. For example, 5200 characters of converted
                 // text keep only the first 4000.

@@ -1,0 +1,50 @@
+using FakeXrmEasy.Abstractions;
+using FakeXrmEasy.Abstractions.Enums;
+using FakeXrmEasy.Middleware;
+using FakeXrmEasy.Middleware.Crud;
+using FakeXrmEasy.Middleware.Messages;
+using FakeXrmEasy.Plugins;
+using Microsoft.Xrm.Sdk;
+using TelriNia.Xrm.Common;
+
+namespace TelriNia.PowerMailChimp.Tests
+{
+    /// <summary>An in-memory CRM organization (FakeXrmEasy) that runs the product's plug-ins.</summary>
+    public class Crm
+    {
+        public readonly IXrmFakedContext Context;
+
+        public Crm(params Entity[] records)
+        {
+            Context = MiddlewareBuilder.New()
+                .AddCrud().AddFakeMessageExecutors()
+                .UseCrud().UseMessages()
+                .SetLicense(FakeXrmEasyLicense.RPL_1_5)
+                .Build();
+            Context.Initialize(records);
+        }
+
+        public IOrganizationService Service => Context.GetOrganizationService();
+
+        public XrmFakedPluginExecutionContext NewPluginContext()
+        {
+            var pluginContext = Context.GetDefaultPluginContext();
+            pluginContext.OrganizationName = "contoso";
+            return pluginContext;
+        }
+
+        /// <summary>Runs the PowerAction plug-in with an extension's full type name and its params.</summary>
+        public string RunExtension(string extension, string strParams)
+        {
+            var pluginContext = NewPluginContext();
+            pluginContext.MessageName = "pmc_PowerAction";
+            pluginContext.InputParameters = new ParameterCollection
+            {
+                [PowerAction.ExtensionParameter] = extension,
+                [PowerAction.ParamsParameter] = strParams,
+            };
+            Context.ExecutePluginWith<PowerAction>(pluginContext);
+            return (string)pluginContext.OutputParameters[PowerAction.ResultParameter];
+        }
+    }
+}
