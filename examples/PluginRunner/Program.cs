@@ -24,6 +24,13 @@ IXrmFakedContext context = MiddlewareBuilder.New()
     .SetLicense(FakeXrmEasyLicense.RPL_1_5)
     .Build();
 
+foreach (var r in (JObject)run["relationships"] ?? new JObject())
+    context.AddRelationship(r.Key, new XrmFakedRelationship
+    {
+        IntersectEntity = (string)r.Value["intersect"],
+        Entity1LogicalName = (string)r.Value["entity1"], Entity1Attribute = (string)r.Value["attribute1"],
+        Entity2LogicalName = (string)r.Value["entity2"], Entity2Attribute = (string)r.Value["attribute2"],
+    });
 var records = ((JArray)run["records"] ?? new JArray()).Select(r => ToEntity((JObject)r)).ToList();
 context.Initialize(records);
 
@@ -45,20 +52,23 @@ foreach (var image in (JObject)run["preImages"] ?? new JObject())
 
 Type pluginType = typeof(PowerAction).Assembly.GetType((string)run["plugin"] ?? typeof(PowerAction).FullName, true);
 int exitCode = 0;
+TextWriter stdout = Console.Out;
+Console.SetOut(Console.Error); // what the host's tracing service writes goes to stderr
 try
 {
     context.ExecutePluginWith(pluginContext, (IPlugin)Activator.CreateInstance(pluginType));
     var output = new JObject();
     foreach (var p in pluginContext.OutputParameters)
         output[p.Key] = FromValue(p.Value);
-    Console.WriteLine(new JObject { ["output"] = output });
+    stdout.WriteLine(new JObject { ["output"] = output });
 }
 catch (Exception ex)
 {
-    Console.WriteLine(new JObject { ["exception"] = ex.GetType().Name + ": " + ex.Message });
+    stdout.WriteLine(new JObject { ["exception"] = ex.GetType().Name + ": " + ex.Message });
     exitCode = 1;
 }
 
+Console.SetOut(stdout);
 var names = records.Select(r => r.LogicalName).Concat(((JArray)run["show"] ?? new JArray()).Select(n => (string)n)).Distinct();
 var stored = new JArray();
 foreach (string name in names)

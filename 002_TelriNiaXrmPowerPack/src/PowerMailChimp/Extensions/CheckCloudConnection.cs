@@ -3,7 +3,6 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.Extensions
     using Microsoft.Xrm.Sdk;
     using Org.BouncyCastle.Crypto;
     using TelriNia.Xrm.Common;
-    using TelriNia.Xrm.PowerPack.MailChimpAPIV3.Audiences;
     using System;
     using System.ServiceModel;
     using System.Collections.Generic;

@@ -129,9 +129,11 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.Extensions
             query.ColumnSet.AddColumns("xf_p_blastpostsent_blastpostsent", "xf_l_lists_xf_p_blastpostsent", "xf_o_lists_xf_p_blastpostsent");
             var link1 = new LinkEntity();
             link1.LinkFromEntityName = "xf_p_blastpostsent";
-            link1.LinkFromAttributeName = "xf_p_blastpostsent_blastpostsent";
+            link1.LinkFromAttributeName = "xf_p_blastpostsentid";
             link1.LinkToEntityName = "xf_p_lists_xf_p_blastpostsent";
             link1.LinkToAttributeName = "xf_p_blastpostsent_blastpostsent";
+            link1.Columns = new ColumnSet("xf_p_listsid");
+            link1.EntityAlias = "list";
             var cond1 = new ConditionExpression();
             cond1.Operator = ConditionOperator.NotNull;
             cond1.AttributeName = "xf_p_lists_xf_p_blastpostsentid";
@@ -141,20 +143,17 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.Extensions
             cond2.Values.Add(preSendingBlastId);
             var filter2 = new FilterExpression();
             filter2.FilterOperator = LogicalOperator.And;
+            filter2.Conditions.Add(cond1);
             filter2.Conditions.Add(cond2);
             link1.LinkCriteria = filter2;
             query.LinkEntities.Add(link1);
-            var filter1 = new FilterExpression();
-            filter1.FilterOperator = LogicalOperator.And;
-            filter1.Conditions.Add(cond1);
-            query.Criteria = filter1;
             var result = service.RetrieveMultiple(query);
             if (result == null) return false;
             tracer.Trace("System has traced target lists..");
             var lists = new EntityReferenceCollection();
             foreach (var entity in result.Entities)
             {
-                lists.Add(new EntityReference(entity.LogicalName, entity.Id));
+                lists.Add(new EntityReference("xf_p_lists", (Guid)entity.GetAttributeValue<AliasedValue>("list.xf_p_listsid").Value));
             }
             if (lists.Count == 0) return false;
             // The same relationship name that the query linked through is used to attach the lists
@@ -171,8 +170,7 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.Extensions
                 LogicalName = "xf_p_blastpostsent"
             };
             tracer.Trace("Marking current campaign as a AB campaign..");
-            // The value is written as the string "true".
-            blastEntity.Attributes[@"cm_b_isabcampaign"] = "true";
+            blastEntity.Attributes[@"cm_b_isabcampaign"] = true;
             service.Update(blastEntity);
         }
     }

@@ -1,0 +1,13 @@
+namespace TelriNia.Xrm.PowerPack.PowerMailChimp
+{
+    /// <summary>Parameter names that the extensions read from strParams.</summary>
+    public static class Consts
+    {
+        public static class POCommonKeys
+        {
+            public const string Param = "Expected parameters:";
+            public const string host = "host";
+            public const string value = "<value>";
+        }
+    }
+}
