@@ -5,7 +5,6 @@ using TelriNia.Xrm.Common;
 using Microsoft.Xrm.Sdk.Query;
 using System.ServiceModel;
 using TelriNia.PowerMailChimp;
-using System.Runtime.Remoting.Contexts;
 
 namespace TelriNia.Xrm.PowerPack.PowerMailChimp.DeleteCampaign
 {
@@ -117,15 +116,12 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.DeleteCampaign
 
                 if (deleted == true)
                 {
-                    // This logs the record's power_name as the id, not the remote id that was
-                    // deleted. A pre-image without power_name throws here, and that exception is
-                    // then swallowed and logged by Execute.
-                    _logger.Info("Mailchimp campaign with id " + preImage["power_name"].ToString() +
+                    _logger.Info("Mailchimp campaign with id " + campaignId +
                         " successfully deleted.");
                 }
                 else
                 {
-                    _logger.Info("Mailchimp campaign with id " + preImage["power_name"].ToString() +
+                    _logger.Info("Mailchimp campaign with id " + campaignId +
                         " could not be deleted.");
                 }
             }

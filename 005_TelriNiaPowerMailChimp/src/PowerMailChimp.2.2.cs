@@ -5,8 +5,6 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Converters;
 using Newtonsoft.Json.Linq;
 using System.Collections.Generic;
-using TelriNia.PowerMailChimp.Helper;
-using TelriNia.PowerMailChimp.MCExceptions;
 
 namespace TelriNia.PowerMailChimp
 {

@@ -5,7 +5,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.Serialization.Json;
 using TelriNia.PowerMailChimp.Types;
-using TelriNia.PowerMailChimp.Types.List;
 using Newtonsoft.Json.Linq;
 
 #endregion

@@ -5,7 +5,6 @@ using System.Linq;
 using System.Text;
 using System.Net;
 using Newtonsoft.Json.Linq;
-using Support;
 
 namespace TelriNia.PowerMailChimp
 {
@@ -26,7 +25,8 @@ namespace TelriNia.PowerMailChimp
         public PowerMailChimp(string APIKey,string UriScheme)
         {
             ApiKey = APIKey;
-            if (string.IsNullOrWhiteSpace(UriScheme))
+            // Callers pass other things here too ("en-us", "2.0", a URL): only http is taken as a scheme.
+            if (UriScheme != Uri.UriSchemeHttp)
                 this.UriScheme = "https";
             else
                 this.UriScheme = UriScheme;
@@ -69,6 +69,10 @@ namespace TelriNia.PowerMailChimp
             string chimpURI = method.Equals("Post") ? UriScheme + @"://" + Dc + @"."
                 + @"api/2.0/" + method.Trim() + URLArguments : UriScheme + @"://" + Dc + @"."
                 + @"api/2.0/" + method.Trim();
+            // MAILCHIMP_API_ROOT, when set, replaces scheme://dc.api/2.0 (a stand-in on this machine).
+            string apiRoot = Environment.GetEnvironmentVariable("MAILCHIMP_API_ROOT");
+            if (!string.IsNullOrWhiteSpace(apiRoot))
+                chimpURI = apiRoot.TrimEnd('/') + "/" + method.Trim() + (method.Equals("Post") ? URLArguments : "");
 
             HttpWebRequest chimpRequest = (HttpWebRequest)WebRequest.Create(new Uri(chimpURI));
             chimpRequest.KeepAlive = false;

@@ -74,6 +74,7 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.InterestGroupDel
 
                 string groupingName = preImageEntity[ParameterName.InterestGroupingName].ToString();
                 string groupName = preImageEntity[ParameterName.InterestGroupName].ToString();
+                string listId = preImageEntity.GetAttributeValue<string>(ParameterName.MailChimpListId);
 
                 // Values present but blank are treated the same as missing ones.
                 if (string.IsNullOrWhiteSpace(groupingName) || string.IsNullOrWhiteSpace(groupName))
@@ -85,7 +86,7 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.InterestGroupDel
                 var pmc = new TelriNia.PowerMailChimp.PowerMailChimp(apiKey, "https://api.mailchimp.com/1.3/");
 
                 // get the interest groupings
-                var groupings = pmc.ListInterestGroupings(groupingName);
+                var groupings = pmc.ListInterestGroupings(listId);
 
                 // Zero means no grouping matched, since the loop only assigns an ID when a name
                 // matches.
@@ -94,7 +95,7 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.InterestGroupDel
 
                 foreach (var grouping in groupings)
                 {
-                    if (grouping.Name.Equals("Group Name"))
+                    if (grouping.Name.Equals(groupingName))
                     {
                         groupingID = grouping.ID;
                         groupExists = grouping.Groups.Exists(group => group.Name.Equals(groupName));
@@ -117,7 +118,7 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.InterestGroupDel
                     return;
                 }
 
-                if (!pmc.ListInterestGroupDel(groupingName, groupName, groupingID))
+                if (!pmc.ListInterestGroupDel(listId, groupName, groupingID))
                 {
                     throw new Exception("Unable to delete");
                 }

@@ -3,11 +3,11 @@ namespace TelriNia.PowerMailChimp
     /// <summary>
     /// Holds one merge field name; the value is stored as given, with no checks.
     /// </summary>
-    public sealed class MergeTags
+    public sealed class MergeTagKey
     {
         #region Constructor(s)
 
-        public MergeTags(string mergeTagField)
+        public MergeTagKey(string mergeTagField)
         {
             // Null and empty values are accepted unchanged.
             MergeTagField = mergeTagField;

@@ -1,0 +1,95 @@
+// Stand-in: the in-memory data of the MailChimp account (and, later, of the maker's hosted services) that the
+// stand-in server works on. An optional JSON file given at start fills it; its keys are these classes' fields.
+namespace MailChimpStandIn;
+
+public class Store
+{
+    public List<string> ApiKeys { get; set; } = new();
+    public List<ListData> Lists { get; set; } = new();
+    public List<CampaignData> Campaigns { get; set; } = new();
+    public List<TemplateData> Templates { get; set; } = new();
+    public List<FolderData> Folders { get; set; } = new();
+
+    public static Store Load(string path) =>
+        Newtonsoft.Json.JsonConvert.DeserializeObject<Store>(File.ReadAllText(path)) ?? new Store();
+
+    public ListData? List(string id) => Lists.FirstOrDefault(l => l.Id == id);
+}
+
+public class ListData
+{
+    public string Id { get; set; } = "";
+    public string Name { get; set; } = "";
+    public string DateCreated { get; set; } = "";
+    public List<MergeVarData> MergeVars { get; set; } = new();
+    public List<GroupingData> Groupings { get; set; } = new();
+    public List<MemberData> Members { get; set; } = new();
+}
+
+public class MergeVarData
+{
+    public string Tag { get; set; } = "";
+    public string Name { get; set; } = "";
+    public string FieldType { get; set; } = "text";
+    public bool Req { get; set; }
+    public bool Public { get; set; } = true;
+    public bool Show { get; set; } = true;
+    public int Order { get; set; }
+    public string Default { get; set; } = "";
+    public int Size { get; set; } = 25;
+}
+
+public class GroupingData
+{
+    public int Id { get; set; }
+    public string Name { get; set; } = "";
+    public string FormField { get; set; } = "checkboxes";
+    public int DisplayOrder { get; set; }
+    public List<GroupData> Groups { get; set; } = new();
+}
+
+public class GroupData
+{
+    public string Bit { get; set; } = "";
+    public string Name { get; set; } = "";
+    public int DisplayOrder { get; set; }
+    public int Subscribers { get; set; }
+}
+
+public class MemberData
+{
+    public string Email { get; set; } = "";
+    public string FirstName { get; set; } = "";
+    public string LastName { get; set; } = "";
+    public string Status { get; set; } = "subscribed";
+}
+
+public class CampaignData
+{
+    public string Id { get; set; } = "";
+    public string Title { get; set; } = "";
+    public string Subject { get; set; } = "";
+    public string ListId { get; set; } = "";
+    /// <summary>save, paused, schedule, sending or sent, as the v2 API names them.</summary>
+    public string Status { get; set; } = "save";
+    public string SendTime { get; set; } = "";
+}
+
+public class TemplateData
+{
+    public int Id { get; set; }
+    public string Name { get; set; } = "";
+    public string Layout { get; set; } = "";
+    public string Category { get; set; } = "";
+    public int FolderId { get; set; }
+    public string Source { get; set; } = "";
+    public string Preview { get; set; } = "";
+    public string DateCreated { get; set; } = "";
+}
+
+public class FolderData
+{
+    public int Id { get; set; }
+    public string Name { get; set; } = "";
+    public string Type { get; set; } = "template";
+}
