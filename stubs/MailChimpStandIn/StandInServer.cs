@@ -1,20 +1,33 @@
-// Stand-in server: MailChimp's v2 API (and, later, the maker's hosted services) on 127.0.0.1, all working on one
-// Store. Start: dotnet run --project stubs/MailChimpStandIn -- <port> [store.json]
+// Stand-in server: MailChimp's v2 API and the maker's hosted service IPMCService on 127.0.0.1, all working on one
+// Store. Start: dotnet run --project stubs/MailChimpStandIn -- <port> [store.json] [certificate.pfx]
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting.Server;
 using Microsoft.AspNetCore.Hosting.Server.Features;
+using System.Net;
+using System.Security.Cryptography.X509Certificates;
 
 namespace MailChimpStandIn;
 
 public static class StandInServer
 {
-    /// <summary>Starts serving the store on 127.0.0.1 at the port (0: a free one); returns the app and its address.</summary>
-    public static (WebApplication App, string Address) Start(Store store, int port)
+    /// <summary>
+    /// Starts serving the store on 127.0.0.1 at the port (0: a free one), over https when a certificate is given;
+    /// returns the app and its address.
+    /// </summary>
+    public static (WebApplication App, string Address) Start(Store store, int port, X509Certificate2? certificate = null)
     {
         var builder = WebApplication.CreateSlimBuilder();
         builder.Logging.ClearProviders();
-        builder.WebHost.UseUrls("http://127.0.0.1:" + port);
+        builder.WebHost.UseKestrelHttpsConfiguration();
+        builder.WebHost.ConfigureKestrel(k => k.Listen(IPAddress.Loopback, port, l => { if (certificate != null) l.UseHttps(certificate); }));
         var app = builder.Build();
+
+        foreach (string path in new[] { "/PMCService.svc", "/PMCCRMService.svc/userSoap" })
+            app.MapPost(path, async (HttpContext context) =>
+            {
+                string request = await new StreamReader(context.Request.Body).ReadToEndAsync();
+                return Results.Text(PmcServiceApi.Handle(store, request), "application/soap+xml; charset=utf-8");
+            });
 
         app.MapPost("/2.0/{**method}", async (HttpContext context, string method) =>
         {

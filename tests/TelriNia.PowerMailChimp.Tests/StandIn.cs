@@ -1,3 +1,4 @@
+using System.Security.Cryptography.X509Certificates;
 using MailChimpStandIn;
 
 namespace TelriNia.PowerMailChimp.Tests
@@ -10,13 +11,31 @@ namespace TelriNia.PowerMailChimp.Tests
         private static readonly Lazy<Store> store = new Lazy<Store>(() =>
         {
             var s = new Store { ApiKeys = { ApiKey } };
-            var (_, address) = StandInServer.Start(s, 0);
+            var (_, address) = StandInServer.Start(s, 0, X509CertificateLoader.LoadPkcs12FromFile(CertificatePath(), null));
             Environment.SetEnvironmentVariable("MAILCHIMP_API_ROOT", address + "/2.0");
+            Address = address;
             return s;
         });
 
+        /// <summary>The stand-in's https root, e.g. https://127.0.0.1:40123.</summary>
+        public static string Address { get; private set; }
+
+        /// <summary>stubs/MailChimpStandIn/standin.pfx, which stubs/MailChimpStandIn/make-cert.sh makes.</summary>
+        private static string CertificatePath()
+        {
+            for (var dir = new DirectoryInfo(AppContext.BaseDirectory); dir != null; dir = dir.Parent)
+                if (File.Exists(Path.Combine(dir.FullName, "TelriNia.PowerMailChimp.slnx")))
+                    return Path.Combine(dir.FullName, "stubs", "MailChimpStandIn", "standin.pfx");
+            throw new FileNotFoundException("the repository root");
+        }
+
         /// <summary>The running stand-in's data; lock it while changing it.</summary>
         public static Store Store => store.Value;
+
+        public static string Url
+        {
+            get { _ = store.Value; return Address; }
+        }
 
         public static string NewId() => Guid.NewGuid().ToString("N").Substring(0, 10);
     }

@@ -1,5 +1,5 @@
 using Microsoft.Xrm.Sdk;
-using Org.BouncyCastle.Crypto;
+using TelriNia.Xrm.Common;
 using TelriNia.XRT.Resources;
 using TelriNia.Xrm.PowerPack.PowerMailChimp.Models;
 using TelriNia.Xrm.PowerPack.PowerMailChimp.Services;
