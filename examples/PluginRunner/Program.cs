@@ -60,7 +60,10 @@ try
     var output = new JObject();
     foreach (var p in pluginContext.OutputParameters)
         output[p.Key] = FromValue(p.Value);
-    stdout.WriteLine(new JObject { ["output"] = output });
+    var result = new JObject { ["output"] = output };
+    if (pluginContext.InputParameters.Contains("Target") && pluginContext.InputParameters["Target"] is Entity changed)
+        result["target"] = FromEntity(changed); // what a pre-operation step writes into the record
+    stdout.WriteLine(result);
 }
 catch (Exception ex)
 {

@@ -6,6 +6,7 @@ using System.Reflection;
 using System.Runtime.Serialization;
 using System.ServiceModel.Channels;
 using System.Xml;
+using TelriNia.Xrm.PowerPack.MailChimpAPIV3.Lists;
 using TelriNia.Xrm.PowerPack.PowerMailChimp.Models;
 using TelriNia.Xrm.PowerPack.PowerMailChimp.Services;
 
@@ -22,6 +23,48 @@ public static class PmcServiceApi
             store.Campaigns.RemoveAll(c => c.Id == (string?)a["campaignId"]) > 0
                 ? new Result<bool> { Success = true, Data = true, Message = "Campaign deleted." }
                 : new Result<bool> { Success = false, Message = "Campaign " + a["campaignId"] + " does not exist." },
+
+        // An interest category of a list is a grouping in the store: a new one when the id is not there yet.
+        ["CreateMailChimpInterest"] = (store, a) =>
+        {
+            var list = store.List((string?)a["listId"] ?? "");
+            if (list == null) return new Result<Interest> { Message = "List " + a["listId"] + " does not exist." };
+            string title = (string?)a["marketingListName"] ?? "";
+            var grouping = list.Groupings.FirstOrDefault(g => g.Id.ToString() == (string?)a["listName"]);
+            if (grouping == null)
+            {
+                grouping = new GroupingData { Id = store.Lists.SelectMany(l => l.Groupings).Select(g => g.Id).DefaultIfEmpty(0).Max() + 1 };
+                list.Groupings.Add(grouping);
+            }
+            grouping.Name = title;
+            return new Result<Interest> { Success = true, Message = "Interest category " + grouping.Id + " saved.", Data = new Interest { Id = grouping.Id.ToString(), Name = title, ListId = list.Id } };
+        },
+
+        // listId is the interest category (grouping) and interestName the interest's id (its bit).
+        ["DeleteMailChimpInterest"] = (store, a) =>
+        {
+            var grouping = store.Lists.SelectMany(l => l.Groupings).FirstOrDefault(g => g.Id.ToString() == (string?)a["listId"]);
+            if (grouping == null) return new Result<bool> { Message = "Interest category " + a["listId"] + " does not exist." };
+            return grouping.Groups.RemoveAll(g => g.Bit == (string?)a["interestName"]) > 0
+                ? new Result<bool> { Success = true, Data = true, Message = "Interest deleted." }
+                : new Result<bool> { Message = "Interest " + a["interestName"] + " does not exist." };
+        },
+
+        ["AddUpdateStaggingOrgInfo"] = (store, a) =>
+        {
+            var org = store.Org((string?)a["token"]);
+            if (org == null) store.Orgs.Add(org = new OrgData { Token = (string?)a["token"] ?? "" });
+            org.ExternalUrl = (string?)a["APIKey"] ?? "";
+            return new Result<string> { Success = true, Data = org.ExternalUrl, Message = "Organisation info saved." };
+        },
+
+        ["RemoveSolution"] = (store, a) =>
+        {
+            var org = store.Org((string?)a["token"]);
+            if (org == null) return new Result<bool> { Message = "Unknown organisation." };
+            org.SolutionRemoved = true;
+            return new Result<bool> { Success = true, Data = true, Message = "Solution removed." };
+        },
     };
 
     public static string Handle(Store store, string requestXml)

@@ -9,11 +9,15 @@ public class Store
     public List<CampaignData> Campaigns { get; set; } = new();
     public List<TemplateData> Templates { get; set; } = new();
     public List<FolderData> Folders { get; set; } = new();
+    /// <summary>The CRM organisations that the hosted services know, by their OrgToken.</summary>
+    public List<OrgData> Orgs { get; set; } = new();
 
     public static Store Load(string path) =>
         Newtonsoft.Json.JsonConvert.DeserializeObject<Store>(File.ReadAllText(path)) ?? new Store();
 
     public ListData? List(string id) => Lists.FirstOrDefault(l => l.Id == id);
+
+    public OrgData? Org(string? token) => Orgs.FirstOrDefault(o => o.Token == token);
 }
 
 public class ListData
@@ -92,4 +96,11 @@ public class FolderData
     public int Id { get; set; }
     public string Name { get; set; } = "";
     public string Type { get; set; } = "template";
+}
+
+public class OrgData
+{
+    public string Token { get; set; } = "";
+    public string ExternalUrl { get; set; } = "";
+    public bool SolutionRemoved { get; set; }
 }

@@ -14,6 +14,9 @@ namespace TelriNia.PowerMailChimp.Tests
     {
         public readonly IXrmFakedContext Context;
 
+        /// <summary>Each organization its own id, so that its OrgToken is its own at the shared stand-in.</summary>
+        public readonly Guid OrganizationId = Guid.NewGuid();
+
         public Crm(params Entity[] records)
         {
             Context = MiddlewareBuilder.New()
@@ -30,6 +33,7 @@ namespace TelriNia.PowerMailChimp.Tests
         {
             var pluginContext = Context.GetDefaultPluginContext();
             pluginContext.OrganizationName = "contoso";
+            pluginContext.OrganizationId = OrganizationId;
             return pluginContext;
         }
 

@@ -1,5 +1,7 @@
 using FakeXrmEasy.Plugins;
+using MailChimpStandIn;
 using Microsoft.Xrm.Sdk;
+using TelriNia.Xrm.Common;
 using TelriNia.Xrm.PowerPack.PowerMailChimp.Operations;
 using Xunit;
 
@@ -46,6 +48,115 @@ namespace TelriNia.PowerMailChimp.Tests
         {
             var ex = Assert.Throws<InvalidPluginExecutionException>(() => RunDeleteMCCampaign(CrmWithServiceUrl(), "no-such-campaign"));
             Assert.Equal("Campaign no-such-campaign does not exist.", ex.Message);
+        }
+    
+        private static XrmFakedPluginExecutionContext Delete(Crm crm, string entity, string imageName, Entity image)
+        {
+            var ctx = crm.NewPluginContext();
+            ctx.MessageName = "Delete";
+            ctx.InputParameters = new ParameterCollection { ["Target"] = new EntityReference(entity, image.Id) };
+            ctx.PreEntityImages = new EntityImageCollection { [imageName] = image };
+            return ctx;
+        }
+
+        private static string Token(Crm crm) => new OrgToken(crm.NewPluginContext().OrganizationId, "contoso").ToTokenString();
+
+        [Fact]
+        public void CreateMCListGrouping_CreatesTheInterestCategoryAndKeepsItsId()
+        {
+            var list = new ListData { Id = StandIn.NewId() };
+            lock (StandIn.Store) StandIn.Store.Lists.Add(list);
+            var crm = CrmWithServiceUrl();
+            var target = new Entity("pmc_interestcategory", Guid.NewGuid()) { ["pmc_listid"] = list.Id, ["pmc_name"] = "Regions" };
+            var ctx = crm.NewPluginContext();
+            ctx.MessageName = "Create";
+            ctx.InputParameters = new ParameterCollection { ["Target"] = target };
+
+            crm.Context.ExecutePluginWith<PluginCreateMCListGrouping>(ctx);
+
+            lock (StandIn.Store) Assert.Equal("Regions", Assert.Single(list.Groupings).Name);
+            Assert.Equal(list.Groupings[0].Id.ToString(), target["pmc_mcinterestcategoryid"]);
+            Assert.Equal("", target["pmc_exceptionoccured"]);
+        }
+
+        [Fact]
+        public void CreateMCListGrouping_RecordsTheServicesFailureOnTheRecord()
+        {
+            var crm = CrmWithServiceUrl();
+            var target = new Entity("pmc_interestcategory", Guid.NewGuid()) { ["pmc_listid"] = "no-such-list", ["pmc_name"] = "Regions" };
+            var ctx = crm.NewPluginContext();
+            ctx.MessageName = "Create";
+            ctx.InputParameters = new ParameterCollection { ["Target"] = target };
+
+            crm.Context.ExecutePluginWith<PluginCreateMCListGrouping>(ctx);
+
+            Assert.Equal("List no-such-list does not exist.", target["pmc_exceptionoccured"]);
+        }
+
+        [Fact]
+        public void DeleteMCListGroup_DeletesTheInterestOfItsCategory()
+        {
+            var grouping = new GroupingData { Id = 9000 + new Random().Next(100000), Groups = { new GroupData { Bit = "b1", Name = "North" }, new GroupData { Bit = "b2", Name = "South" } } };
+            lock (StandIn.Store) StandIn.Store.Lists.Add(new ListData { Id = StandIn.NewId(), Groupings = { grouping } });
+            var image = new Entity("telrinia_bpm_interest", Guid.NewGuid()) { ["telrinia_remoteid"] = "b1", ["telrinia_categoryid"] = grouping.Id.ToString() };
+            var crm = CrmWithServiceUrl();
+
+            crm.Context.ExecutePluginWith<PluginDeleteMCListGroup>(Delete(crm, "telrinia_bpm_interest", Constants.PreImage, image));
+
+            lock (StandIn.Store) Assert.Equal(new[] { "South" }, grouping.Groups.Select(g => g.Name));
+            image["telrinia_remoteid"] = "b9";
+            var ex = Assert.Throws<InvalidPluginExecutionException>(() => crm.Context.ExecutePluginWith<PluginDeleteMCListGroup>(Delete(crm, "telrinia_bpm_interest", Constants.PreImage, image)));
+            Assert.Equal("Interest b9 does not exist.", ex.Message);
+        }
+
+        private static Entity OrgInfo(string name, string url) =>
+            new Entity("pmc_orginfo", Guid.NewGuid()) { ["pmc_name"] = name, ["pmc_externalurl"] = url };
+
+        [Fact]
+        public void RemoveSolution_ReachesTheServiceForTheOrganisation()
+        {
+            var crm = CrmWithServiceUrl();
+            var org = new OrgData { Token = Token(crm) };
+            lock (StandIn.Store) StandIn.Store.Orgs.Add(org);
+
+            crm.Context.ExecutePluginWith<PluginRemoveSolution>(Delete(crm, "pmc_orginfo", "pmc_orginfo_preimage",
+                OrgInfo("CRM MailChimp Integration", "https://crm.vendor.example/contoso")));
+
+            lock (StandIn.Store) Assert.True(org.SolutionRemoved);
+        }
+
+        [Fact]
+        public void RemoveSolution_ServiceFailureBlocksTheDelete()
+        {
+            var crm = CrmWithServiceUrl();
+            var ex = Assert.Throws<InvalidPluginExecutionException>(() => crm.Context.ExecutePluginWith<PluginRemoveSolution>(
+                Delete(crm, "pmc_orginfo", "pmc_orginfo_preimage", OrgInfo("CRM MailChimp Integration", "https://crm.vendor.example/other"))));
+            Assert.Contains("Unknown organisation.", ex.Message);
+        }
+
+        [Fact]
+        public void SetPMCOrgInfoInStaging_StoresTheOrgInfo()
+        {
+            var crm = CrmWithServiceUrl();
+            var ctx = crm.NewPluginContext();
+            ctx.MessageName = "Create";
+            ctx.InputParameters = new ParameterCollection { ["Target"] = OrgInfo("local", "https://crm.example/contoso") };
+
+            crm.Context.ExecutePluginWith<PluginSetPMCOrgInfoInStaging>(ctx);
+
+            lock (StandIn.Store) Assert.Equal("https://crm.example/contoso", StandIn.Store.Org(Token(crm)).ExternalUrl);
+        }
+
+        [Fact]
+        public void SetPMCOrgInfoInStaging_WithoutTheServiceUrlStops()
+        {
+            var crm = new Crm();
+            var ctx = crm.NewPluginContext();
+            ctx.MessageName = "Create";
+            ctx.InputParameters = new ParameterCollection { ["Target"] = OrgInfo("local", "https://crm.example/contoso") };
+
+            var ex = Assert.Throws<InvalidPluginExecutionException>(() => crm.Context.ExecutePluginWith<PluginSetPMCOrgInfoInStaging>(ctx));
+            Assert.Equal(TelriNia.XRT.Resources.Translations.ResourceNoWebServiceValue, ex.InnerException.Message);
         }
     }
 }

@@ -138,6 +138,29 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.Operations
         }
 
         /// <summary>
+        /// Makes sure that the base URL of the hosted service (the API_URL setting) is there before a plug-in calls
+        /// the service; without it the plug-in stops with the resource message.
+        /// </summary>
+        internal static void SetBaseCrmUrlSetting(System.IServiceProvider serviceProvider)
+        {
+            var context = (IPluginExecutionContext)serviceProvider.GetService(typeof(IPluginExecutionContext));
+            var factory = (IOrganizationServiceFactory)serviceProvider.GetService(typeof(IOrganizationServiceFactory));
+            if (string.IsNullOrWhiteSpace(GetConfigurationEntityValue(factory.CreateOrganizationService(context.UserId))))
+                throw new InvalidPluginExecutionException(Translations.ResourceNoWebServiceValue);
+        }
+
+        /// <summary>
+        /// The client CRM's URL (the CLIENT_CRM_URL setting), or an empty string when there is none.
+        /// </summary>
+        internal static string GetClientCrmUrlSetting(IOrganizationService service)
+        {
+            var query = new QueryByAttribute("new_customsetting") { ColumnSet = new ColumnSet("new_value") };
+            query.AddAttributeValue("new_name", "CLIENT_CRM_URL");
+            var rows = service.RetrieveMultiple(query).Entities;
+            return rows.Count > 0 ? rows[0].GetAttributeValue<string>("new_value") ?? string.Empty : string.Empty;
+        }
+
+        /// <summary>
         /// This queries the bpm setting entity but reads the generic value column. It returns the
         /// first row's value, or an empty string.
         /// </summary>

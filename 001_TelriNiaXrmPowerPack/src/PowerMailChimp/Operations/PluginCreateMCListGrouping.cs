@@ -4,7 +4,7 @@ using System;
 using System.Collections.Generic;
 using System.ServiceModel;
 
-using Org.BouncyCastle.Crypto;
+using TelriNia.Xrm.Common;
 using TelriNia.Xrm.PowerPack.PowerMailChimp.Models;
 using TelriNia.Xrm.PowerPack.MailChimpAPIV3.Lists;
 using TelriNia.Xrm.PowerPack.PowerMailChimp.Services;
@@ -100,11 +100,9 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.Operations
                     //variable to hold grouping title
                     string groupingTitle = string.Empty;
 
-                    // The same attribute serves two roles: the incoming value is taken as the
-                    // title, and the pre-image value as the existing id.
-                    if (entNewInterestCategory.Contains("pmc_mcinterestcategoryid"))
+                    if (entNewInterestCategory.Contains("pmc_name"))
                     {
-                        groupingTitle = entNewInterestCategory.GetAttributeValue<string>("pmc_mcinterestcategoryid");
+                        groupingTitle = entNewInterestCategory.GetAttributeValue<string>("pmc_name");
                     }
 
                     if (entPreImage != null)
@@ -130,8 +128,8 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.Operations
                     // never returned.
                     Result<Interest> interestCategoryResult = new Result<Interest>();
 
-                    using (ChannelFactory<IPMCService> channelFactory = CommonMethods.GetChannelFactory(
-                        CommonMethods.GetBaseCrmUrlSetting(service)))
+                    using (ChannelFactory<IPMCService> channelFactory = CommonMethods.GetServiceEndpoint(
+                        CommonMethods.GetConfigurationEntityValue(service)))
                     {
                         IPMCService proxy = null;
                         try
@@ -186,6 +184,7 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.Operations
                         // On success the error field is cleared, so an old message does not stay
                         // on the record.
                         entNewInterestCategory["pmc_exceptionoccured"] = string.Empty;
+                        entNewInterestCategory["pmc_mcinterestcategoryid"] = interestCategoryResult.Data.Id;
 
                     }
                     // **************************************************************************

@@ -79,7 +79,7 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.Operations
                     try
                     {
                         channel = channelFactory.CreateChannel();
-                        response = channel.DeleteMailChimpInterest(mcInterestId, mcCategoryId, authenticationToken);
+                        response = channel.DeleteMailChimpInterest(mcCategoryId, mcInterestId, authenticationToken);
                     }
                     catch (Exception ex)
                     {

@@ -4,14 +4,12 @@ using System;
 using System.Collections.Generic;
 using System.ServiceModel;
 
-using Org.BouncyCastle.Crypto;
+using TelriNia.Xrm.Common;
 using TelriNia.Xrm.PowerPack.PowerMailChimp.Models;
 using TelriNia.Xrm.PowerPack.MailChimpAPIV3.Lists;
 using TelriNia.Xrm.PowerPack.PowerMailChimp.Services;
 using System.ServiceModel.Description;
 using System.Net;
-using TelriNia.Xrm.PowerPack.PowerMailChimp.Models.Message;
-using TelriNia.Xrm.PowerPack.PowerMailChimp.Models.Domain;
 
 namespace TelriNia.Xrm.PowerPack.PowerMailChimp.Operations
 {
@@ -80,8 +78,8 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.Operations
                         Result<Boolean> removeSolutionResult = new Result<Boolean>();
 
                         // A new channel factory is created and disposed on every pass of the loop.
-                        using (ChannelFactory<IPMCService> channelFactory = CommonMethods.GetChannelFactory(
-                            CommonMethods.GetBaseCrmUrlSetting(service)))
+                        using (ChannelFactory<IPMCService> channelFactory = CommonMethods.GetServiceEndpoint(
+                            CommonMethods.GetConfigurationEntityValue(service)))
                         {
                             IPMCService proxy = null;
                             try

@@ -1,7 +1,7 @@
 using Microsoft.Xrm.Sdk;
 using System;
 using System.Net;
-using Org.BouncyCastle.Crypto;
+using TelriNia.Xrm.Common;
 using TelriNia.Xrm.PowerPack.PowerMailChimp.Models;
 using TelriNia.Xrm.PowerPack.PowerMailChimp.Services;
 using System.ServiceModel;
@@ -81,7 +81,7 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.Operations
                             if (!string.IsNullOrWhiteSpace(externalURL))
                             {
 
-                                BaseMCPMCUrl = CommonMethods.GetBaseCrmUrlSetting(service);
+                                BaseMCPMCUrl = CommonMethods.GetConfigurationEntityValue(service);
                                 
                                 ExternalUrl = externalURL;
 
@@ -115,14 +115,13 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.Operations
                         tracer.Trace(string.Format("ExternalUrl-> {0} , BaseMCPMCUrl-> {1}",ExternalUrl,BaseMCPMCUrl));
                         Result<string> AddUpdateOrgInfoResult = new Result<string>();
                         
-                        using (ChannelFactory<IPMCService> channelFactory = CommonMethods.GetChannelFactory(CommonMethods.GetBaseCrmUrlSetting(service)))
+                        using (ChannelFactory<IPMCService> channelFactory = CommonMethods.GetServiceEndpoint(BaseMCPMCUrl))
                         {
                             IPMCService proxy = null;
                             try
                             {
                                 proxy = channelFactory.CreateChannel();
-                                // Only the external URL and the token are sent. BaseMCPMCUrl is
-                                // not passed; the channel always uses the stored base setting.
+                                // Only the external URL and the token are sent; the channel goes to BaseMCPMCUrl.
                                 AddUpdateOrgInfoResult = proxy.AddUpdateStaggingOrgInfo(ExternalUrl, OrgToken);
                             }
                             finally
