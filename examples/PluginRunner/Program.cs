@@ -7,7 +7,9 @@ using FakeXrmEasy.Middleware;
 using FakeXrmEasy.Middleware.Crud;
 using FakeXrmEasy.Middleware.Messages;
 using FakeXrmEasy.Plugins;
+using FakeXrmEasy.Extensions;
 using Microsoft.Xrm.Sdk;
+using Microsoft.Xrm.Sdk.Metadata;
 using Newtonsoft.Json.Linq;
 using TelriNia.Xrm.Common;
 
@@ -18,8 +20,12 @@ if (args.Length != 1)
 }
 
 JObject run = JObject.Parse(File.ReadAllText(args[0]));
+Guid organizationId = run["organizationId"] != null ? (Guid)run["organizationId"] : Guid.NewGuid();
+Guid userId = run["userId"] != null ? (Guid)run["userId"] : Guid.NewGuid();
 IXrmFakedContext context = MiddlewareBuilder.New()
     .AddCrud().AddFakeMessageExecutors()
+    .AddFakeMessageExecutor<Microsoft.Crm.Sdk.Messages.WhoAmIRequest>(new PluginRunner.WhoAmIExecutor(organizationId, userId))
+    .AddFakeMessageExecutor<Microsoft.Xrm.Sdk.Messages.RetrieveEntityRequest>(new PluginRunner.RetrieveEntityExecutor())
     .UseCrud().UseMessages()
     .SetLicense(FakeXrmEasyLicense.RPL_1_5)
     .Build();
@@ -31,12 +37,24 @@ foreach (var r in (JObject)run["relationships"] ?? new JObject())
         Entity1LogicalName = (string)r.Value["entity1"], Entity1Attribute = (string)r.Value["attribute1"],
         Entity2LogicalName = (string)r.Value["entity2"], Entity2Attribute = (string)r.Value["attribute2"],
     });
+// "metadata": {"account": {"name": "Account Name"}} gives an entity's customizable text attributes and their labels.
+foreach (var m in (JObject)run["metadata"] ?? new JObject())
+{
+    var entityMetadata = new EntityMetadata { LogicalName = m.Key };
+    entityMetadata.SetAttributeCollection(((JObject)m.Value).Properties().Select(a => (AttributeMetadata)new StringAttributeMetadata
+    {
+        LogicalName = a.Name, SchemaName = a.Name, IsCustomizable = new BooleanManagedProperty(true),
+        DisplayName = new Label(new LocalizedLabel((string)a.Value, 1033), new[] { new LocalizedLabel((string)a.Value, 1033) }),
+    }).ToArray());
+    context.InitializeMetadata(entityMetadata);
+}
 var records = ((JArray)run["records"] ?? new JArray()).Select(r => ToEntity((JObject)r)).ToList();
 context.Initialize(records);
 
 var pluginContext = context.GetDefaultPluginContext();
 pluginContext.OrganizationName = (string)run["organizationName"] ?? "example";
-if (run["organizationId"] != null) pluginContext.OrganizationId = (Guid)run["organizationId"];
+pluginContext.OrganizationId = organizationId;
+pluginContext.UserId = pluginContext.InitiatingUserId = userId;
 pluginContext.MessageName = (string)run["message"] ?? "Execute";
 pluginContext.PrimaryEntityName = (string)run["primaryEntity"] ?? "none";
 pluginContext.InputParameters = new ParameterCollection();

@@ -1,4 +1,4 @@
-// Stand-in for the maker's hosted service IPMCService (SOAP 1.2 with WS-Addressing 1.0, as the product's WCF
+// Stand-in for the maker's hosted services IPMCService and ICredentialService (SOAP 1.2 with WS-Addressing 1.0, as the product's WCF
 // channel sends it): the action names the operation, the body's child elements are its parameters, and the reply
 // carries <OpResponse><OpResult>. Parameters and results are read and written with the product's own contract
 // types. Each operation does its work on the Store; only the operations that the project's jobs call are here.
@@ -15,7 +15,7 @@ namespace MailChimpStandIn;
 public static class PmcServiceApi
 {
     private const string Ns = "http://tempuri.org/";
-    private const string ActionPrefix = Ns + "IPMCService/";
+    private static readonly Type[] Contracts = { typeof(IPMCService), typeof(ICredentialService) };
 
     private static readonly Dictionary<string, Func<Store, Dictionary<string, object?>, object>> Operations = new()
     {
@@ -65,14 +65,83 @@ public static class PmcServiceApi
             org.SolutionRemoved = true;
             return new Result<bool> { Success = true, Data = true, Message = "Solution removed." };
         },
+
+        ["RetrieveMailChimpLists"] = (store, a) => new Result<ListOfLists> { Success = true, Data = Lists(store.Lists) },
+
+        // offSetCounter is the page, counted from 0.
+        ["RetrieveMailChimpListsPagedResult"] = (store, a) =>
+        {
+            var page = Lists(store.Lists.Skip((int)a["offSetCounter"]! * (int)a["pageSize"]!).Take((int)a["pageSize"]!));
+            page.TotalItems = store.Lists.Count;
+            return new Result<ListOfLists> { Success = true, Data = page };
+        },
+
+        ["RetrieveMailChimpListMergeFields"] = (store, a) =>
+        {
+            var list = store.List((string?)a["listId"] ?? "");
+            if (list == null) return new Result<ListOfMergeFields> { Message = "List " + a["listId"] + " does not exist." };
+            return new Result<ListOfMergeFields>
+            {
+                Success = true,
+                Data = new ListOfMergeFields { ListId = list.Id, TotalItems = list.MergeVars.Count, MergeFields = list.MergeVars.Select(m => Field(list, m)).ToList() },
+            };
+        },
+
+        ["CreateMailChimpMergeField"] = (store, a) =>
+        {
+            var field = (MergeField)a["field"]!;
+            var list = store.List((string?)a["listId"] ?? "");
+            if (list == null) return new Result<MergeField> { Message = "List " + a["listId"] + " does not exist." };
+            if (list.MergeVars.Any(m => m.Tag == field.Tag)) return new Result<MergeField> { Message = "A merge field with the tag " + field.Tag + " already exists." };
+            var mergeVar = new MergeVarData { Tag = field.Tag, Name = field.Name, FieldType = field.Type ?? "text", Order = list.MergeVars.Count + 1 };
+            list.MergeVars.Add(mergeVar);
+            return new Result<MergeField> { Success = true, Data = Field(list, mergeVar) };
+        },
+
+        ["UpdateMailChimpMergeField"] = (store, a) =>
+        {
+            var field = (MergeField)a["field"]!;
+            var mergeVar = store.List((string?)a["listId"] ?? "")?.MergeVars.FirstOrDefault(m => m.Tag == (string?)a["savedMergeTag"]);
+            if (mergeVar == null) return new Result<MergeField> { Message = "Merge field " + a["savedMergeTag"] + " not found." };
+            (mergeVar.Tag, mergeVar.Name, mergeVar.FieldType) = (field.Tag, field.Name, field.Type ?? mergeVar.FieldType);
+            return new Result<MergeField> { Success = true, Data = Field(store.List((string)a["listId"]!)!, mergeVar) };
+        },
+
+        ["DeleteMailChimpMergeField"] = (store, a) =>
+            store.List((string?)a["listId"] ?? "")?.MergeVars.RemoveAll(m => m.Tag == (string?)a["mergeFieldName"]) > 0
+                ? new Result<bool> { Success = true, Data = true, Message = "Merge field deleted." }
+                : new Result<bool> { Message = "Merge field " + a["mergeFieldName"] + " not found." },
+
+        // ICredentialService: the connection holds when the service knows the organisation.
+        ["TestCrmUsernameAndPassword"] = (store, a) =>
+        {
+            var info = (OrgInfo)a["orgInfo"]!;
+            var org = store.Org(new TelriNia.Xrm.Common.OrgToken(info.OrgId, info.OrgName).ToTokenString());
+            return org == null
+                ? new Result<string> { Message = "The organisation " + info.OrgName + " is not connected." }
+                : new Result<string> { Success = true, Data = org.ExternalUrl, Message = "Connected." };
+        },
+    };
+
+    private static ListOfLists Lists(IEnumerable<ListData> lists) => new ListOfLists
+    {
+        Lists = lists.Select(l => new List { Id = l.Id, Name = l.Name, CreatedOn = l.DateCreated }).ToList(),
+        TotalItems = lists.Count(),
+    };
+
+    private static MergeField Field(ListData list, MergeVarData m) => new MergeField
+    {
+        Tag = m.Tag, Name = m.Name, Type = m.FieldType, Required = m.Req, Public = m.Public, DefaultValue = m.Default, DisplayOrder = m.Order, ListId = list.Id,
     };
 
     public static string Handle(Store store, string requestXml)
     {
         using var reader = XmlReader.Create(new StringReader(requestXml));
         Message request = Message.CreateMessage(reader, int.MaxValue, MessageVersion.Soap12WSAddressing10);
-        string op = request.Headers.Action.StartsWith(ActionPrefix) ? request.Headers.Action.Substring(ActionPrefix.Length) : "";
-        MethodInfo? method = typeof(IPMCService).GetMethod(op);
+        string[] action = request.Headers.Action.Split('/');
+        string op = action[^1];
+        Type? contract = Contracts.FirstOrDefault(c => request.Headers.Action == Ns + c.Name + "/" + op);
+        MethodInfo? method = contract?.GetMethod(op);
         if (method == null || !Operations.TryGetValue(op, out var operation))
             throw new InvalidOperationException("Unknown operation " + request.Headers.Action);
 
@@ -88,7 +157,7 @@ public static class PmcServiceApi
         object result;
         lock (store) result = operation(store, args);
 
-        Message reply = Message.CreateMessage(MessageVersion.Soap12WSAddressing10, ActionPrefix + op + "Response", new ReplyWriter(op, method.ReturnType, result));
+        Message reply = Message.CreateMessage(MessageVersion.Soap12WSAddressing10, Ns + contract!.Name + "/" + op + "Response", new ReplyWriter(op, method.ReturnType, result));
         reply.Headers.RelatesTo = request.Headers.MessageId;
         var text = new StringWriter();
         using (var writer = XmlWriter.Create(text, new XmlWriterSettings { OmitXmlDeclaration = true }))

@@ -22,7 +22,7 @@ public static class StandInServer
         builder.WebHost.ConfigureKestrel(k => k.Listen(IPAddress.Loopback, port, l => { if (certificate != null) l.UseHttps(certificate); }));
         var app = builder.Build();
 
-        foreach (string path in new[] { "/PMCService.svc", "/PMCCRMService.svc/userSoap" })
+        foreach (string path in new[] { "/PMCService.svc", "/PMCCRMService.svc/userSoap", "/DataService.svc" })
             app.MapPost(path, async (HttpContext context) =>
             {
                 string request = await new StreamReader(context.Request.Body).ReadToEndAsync();

@@ -17,10 +17,15 @@ namespace TelriNia.PowerMailChimp.Tests
         /// <summary>Each organization its own id, so that its OrgToken is its own at the shared stand-in.</summary>
         public readonly Guid OrganizationId = Guid.NewGuid();
 
+        /// <summary>The user that the plug-ins run for.</summary>
+        public readonly Guid UserId = Guid.NewGuid();
+
         public Crm(params Entity[] records)
         {
             Context = MiddlewareBuilder.New()
                 .AddCrud().AddFakeMessageExecutors()
+                .AddFakeMessageExecutor<Microsoft.Crm.Sdk.Messages.WhoAmIRequest>(new PluginRunner.WhoAmIExecutor(OrganizationId, UserId))
+                .AddFakeMessageExecutor<Microsoft.Xrm.Sdk.Messages.RetrieveEntityRequest>(new PluginRunner.RetrieveEntityExecutor())
                 .UseCrud().UseMessages()
                 .SetLicense(FakeXrmEasyLicense.RPL_1_5)
                 .Build();
@@ -34,6 +39,7 @@ namespace TelriNia.PowerMailChimp.Tests
             var pluginContext = Context.GetDefaultPluginContext();
             pluginContext.OrganizationName = "contoso";
             pluginContext.OrganizationId = OrganizationId;
+            pluginContext.UserId = pluginContext.InitiatingUserId = UserId;
             return pluginContext;
         }
 

@@ -17,6 +17,10 @@ namespace TelriNia.PowerMailChimp.Tests
             return s;
         });
 
+        /// <summary>A stand-in of the test's own, over https, on a store that no other test changes; returns its root.</summary>
+        public static string StartPrivate(Store privateStore) =>
+            StandInServer.Start(privateStore, 0, X509CertificateLoader.LoadPkcs12FromFile(CertificatePath(), null)).Address;
+
         /// <summary>The stand-in's https root, e.g. https://127.0.0.1:40123.</summary>
         public static string Address { get; private set; }
 

@@ -1,3 +1,4 @@
+using Microsoft.Crm.Sdk.Messages;
 using System;
 using System.Collections.Generic;
 using System.Runtime.Serialization.Json;
@@ -167,6 +168,22 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.Extensions
                 throw new InvalidPluginExecutionException("An error has occurred when trying to get config entity Value. Message: " + ex.Message);
             }
             return url;
+        }
+
+        /// <summary>
+        /// The id of the CRM organisation that the service works in, as text.
+        /// </summary>
+        internal static string GetOrganizationId(IOrganizationService XrmSvc)
+        {
+            return ((WhoAmIResponse)XrmSvc.Execute(new WhoAmIRequest())).OrganizationId.ToString();
+        }
+
+        /// <summary>
+        /// The id of the user that the service runs as, as text.
+        /// </summary>
+        internal static string GetActiveUserID(IOrganizationService XrmSvc)
+        {
+            return ((WhoAmIResponse)XrmSvc.Execute(new WhoAmIRequest())).UserId.ToString();
         }
 
         /// <summary>

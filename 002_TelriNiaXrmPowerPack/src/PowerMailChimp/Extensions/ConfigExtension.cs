@@ -85,7 +85,7 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.Extensions
             tracer.Trace("Establishing connection with Service Provider.");
             // The provider address comes from configuration; wsdl0 is appended to reach the
             // credential service endpoint.
-            var url = ServiceHelper.GetSyncProviderUrl(xrmSvc) + "/DataService.svc?wsdl=wsdl0";
+            var url = CommonMethods.GetMailChimpURL(xrmSvc) + "/DataService.svc?wsdl=wsdl0";
             var result = new Result<string>();
 
             //RUN BODY LOGIC

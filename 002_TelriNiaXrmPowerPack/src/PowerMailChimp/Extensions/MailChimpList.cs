@@ -60,7 +60,7 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.Extensions
                 if (dicParams != null && dicParams.ContainsKey("PageSize")) { bool iRC1 = int.TryParse(Convert.ToString(dicParams["PageSize"]), out pageSize); }
                 try
                 {
-                    ChannelFactory<IPMCService> cFactory = CommonMethods.CreateSessionChannel(CommonMethods.GetActiveIntegrationAction(service));
+                    ChannelFactory<IPMCService> cFactory = CommonMethods.GetChannelFactory(CommonMethods.GetMailChimpURL(service));
                     tracingService.Trace($"Create session channel", new object[] { });
                     cInstance = cFactory.CreateChannel();
                     channel = (ICommunicationObject)cInstance;

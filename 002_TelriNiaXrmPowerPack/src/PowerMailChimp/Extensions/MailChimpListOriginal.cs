@@ -30,7 +30,7 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.Extensions
                 var context = (IPluginExecutionContext)serviceProvider.GetService(typeof(IPluginExecutionContext));
                 var orgToken = new OrgToken(context.OrganizationId, context.OrganizationName);
 
-                using (ChannelFactory<IPMCService> channelFactory = CommonMethods.GetChannel(CommonMethods.GetServiceUrl(service)))
+                using (ChannelFactory<IPMCService> channelFactory = CommonMethods.GetChannelFactory(CommonMethods.GetMailChimpURL(service)))
                 {
                     var channel = channelFactory.CreateChannel();
                     var results = channel.RetrieveMailChimpLists(orgToken.ToTokenString());
@@ -149,9 +149,9 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.Extensions
             var splitValues = onlyShowReadOnlyLists.Split(new string[] { ";", "," }, StringSplitOptions.RemoveEmptyEntries);
             for (int i = 0; i < splitValues.Length; i++)
             {
-                var userName = splitValues[i];
+                var userName = splitValues[i].ToLower();
                 // An entry starting with "!" has the "!" removed, and lists whose lower-cased name
-                // contains the rest are added, the same as for a plain entry.
+                // does not contain the rest are added.
                 if (userName.Contains("!"))
                 {
                     var excludeUserName = userName.Replace("!", "");
@@ -159,9 +159,7 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.Extensions
                     // it, so the result is the union of all entries' matches in entry order.
                     if (returnListOfLists.Lists != null && returnListOfLists.Lists.Count > 0)
                     {
-                        // List names are lower-cased before the Contains check; the entry text is
-                        // used as written.
-                        var filteredLists = ((List<List>)lists.Lists).Where(x => x.Name.ToLower().Contains(excludeUserName)).ToList();
+                        var filteredLists = ((List<List>)lists.Lists).Where(x => !x.Name.ToLower().Contains(excludeUserName)).ToList();
                         foreach (var list in filteredLists)
                         {
                             returnListOfLists.Lists.Add(list);
@@ -169,7 +167,7 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.Extensions
                     }
                     else
                     {
-                        returnListOfLists.Lists = ((List<List>)lists.Lists).Where(x => x.Name.ToLower().Contains(excludeUserName)).ToList();
+                        returnListOfLists.Lists = ((List<List>)lists.Lists).Where(x => !x.Name.ToLower().Contains(excludeUserName)).ToList();
                     }
                 }
                 else

@@ -34,7 +34,7 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.Extensions.MergeTags
                 ITracingService tracingService = (ITracingService)serviceProvider.GetService(typeof(ITracingService));
 
                 tracingService.Trace("Setup step");
-                var token = new Org.BouncyCastle.Crypto.OrgToken(pluginExecutionContext.OrganizationId, pluginExecutionContext.OrganizationName);
+                var token = new OrgToken(pluginExecutionContext.OrganizationId, pluginExecutionContext.OrganizationName);
 
                 // Expects "key=value" pairs joined by '|'. A pair with no '=' throws
                 // IndexOutOfRange and a repeated key throws ArgumentException; both land in the
@@ -42,9 +42,9 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.Extensions.MergeTags
                 var requestParams = strParams.Split('|').Select(x => x.Split('=')).ToDictionary(x => x[0], y => y[1]);
                 // Set the selectedentity
                 var entityCode = Convert.ToInt32(requestParams[@"entityids"].ToString());
-                // Only codes 1, 2 and 4 are mapped; any other number, including 3 or 0, falls
+                // The codes are LoadHeader's: 1 account, 2 contact, 4 lead; any other number falls
                 // through to "lead". A non-numeric "entityids" throws before this line.
-                selectedEntity = entityCode.Equals(1) ? "systemuser" : entityCode.Equals(2) ? "contact" : entityCode.Equals(4) ? "account" : "lead";
+                selectedEntity = entityCode.Equals(1) ? "account" : entityCode.Equals(2) ? "contact" : "lead";
 
                 //Get the selected mailchimp List ID
                 var selectedMailChimpListID = requestParams[@"mailchimplistid"].ToString();
@@ -55,7 +55,7 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.Extensions.MergeTags
                 IPMCService proxy = null;
                 try
                 {
-                    var cf = CommonMethods.CreateWcfFactoryWithProxyCert(CommonMethods.CrmServiceReference(service));
+                    var cf = CommonMethods.GetChannelFactory(CommonMethods.GetMailChimpURL(service));
                     //  add a tracingService for debugging use
                     tracingService.Trace("Step 1: Function Started, adding proxy");
 

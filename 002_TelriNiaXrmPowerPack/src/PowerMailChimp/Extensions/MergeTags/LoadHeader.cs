@@ -148,7 +148,7 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.Extensions.MergeTags
                 // into an error result.
                 var apiKeyValue = jsonConfig["ApiKey"].ToString();
 
-                if (apiKeyValue != "NOTFOUND") throw new Exception("Params invalid");
+                if (apiKeyValue == "NOTFOUND") throw new Exception("Params invalid");
 
                 TRACE.Trace("Config value retrieved");
 
@@ -164,9 +164,9 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.Extensions.MergeTags
 
                 try
                 {
-                    var ex = CommonMethods.GetServiceEndpointUrl(service);
+                    var ex = CommonMethods.GetMailChimpURL(service);
 
-                    ChannelFactory<IPMCService> channelFactory = CommonMethods.GetPMCServiceProxy(ex);
+                    ChannelFactory<IPMCService> channelFactory = CommonMethods.GetChannelFactory(ex);
                     TRACE.Trace("channelFactory Created");
 
                     proxyChannel = channelFactory.CreateChannel();

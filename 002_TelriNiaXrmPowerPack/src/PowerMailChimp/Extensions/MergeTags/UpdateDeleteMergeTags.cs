@@ -112,11 +112,11 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.Extensions.MergeTags
                     if (result.HasError)
                         return JsonConvert.SerializeObject(result);
 
-                    // An existing record is also rejected when its current tag already appears on
-                    // the list.
+                    // An existing record is also rejected when it changes its tag to one that
+                    // already appears on the list.
                     foreach (TagObject tagObject in tagsToSave)
                     {
-                        if (current.MergeFields.Any(mf => mf.Tag.Equals(tagObject.CurrentMergeTag)))
+                        if (tagObject.CurrentMergeTag != tagObject.SavedMergeTag && current.MergeFields.Any(mf => mf.Tag.Equals(tagObject.CurrentMergeTag)))
                         {
                             result.HasError = true;
                             result.ErrorDetail += "Duplicate tag \"" + tagObject.CurrentMergeTag + "\". Please delete duplicate tags to proceed.";
@@ -189,7 +189,7 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.Extensions.MergeTags
                 {
                     MergeField mcFldObj = new MergeField
                     {
-                        Name = mct.DisplayName + " (" + mct.EntityName.ToLower(),
+                        Name = mct.DisplayName + " (" + mct.EntityName.ToLower() + ")",
                         Tag = mct.CurrentMergeTag
                     };
                     // Only int, bigint, money and decimal map to number. Every other type becomes
@@ -211,7 +211,7 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.Extensions.MergeTags
 
                     try
                     {
-                        var customerClientFactory = CommonMethods.CreateChannelFactory(CommonMethods.GetServiceUrl(service));
+                        var customerClientFactory = CommonMethods.GetChannelFactory(CommonMethods.GetMailChimpURL(service));
                         customerProxy = customerClientFactory.CreateChannel();
                         customer = (ICommunicationObject)customerProxy;
                         // The saved tag identifies the existing remote field. The current tag is
@@ -320,7 +320,7 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.Extensions.MergeTags
 
             try
             {
-                var customerClientFactory = CommonMethods.CreateChannelFactory(CommonMethods.GetServiceUrl(service));
+                var customerClientFactory = CommonMethods.GetChannelFactory(CommonMethods.GetMailChimpURL(service));
                 tracingService.Trace("Get service URL: ", new object[0]);
                 customerProxy = customerClientFactory.CreateChannel();
                 customer = (ICommunicationObject)customerProxy;
@@ -329,7 +329,7 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.Extensions.MergeTags
                 {
                     MergeField mcFldObj = new MergeField
                     {
-                        Name = mct.DisplayName + " (" + mct.EntityName.ToLower(),
+                        Name = mct.DisplayName + " (" + mct.EntityName.ToLower() + ")",
                         Tag = mct.CurrentMergeTag,
                         ListId = mct.MailChimpListID
                     };
@@ -414,7 +414,7 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.Extensions.MergeTags
             MCTagObj["po_attributeschemaname"] = mct.SchemaName;
             MCTagObj["po_attributetype"] = mct.AttributeType;
             // The record name is the display name, followed by " (" and the merge tag.
-            MCTagObj["po_name"] = mct.DisplayName + @" (" + mct.CurrentMergeTag;
+            MCTagObj["po_name"] = mct.DisplayName + @" (" + mct.CurrentMergeTag + ")";
 
             Guid id = service.Create(MCTagObj);
         }
@@ -428,6 +428,7 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.Extensions.MergeTags
         {
             Entity MCTagObj = new Entity();
             MCTagObj.LogicalName = "po_mergetag";
+            MCTagObj.Id = new Guid(updatedMCTagObj.EntityID);
             MCTagObj["po_mergetagid"] = new Guid(updatedMCTagObj.EntityID);
             MCTagObj["po_entity_name"] = updatedMCTagObj.EntityName;
             MCTagObj["po_customattributename"] = updatedMCTagObj.DisplayName;
@@ -435,7 +436,7 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.Extensions.MergeTags
             MCTagObj["po_mergetags"] = updatedMCTagObj.CurrentMergeTag;
             MCTagObj["po_attributeschemaname"] = updatedMCTagObj.SchemaName;
             MCTagObj["po_attributetype"] = updatedMCTagObj.AttributeType;
-            MCTagObj["po_name"] = updatedMCTagObj.DisplayName + @" (" + updatedMCTagObj.CurrentMergeTag;
+            MCTagObj["po_name"] = updatedMCTagObj.DisplayName + @" (" + updatedMCTagObj.CurrentMergeTag + ")";
             service.Update(MCTagObj);
         }
 
@@ -453,7 +454,7 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.Extensions.MergeTags
 
             try
             {
-                var customerClientFactory = CommonMethods.CreateChannelFactory(CommonMethods.GetServiceUrl(service));
+                var customerClientFactory = CommonMethods.GetChannelFactory(CommonMethods.GetMailChimpURL(service));
                 tracingService.Trace("Get service URL: ", new object[0]);
                 customerProxy = customerClientFactory.CreateChannel();
                 customer = (ICommunicationObject)customerProxy;
@@ -512,7 +513,7 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.Extensions.MergeTags
 
             try
             {
-                var customerClientFactory = CommonMethods.CreateChannelFactory(CommonMethods.GetServiceUrl(service));
+                var customerClientFactory = CommonMethods.GetChannelFactory(CommonMethods.GetMailChimpURL(service));
                 tracingService.Trace("Get service URL", new object[0]);
                 customerProxy = customerClientFactory.CreateChannel();
                 customer = (ICommunicationObject)customerProxy;
