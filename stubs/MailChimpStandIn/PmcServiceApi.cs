@@ -6,6 +6,7 @@ using System.Reflection;
 using System.Runtime.Serialization;
 using System.ServiceModel.Channels;
 using System.Xml;
+using TelriNia.Xrm.PowerPack.MailChimpAPIV3.Campaigns;
 using TelriNia.Xrm.PowerPack.MailChimpAPIV3.Lists;
 using TelriNia.Xrm.PowerPack.PowerMailChimp.Models;
 using TelriNia.Xrm.PowerPack.PowerMailChimp.Services;
@@ -112,6 +113,60 @@ public static class PmcServiceApi
                 ? new Result<bool> { Success = true, Data = true, Message = "Merge field deleted." }
                 : new Result<bool> { Message = "Merge field " + a["mergeFieldName"] + " not found." },
 
+        ["CheckMailChimpCampaignStatus"] = (store, a) =>
+        {
+            var campaign = Campaign(store, a);
+            return campaign == null
+                ? new Result<CampaignStatus> { Message = "Campaign " + a["campaignId"] + " does not exist." }
+                : new Result<CampaignStatus> { Success = true, Data = Enum.Parse<CampaignStatus>(campaign.Status, true) };
+        },
+
+        // Ready when the campaign has a list and a subject.
+        ["RetrieveCampaignCheckList"] = (store, a) =>
+        {
+            var campaign = Campaign(store, a);
+            if (campaign == null) return new Result<CampaignCheckList> { Message = "Campaign " + a["campaignId"] + " does not exist." };
+            var items = new List<CampaignCheckListItem>
+            {
+                Check(store.List(campaign.ListId) != null, "List", "The campaign is sent to a list.", "Select a list for the campaign."),
+                Check(!string.IsNullOrWhiteSpace(campaign.Subject), "Subject line", "The campaign has a subject.", "Write a subject line."),
+            };
+            return new Result<CampaignCheckList> { Success = true, Data = new CampaignCheckList { IsReady = items.All(i => i.Type == "success"), CheckListItems = items } };
+        },
+
+        ["ScheduleMailChimpCampaign"] = (store, a) => Schedule(store, a, (DateTime)a["deliveryTime"]!, null),
+
+        // scheduledOn is a time in timeZoneId.
+        ["SyncAndScheduleCampaign"] = (store, a) => Schedule(store, a,
+            TimeZoneInfo.ConvertTimeToUtc(DateTime.SpecifyKind((DateTime)a["scheduledOn"]!, DateTimeKind.Unspecified), TimeZoneInfo.FindSystemTimeZoneById((string)a["timeZoneId"]!)),
+            (Guid)a["blastId"]!),
+
+        ["UnscheduleMailChimpCampaign"] = (store, a) =>
+        {
+            var campaign = Campaign(store, a);
+            if (campaign?.Status != "schedule") return new Result<bool> { Message = "Campaign " + a["campaignId"] + " is not scheduled." };
+            (campaign.Status, campaign.SendTime) = ("save", "");
+            return new Result<bool> { Success = true, Data = true, Message = "Campaign unscheduled." };
+        },
+
+        ["SendMailChimpCampaign"] = (store, a) => Send(store, a, null),
+
+        ["SyncAndSendCampaign"] = (store, a) => Send(store, a, (Guid)a["blastId"]!),
+
+        ["SendMailChimpCampaignTest"] = (store, a) =>
+        {
+            var campaign = Campaign(store, a);
+            if (campaign == null) return new Result<string> { Message = "Campaign " + a["campaignId"] + " does not exist." };
+            campaign.TestEmails.AddRange((List<string>)a["emails"]!);
+            return new Result<string> { Success = true, Message = "Test sent to " + string.Join(", ", (List<string>)a["emails"]!) + "." };
+        },
+
+        ["SyncMarketingList"] = (store, a) =>
+        {
+            store.Syncs.Add(new SyncData { MarketingListId = (Guid)a["marketingListId"]!, Token = (string?)a["token"] ?? "" });
+            return new Result<string> { Success = true, Message = "Sync of the marketing list started." };
+        },
+
         // ICredentialService: the connection holds when the service knows the organisation.
         ["TestCrmUsernameAndPassword"] = (store, a) =>
         {
@@ -122,6 +177,38 @@ public static class PmcServiceApi
                 : new Result<string> { Success = true, Data = org.ExternalUrl, Message = "Connected." };
         },
     };
+
+    private static CampaignData? Campaign(Store store, Dictionary<string, object?> a) =>
+        store.Campaigns.FirstOrDefault(c => c.Id == (string?)a["campaignId"]);
+
+    private static CampaignCheckListItem Check(bool ok, string heading, string success, string error) =>
+        new CampaignCheckListItem { Type = ok ? "success" : "error", Heading = heading, Details = ok ? success : error };
+
+    /// <summary>A campaign that is not sent or sending is scheduled for the UTC time; a blast's lists are synced first.</summary>
+    private static Result<string> Schedule(Store store, Dictionary<string, object?> a, DateTime utc, Guid? blastId)
+    {
+        var campaign = Campaign(store, a);
+        if (campaign == null || campaign.Status is "sent" or "sending") return new Result<string> { Message = "Campaign " + a["campaignId"] + " cannot be scheduled." };
+        Sync(store, a, blastId);
+        (campaign.Status, campaign.SendTime) = ("schedule", utc.ToString("yyyy-MM-dd HH:mm:ss"));
+        return new Result<string> { Success = true, Data = campaign.SendTime, Message = "Campaign scheduled for " + campaign.SendTime + " UTC." };
+    }
+
+    private static Result<string> Send(Store store, Dictionary<string, object?> a, Guid? blastId)
+    {
+        var campaign = Campaign(store, a);
+        if (campaign == null || campaign.Status is "sent" or "sending") return new Result<string> { Message = "Campaign " + a["campaignId"] + " cannot be sent." };
+        Sync(store, a, blastId);
+        (campaign.Status, campaign.SendTime) = ("sent", DateTime.UtcNow.ToString("yyyy-MM-dd HH:mm:ss"));
+        return new Result<string> { Success = true, Data = campaign.SendTime, Message = "Campaign sent." };
+    }
+
+    private static void Sync(Store store, Dictionary<string, object?> a, Guid? blastId)
+    {
+        if (blastId == null) return;
+        foreach (var list in new[] { "mktListsRequireSyncing", "mktListsAlreadySyncing" }.SelectMany(k => (List<Guid>?)a[k] ?? new List<Guid>()))
+            store.Syncs.Add(new SyncData { MarketingListId = list, BlastId = blastId.Value, Token = (string?)a["token"] ?? "" });
+    }
 
     private static ListOfLists Lists(IEnumerable<ListData> lists) => new ListOfLists
     {

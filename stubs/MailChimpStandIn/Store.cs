@@ -11,6 +11,8 @@ public class Store
     public List<FolderData> Folders { get; set; } = new();
     /// <summary>The CRM organisations that the hosted services know, by their OrgToken.</summary>
     public List<OrgData> Orgs { get; set; } = new();
+    /// <summary>The marketing-list syncs that the hosted services were asked for.</summary>
+    public List<SyncData> Syncs { get; set; } = new();
 
     public static Store Load(string path) =>
         Newtonsoft.Json.JsonConvert.DeserializeObject<Store>(File.ReadAllText(path)) ?? new Store();
@@ -77,6 +79,7 @@ public class CampaignData
     /// <summary>save, paused, schedule, sending or sent, as the v2 API names them.</summary>
     public string Status { get; set; } = "save";
     public string SendTime { get; set; } = "";
+    public List<string> TestEmails { get; set; } = new();
 }
 
 public class TemplateData
@@ -103,4 +106,11 @@ public class OrgData
     public string Token { get; set; } = "";
     public string ExternalUrl { get; set; } = "";
     public bool SolutionRemoved { get; set; }
+}
+
+public class SyncData
+{
+    public Guid MarketingListId { get; set; }
+    public Guid BlastId { get; set; }
+    public string Token { get; set; } = "";
 }

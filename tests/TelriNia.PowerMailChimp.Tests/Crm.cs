@@ -34,6 +34,10 @@ namespace TelriNia.PowerMailChimp.Tests
 
         public IOrganizationService Service => Context.GetOrganizationService();
 
+        /// <summary>A CRM whose ProviderURL setting points at a stand-in of its own on this store.</summary>
+        public static Crm WithProvider(MailChimpStandIn.Store store, params Entity[] records) =>
+            new Crm(records.Append(new Entity("sc_powermailchimp_config", Guid.NewGuid()) { ["sc_name"] = "ProviderURL", ["sc_value"] = StandIn.StartPrivate(store) }).ToArray());
+
         public XrmFakedPluginExecutionContext NewPluginContext()
         {
             var pluginContext = Context.GetDefaultPluginContext();

@@ -16,8 +16,7 @@ namespace TelriNia.PowerMailChimp.Tests
         /// <summary>A CRM whose ProviderURL points at a stand-in of its own with these lists, and whose user has the fields given.</summary>
         private static Crm CrmWith(Store store, params (string Name, object Value)[] userFields)
         {
-            string url = StandIn.StartPrivate(store);
-            var crm = new Crm(new Entity("sc_powermailchimp_config", Guid.NewGuid()) { ["sc_name"] = "ProviderURL", ["sc_value"] = url });
+            var crm = Crm.WithProvider(store);
             var user = new Entity("systemuser", crm.UserId);
             foreach (var (name, value) in userFields) user[name] = value;
             crm.Service.Create(user);

@@ -62,7 +62,7 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.Extensions
                 ICommunicationObject communicationObject = null;
                 try
                 {
-                    ChannelFactory<IPMCService> factory = CommonMethods.CreateChannelFactory<IPMCService>(CommonMethods.GetIPMCService(service));
+                    ChannelFactory<IPMCService> factory = CommonMethods.GetChannelFactory(CommonMethods.GetMailChimpURL(service));
                     proxyChannel = factory.CreateChannel();
                     communicationObject = proxyChannel as ICommunicationObject;
                     tracer.Trace("Calling PMC Post Request");
@@ -159,7 +159,7 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.Extensions
                 entBlast.Id = blastGuid;
                 entBlast.Attributes["rch_blast_sendnow"] = true;
                 entBlast.Attributes["rch_blast_startpolling"] = false;                
-                entBlast.Attributes["rch_blast_sent_datetime_dts"] = false;
+                entBlast.Attributes["rch_blast_sent_datetime_dts"] = DateTime.UtcNow;
                 entBlast.Attributes["rch_blast_sendnow_datetime_dts"] = null;
                 entBlast.Attributes["rch_blast_sent_status"] = string.Empty;
                 service.Update(entBlast);

@@ -171,6 +171,35 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.Extensions
         }
 
         /// <summary>
+        /// The minutes that a blast waits for a list's current sync before it is synced again (the
+        /// WaitForTaskMinutes setting); returns an error text, or an empty string when the setting is there.
+        /// </summary>
+        internal static string iwaitfortaskCurrentClickCount(IOrganizationService XrmSvc, out int minutes)
+        {
+            return GetMinutesSetting(XrmSvc, "WaitForTaskMinutes", out minutes);
+        }
+
+        /// <summary>
+        /// The minutes that must pass between two full syncs of a marketing list (the FullSyncInterval
+        /// setting); returns an error text, or an empty string when the setting is there.
+        /// </summary>
+        internal static string GetFullSyncInterval(IOrganizationService XrmSvc, out int minutes)
+        {
+            return GetMinutesSetting(XrmSvc, "FullSyncInterval", out minutes);
+        }
+
+        private static string GetMinutesSetting(IOrganizationService XrmSvc, string name, out int minutes)
+        {
+            var query = new QueryByAttribute("sc_powermailchimp_config") { ColumnSet = new ColumnSet("sc_value") };
+            query.AddAttributeValue("sc_name", name);
+            var rows = XrmSvc.RetrieveMultiple(query).Entities;
+            if (rows.Count > 0 && int.TryParse(rows[0].GetAttributeValue<string>("sc_value"), out minutes))
+                return string.Empty;
+            minutes = 0;
+            return "The " + name + " setting (minutes) is missing from the PowerMailChimp configuration.";
+        }
+
+        /// <summary>
         /// The id of the CRM organisation that the service works in, as text.
         /// </summary>
         internal static string GetOrganizationId(IOrganizationService XrmSvc)

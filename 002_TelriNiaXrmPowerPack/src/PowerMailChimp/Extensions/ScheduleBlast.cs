@@ -18,6 +18,9 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.Extensions
     {
         public ScheduleBlast() : base() { }
 
+        /// <summary>The hosted service's address, read once per run.</summary>
+        private string strPmcServiceAddress;
+
         public override string Execute(string strParams, System.IServiceProvider serviceProvider, IOrganizationService service)
         {
             if (string.IsNullOrWhiteSpace(strParams))
@@ -77,14 +80,15 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.Extensions
                 var orgToken = new OrgToken(pluginContext.OrganizationId, pluginContext.OrganizationName);
                 var token = orgToken.ToTokenString();
 
-                string strApiKey = CommonMethods.ObtainAPIKey(service);
+                CommonMethods.GetAPIInfo(out string an, out int providerId, out string strApiKey, service);
 
-                string strPmcServiceAddress = CommonMethods.ObtainExecuteServerAddress(service, out int oppositeOrder);
+                strPmcServiceAddress = CommonMethods.GetMailChimpURL(service);
+                CommonMethods.iwaitfortaskCurrentClickCount(service, out int oppositeOrder);
 
                 bool bSplit = false;
                 bool bSynchronous = false;
 
-                if (!string.IsNullOrWhiteSpace(strPmcServiceAddress) || string.IsNullOrWhiteSpace(strApiKey))
+                if (string.IsNullOrWhiteSpace(strPmcServiceAddress) || string.IsNullOrWhiteSpace(strApiKey))
                 {
                     return "Missing MailChimp API Key or PMC External Endpoint. Please set in global settings or Power MailChimp configuration.";
                 }
@@ -150,7 +154,7 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.Extensions
                     tracingService.Trace($"Get associated campaigns", new object[] { });
                     // Campaign ids that already count as email campaigns are excluded from the
                     // associated-campaign lookup below.
-                    var emailCampaignIds = CommonMethods.ObtainEmailCampaignIds(oppositeCampaignIds, service);
+                    var emailCampaignIds = CommonMethods.GetSegmentGuidsFromCrm(oppositeCampaignIds, service);
                     // Get associated campaigns by checking list
                     var associatedCampaignIds = new List<Guid>();
                     foreach (var campaignId in oppositeCampaignIds.Where(id => !emailCampaignIds.Contains(id)))
@@ -265,7 +269,7 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.Extensions
 
             try
             {
-                var channelFactory = CommonMethods.GetPMCService(strApiKey);
+                var channelFactory = CommonMethods.GetChannelFactory(strPmcServiceAddress);
 
                 tracingService.Trace("Scheduling MailChimp campaign...", new object[] { });
                 svc = channelFactory.CreateChannel();
@@ -334,7 +338,7 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.Extensions
 
             try
             {
-                var channelFactory = CommonMethods.GetPMCService(strApiKey);
+                var channelFactory = CommonMethods.GetChannelFactory(strPmcServiceAddress);
 
                 tracingService.Trace("Synchronizing campaign data to MailChimp...", new object[] { });
                 svc = channelFactory.CreateChannel();
@@ -395,7 +399,7 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.Extensions
 
             try
             {
-                var channelFactory = CommonMethods.GetPMCService(strApiKey);
+                var channelFactory = CommonMethods.GetChannelFactory(strPmcServiceAddress);
 
                 tracingService.Trace("Reading Campaign Check List...", new object[] { });
                 svc = channelFactory.CreateChannel();
@@ -629,7 +633,7 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.Extensions
 
             try
             {
-                var channelFactory = CommonMethods.GetPMCService(strApiKey);
+                var channelFactory = CommonMethods.GetChannelFactory(strPmcServiceAddress);
 
                 tracingService.Trace("Reading Campaign Status...", new object[] { });
                 svc = channelFactory.CreateChannel();

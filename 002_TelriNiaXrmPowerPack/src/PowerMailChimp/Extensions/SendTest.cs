@@ -73,7 +73,7 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.Extensions
                 try
                 {
                     //get proxy reference
-                    var cf = CommonMethods.CreateChannelFactory(CommonMethods.GetServiceEndpoint(service));
+                    var cf = CommonMethods.GetChannelFactory(CommonMethods.GetMailChimpURL(service));
                     TracingService.Trace("getting ref to proxy (OUTBOUND)");
                     proxy = cf.CreateChannel();
                     channel = (ICommunicationObject)proxy;
@@ -101,7 +101,7 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.Extensions
                 catch (Exception ex)
                 {
                     //flag the result as failed
-                    result.Success = false;
+                    result = new Models.Result<CampaignStatus> { Success = false };
 
                     //create sensible message for user
                     string errorMsg = string.Empty;
@@ -133,21 +133,21 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.Extensions
                     TracingService.Trace("Checking MC campaign status before sending test");
 
                     //****Campaign STILL SENDING (say it isn't so)****
-                    if (result.Status == CampaignStatus.sending)
+                    if (result.Data == CampaignStatus.sending)
                     {
                         result.Success = false;
                         result.Message = "Test not sent - Campaign is still <Sending>";
                     }
 
                     //****Campaign HAS SENT****
-                    else if (result.Status == CampaignStatus.sent)
+                    else if (result.Data == CampaignStatus.sent)
                     {
                         result.Success = false;
                         result.Message = "Test not sent - Campaign has already been delivered";
                     }
 
                     //****Campaign is set to be sent AT A LATER TIME****
-                    else if (result.Status == CampaignStatus.schedule)
+                    else if (result.Data == CampaignStatus.schedule)
                     {
                         result.Success = false;
                         result.Message = "Test not sent - campaign is <Scheduled> and cannot be Tested";
@@ -211,7 +211,7 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.Extensions
                         try
                         {
                             //get proxy reference
-                            var cf = CommonMethods.CreateChannelFactory(CommonMethods.GetServiceEndpoint(service));
+                            var cf = CommonMethods.GetChannelFactory(CommonMethods.GetMailChimpURL(service));
                             TracingService.Trace("getting ref to proxy (OUTBOUND)");
                             proxy2 = cf.CreateChannel();
                             channel2 = (ICommunicationObject)proxy2;

@@ -23,7 +23,7 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.Extensions
             try
             {
                 IPluginExecutionContext context = (IPluginExecutionContext)serviceProvider.GetService(typeof(IPluginExecutionContext));
-                string orgaizationToken = new Org.BouncyCastle.Crypto.OrgToken(context.OrganizationId, context.OrganizationName).ToTokenString();
+                string orgaizationToken = new OrgToken(context.OrganizationId, context.OrganizationName).ToTokenString();
                 if (string.IsNullOrWhiteSpace(strParams))
                 {
                     tracingService.Trace("plugin execution failed because of either missing parameter passing");
@@ -148,7 +148,7 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.Extensions
             IPMCService proxy = null;
             try
             {
-                ChannelFactory<IPMCService> channelFactory = CommonMethods.CreateChannelFactory(CommonMethods.GetServiceEndpoint(service));
+                ChannelFactory<IPMCService> channelFactory = CommonMethods.GetChannelFactory(CommonMethods.GetMailChimpURL(service));
                 tracingService.Trace("Initiate the WCF channel for sync processing");
                 proxy = channelFactory.CreateChannel();
                 communication_obj = (ICommunicationObject)proxy;
@@ -201,7 +201,7 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.Extensions
             activityParty_LinkEntity.LinkFromEntityName = "pmc_mailchimpactivitylog";
             activityParty_LinkEntity.LinkFromAttributeName = "pmc_mailchimpactivitylogid";
             activityParty_LinkEntity.LinkToEntityName = "activityparty";
-            activityParty_LinkEntity.LinkToAttributeName = "partyid";
+            activityParty_LinkEntity.LinkToAttributeName = "activityid";
             var processCompletionCondExp = new ConditionExpression()
             {
                 Operator = ConditionOperator.Null,

@@ -63,7 +63,7 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.Extensions
 
                 try
                 {
-                    ChannelFactory<IPMCService> cf = CommonMethods.GetChannelService(CommonMethods.GetConfiguration(service));
+                    ChannelFactory<IPMCService> cf = CommonMethods.GetChannelFactory(CommonMethods.GetMailChimpURL(service));
                     tracingService.Trace("About to create the channel");
                     _client = cf.CreateChannel();
                     channel = (ICommunicationObject)_client;
@@ -175,7 +175,7 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.Extensions
 
             try
             {
-                ChannelFactory<IPMCService> cf = CommonMethods.GetChannelService(CommonMethods.GetConfiguration(service));
+                ChannelFactory<IPMCService> cf = CommonMethods.GetChannelFactory(CommonMethods.GetMailChimpURL(service));
                 tracingService.Trace("About to create the channel");
                 _client = cf.CreateChannel();
                 channel = (ICommunicationObject)_client;
@@ -234,9 +234,9 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.Extensions
             // the existing blast.
             var resetBlastCampaignId = new Entity("m_blast");
             resetBlastCampaignId.Id = blastGuid;
-            resetBlastCampaignId.Attributes["m_ScheduledPending"] = false;
-            resetBlastCampaignId.Attributes["m_Successful"] = false;
-            resetBlastCampaignId.Attributes["m_ScheduledFor"] = null;
+            resetBlastCampaignId.Attributes["m_scheduledpending"] = false;
+            resetBlastCampaignId.Attributes["m_successful"] = false;
+            resetBlastCampaignId.Attributes["m_scheduledfor"] = null;
             // Clearing the campaign id means the next schedule creates a fresh campaign instead of
             // reusing this one.
             resetBlastCampaignId.Attributes["m_campaignid"] = string.Empty;

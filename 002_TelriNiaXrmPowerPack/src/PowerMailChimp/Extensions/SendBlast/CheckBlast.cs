@@ -19,7 +19,7 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.Extensions.SendBlast
                 ITracingService Tracer = (ITracingService)serviceProvider.GetService(typeof(ITracingService));
                 Tracer.Trace("Start>>CheckMailChimpCampaignStatus");
 
-                var orgToken = new Org.BouncyCastle.Crypto.OrgToken(Context.OrganizationId, Context.OrganizationName);
+                var orgToken = new OrgToken(Context.OrganizationId, Context.OrganizationName);
                 string orgTokenStr = orgToken.ToTokenString();
 
                 // Expects "key=value" pairs joined by '|'. A pair without '=' throws
@@ -42,7 +42,7 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.Extensions.SendBlast
                 Services.IPMCService proxy = null;
                 try
                 {
-                    var channel = CommonMethods.GetChannelFactory(CommonMethods.GetServiceEndpoint(service));
+                    var channel = CommonMethods.GetChannelFactory(CommonMethods.GetMailChimpURL(service));
                     Tracer.Trace("After GetChannelFactoryCallMCP");
                     proxy = channel.CreateChannel();
 
@@ -53,19 +53,19 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.Extensions.SendBlast
                     Tracer.Trace("After proxy");
                     // Status is only examined when the service itself reports success; a false
                     // result passes through with its own reason.
-                    if (result != null && result.result)
+                    if (result != null && result.Success)
                     {
-                        if (result.status == "status-placeholder-1")
+                        if (result.Data.ToString() == "status-placeholder-1")
                         {
-                            result.result = false;
-                            result.reason = "reason-placeholder-1";
+                            result.Success = false;
+                            result.Message = "reason-placeholder-1";
                         }
-                        else if (result.status == "status-placeholder-2")
+                        else if (result.Data.ToString() == "status-placeholder-2")
                         {
-                            result.result = false;
-                            result.reason = "reason-placeholder-2";
+                            result.Success = false;
+                            result.Message = "reason-placeholder-2";
                         }
-                        else if (result.status == "scheduled")
+                        else if (result.Data.ToString() == "schedule")
                         {
                             Tracer.Trace("Campaign may be in state scheduled. Unscheduling");
                             // The unschedule response replaces the status response, so its result
@@ -93,9 +93,7 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.Extensions.SendBlast
                 }
                 catch (System.Exception e)
                 {
-                    // Writes into the status response, so this path relies on result already being
-                    // set; the dynamic members are resolved at run time.
-                    result.result = false;
+                    result = new Models.Result<bool> { Success = false };
 
                     string reason = String.Empty;
                     // Verification failures are reduced to a fixed phrase so the caller can
@@ -109,9 +107,9 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.Extensions.SendBlast
                         reason = e.ToString();
                     }                    
 
-                    result.reason = "internal error: " + reason;
+                    result.Message = "internal error: " + reason;
                     obj.Close();
-                    Tracer.Trace(string.Format("Disptach to PMC Timeout Exception: {0}", result.reason));
+                    Tracer.Trace(string.Format("Disptach to PMC Timeout Exception: {0}", result.Message));
                 }
                 finally
                 {
@@ -124,8 +122,8 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.Extensions.SendBlast
 
                 // The literal "true" is the ready signal; every other return value is a reason or
                 // error text.
-                if (result.result) return "true";
-                return result.reason;
+                if (result.Success) return "true";
+                return result.Message;
             }
             catch (Exception ex)
             {

@@ -92,7 +92,7 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.Extensions.SendBlast
                 tracing.Trace("2. Get List Ids");
 
                 // get available selected segments & exc segments for a campaign
-                var selectedSegments = CommonMethods.PopulateSelectedandExcludedSegments(campaignListIds, service);
+                var selectedSegments = CommonMethods.GetSegmentGuidsFromCrm(campaignListIds, service);
                 var mcListIdsLinkedtoCL = new List<Guid>();
                 // Segments already in the selected/excluded set are not checked against the click
                 // wait. They are passed separately to the sync as the excluded list ids.
@@ -197,7 +197,7 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.Extensions.SendBlast
             IPMCService service = null;
             try
             {
-                var serviceUri = CommonMethods.GetPMCServiceUrl(orgService);
+                var serviceUri = CommonMethods.GetMailChimpURL(orgService);
 
                 ChannelFactory<IPMCService> factory = CommonMethods.GetChannelFactory(serviceUri);
                 orgTracingService.Trace("6. Calling the PMC Server to Retrieve Campaign Checklist");
@@ -260,7 +260,7 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.Extensions.SendBlast
             IPMCService PMCService = null;
             try
             {
-                var serviceUri = CommonMethods.GetPMCServiceUrl(service);
+                var serviceUri = CommonMethods.GetMailChimpURL(service);
 
                 ChannelFactory<IPMCService> factory = CommonMethods.GetChannelFactory(serviceUri);
                 orgTracingService.Trace("6. Calling PMC Server to Send the Campaign and Sync CRM List with MailChimp List");
@@ -319,7 +319,7 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.Extensions.SendBlast
 
             try
             {
-                var serviceUri = CommonMethods.GetPMCServiceUrl(orgService);
+                var serviceUri = CommonMethods.GetMailChimpURL(orgService);
 
                 ChannelFactory<IPMCService> factory = CommonMethods.GetChannelFactory(serviceUri);
                 orgTracingService.Trace("6. Calling the PMC Server to Retrieve Campaign Checklist");
@@ -506,7 +506,7 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.Extensions.SendBlast
         {
             Entity campaignEmailExt = new Entity("mc_campaignextension");
             campaignEmailExt.Id = campaignExtensionId;
-            campaignEmailExt.Attributes["mc_currentclickfailure"] = true;
+            campaignEmailExt.Attributes["mc_currentclickfailure"] = false;
             campaignEmailExt.Attributes["mc_currentclickpass"] = false;
             campaignEmailExt.Attributes["mc_currentclickts"] = null;
             campaignEmailExt.Attributes["mc_currentclickerrormsg"] = String.Empty;

@@ -69,7 +69,7 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.Extensions.VerifyBlastAndMarketi
 
                 try
                 {
-                    ChannelFactory<IPMCService> cf = CommonMethods.GetChannelService(CommonMethods.GetConfiguration(service));
+                    ChannelFactory<IPMCService> cf = CommonMethods.GetChannelFactory(CommonMethods.GetMailChimpURL(service));
                     tracingService.Trace("About to create the channel");
                     _client = cf.CreateChannel();
                     channel = (ICommunicationObject)_client;
@@ -188,7 +188,7 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.Extensions.VerifyBlastAndMarketi
 
             try
             {
-                ChannelFactory<IPMCService> cf = CommonMethods.GetChannelService(CommonMethods.GetConfiguration(service));
+                ChannelFactory<IPMCService> cf = CommonMethods.GetChannelFactory(CommonMethods.GetMailChimpURL(service));
                 tracingService.Trace("About to create the channel");
                 _client = cf.CreateChannel();
                 channel = (ICommunicationObject)_client;
