@@ -339,7 +339,7 @@ namespace TelriNia.PowerMailChimp
 
                 // The service may send false instead of an object when a campaign has no
                 // segmentation. Both that and a missing token leave SegmentOpts null.
-                if (camp.SelectToken("segment_opts") != null && !camp.SelectToken("segment_opts").ToString().Equals("false"))
+                if (camp.SelectToken("segment_opts") != null && !camp.SelectToken("segment_opts").ToString().Equals("false", StringComparison.OrdinalIgnoreCase))
                 {
 
                     var CampaignSegmentConditions = new List<Types.Campaign.SegmentCondition>();

@@ -15,8 +15,8 @@ namespace TelriNia.PowerMailChimp
         public string CampaignUpdate<TypeValue>(string CampaignID, string Name, TypeValue Value)
         {
             Dictionary<string, string> cfg = new Dictionary<string, string>();
-            // Value must not be null, because GetType would throw here. Type checks compare exact
-            // runtime types, so a subclass of a listed type falls through to the error reply.
+            // Value must not be null, because GetType would throw here. Scalars and the string
+            // dictionary must match exactly; the two interface dictionaries take any implementation.
             Type t = Value.GetType();
 
             cfg.Add("cid", CampaignID);
@@ -28,7 +28,7 @@ namespace TelriNia.PowerMailChimp
                 // DateTime and decimal formatting depend on the thread's settings.
                 cfg.Add("value", Value.ToString().Trim());
             }
-            else if (t == typeof(System.Collections.Generic.IDictionary<string, bool>))
+            else if (typeof(System.Collections.Generic.IDictionary<string, bool>).IsAssignableFrom(t))
             {
                 System.Collections.Generic.IDictionary<string, bool> v = (System.Collections.Generic.IDictionary<string, bool>)Value;
                 foreach (KeyValuePair<string, bool> entry in v)
@@ -47,7 +47,7 @@ namespace TelriNia.PowerMailChimp
                 }
 
             }
-            else if (t == typeof(System.Collections.Generic.IDictionary<Types.Campaign.Match, System.Collections.Generic.List<Types.Campaign.SegmentCondition>>))
+            else if (typeof(System.Collections.Generic.IDictionary<Types.Campaign.Match, System.Collections.Generic.List<Types.Campaign.SegmentCondition>>).IsAssignableFrom(t))
             {
 
                 System.Collections.Generic.IDictionary<Types.Campaign.Match, System.Collections.Generic.List<Types.Campaign.SegmentCondition>> v = (System.Collections.Generic.IDictionary<Types.Campaign.Match, System.Collections.Generic.List<Types.Campaign.SegmentCondition>>)Value;

@@ -154,8 +154,8 @@ namespace TelriNia.PowerMailChimp
                 {
                     Results.Add(new ListMergeVarsResults(
                         new List<string>(),
+                    (r.SelectToken("default") != null ? r.SelectToken("default").ToString() : string.Empty),
                     (r.SelectToken("field_type") != null ? r.SelectToken("field_type").ToString() : string.Empty),
-                    (r.SelectToken("name") != null ? r.SelectToken("name").ToString() : string.Empty),
                     (r.SelectToken("public") != null ? Convert.ToBoolean(r.SelectToken("public").ToString()) : false),
                     (r.SelectToken("name") != null ? r.SelectToken("name").ToString() : string.Empty),
                     (r.SelectToken("order") != null ? Convert.ToInt32(r.SelectToken("order").ToString()) : 0),

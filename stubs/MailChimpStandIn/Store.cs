@@ -80,6 +80,8 @@ public class CampaignData
     public string Status { get; set; } = "save";
     public string SendTime { get; set; } = "";
     public List<string> TestEmails { get; set; } = new();
+    /// <summary>The campaign's segment: conditions that all must hold ("field", "op", "value").</summary>
+    public List<Dictionary<string, string>> SegmentConditions { get; set; } = new();
 }
 
 public class TemplateData

@@ -52,6 +52,127 @@ public static class V2Api
                         ? "true" : Error("Group \"" + Arg("group_name") + "\" does not exist", 270);
                 }
 
+                case "lists":
+                    return new JObject
+                    {
+                        ["total"] = store.Lists.Count,
+                        ["data"] = new JArray(store.Lists.Select(l => new JObject
+                        {
+                            ["id"] = l.Id, ["web_id"] = store.Lists.IndexOf(l) + 1, ["name"] = l.Name, ["date_created"] = l.DateCreated,
+                            ["stats"] = new JObject { ["member_count"] = l.Members.Count, ["grouping_count"] = l.Groupings.Count, ["merge_var_count"] = l.MergeVars.Count },
+                        })),
+                    }.ToString();
+
+                case "listmergevars":
+                {
+                    var list = store.List(Arg("id"));
+                    if (list == null) return NoList(Arg("id"));
+                    return new JArray(list.MergeVars.Select(m => new JObject
+                    {
+                        ["name"] = m.Name, ["req"] = m.Req, ["field_type"] = m.FieldType, ["public"] = m.Public, ["show"] = m.Show,
+                        ["order"] = m.Order, ["default"] = m.Default, ["size"] = m.Size, ["tag"] = m.Tag,
+                    })).ToString();
+                }
+
+                case "listmergevaradd":
+                {
+                    var list = store.List(Arg("id"));
+                    if (list == null) return NoList(Arg("id"));
+                    if (list.MergeVars.Any(m => m.Tag == Arg("tag"))) return Error("A Merge Field with the tag \"" + Arg("tag") + "\" already exists", 254);
+                    list.MergeVars.Add(new MergeVarData
+                    {
+                        Tag = Arg("tag"), Name = Arg("name"), FieldType = (args.ContainsKey("field_type") ? Arg("field_type") : "text").ToLower(),
+                        Req = Arg("req") == "true", Public = Arg("public") != "false", Show = Arg("show") != "false", Default = Arg("default_value"),
+                        Order = list.MergeVars.Count + 1,
+                    });
+                    return "true";
+                }
+
+                case "listmergevarupdate":
+                {
+                    var mergeVar = store.List(Arg("id"))?.MergeVars.FirstOrDefault(m => m.Tag == Arg("tag"));
+                    if (mergeVar == null) return Error("Tag does not exist: " + Arg("tag"), 253);
+                    if (args.ContainsKey("options[new_tag]")) mergeVar.Tag = Arg("options[new_tag]");
+                    if (args.ContainsKey("options[new_name]")) mergeVar.Name = Arg("options[new_name]");
+                    if (args.ContainsKey("field_type")) mergeVar.FieldType = Arg("field_type").ToLower();
+                    return "true";
+                }
+
+                case "listmergevardel":
+                {
+                    var list = store.List(Arg("id"));
+                    if (list == null) return NoList(Arg("id"));
+                    return list.MergeVars.RemoveAll(m => m.Tag == Arg("tag")) > 0 ? "true" : Error("Tag does not exist: " + Arg("tag"), 253);
+                }
+
+                case "folderslist":
+                    return new JArray(store.Folders.Where(f => f.Type == Arg("type")).Select(f => new JObject
+                    {
+                        ["folder_id"] = f.Id, ["name"] = f.Name, ["date_created"] = "", ["type"] = f.Type,
+                    })).ToString();
+
+                case "templateslist":
+                    return new JObject
+                    {
+                        ["user"] = new JArray(store.Templates
+                            .Where(t => !args.ContainsKey("filters[folder_id]") || t.FolderId.ToString() == Arg("filters[folder_id]"))
+                            .Where(t => !args.ContainsKey("filters[category]") || t.Category == Arg("filters[category]"))
+                            .Select(t => new JObject
+                            {
+                                ["id"] = t.Id, ["name"] = t.Name, ["layout"] = t.Layout, ["category"] = t.Category, ["date_created"] = t.DateCreated,
+                                ["edit_source"] = true, ["folder_id"] = t.FolderId, ["active"] = true,
+                            })),
+                    }.ToString();
+
+                case "templatesinfo":
+                {
+                    var template = store.Templates.FirstOrDefault(t => t.Id.ToString() == Arg("tid"));
+                    if (template == null) return Error("Invalid Template ID: " + Arg("tid"), 506);
+                    return new JObject { ["default_content"] = new JObject(), ["sections"] = new JArray(), ["source"] = template.Source, ["preview"] = template.Preview }.ToString();
+                }
+
+                case "campaignslist":
+                {
+                    var found = store.Campaigns.Where(c => !args.ContainsKey("cid") || c.Id == Arg("cid")).ToList();
+                    return new JObject
+                    {
+                        ["total"] = found.Count,
+                        ["data"] = new JArray(found.Select(c => new JObject
+                        {
+                            ["id"] = c.Id, ["title"] = c.Title, ["subject"] = c.Subject, ["list_id"] = c.ListId, ["status"] = c.Status,
+                            ["send_time"] = c.SendTime, ["publish_time"] = c.Status == "sent" ? c.SendTime : "",
+                            ["segment_opts"] = c.SegmentConditions.Count == 0 ? (JToken)false : new JObject
+                            {
+                                ["match"] = "all",
+                                ["conditions"] = new JArray(c.SegmentConditions.Select(sc => new JObject
+                                {
+                                    ["field"] = sc["field"], ["op"] = sc["op"], ["value"] = new JArray(sc["value"].Split(' ')),
+                                })),
+                            },
+                        })),
+                    }.ToString();
+                }
+
+                case "campaignunschedule":
+                {
+                    var campaign = store.Campaigns.FirstOrDefault(c => c.Id == Arg("cid"));
+                    if (campaign == null) return NoCampaign(Arg("cid"));
+                    if (campaign.Status != "schedule") return Error("Cannot unschedule a campaign that is not scheduled", 313);
+                    (campaign.Status, campaign.SendTime) = ("save", "");
+                    return "true";
+                }
+
+                // Only the segment conditions are kept: value[conditions][i][field|op|value].
+                case "campaignupdate":
+                {
+                    var campaign = store.Campaigns.FirstOrDefault(c => c.Id == Arg("cid"));
+                    if (campaign == null) return NoCampaign(Arg("cid"));
+                    if (Arg("name") != "conditions") return Error("Unknown campaign option \"" + Arg("name") + "\"", 311);
+                    campaign.SegmentConditions = Enumerable.Range(0, 100).TakeWhile(i => args.ContainsKey("value[conditions][" + i + "][field]"))
+                        .Select(i => new[] { "field", "op", "value" }.ToDictionary(k => k, k => Arg("value[conditions][" + i + "][" + k + "]"))).ToList();
+                    return "true";
+                }
+
                 default:
                     return Error("Unknown method \"" + method + "\"", -32601);
             }

@@ -200,22 +200,21 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.ExtensionPlugin
 
                 var key = string.Empty;
                 var server = string.Empty;
-                // Records are read in the order the query returns them. As soon as a "Server"
-                // record with both attributes is seen, its value is returned lowercased, and any
-                // "Api Key" value gathered so far is dropped.
+                // Records are read in the order the query returns them; a later record of the same
+                // kind overwrites an earlier one.
                 foreach (Entity entity in config.Entities)
                 {
                     if (entity.Attributes.ContainsKey("pow_value") && entity.Attributes.ContainsKey("pow_record") )
                     {
                         if (entity.GetAttributeValue<string>("pow_record") == "Api Key") key = entity.GetAttributeValue<string>("pow_value").ToString();
-                        if (entity.GetAttributeValue<string>("pow_record") == "Server") return entity.GetAttributeValue<string>("pow_value").ToString().ToLower();
+                        if (entity.GetAttributeValue<string>("pow_record") == "Server") server = entity.GetAttributeValue<string>("pow_value").ToString().ToLower();
                     }
 
                 }
 
-                // This point is reached only when no usable "Server" record was found. Together
-                // with the throw below, every path without one ends in an exception.
+                // Both the "Api Key" and the "Server" record must be there; the key is returned.
                 if (string.IsNullOrWhiteSpace(key) || string.IsNullOrWhiteSpace(server)) throw new Exception("Could not load Api Configuration");
+                return key;
             }
             else throw new Exception("Could not find api key - has the configuration been populated?");
 

@@ -143,14 +143,14 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.ExtensionPlugin
         private List<string> QueryMailchimpForTemplate(string templateID, string apiKey)
         {
             var templateInfo = new List<string>();
-            var myHelper = new TemplateHelper();
+            var myHelper = new Common.POHtmlToText();
             TelriNia.PowerMailChimp.PowerMailChimp powermailchimp = new TelriNia.PowerMailChimp.PowerMailChimp(apiKey, Constants.ApiEndpoint);
             TelriNia.PowerMailChimp.TemplateInfo templateResult = new TemplateInfo();
             // Int32.Parse throws FormatException or OverflowException for a non-numeric or
             // out-of-range ID.
             templateResult = powermailchimp.GetTemplateInfo(Int32.Parse(templateID), new Template_Info_Types_Options());
             string source = templateResult.Source;
-             string previewtext=myHelper.Cleanup(source);
+             string previewtext=myHelper.Convert(source);
              // The preview is capped at 4000 characters; shorter text is left as is.
              if (previewtext.Length > 4000)
                  previewtext = previewtext.Substring(0, 4000);

@@ -33,13 +33,12 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.ExtensionPlugin.MergeTags
 
                 // Missing keys or a non-numeric MergeType throw here and end up in ErrorDetail.
                 var type = Convert.ToInt32(dataParams["MergeType"].ToString());
-                // Compares against the enum name as written, while entity names are lower-cased
-                // before comparison, so matching only works if the enum names are lowercase. Any
-                // MergeType other than 1, 2 or 4 yields an empty string, which matches only
-                // mappings with an empty entity name.
-                var mergeType = type.Equals(1) ? MergeType.LEAD.ToString() :
+                // The codes are LoadHeader's (1 account, 2 contact, 4 lead), compared in lower case
+                // like the entity names. Any other MergeType yields an empty string, which matches
+                // only mappings with an empty entity name.
+                var mergeType = (type.Equals(1) ? MergeType.ACCOUNT.ToString() :
                     type.Equals(2) ? MergeType.CONTACT.ToString() :
-                    type.Equals(4) ? MergeType.ACCOUNT.ToString() : string.Empty;
+                    type.Equals(4) ? MergeType.LEAD.ToString() : string.Empty).ToLower();
                 var apiKey = dataParams["APIKey"].ToString();
                 var listId = dataParams["MailChimpListID"].ToString();
 

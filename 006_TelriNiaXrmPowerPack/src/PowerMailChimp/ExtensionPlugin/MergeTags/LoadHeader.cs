@@ -90,12 +90,12 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.ExtensionPlugin.MergeTags
 
             foreach (var entity in queryResult.Entities)
             {
-                if (entity.GetAttributeValue<string>("powermc_api_key").ToLower() == "powermc_api_key") listId = entity.GetAttributeValue<string>("powermc_list_id");
-                if (entity.GetAttributeValue<string>("powermc_api_key").ToLower() == "powermc_list_id") API = entity.GetAttributeValue<string>("powermc_list_id");
+                if (entity.GetAttributeValue<string>("powermc_api_key").ToLower() == "powermc_api_key") API = entity.GetAttributeValue<string>("powermc_list_id");
+                if (entity.GetAttributeValue<string>("powermc_api_key").ToLower() == "powermc_list_id") listId = entity.GetAttributeValue<string>("powermc_list_id");
             }
             if (string.IsNullOrWhiteSpace(API)) throw new POExtensionException("Invalid API Key =");
             if (string.IsNullOrWhiteSpace(listId)) throw new POExtensionException("API Key or List Id Not Found");
-            return listId;
+            return API;
         }
 
         private MCList _LoadMailChmipList(string mailChimpAPIkey)

@@ -80,12 +80,11 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.ExtensionPlugin.MergeTags
                             throw new Exception("Unable to create in CRM: " + objCur.CurrentMergeTag + ", This will cause duplication in MailChimp. Please change field name and try again.");
                     }
 
-                    // This rejects an update whose new tag is already present, and that includes
-                    // an update that keeps its tag unchanged, so only real renames to free tags
-                    // get through.
+                    // This rejects an update that renames its tag to one already present; an
+                    // update that keeps its tag goes through.
                     foreach (var objCur in lstUpdateRecords) // Check old and new name
                     {
-                        if (lstMergeTags.Any(x => x.Tag.Equals(objCur.CurrentMergeTag)))
+                        if (objCur.CurrentMergeTag != objCur.SavedMergeTag && lstMergeTags.Any(x => x.Tag.Equals(objCur.CurrentMergeTag)))
                             throw new Exception("Unable to create in CRM: " + objCur.CurrentMergeTag + ", This merge tag already exists in MailChimp.");
                     }
 
@@ -132,13 +131,12 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.ExtensionPlugin.MergeTags
                     // The field name joins the display name and the lower-cased entity name with
                     // "--", so "Age" on "Contact" becomes "Age--contact".
                     objMergeOption.NewName = objData.DisplayName + "--" + objData.EntityName.ToLower();
-                    // Only a type outside numeric, text, bit and datetime maps to Number; those
-                    // four all become Text fields.
-                    objMergeOption.Field_Type = objData.AttributeType.Equals("numeric") ? TelriNia.PowerMailChimp.Field_Type.Text :
+                    // Only numeric maps to Number; every other type becomes a Text field.
+                    objMergeOption.Field_Type = objData.AttributeType.Equals("numeric") ? TelriNia.PowerMailChimp.Field_Type.Number :
                                                 objData.AttributeType.Equals("text") ? TelriNia.PowerMailChimp.Field_Type.Text :
                                                 objData.AttributeType.Equals("bit") ? TelriNia.PowerMailChimp.Field_Type.Text :
                                                 objData.AttributeType.Equals("datetime") ? TelriNia.PowerMailChimp.Field_Type.Text :
-                                                TelriNia.PowerMailChimp.Field_Type.Number;
+                                                TelriNia.PowerMailChimp.Field_Type.Text;
 
                     // The saved tag picks the existing field, and the options carry its new tag,
                     // name and type; the CRM record is updated only after this succeeds.
@@ -198,11 +196,11 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.ExtensionPlugin.MergeTags
             foreach (var objData in lstData)
             {
                 MergeVar_Options objMergeOption = new MergeVar_Options();
-                objMergeOption.Field_Type = objData.AttributeType.Equals("numeric") ? TelriNia.PowerMailChimp.Field_Type.Text :
+                objMergeOption.Field_Type = objData.AttributeType.Equals("numeric") ? TelriNia.PowerMailChimp.Field_Type.Number :
                                             objData.AttributeType.Equals("text") ? TelriNia.PowerMailChimp.Field_Type.Text :
                                             objData.AttributeType.Equals("bit") ? TelriNia.PowerMailChimp.Field_Type.Text :
                                             objData.AttributeType.Equals("datetime") ? TelriNia.PowerMailChimp.Field_Type.Text :
-                                            TelriNia.PowerMailChimp.Field_Type.Number;
+                                            TelriNia.PowerMailChimp.Field_Type.Text;
                 // The CRM record is created only after the MailChimp add succeeds, so a failed add
                 // leaves no CRM record behind.
                 bool blnResult = pmc.ListMergeVarAdd(objData.MailChimpListID, objData.CurrentMergeTag, objData.DisplayName + "--" + objData.EntityName.ToLower(), objMergeOption); // Create Mergetag
@@ -234,6 +232,7 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.ExtensionPlugin.MergeTags
         {
             Entity objEntity = new Entity();
             objEntity.LogicalName = "zipwhipsf_tag";
+            objEntity.Id = new Guid(objData.EntityID);
             // The primary key attribute sets which existing tag record the Update call changes.
             objEntity["zipwhipsf_tagid"] = new Guid(objData.EntityID);
             objEntity["zipwhipsf_entityname"] = objData.EntityName;
@@ -266,11 +265,11 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.ExtensionPlugin.MergeTags
 
             // Built-in list fields are filtered out, so the duplicate checks never match them and
             // delete never tries to remove them.
-            return lstMergeTags.Where(x => !x.Name.Equals("EMAIL") &&
-                                   !x.Name.Equals("LID") &&
-                                   !x.Name.Equals("EUID") &&
-                                   !x.Name.Equals("PHONE") &&
-                                   !x.Name.Equals("MC_LANGUAGE")).ToList();
+            return lstMergeTags.Where(x => !x.Tag.Equals("EMAIL") &&
+                                   !x.Tag.Equals("LID") &&
+                                   !x.Tag.Equals("EUID") &&
+                                   !x.Tag.Equals("PHONE") &&
+                                   !x.Tag.Equals("MC_LANGUAGE")).ToList();
         }
         #endregion // Private Methods
 

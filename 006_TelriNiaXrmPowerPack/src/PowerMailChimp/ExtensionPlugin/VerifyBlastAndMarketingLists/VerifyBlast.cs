@@ -36,10 +36,9 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.ExtensionPlugin.VerifyBlastAndMa
 
 				if (campaignsDataItems.Count == 0)
 					return @"No record found in CRM with request campaign id";
-				// Only the first campaign returned is checked; an untitled campaign that is
-				// sending or sent is left untouched.
-				if (string.IsNullOrWhiteSpace(campaignsDataItems[0].Title)
-					&& (campaignsDataItems[0].Status == Status.Sending || campaignsDataItems[0].Status == Status.Sent))
+				// Only the first campaign returned is checked; one that is sending or sent is
+				// left untouched.
+				if (campaignsDataItems[0].Status == Status.Sending || campaignsDataItems[0].Status == Status.Sent)
 					return "Campaign is in progress";
 				// call unschedule method
 				if (campaignsDataItems[0].Status == Status.Schedule)
@@ -50,9 +49,8 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.ExtensionPlugin.VerifyBlastAndMa
 				/*retrieve list of entities */
 				var crmEntityValues = RetrieveCRMEntityValues(blastEntityGuid, ref dc, service);
 
-				// dc was filled by the CRM query with the last row's interest name; it stays empty
-				// when no rows came back.
-				var interestGrouping = RetrieveIntrestGrouping(dc, pm);
+				// The groupings are those of the MailChimp list named by the first list detail.
+				var interestGrouping = RetrieveIntrestGrouping(crmEntityValues.Values.FirstOrDefault() ?? string.Empty, pm);
 				// Zero is used when no grouping named "tag" exists.
 				var maibigs = interestGrouping != null ? interestGrouping.ID : 0;
 
@@ -143,7 +141,7 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.ExtensionPlugin.VerifyBlastAndMa
 							LinkFromEntityName = "pm_mailchimplistdetail",
 							LinkFromAttributeName = "pm_listid",
 							LinkToEntityName = "list",
-							LinkToAttributeName = "pm_listid",
+							LinkToAttributeName = "listid",
 							LinkCriteria = new FilterExpression {
 								FilterOperator = LogicalOperator.And,
 								Conditions =
