@@ -1,5 +1,6 @@
 // Stand-in for the maker's hosted services IPMCService and ICredentialService (SOAP 1.2 with WS-Addressing 1.0, as the product's WCF
-// channel sends it): the action names the operation, the body's child elements are its parameters, and the reply
+// channel sends it) and its cloud integration service IMCIntegration2013 (SOAP 1.1, the action in the SOAPAction
+// header): the action names the operation, the body's child elements are its parameters, and the reply
 // carries <OpResponse><OpResult>. Parameters and results are read and written with the product's own contract
 // types. Each operation does its work on the Store; only the operations that the project's jobs call are here.
 using System.Reflection;
@@ -8,6 +9,7 @@ using System.ServiceModel.Channels;
 using System.Xml;
 using TelriNia.Xrm.PowerPack.MailChimpAPIV3.Campaigns;
 using TelriNia.Xrm.PowerPack.MailChimpAPIV3.Lists;
+using TelriNia.Xrm.PowerPack.PowerMailChimp.ExtensionPlugin.PMC.Cloud;
 using TelriNia.Xrm.PowerPack.PowerMailChimp.Models;
 using TelriNia.Xrm.PowerPack.PowerMailChimp.Services;
 
@@ -16,9 +18,9 @@ namespace MailChimpStandIn;
 public static class PmcServiceApi
 {
     private const string Ns = "http://tempuri.org/";
-    private static readonly Type[] Contracts = { typeof(IPMCService), typeof(ICredentialService) };
+    private static readonly Type[] Contracts = { typeof(IPMCService), typeof(ICredentialService), typeof(IMCIntegration2013) };
 
-    private static readonly Dictionary<string, Func<Store, Dictionary<string, object?>, object>> Operations = new()
+    private static readonly Dictionary<string, Func<Store, Dictionary<string, object?>, object?>> Operations = new()
     {
         ["DeleteMailChimpCampaign"] = (store, a) =>
             store.Campaigns.RemoveAll(c => c.Id == (string?)a["campaignId"]) > 0
@@ -167,6 +169,52 @@ public static class PmcServiceApi
             return new Result<string> { Success = true, Message = "Sync of the marketing list started." };
         },
 
+        // IMCIntegration2013, the cloud service: it knows the organisations in Orgs; a failure is a SOAP fault.
+        ["CheckCRMConnection"] = (store, a) => store.Org((string?)a["token"]) == null
+            ? new CloudResult { HasError = true, Result = "This organisation is not connected to the cloud service." }
+            : new CloudResult { HasError = false, Result = "Connected to the cloud service." },
+
+        ["SynchronizeAndScheduleCampaign"] = (store, a) =>
+        {
+            var campaign = CloudCampaign(store, a, c => c.CrmId == (Guid)a["campaignId"]!);
+            CloudSync(store, a, (Guid)a["campaignId"]!);
+            (campaign.Status, campaign.SendTime) = ("schedule", ((DateTime)a["scheduledDateTimeUtc"]!).ToString("yyyy-MM-dd HH:mm:ss"));
+            return null;
+        },
+
+        ["SynchronizeAndSendCampaign"] = (store, a) =>
+        {
+            var campaign = CloudCampaign(store, a, c => c.Id == (string?)a["campaignId"]);
+            CloudSync(store, a, (Guid)a["crmInstanceId"]!);
+            (campaign.Status, campaign.SendTime) = ("sent", DateTime.UtcNow.ToString("yyyy-MM-dd HH:mm:ss"));
+            return null;
+        },
+
+        // The MailChimp list is the last part of the address.
+        ["SynchronizeMarketingList"] = (store, a) =>
+        {
+            Known(store, a);
+            store.Syncs.Add(new SyncData { MarketingListId = (Guid)a["contactId"]!, Token = (string)a["credentials"]!, MailChimpListId = LastPart(a) });
+            return null;
+        },
+
+        ["SynchronizeBlastStatistics"] = (store, a) =>
+        {
+            Known(store, a);
+            var blast = (Guid)a["blastId"]!;
+            store.BlastStatistics[blast] = store.BlastStatistics.GetValueOrDefault(blast) + 1;
+            return null;
+        },
+
+        // The account is the last part of the address.
+        ["UpdateStaticsToAzure"] = (store, a) =>
+        {
+            Known(store, a);
+            if (!store.OldStatistics.ContainsKey(LastPart(a))) store.OldStatistics[LastPart(a)] = new List<string>();
+            store.OldStatistics[LastPart(a)].Add((string?)a["statisticsData"] ?? "");
+            return null;
+        },
+
         // ICredentialService: the connection holds when the service knows the organisation.
         ["TestCrmUsernameAndPassword"] = (store, a) =>
         {
@@ -177,6 +225,27 @@ public static class PmcServiceApi
                 : new Result<string> { Success = true, Data = org.ExternalUrl, Message = "Connected." };
         },
     };
+
+    private static void Known(Store store, Dictionary<string, object?> a)
+    {
+        if (store.Org((string?)a["credentials"]) == null) throw new InvalidOperationException("This organisation is not connected to the cloud service.");
+    }
+
+    private static CampaignData CloudCampaign(Store store, Dictionary<string, object?> a, Func<CampaignData, bool> which)
+    {
+        Known(store, a);
+        var campaign = store.Campaigns.FirstOrDefault(which);
+        if (campaign == null || campaign.Status is "sent" or "sending") throw new InvalidOperationException("The campaign cannot be scheduled or sent.");
+        return campaign;
+    }
+
+    private static void CloudSync(Store store, Dictionary<string, object?> a, Guid blastId)
+    {
+        foreach (Guid member in (Guid[]?)a["memberIds"] ?? Array.Empty<Guid>())
+            store.Syncs.Add(new SyncData { MarketingListId = member, BlastId = blastId, Token = (string)a["credentials"]! });
+    }
+
+    private static string LastPart(Dictionary<string, object?> a) => ((string)a["@path"]!).TrimEnd('/').Split('/')[^1];
 
     private static CampaignData? Campaign(Store store, Dictionary<string, object?> a) =>
         store.Campaigns.FirstOrDefault(c => c.Id == (string?)a["campaignId"]);
@@ -221,18 +290,20 @@ public static class PmcServiceApi
         Tag = m.Tag, Name = m.Name, Type = m.FieldType, Required = m.Req, Public = m.Public, DefaultValue = m.Default, DisplayOrder = m.Order, ListId = list.Id,
     };
 
-    public static string Handle(Store store, string requestXml)
+    /// <summary>Answers one request; a SOAP 1.1 request names its action in the SOAPAction header.</summary>
+    public static string Handle(Store store, string requestXml, string? soapAction, string path)
     {
+        MessageVersion version = string.IsNullOrEmpty(soapAction) ? MessageVersion.Soap12WSAddressing10 : MessageVersion.Soap11;
         using var reader = XmlReader.Create(new StringReader(requestXml));
-        Message request = Message.CreateMessage(reader, int.MaxValue, MessageVersion.Soap12WSAddressing10);
-        string[] action = request.Headers.Action.Split('/');
-        string op = action[^1];
-        Type? contract = Contracts.FirstOrDefault(c => request.Headers.Action == Ns + c.Name + "/" + op);
+        Message request = Message.CreateMessage(reader, int.MaxValue, version);
+        string actionName = string.IsNullOrEmpty(soapAction) ? request.Headers.Action : soapAction.Trim('"');
+        string op = actionName.Split('/')[^1];
+        Type? contract = Contracts.FirstOrDefault(c => actionName == Ns + c.Name + "/" + op);
         MethodInfo? method = contract?.GetMethod(op);
         if (method == null || !Operations.TryGetValue(op, out var operation))
             throw new InvalidOperationException("Unknown operation " + request.Headers.Action);
 
-        var args = new Dictionary<string, object?>();
+        var args = new Dictionary<string, object?> { ["@path"] = path };
         XmlDictionaryReader body = request.GetReaderAtBodyContents();
         body.ReadStartElement(op, Ns);
         foreach (ParameterInfo p in method.GetParameters())
@@ -241,24 +312,76 @@ public static class PmcServiceApi
             args[p.Name!] = body.IsStartElement(p.Name!, Ns) ? new DataContractSerializer(p.ParameterType, p.Name!, Ns).ReadObject(body) : null;
         }
 
-        object result;
-        lock (store) result = operation(store, args);
+        object? result = null;
+        string? fault = null;
+        try
+        {
+            lock (store) result = operation(store, args);
+        }
+        catch (InvalidOperationException ex)
+        {
+            fault = ex.Message;
+        }
 
-        Message reply = Message.CreateMessage(MessageVersion.Soap12WSAddressing10, Ns + contract!.Name + "/" + op + "Response", new ReplyWriter(op, method.ReturnType, result));
-        reply.Headers.RelatesTo = request.Headers.MessageId;
+        // SOAP 1.1 carries no addressing headers, so its reply has no action.
+        string? replyAction = version == MessageVersion.Soap11 ? null : Ns + contract!.Name + "/" + op + (fault != null ? "Fault" : "Response");
+        Message reply = fault != null
+            ? Message.CreateMessage(version, replyAction, new FaultWriter(version, fault))
+            : Message.CreateMessage(version, replyAction, new ReplyWriter(op, method.ReturnType, result));
+        if (version == MessageVersion.Soap12WSAddressing10) reply.Headers.RelatesTo = request.Headers.MessageId;
         var text = new StringWriter();
         using (var writer = XmlWriter.Create(text, new XmlWriterSettings { OmitXmlDeclaration = true }))
             reply.WriteMessage(writer);
         return text.ToString();
     }
 
+    /// <summary>A SOAP fault with the message, in the envelope version of the request.</summary>
+    private class FaultWriter : BodyWriter
+    {
+        private readonly MessageVersion version;
+        private readonly string message;
+
+        public FaultWriter(MessageVersion version, string message) : base(true)
+        {
+            this.version = version;
+            this.message = message;
+        }
+
+        protected override void OnWriteBodyContents(XmlDictionaryWriter writer)
+        {
+            bool soap11 = version == MessageVersion.Soap11;
+            string env = soap11 ? "http://schemas.xmlsoap.org/soap/envelope/" : "http://www.w3.org/2003/05/soap-envelope";
+            writer.WriteStartElement("s", "Fault", env);
+            if (soap11)
+            {
+                writer.WriteStartElement("faultcode", "");
+                writer.WriteString("s:Client");
+                writer.WriteEndElement();
+                writer.WriteElementString("faultstring", "", message);
+            }
+            else
+            {
+                writer.WriteStartElement("Code", env);
+                writer.WriteElementString("Value", env, "s:Sender");
+                writer.WriteEndElement();
+                writer.WriteStartElement("Reason", env);
+                writer.WriteStartElement("Text", env);
+                writer.WriteAttributeString("xml", "lang", null, "en");
+                writer.WriteString(message);
+                writer.WriteEndElement();
+                writer.WriteEndElement();
+            }
+            writer.WriteEndElement();
+        }
+    }
+
     private class ReplyWriter : BodyWriter
     {
         private readonly string op;
         private readonly Type type;
-        private readonly object result;
+        private readonly object? result;
 
-        public ReplyWriter(string op, Type type, object result) : base(true)
+        public ReplyWriter(string op, Type type, object? result) : base(true)
         {
             this.op = op;
             this.type = type;
@@ -268,7 +391,7 @@ public static class PmcServiceApi
         protected override void OnWriteBodyContents(XmlDictionaryWriter writer)
         {
             writer.WriteStartElement(op + "Response", Ns);
-            new DataContractSerializer(type, op + "Result", Ns).WriteObject(writer, result);
+            if (type != typeof(void)) new DataContractSerializer(type, op + "Result", Ns).WriteObject(writer, result);
             writer.WriteEndElement();
         }
     }

@@ -1,4 +1,4 @@
-// Stand-in server: MailChimp's v2 API and the maker's hosted service IPMCService on 127.0.0.1, all working on one
+// Stand-in server: MailChimp's v2 API and the maker's hosted and cloud services on 127.0.0.1, all working on one
 // Store. Start: dotnet run --project stubs/MailChimpStandIn -- <port> [store.json] [certificate.pfx]
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting.Server;
@@ -22,12 +22,14 @@ public static class StandInServer
         builder.WebHost.ConfigureKestrel(k => k.Listen(IPAddress.Loopback, port, l => { if (certificate != null) l.UseHttps(certificate); }));
         var app = builder.Build();
 
-        foreach (string path in new[] { "/PMCService.svc", "/PMCCRMService.svc/userSoap", "/DataService.svc" })
-            app.MapPost(path, async (HttpContext context) =>
-            {
-                string request = await new StreamReader(context.Request.Body).ReadToEndAsync();
-                return Results.Text(PmcServiceApi.Handle(store, request), "application/soap+xml; charset=utf-8");
-            });
+        // The hosted services at their paths, and the cloud service (SOAP 1.1) at any other path.
+        app.MapPost("/{**path}", async (HttpContext context) =>
+        {
+            string request = await new StreamReader(context.Request.Body).ReadToEndAsync();
+            string? soapAction = context.Request.Headers["SOAPAction"].FirstOrDefault();
+            string reply = PmcServiceApi.Handle(store, request, soapAction, context.Request.Path.Value ?? "");
+            return Results.Text(reply, string.IsNullOrEmpty(soapAction) ? "application/soap+xml; charset=utf-8" : "text/xml; charset=utf-8");
+        });
 
         app.MapPost("/2.0/{**method}", async (HttpContext context, string method) =>
         {

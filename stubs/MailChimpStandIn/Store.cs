@@ -13,6 +13,10 @@ public class Store
     public List<OrgData> Orgs { get; set; } = new();
     /// <summary>The marketing-list syncs that the hosted services were asked for.</summary>
     public List<SyncData> Syncs { get; set; } = new();
+    /// <summary>The cloud service's statistics syncs, per CRM blast.</summary>
+    public Dictionary<Guid, int> BlastStatistics { get; set; } = new();
+    /// <summary>The old blast statistics uploaded to the cloud service, per account id.</summary>
+    public Dictionary<string, List<string>> OldStatistics { get; set; } = new();
 
     public static Store Load(string path) =>
         Newtonsoft.Json.JsonConvert.DeserializeObject<Store>(File.ReadAllText(path)) ?? new Store();
@@ -73,6 +77,8 @@ public class MemberData
 public class CampaignData
 {
     public string Id { get; set; } = "";
+    /// <summary>The CRM campaign that the cloud service made this campaign for.</summary>
+    public Guid CrmId { get; set; }
     public string Title { get; set; } = "";
     public string Subject { get; set; } = "";
     public string ListId { get; set; } = "";
@@ -115,4 +121,5 @@ public class SyncData
     public Guid MarketingListId { get; set; }
     public Guid BlastId { get; set; }
     public string Token { get; set; } = "";
+    public string MailChimpListId { get; set; } = "";
 }

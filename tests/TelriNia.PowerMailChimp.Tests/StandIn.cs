@@ -13,6 +13,7 @@ namespace TelriNia.PowerMailChimp.Tests
             var s = new Store { ApiKeys = { ApiKey } };
             var (_, address) = StandInServer.Start(s, 0, X509CertificateLoader.LoadPkcs12FromFile(CertificatePath(), null));
             Environment.SetEnvironmentVariable("MAILCHIMP_API_ROOT", address + "/2.0");
+            Environment.SetEnvironmentVariable("PMC_CLOUD_ROOT", address);
             Address = address;
             return s;
         });
@@ -39,6 +40,12 @@ namespace TelriNia.PowerMailChimp.Tests
         public static string Url
         {
             get { _ = store.Value; return Address; }
+        }
+
+        /// <summary>Makes the stand-in's services know the organization of this CRM.</summary>
+        public static void Connect(Crm crm)
+        {
+            lock (Store) Store.Orgs.Add(new OrgData { Token = new TelriNia.Xrm.Common.OrgToken(crm.OrganizationId, "contoso").ToTokenString() });
         }
 
         public static string NewId() => Guid.NewGuid().ToString("N").Substring(0, 10);

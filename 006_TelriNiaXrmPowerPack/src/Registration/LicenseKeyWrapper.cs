@@ -1,4 +1,3 @@
-using TelriNia.Xrm.PowerPack.RegistrationService;
 using System;
 using System.Runtime.Serialization;
 using System.Runtime.Serialization.Json;

@@ -12,7 +12,6 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.ExtensionPlugin
 
     using TelriNia.Xrm.PowerPack.PowerMailChimp.ExtensionPlugin.PMC.Cloud;
     using TelriNia.Xrm.Common;
-    using TelriNia.Xrm.Common.Helpers;
     using TelriNia.Xrm.PowerPack.PowerMailChimp.Types;
 
     /// <summary>
@@ -83,8 +82,8 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.ExtensionPlugin
                 }
 
                 var objPowerMailChimp = new TelriNia.PowerMailChimp.PowerMailChimp(apiKeyValue, "<api-client-name>");
-                // The "Action" value is what is passed as the campaign id for the lookup.
-                var campaignResult = this.GetCampaign(apiKeyValue, actionValue, objPowerMailChimp);
+                // "Campaign" is the MailChimp campaign id; "Action" is the CRM campaign's id.
+                var campaignResult = this.GetCampaign(apiKeyValue, blastId, objPowerMailChimp);
                 if (campaignResult.Count == 0)
                 {
                     return "Campaign not found";
@@ -177,7 +176,7 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.ExtensionPlugin
                         return credentialValue;
                     }
 
-                    this.SynchronizeAndScheduleCampaign(actionValue, listId, syncedMemberList.ToArray(), isScheduled, scheduledDateTime, scheduledDate, appUrl, token.ToTokenString());
+                    this.SynchronizeAndScheduleCampaign(apiKey, new Guid(actionValue), syncedMemberList.ToArray(), isScheduled, scheduledDateTime, scheduledDate, appUrl, token.ToTokenString());
                     // The cloud path marks execution true and scheduled false. The direct path
                     // sets the opposite.
                     SetCampaignPlugInRecord(listId, true, false, scheduledDate, orgService);
@@ -186,7 +185,7 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.ExtensionPlugin
 
                 // The user's local schedule time is passed here as createdon, so the list stores
                 // local time, not UTC.
-                return this.ScheduleCampaign(isScheduled, actionValue, listId, scheduledDateTime, scheduledDate, orgService, objPowerMailChimp);
+                return this.ScheduleCampaign(isScheduled, blastId, listId, scheduledDateTime, scheduledDate, orgService, objPowerMailChimp);
             }
             catch (Exception ex)
             {
@@ -600,8 +599,8 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.ExtensionPlugin
         /// </param>
         private void SynchronizeAndScheduleCampaign(string appkey, Guid campaignid, Guid[] lsMemberid, bool isScheduled, DateTime scheduleddatetime, DateTime scheduleDate, string url, string credentials)
         {
-            // The caller passes the action value as appkey and the list id as campaignid. Both the
-            // UTC time and the unconverted local time are sent.
+            // The caller passes the account key as appkey and the CRM campaign's id. Both the UTC
+            // time and the unconverted local time are sent.
             BasicHttpBinding binding = new BasicHttpBinding(BasicHttpSecurityMode.Transport);
             Uri plugInUri = new Uri(Path.Combine(new string[] { "https://" + url }));
             EndpointAddress endpointAddress = new EndpointAddress(plugInUri);
@@ -759,13 +758,12 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.ExtensionPlugin
             int retVal = -1;
             try
             {
-                // The timeZone value, although parsed as a Guid, is matched against the time zone
-                // code.
+                // The timeZone value is the id of the time zone definition.
                 QueryExpression queryExpression = new QueryExpression(Entities.CrmTimeZoneDefinitionBase);
                 ConditionExpression codeFilter = new ConditionExpression
                 {
                     Operator = ConditionOperator.Equal,
-                    AttributeName = CrmTimeZoneDefinitionBase.Columns.TimeZoneCode,
+                    AttributeName = Entities.CrmTimeZoneDefinitionBase + "id",
                     Values = { timeZoneId },
                 };
                 queryExpression.Criteria.AddCondition(codeFilter);

@@ -66,8 +66,8 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.ExtensionPlugin
 
 
         /// <summary>
-        /// Returns a skip message when the query finds any row, or "Account_Check_Error:" text if
-        /// the query fails. Only an empty string lets the caller go on to the sync.
+        /// Returns a skip message when the contact's account has no MC group, or "Account_Check_Error:"
+        /// text if the query fails. Only an empty string lets the caller go on to the sync.
         /// </summary>
         private string CheckContactConnection(IOrganizationService s, Guid contactGuid)
         {
@@ -78,7 +78,7 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.ExtensionPlugin
                 query.ColumnSet.AddColumns("contactid", "telrinia_mailchimp_pmc_groupuid");
                 LinkEntity link = new LinkEntity();
                 link.LinkFromEntityName = "contact";
-                link.LinkFromAttributeName = "contactid";
+                link.LinkFromAttributeName = "parentcustomerid";
                 link.LinkToEntityName = "account";
                 link.LinkToAttributeName = "accountid";
                 var attr = new ConditionExpression();
@@ -87,29 +87,27 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.ExtensionPlugin
 
                 var condition = new ConditionExpression();
                 condition.Operator = ConditionOperator.Equal;
-                condition.AttributeName = "accountid";
-                // The link criteria compare the linked account's accountid with the guid passed in
-                // as contactGuid.
+                condition.AttributeName = "contactid";
+                // The link keeps the contact's account only when it has an MC group.
                 condition.Values.Add(contactGuid);
 
                 var filter = new FilterExpression();
                 filter.FilterOperator = LogicalOperator.And;
-                filter.Conditions.Add(condition);
+                filter.Conditions.Add(attr);
 
                 link.LinkCriteria = filter;
                 query.LinkEntities.Add(link);
 
                 FilterExpression filter2 = new FilterExpression();
-                filter2.Conditions.Add(attr);
+                filter2.Conditions.Add(condition);
 
-                // Top-level criteria keep only contacts whose telrinia_mailchimp_pmc_groupuid is
-                // not null.
+                // Top-level criteria keep only the contact passed in.
                 query.Criteria = filter2;
 
                 EntityCollection entity = s.RetrieveMultiple(query);
 
-                // One matching row is enough to return the skip message.
-                if (entity.Entities != null && entity.Entities.Count > 0)
+                // No row means the account is not linked, and the sync is skipped.
+                if (entity.Entities == null || entity.Entities.Count == 0)
                     return "Skipping contact sync, Account for this contact is not linked with MC Group.";
             }
             catch (Exception exception)
@@ -135,7 +133,7 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.ExtensionPlugin
                 Uri uri = new Uri(Path.Combine(Constants.CloudServiceBaseURL + mcListId));
                 System.ServiceModel.BasicHttpSecurityMode securityMode = BasicHttpSecurityMode.Transport;
                 var httpBinding = new BasicHttpBinding(securityMode);
-                var identity = EndpointIdentity.CreateSpnIdentity(Constants.KyID);
+                var identity = new SpnEndpointIdentity(Constants.KyID);
                 var endpoint = new EndpointAddress(uri, identity);
                 // All four binding timeouts are six hours.
                 httpBinding.OpenTimeout = new TimeSpan(6, 0, 0);

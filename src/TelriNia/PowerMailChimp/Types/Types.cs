@@ -301,3 +301,27 @@ namespace TelriNia.PowerMailChimp.Types.List
         public MCList<EmailError> Errors { get; set; }
     }
 }
+
+namespace TelriNia.PowerMailChimp.Types.Member
+{
+    /// <summary>The CRM entities of 006 VarifyListsAndSendBlast: members, their blast actions and queue, and the blast.</summary>
+    public static class Member
+    {
+        public const string EntityLogicalName = "ba_member";
+    }
+
+    public static class BlastAction
+    {
+        public const string EntityLogicalName = "ba_blastaction";
+    }
+
+    public static class BlastMemberQueue
+    {
+        public const string EntityLogicalName = "ba_blastmemberqueue";
+    }
+
+    public static class Blast
+    {
+        public const string EntityLogicalName = "ba_blast";
+    }
+}

@@ -49,7 +49,7 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.ExtensionPlugin.SendBlast
                 return connnectionString;
 
 
-            var mailChimp = new TelriNia.PowerMailChimp.PowerMailChimp(dbName, "PLACEHOLDER_VALUE");
+            var mailChimp = new TelriNia.PowerMailChimp.PowerMailChimp(apiKey, "PLACEHOLDER_VALUE");
 
             var nextAccessBlast = GetBlasts(CRMInstanceId, orgService);
 
@@ -109,12 +109,12 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.ExtensionPlugin.SendBlast
                 var c = (IPluginExecutionContext)serviceProvider.GetService(typeof(IPluginExecutionContext));
 
                 OrgToken org = new OrgToken(c.OrganizationId, c.OrganizationName);
-                string resultCRM = do_Check_connection(userId, org);
+                string resultCRM = do_Check_connection(dbName, org);
 
                 if (!string.IsNullOrWhiteSpace(resultCRM))
                     return resultCRM;
 
-                var result = do_SynchronizeAndUpdateStatus(userId,
+                var result = do_SynchronizeAndUpdateStatus(dbName,
                             C_BlastId, CRMInstanceId, existingMembers.ToArray(),
                           org.ToTokenString());
 
@@ -402,7 +402,7 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.ExtensionPlugin.SendBlast
             member.Attributes["ba_blaststatus"] = false;
             member.Attributes["ba_credittimestamp"] = null;
             member.Attributes["ba_calldetail"] = "";
-            member.Attributes["ba_SendCampaign"] = true;
+            member.Attributes["ba_sendcampaign"] = true;
             orgService.Update(member);
         }
 

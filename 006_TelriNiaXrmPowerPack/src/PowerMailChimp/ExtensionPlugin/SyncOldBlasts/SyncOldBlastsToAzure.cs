@@ -39,16 +39,15 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.ExtensionPlugin.SyncOldBlasts
 
             var pluginContext = (IPluginExecutionContext)serviceProvider.GetService(typeof(IPluginExecutionContext));
             OrgToken orgToken = new OrgToken(pluginContext.OrganizationId, pluginContext.OrganizationName);
-            // The first argument, blastOldStaticsData, is the value appended to the service URL
-            // inside CheckCRMConnection.
-            string check = CheckCRMConnection(blastOldStaticsData, orgToken);
+            // The account id is the value appended to the service URL inside CheckCRMConnection.
+            string check = CheckCRMConnection(accountId, orgToken);
 
             if (!string.IsNullOrWhiteSpace(check))
                 return check;
 
             // The return value is discarded. Success text is returned whenever no exception was
             // thrown.
-            string sync = SyncBlastOldToAzure(blastOldStaticsData, accountId, orgToken.ToTokenString());
+            string sync = SyncBlastOldToAzure(accountId, blastOldStaticsData, orgToken.ToTokenString());
 
             return "Success-OldBlastsToAzure";
         }
@@ -77,8 +76,7 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.ExtensionPlugin.SyncOldBlasts
 
 
         /// <summary>
-        /// Parameters are positional. The caller passes the statistics data first, so it fills
-        /// accountId and forms the URL suffix, and the account id is what gets uploaded.
+        /// The account id forms the URL suffix, and the statistics data is what gets uploaded.
         /// </summary>
         private string SyncBlastOldToAzure(string accountId, string blastOldStaticsData, string token)
         {

@@ -8,5 +8,11 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.ExtensionPlugin
         public const string ACCOUNT_ENTITY = "account";
         public const string CONTACT_ENTITY = "contact";
         public const string LEAD_ENTITY = "lead";
+
+        /// <summary>The cloud integration service; the rest of the address is the list or account id.</summary>
+        public const string CloudServiceBaseURL = "https://cloud.example/";
+        /// <summary>The service principal name of the cloud integration service.</summary>
+        public const string KyID = "host/cloud.example";
+        public const string CloudServiceMessage = "The contact has been sent to the cloud service for synchronization.";
     }
 }
