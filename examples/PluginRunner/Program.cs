@@ -2,10 +2,6 @@
 // file, runs the plug-in class that the file names with its message, target, pre-images and input parameters,
 // and prints the output parameters (or the exception), then the stored records, as JSON.
 using FakeXrmEasy.Abstractions;
-using FakeXrmEasy.Abstractions.Enums;
-using FakeXrmEasy.Middleware;
-using FakeXrmEasy.Middleware.Crud;
-using FakeXrmEasy.Middleware.Messages;
 using FakeXrmEasy.Plugins;
 using FakeXrmEasy.Extensions;
 using Microsoft.Xrm.Sdk;
@@ -22,13 +18,7 @@ if (args.Length != 1)
 JObject run = JObject.Parse(File.ReadAllText(args[0]));
 Guid organizationId = run["organizationId"] != null ? (Guid)run["organizationId"] : Guid.NewGuid();
 Guid userId = run["userId"] != null ? (Guid)run["userId"] : Guid.NewGuid();
-IXrmFakedContext context = MiddlewareBuilder.New()
-    .AddCrud().AddFakeMessageExecutors()
-    .AddFakeMessageExecutor<Microsoft.Crm.Sdk.Messages.WhoAmIRequest>(new PluginRunner.WhoAmIExecutor(organizationId, userId))
-    .AddFakeMessageExecutor<Microsoft.Xrm.Sdk.Messages.RetrieveEntityRequest>(new PluginRunner.RetrieveEntityExecutor())
-    .UseCrud().UseMessages()
-    .SetLicense(FakeXrmEasyLicense.RPL_1_5)
-    .Build();
+IXrmFakedContext context = PluginRunner.Host.Build(organizationId, userId);
 
 foreach (var r in (JObject)run["relationships"] ?? new JObject())
     context.AddRelationship(r.Key, new XrmFakedRelationship

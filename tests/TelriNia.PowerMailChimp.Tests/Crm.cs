@@ -1,8 +1,4 @@
 using FakeXrmEasy.Abstractions;
-using FakeXrmEasy.Abstractions.Enums;
-using FakeXrmEasy.Middleware;
-using FakeXrmEasy.Middleware.Crud;
-using FakeXrmEasy.Middleware.Messages;
 using FakeXrmEasy.Plugins;
 using Microsoft.Xrm.Sdk;
 using TelriNia.Xrm.Common;
@@ -22,13 +18,7 @@ namespace TelriNia.PowerMailChimp.Tests
 
         public Crm(params Entity[] records)
         {
-            Context = MiddlewareBuilder.New()
-                .AddCrud().AddFakeMessageExecutors()
-                .AddFakeMessageExecutor<Microsoft.Crm.Sdk.Messages.WhoAmIRequest>(new PluginRunner.WhoAmIExecutor(OrganizationId, UserId))
-                .AddFakeMessageExecutor<Microsoft.Xrm.Sdk.Messages.RetrieveEntityRequest>(new PluginRunner.RetrieveEntityExecutor())
-                .UseCrud().UseMessages()
-                .SetLicense(FakeXrmEasyLicense.RPL_1_5)
-                .Build();
+            Context = PluginRunner.Host.Build(OrganizationId, UserId);
             Context.Initialize(records);
         }
 

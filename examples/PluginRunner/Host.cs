@@ -1,14 +1,30 @@
-// Part of the CRM host stand-in (FakeXrmEasy), used by the example and the tests: two requests that the project's
-// code sends and FakeXrmEasy does not answer. WhoAmI answers with the organization and the user that the host runs
-// the plug-in for; RetrieveEntity with the entity metadata that the host was given (InitializeMetadata).
+// Part of the CRM host stand-in (FakeXrmEasy), used by the example and the tests: the in-memory organization, and two
+// requests that the project's code sends and FakeXrmEasy does not answer. WhoAmI answers with the organization and the
+// user that the host runs the plug-in for; RetrieveEntity with the entity metadata that the host was given.
 using FakeXrmEasy.Abstractions;
+using FakeXrmEasy.Abstractions.Enums;
 using FakeXrmEasy.Abstractions.FakeMessageExecutors;
+using FakeXrmEasy.Middleware;
+using FakeXrmEasy.Middleware.Crud;
+using FakeXrmEasy.Middleware.Messages;
 using Microsoft.Crm.Sdk.Messages;
 using Microsoft.Xrm.Sdk;
 using Microsoft.Xrm.Sdk.Messages;
 
 namespace PluginRunner
 {
+    public static class Host
+    {
+        /// <summary>An in-memory organization that answers for this organization and user.</summary>
+        public static IXrmFakedContext Build(Guid organizationId, Guid userId) => MiddlewareBuilder.New()
+            .AddCrud().AddFakeMessageExecutors()
+            .AddFakeMessageExecutor<WhoAmIRequest>(new WhoAmIExecutor(organizationId, userId))
+            .AddFakeMessageExecutor<RetrieveEntityRequest>(new RetrieveEntityExecutor())
+            .UseCrud().UseMessages()
+            .SetLicense(FakeXrmEasyLicense.RPL_1_5)
+            .Build();
+    }
+
     public class WhoAmIExecutor : IFakeMessageExecutor
     {
         private readonly Guid organizationId;
