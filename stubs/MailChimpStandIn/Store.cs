@@ -100,6 +100,8 @@ public class TemplateData
     public string Source { get; set; } = "";
     public string Preview { get; set; } = "";
     public string DateCreated { get; set; } = "";
+    public bool EditSource { get; set; } = true;
+    public bool Active { get; set; } = true;
 }
 
 public class FolderData

@@ -120,7 +120,7 @@ public static class V2Api
                             .Select(t => new JObject
                             {
                                 ["id"] = t.Id, ["name"] = t.Name, ["layout"] = t.Layout, ["category"] = t.Category, ["date_created"] = t.DateCreated,
-                                ["edit_source"] = true, ["folder_id"] = t.FolderId, ["active"] = true,
+                                ["edit_source"] = t.EditSource, ["folder_id"] = t.FolderId, ["active"] = t.Active,
                             })),
                     }.ToString();
 
@@ -159,6 +159,22 @@ public static class V2Api
                     if (campaign == null) return NoCampaign(Arg("cid"));
                     if (campaign.Status != "schedule") return Error("Cannot unschedule a campaign that is not scheduled", 313);
                     (campaign.Status, campaign.SendTime) = ("save", "");
+                    return "true";
+                }
+
+                case "campaignschedule":
+                {
+                    var campaign = store.Campaigns.FirstOrDefault(c => c.Id == Arg("cid"));
+                    if (campaign == null) return NoCampaign(Arg("cid"));
+                    (campaign.Status, campaign.SendTime) = ("schedule", Arg("schedule_time"));
+                    return "true";
+                }
+
+                case "campaignsendnow":
+                {
+                    var campaign = store.Campaigns.FirstOrDefault(c => c.Id == Arg("cid"));
+                    if (campaign == null) return NoCampaign(Arg("cid"));
+                    (campaign.Status, campaign.SendTime) = ("sent", DateTime.UtcNow.ToString("yyyy-MM-dd HH:mm:ss"));
                     return "true";
                 }
 

@@ -43,8 +43,8 @@ namespace TelriNia.PowerMailChimp.Tests
                 Setting("mailchimp.accountapikey", StandIn.ApiKey), Setting("mailchimp.powermailchimpapplicationurl", "app.example/pmc"), Setting("mailchimp.synctimeinmins", "5"),
                 new Entity("list", list), new Entity("contact", contact) { ["firstname"] = "Ann" },
                 new Entity("listmember", Guid.NewGuid()) { ["contactid"] = contact, ["listid"] = list },
-                new Entity("timezonedefinition", zone) { ["bias"] = 60 },
-                new Entity("timezonerule", Guid.NewGuid()) { ["bias"] = 60, ["standardname"] = "Central European Standard Time" });
+                new Entity("timezonedefinition", zone) { ["bias"] = -60 },
+                new Entity("timezonerule", Guid.NewGuid()) { ["bias"] = -60, ["standardname"] = "Central European Standard Time" });
             string schedule = "Action=" + crmCampaign + "|List=" + list + "|Campaign=" + campaign.Id + "|Date=2027-01-15|Time=09:00|UserTimeZone=" + zone + "|AccountKey=app-key";
 
             Assert.Equal("Campaign scheduled!", crm.RunExtension(E6 + "ScheduleBlast", schedule));
@@ -55,6 +55,12 @@ namespace TelriNia.PowerMailChimp.Tests
                 Assert.Contains(StandIn.Store.Syncs, s => s.BlastId == crmCampaign && s.MarketingListId == contact);
             }
             Assert.True((bool)crm.Context.GetEntityById("list", list)["pmc_executionstatus"]);
+
+            // The contact synced within the window: MailChimp reschedules the campaign directly.
+            crm.Service.Create(new Entity("list") { ["pmc_mylist"] = new EntityReference("contact", contact) });
+            Assert.Equal("Campaign scheduled!", crm.RunExtension(E6 + "ScheduleBlast", schedule.Replace("Time=09:00", "Time=10:00")));
+            lock (StandIn.Store) Assert.Equal(("schedule", "2027-01-15 09:00:00"), (campaign.Status, campaign.SendTime));
+            Assert.False((bool)crm.Context.GetEntityById("list", list)["pmc_executionstatus"]);
             Assert.Equal("Invalid action", crm.RunExtension(E6 + "ScheduleBlast", schedule.Replace("Action=" + crmCampaign, "Action=")));
         }
 
@@ -77,6 +83,12 @@ namespace TelriNia.PowerMailChimp.Tests
                 Assert.Contains(StandIn.Store.Syncs, s => s.BlastId == instance && s.MarketingListId == member);
             }
             Assert.True((bool)crm.Context.GetEntityById("ba_blast", instance)["ba_sendcampaign"]);
+
+            // The member queued within the window: the campaign is sent directly, without a sync.
+            var direct = Campaign();
+            crm.Service.Create(new Entity("ba_blastmemberqueue") { ["ba_memberid"] = new EntityReference("ba_member", member) });
+            Assert.Equal("No synch needed, campaign sent", crm.RunExtension(E6 + "SendBlast.VarifyListsAndSendBlast", "BlastId=" + direct.Id + "|CRMInstanceId=" + instance + "|UserId=u1"));
+            lock (StandIn.Store) Assert.Equal("sent", direct.Status);
             Assert.Equal("BlastId Parameter is missing!", crm.RunExtension(E6 + "SendBlast.VarifyListsAndSendBlast", "BlastId=|CRMInstanceId=" + instance + "|UserId=u1"));
         }
 

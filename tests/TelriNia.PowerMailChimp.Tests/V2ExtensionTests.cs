@@ -198,7 +198,7 @@ namespace TelriNia.PowerMailChimp.Tests
             {
                 Assert.Equal("save", campaign.Status);
                 var condition = Assert.Single(campaign.SegmentConditions);
-                Assert.Equal(("interests-7", "notmember", mailChimpList.Id), (condition["field"], condition["op"], condition["value"]));
+                Assert.Equal(("interests-7", "notmember", "North"), (condition["field"], condition["op"], condition["value"]));
             }
             Assert.Equal("Campaign ID value is missing", crm.RunExtension(E6 + "VerifyBlastAndMarketingLists.VerifyBlast", "CampaignID=|blastEntityGuid=" + crmList.Id));
         }

@@ -778,9 +778,8 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.ExtensionPlugin
                     }
                 }
 
-                // The -1 start value marks "not found". A negative bias is also skipped, which
-                // leaves the result empty.
-                if (retVal >= 0)
+                // The -1 start value marks "not found", which leaves the result empty.
+                if (retVal != -1)
                 {
                     // Rules are matched by bias alone, and the first match's standard name is
                     // used.

@@ -60,9 +60,8 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.ExtensionPlugin.SendBlast
             // Query MailChimp for status of the campaign
             List<CampaignsDataItem> processedMailChimpCampaignsList = getMailChimpCampaigns(mailChimpApiKey, "MAILCHIMP_API_VERSION", campaignId, mailChimp);
 
-            // The message keeps its {0} placeholder unformatted, so the id is not shown.
             if (processedMailChimpCampaignsList.Count == 0)
-                return "Could not query campaign with unique id ({0})";
+                return String.Format("Could not query campaign with unique id ({0})", campaignId);
 
             // Campaign status has changed to Sent OR Sending
             if (processedMailChimpCampaignsList[0].Status == Status.Sending || processedMailChimpCampaignsList[0].Status == Status.Sent)

@@ -49,8 +49,9 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.ExtensionPlugin.VerifyBlastAndMa
 				/*retrieve list of entities */
 				var crmEntityValues = RetrieveCRMEntityValues(blastEntityGuid, ref dc, service);
 
-				// The groupings are those of the MailChimp list named by the first list detail.
-				var interestGrouping = RetrieveIntrestGrouping(crmEntityValues.Values.FirstOrDefault() ?? string.Empty, pm);
+				// dc was filled by the CRM query with the last row's MailChimp list id; it stays empty
+				// when no rows came back.
+				var interestGrouping = RetrieveIntrestGrouping(dc, pm);
 				// Zero is used when no grouping named "tag" exists.
 				var maibigs = interestGrouping != null ? interestGrouping.ID : 0;
 
@@ -175,9 +176,9 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.ExtensionPlugin.VerifyBlastAndMa
 			foreach (var entity in entityCol.Entities)
 			{
 				// Overwritten on every row, so the last row's value wins.
-				intrestingName = entity.GetAttributeValue<string>("pm_interestingname");
+				intrestingName = entity.GetAttributeValue<string>("pm_listdetailid");
 				var entityGUID = entity.GetAttributeValue<Guid>("pm_listid");
-				var entityName = entity.GetAttributeValue<string>("pm_listdetailid");
+				var entityName = entity.GetAttributeValue<string>("pm_interestingname");
 				memberListColl.Add(entityGUID, entityName);
 			}
 
@@ -202,7 +203,7 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.ExtensionPlugin.VerifyBlastAndMa
 			// Create campaign segment conditions
 			foreach (var item in crmEntityValues)
 			{
-				// Builds one space-separated value, e.g. "a " and "b" give "a b"; a null detail id
+				// Builds one space-separated value, e.g. "a " and "b" give "a b"; a null interest name
 				// throws on Trim.
 				value = !string.IsNullOrWhiteSpace(value) ? value + " " + item.Value.Trim() : item.Value.Trim();
 			}
