@@ -6,7 +6,7 @@ namespace TelriNia.PowerMailChimp.Tests
 {
     public class GeneratePlainTextTests
     {
-        private const string Html = "{\"Contents\":\"<html><head><style>p{color:red}</style></head><body><h1>Sale</h1><p>Dear <b>you</b>,<br>prices &amp; offers</p></body></html>\"}";
+        private const string Html = "{\"Contents\":\"<html><head><style>p{color:red}</style></head><body><h1>Sale</h1><p>Dear <b>you</b> <i>all</i>,<br>prices &amp; offers</p></body></html>\"}";
 
         [Theory]
         [InlineData("TelriNia.Xrm.PowerPack.PowerMailChimp.Extensions.GeneratePlainText")]
@@ -16,7 +16,7 @@ namespace TelriNia.PowerMailChimp.Tests
             JObject result = JObject.Parse(new Crm().RunExtension(extension, Html));
 
             Assert.False((bool)result["HasError"]);
-            Assert.Equal("Sale\nDear you,\nprices & offers", (string)result["Contents"]);
+            Assert.Equal("Sale\nDear you all,\nprices & offers", (string)result["Contents"]);
         }
 
         [Fact]

@@ -62,7 +62,7 @@ namespace TelriNia.PowerMailChimp.Tests
         private static string Token(Crm crm) => new OrgToken(crm.NewPluginContext().OrganizationId, "contoso").ToTokenString();
 
         [Fact]
-        public void CreateMCListGrouping_CreatesTheInterestCategoryAndKeepsItsId()
+        public void CreateMCListGrouping_CreatesTheInterestCategoryAndKeepsItsIdAndItsNameOnUpdate()
         {
             var list = new ListData { Id = StandIn.NewId() };
             lock (StandIn.Store) StandIn.Store.Lists.Add(list);
@@ -77,6 +77,14 @@ namespace TelriNia.PowerMailChimp.Tests
             lock (StandIn.Store) Assert.Equal("Regions", Assert.Single(list.Groupings).Name);
             Assert.Equal(list.Groupings[0].Id.ToString(), target["pmc_mcinterestcategoryid"]);
             Assert.Equal("", target["pmc_exceptionoccured"]);
+
+            // An update without pmc_name takes the name from the pre-image.
+            ctx = crm.NewPluginContext();
+            ctx.MessageName = "Update";
+            ctx.InputParameters = new ParameterCollection { ["Target"] = new Entity(target.LogicalName, target.Id) { ["pmc_listid"] = list.Id } };
+            ctx.PreEntityImages = new EntityImageCollection { ["pmc_interestcategory_preimage"] = target };
+            crm.Context.ExecutePluginWith<PluginCreateMCListGrouping>(ctx);
+            lock (StandIn.Store) Assert.Equal("Regions", Assert.Single(list.Groupings).Name);
         }
 
         [Fact]

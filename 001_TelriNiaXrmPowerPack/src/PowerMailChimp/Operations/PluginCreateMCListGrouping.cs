@@ -100,10 +100,7 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.Operations
                     //variable to hold grouping title
                     string groupingTitle = string.Empty;
 
-                    if (entNewInterestCategory.Contains("pmc_name"))
-                    {
-                        groupingTitle = entNewInterestCategory.GetAttributeValue<string>("pmc_name");
-                    }
+                    groupingTitle = GetAttributeValue(entNewInterestCategory, entPreImage, "pmc_name");
 
                     if (entPreImage != null)
                     {
@@ -117,7 +114,7 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.Operations
                     //If grouping title is empty or white space
                     if (string.IsNullOrWhiteSpace(groupingTitle))
                     {
-                        // use preimage value for update
+                        // neither the target nor the pre-image has a name: use the category id
                         groupingTitle = groupingId;
                     }
 

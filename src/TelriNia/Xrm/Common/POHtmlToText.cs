@@ -26,6 +26,8 @@ namespace TelriNia.Xrm.Common
                     string value = WebUtility.HtmlDecode(node.InnerText);
                     if (value.Trim().Length > 0)
                         text.Append(System.Text.RegularExpressions.Regex.Replace(value, @"\s+", " "));
+                    else if (value.Length > 0 && text.Length > 0 && !char.IsWhiteSpace(text[text.Length - 1]))
+                        text.Append(' ');
                     return;
             }
 

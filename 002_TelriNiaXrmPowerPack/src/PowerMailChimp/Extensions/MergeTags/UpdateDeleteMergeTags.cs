@@ -413,7 +413,7 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.Extensions.MergeTags
             MCTagObj["po_mergetags"] = mct.CurrentMergeTag;
             MCTagObj["po_attributeschemaname"] = mct.SchemaName;
             MCTagObj["po_attributetype"] = mct.AttributeType;
-            // The record name is the display name, followed by " (" and the merge tag.
+            // The record name is the display name, followed by the merge tag in brackets.
             MCTagObj["po_name"] = mct.DisplayName + @" (" + mct.CurrentMergeTag + ")";
 
             Guid id = service.Create(MCTagObj);

@@ -166,7 +166,7 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.Extensions.SendBlast
                     result.Message = campaignCheckListResult.Message;
                 }
                 // A successful sync clears the failure flag and sets mc_currentclicksync. A
-                // successful plain send sets mc_currentclickfailure to true. Both clear the
+                // successful plain send clears the failure flag too. Both clear the
                 // timestamp and error message, and a failed result leaves the record unchanged.
                 if (result.Success && isSync)
                 {
