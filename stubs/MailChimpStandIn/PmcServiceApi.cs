@@ -186,7 +186,7 @@ public static class PmcServiceApi
         {
             var campaign = CloudCampaign(store, a, c => c.Id == (string?)a["campaignId"]);
             CloudSync(store, a, (Guid)a["crmInstanceId"]!);
-            (campaign.Status, campaign.SendTime) = ("sent", DateTime.UtcNow.ToString("yyyy-MM-dd HH:mm:ss"));
+            campaign.MarkSent();
             return null;
         },
 
@@ -248,7 +248,7 @@ public static class PmcServiceApi
     private static string LastPart(Dictionary<string, object?> a) => ((string)a["@path"]!).TrimEnd('/').Split('/')[^1];
 
     private static CampaignData? Campaign(Store store, Dictionary<string, object?> a) =>
-        store.Campaigns.FirstOrDefault(c => c.Id == (string?)a["campaignId"]);
+        store.Campaign((string?)a["campaignId"]);
 
     private static CampaignCheckListItem Check(bool ok, string heading, string success, string error) =>
         new CampaignCheckListItem { Type = ok ? "success" : "error", Heading = heading, Details = ok ? success : error };
@@ -268,7 +268,7 @@ public static class PmcServiceApi
         var campaign = Campaign(store, a);
         if (campaign == null || campaign.Status is "sent" or "sending") return new Result<string> { Message = "Campaign " + a["campaignId"] + " cannot be sent." };
         Sync(store, a, blastId);
-        (campaign.Status, campaign.SendTime) = ("sent", DateTime.UtcNow.ToString("yyyy-MM-dd HH:mm:ss"));
+        campaign.MarkSent();
         return new Result<string> { Success = true, Data = campaign.SendTime, Message = "Campaign sent." };
     }
 

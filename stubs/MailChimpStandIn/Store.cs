@@ -23,6 +23,8 @@ public class Store
 
     public ListData? List(string id) => Lists.FirstOrDefault(l => l.Id == id);
 
+    public CampaignData? Campaign(string? id) => Campaigns.FirstOrDefault(c => c.Id == id);
+
     public OrgData? Org(string? token) => Orgs.FirstOrDefault(o => o.Token == token);
 }
 
@@ -88,6 +90,9 @@ public class CampaignData
     public List<string> TestEmails { get; set; } = new();
     /// <summary>The campaign's segment: conditions that all must hold ("field", "op", "value").</summary>
     public List<Dictionary<string, string>> SegmentConditions { get; set; } = new();
+
+    /// <summary>Sending marks the campaign sent, now (UTC).</summary>
+    public void MarkSent() => (Status, SendTime) = ("sent", DateTime.UtcNow.ToString("yyyy-MM-dd HH:mm:ss"));
 }
 
 public class TemplateData

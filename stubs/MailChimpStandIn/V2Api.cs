@@ -155,7 +155,7 @@ public static class V2Api
 
                 case "campaignunschedule":
                 {
-                    var campaign = store.Campaigns.FirstOrDefault(c => c.Id == Arg("cid"));
+                    var campaign = store.Campaign(Arg("cid"));
                     if (campaign == null) return NoCampaign(Arg("cid"));
                     if (campaign.Status != "schedule") return Error("Cannot unschedule a campaign that is not scheduled", 313);
                     (campaign.Status, campaign.SendTime) = ("save", "");
@@ -164,7 +164,7 @@ public static class V2Api
 
                 case "campaignschedule":
                 {
-                    var campaign = store.Campaigns.FirstOrDefault(c => c.Id == Arg("cid"));
+                    var campaign = store.Campaign(Arg("cid"));
                     if (campaign == null) return NoCampaign(Arg("cid"));
                     (campaign.Status, campaign.SendTime) = ("schedule", Arg("schedule_time"));
                     return "true";
@@ -172,16 +172,16 @@ public static class V2Api
 
                 case "campaignsendnow":
                 {
-                    var campaign = store.Campaigns.FirstOrDefault(c => c.Id == Arg("cid"));
+                    var campaign = store.Campaign(Arg("cid"));
                     if (campaign == null) return NoCampaign(Arg("cid"));
-                    (campaign.Status, campaign.SendTime) = ("sent", DateTime.UtcNow.ToString("yyyy-MM-dd HH:mm:ss"));
+                    campaign.MarkSent();
                     return "true";
                 }
 
                 // Only the segment conditions are kept: value[conditions][i][field|op|value].
                 case "campaignupdate":
                 {
-                    var campaign = store.Campaigns.FirstOrDefault(c => c.Id == Arg("cid"));
+                    var campaign = store.Campaign(Arg("cid"));
                     if (campaign == null) return NoCampaign(Arg("cid"));
                     if (Arg("name") != "conditions") return Error("Unknown campaign option \"" + Arg("name") + "\"", 311);
                     campaign.SegmentConditions = Enumerable.Range(0, 100).TakeWhile(i => args.ContainsKey("value[conditions][" + i + "][field]"))

@@ -98,9 +98,7 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.Operations
                     //variable to hold grouping id
                     string groupingId = string.Empty;
                     //variable to hold grouping title
-                    string groupingTitle = string.Empty;
-
-                    groupingTitle = GetAttributeValue(entNewInterestCategory, entPreImage, "pmc_name");
+                    string groupingTitle = GetAttributeValue(entNewInterestCategory, entPreImage, "pmc_name");
 
                     if (entPreImage != null)
                     {
