@@ -49,7 +49,27 @@ namespace TelriNia.PowerMailChimp.Tests
             var ex = Assert.Throws<InvalidPluginExecutionException>(() => RunDeleteMCCampaign(CrmWithServiceUrl(), "no-such-campaign"));
             Assert.Equal("Campaign no-such-campaign does not exist.", ex.Message);
         }
-    
+
+        [Fact]
+        public void UnreachableService_IsReportedByEachPlugin()
+        {
+            var crm = new Crm(new Entity("new_customsetting", Guid.NewGuid()) { ["new_name"] = "API_URL", ["new_value"] = StandIn.Unreachable() });
+
+            var ex = Assert.Throws<InvalidPluginExecutionException>(() => RunDeleteMCCampaign(crm, "camp01"));
+            Assert.StartsWith("Unable to delete the campaign from MailChimp Server.", ex.Message);
+
+            var image = new Entity("telrinia_bpm_interest", Guid.NewGuid()) { ["telrinia_remoteid"] = "b1", ["telrinia_categoryid"] = "7" };
+            ex = Assert.Throws<InvalidPluginExecutionException>(() => crm.Context.ExecutePluginWith<PluginDeleteMCListGroup>(Delete(crm, "telrinia_bpm_interest", Constants.PreImage, image)));
+            Assert.StartsWith("Unable to delete the interest from MailChimp Server.", ex.Message);
+
+            var target = new Entity("pmc_interestcategory", Guid.NewGuid()) { ["pmc_listid"] = "list01", ["pmc_name"] = "Regions" };
+            var ctx = crm.NewPluginContext();
+            ctx.MessageName = "Create";
+            ctx.InputParameters = new ParameterCollection { ["Target"] = target };
+            crm.Context.ExecutePluginWith<PluginCreateMCListGrouping>(ctx);
+            Assert.StartsWith("Error Occured while calling MailChimp service to create interest:", (string)target["pmc_exceptionoccured"]);
+        }
+
         private static XrmFakedPluginExecutionContext Delete(Crm crm, string entity, string imageName, Entity image)
         {
             var ctx = crm.NewPluginContext();
@@ -153,6 +173,14 @@ namespace TelriNia.PowerMailChimp.Tests
             crm.Context.ExecutePluginWith<PluginSetPMCOrgInfoInStaging>(ctx);
 
             lock (StandIn.Store) Assert.Equal("https://crm.example/contoso", StandIn.Store.Org(Token(crm)).ExternalUrl);
+
+            // An update of the URL alone takes the name from the pre-image.
+            ctx = crm.NewPluginContext();
+            ctx.MessageName = "Update";
+            ctx.InputParameters = new ParameterCollection { ["Target"] = new Entity("pmc_orginfo", Guid.NewGuid()) { ["pmc_externalurl"] = "https://crm.example/fabrikam" } };
+            ctx.PreEntityImages = new EntityImageCollection { ["pmc_orginfo_preimage"] = OrgInfo("local", "https://crm.example/contoso") };
+            crm.Context.ExecutePluginWith<PluginSetPMCOrgInfoInStaging>(ctx);
+            lock (StandIn.Store) Assert.Equal("https://crm.example/fabrikam", StandIn.Store.Org(Token(crm)).ExternalUrl);
         }
 
         [Fact]

@@ -48,6 +48,16 @@ namespace TelriNia.PowerMailChimp.Tests
             lock (Store) Store.Orgs.Add(new OrgData { Token = new TelriNia.Xrm.Common.OrgToken(crm.OrganizationId, "contoso").ToTokenString() });
         }
 
+        /// <summary>An https root on this machine where nothing listens.</summary>
+        public static string Unreachable()
+        {
+            var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return "https://127.0.0.1:" + port;
+        }
+
         public static string NewId() => Guid.NewGuid().ToString("N").Substring(0, 10);
     }
 }

@@ -31,7 +31,7 @@ namespace TelriNia.Xrm.PowerPack.MailChimpAPIV3.Campaigns
         ///manual
         /// </summary>
         [DataMember( EmitDefaultValue = false, Name = "winner_criteria" )]
-        public Array WinnerCriteria { get; set; }
+        public string WinnerCriteria { get; set; }
         /// <summary>
         /// The time, in hours, to wait to pick the winning campaign.
         /// </summary>

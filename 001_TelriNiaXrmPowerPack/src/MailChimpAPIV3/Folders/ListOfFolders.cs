@@ -6,6 +6,7 @@ namespace TelriNia.Xrm.PowerPack.MailChimpAPIV3.Folders
     /// <summary>
     /// Page of template folders with its total count and links.
     /// </summary>
+    [DataContract]
     public class ListOfFolders
     {
         public ListOfFolders()

@@ -63,7 +63,7 @@ namespace TelriNia.Xrm.PowerPack.MailChimpAPIV3.Lists
         public string DefaultValue { get; set; }
 
         // Whether or not the merge field is displayed on the signup form.
-        [DataMember(EmitDefaultValue = false, Name = "@public")]
+        [DataMember(EmitDefaultValue = false, Name = "public")]
         public bool Public { get; set; }
 
         // The order that the merge field displays on the list signup form.

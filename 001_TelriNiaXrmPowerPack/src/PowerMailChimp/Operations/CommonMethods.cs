@@ -161,8 +161,7 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.Operations
         }
 
         /// <summary>
-        /// This queries the bpm setting entity but reads the generic value column. It returns the
-        /// first row's value, or an empty string.
+        /// The API_URL value of the bpm setting entity: the first row's value, or an empty string.
         /// </summary>
         internal static string GetBpmOrgSettingValue(IOrganizationService service) {
             DataCollection<Entity> queryCollection = null;
@@ -181,7 +180,7 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.Operations
 
                 if (queryCollection != null && queryCollection.Count > 0) {
                     // Retrieve API_URL Value
-                    retVal = (queryCollection[0].Contains("new_value") && queryCollection[0].Attributes["new_value"] != null) ? queryCollection[0].Attributes["new_value"].ToString() : string.Empty;
+                    retVal = (queryCollection[0].Contains("telrinia_value") && queryCollection[0].Attributes["telrinia_value"] != null) ? queryCollection[0].Attributes["telrinia_value"].ToString() : string.Empty;
                 }
             } catch (Exception) {
                 // The original exception text is dropped here, and only the translated message is

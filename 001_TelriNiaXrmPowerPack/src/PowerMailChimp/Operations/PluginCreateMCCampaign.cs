@@ -459,7 +459,7 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.Operations
         private string GetText(string HTMLText) {
             string newline = @"<(.|\n)*?>";
             string regeX = @"<(.|\n)*?>";
-            return HTMLText.Replace(newline, g.comma).Replace(regeX, g.comma).Replace(g.m1, "");
+            return System.Text.RegularExpressions.Regex.Replace(System.Text.RegularExpressions.Regex.Replace(HTMLText, newline, g.comma), regeX, g.comma).Replace(g.m1, "");
         }
         
         #endregion Common methods

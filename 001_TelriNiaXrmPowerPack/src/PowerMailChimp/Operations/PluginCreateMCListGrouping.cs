@@ -152,11 +152,11 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.Operations
                         }
                         finally
                         {
-                            // Only a channel that was actually created is closed, so a failure in
-                            // CreateChannel does not cause a second error here.
+                            // Only a channel that was actually created is closed (aborted when
+                            // faulted), so a failure in CreateChannel does not cause a second error here.
                             if (proxy != null)
                             {
-                                ((IClientChannel)proxy).Close();
+                                if (((IClientChannel)proxy).State == CommunicationState.Faulted) ((IClientChannel)proxy).Abort(); else ((IClientChannel)proxy).Close();
                             }
                         }
                     }

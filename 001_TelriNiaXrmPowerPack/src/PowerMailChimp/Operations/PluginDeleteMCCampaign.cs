@@ -119,11 +119,11 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.Operations
                     }
                     finally
                     {
-                        // Close runs even after a failure. If closing a faulted channel throws,
-                        // the outer catch-all traces that error and lets the delete continue.
+                        // Close runs even after a failure; a faulted channel is aborted instead,
+                        // as closing it would throw.
                         if (channel != null)
                         {
-                            ((IClientChannel)channel).Close();
+                            if (((IClientChannel)channel).State == CommunicationState.Faulted) ((IClientChannel)channel).Abort(); else ((IClientChannel)channel).Close();
                         }
                     }
                 }
@@ -142,12 +142,13 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.Operations
             {
                 tracer.Trace("PowerMailChimp for PowerBPM --\nEncountered error while deleting Campaign in MailChimp." + ex.Message, new object[0]);
                 // Errors raised by this method are rethrown so the user sees them and the delete
-                // stops. Any other exception is only traced.
+                // stops. Any other exception stops it too.
                 throw;
             }
             catch (Exception ex)
             {
                 tracer.Trace("PowerMailChimp for PowerBPM --\nEncountered error while deleting Campaign in MailChimp." + ex.Message, new object[0]);
+                throw new InvalidPluginExecutionException(ex.Message, ex);
             }
         }
     }

@@ -38,8 +38,8 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.Operations
                 return;
             }
             entOrgInfo = (Entity)context.InputParameters["Target"];
-            // The record must be pmc_orginfo. With a Target-only check, an Update that does not
-            // include pmc_name returns early at the next step.
+            // The record must be pmc_orginfo. An Update that does not include pmc_name takes it
+            // from the pre-image.
             if (entOrgInfo == null || !(entOrgInfo.LogicalName.ToLower() == "pmc_orginfo"))
             {
                 tracer.Trace("The entity does not equal Organisation Info.");
@@ -48,6 +48,8 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.Operations
             try
             {
                 string curName = entOrgInfo.GetAttributeValue<string>("pmc_name");
+                if (string.IsNullOrWhiteSpace(curName) && context.PreEntityImages.Contains("pmc_orginfo_preimage"))
+                    curName = context.PreEntityImages["pmc_orginfo_preimage"].GetAttributeValue<string>("pmc_name");
                 if(string.IsNullOrWhiteSpace(curName))
                 {
                     return;
@@ -128,7 +130,7 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.Operations
                             {
                                 if (proxy != null)
                                 {
-                                    ((IClientChannel)proxy).Close();
+                                    if (((IClientChannel)proxy).State == CommunicationState.Faulted) ((IClientChannel)proxy).Abort(); else ((IClientChannel)proxy).Close();
                                 }
                             }
                         }

@@ -17,10 +17,10 @@ namespace TelriNia.Xrm.PowerPack.MailChimpAPIV3.Campaigns
         public string WinningCampaignId { get; set; }
 
         /// <summary>
-        /// Typed as System.Array, so element types are not fixed by the contract.
+        /// One of opens, clicks, total_revenue or manual.
         /// </summary>
         [DataMember(EmitDefaultValue = false, Name = "winner_criteria")]
-        public System.Array WinnerCriteria { get; set; }
+        public string WinnerCriteria { get; set; }
 
         /// <summary>
         /// Zero here is the int default and is omitted, so a wait time of 0 cannot be sent.

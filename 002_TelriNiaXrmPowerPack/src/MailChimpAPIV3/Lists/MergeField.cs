@@ -49,7 +49,7 @@ namespace TelriNia.Xrm.PowerPack.MailChimpAPIV3.Lists
         /// <summary>
         /// Public false is omitted the same way, so the key appears only when true.
         /// </summary>
-        [DataMember(EmitDefaultValue = false, Name = "@public")]
+        [DataMember(EmitDefaultValue = false, Name = "public")]
         public bool Public { get; set; }
 
         /// <summary>
