@@ -35,6 +35,16 @@ namespace TelriNia.PowerMailChimp.Tests
             Assert.Equal("Expected parameters: BlastId=<guid>", ex.Message);
         }
 
+        [Theory]
+        [InlineData("BlastStatus", "BlastId=c1|BlastGuid=7d1c2b8e-0000-0000-0000-000000000001", "Error in querying the Status of PowerMailChimp Campaign, Error Message: ")]
+        [InlineData("SendBlast.CheckBlast", "MailChimpCampaingId=c1", "internal error: ")]
+        [InlineData("SendTest", "emails=ann@example.com|campaignID=c1", "Error Running Send Test Campaign: ")]
+        [InlineData("VerifyBlastAndMarketingLists.VerifyBlast", "m_campaignid=c1|blastid=7d1c2b8e-0000-0000-0000-000000000001", "An error occurred while execution - ")]
+        public void WithoutTheProviderUrl_EachExtensionAnswersWithItsError(string extension, string strParams, string error)
+        {
+            Assert.StartsWith(error, new Crm().RunExtension(E2 + extension, strParams));
+        }
+
         [Fact]
         public void CheckBlast_UnschedulesAScheduledCampaign()
         {
@@ -106,6 +116,27 @@ namespace TelriNia.PowerMailChimp.Tests
             Assert.Equal("Sync of the marketing list started.", crm.RunExtension(E2 + "SyncMarketingList", "marketingListGuid=" + list + "|isFullSync=true"));
             Assert.Equal(list, Assert.Single(store.Syncs).MarketingListId);
             Assert.Equal("Execution error. Please contact support with below error details: Invalid input parameters.", crm.RunExtension(E2 + "SyncMarketingList", ""));
+        }
+
+        [Fact]
+        public void SyncMarketingList_RefusesWhileASyncRunsOrWithinTheIntervalOfTheLatest()
+        {
+            var store = new Store();
+            Guid list = Guid.NewGuid();
+            Entity Log(DateTime createdOn, DateTime? actualEnd) =>
+                new Entity("pmc_mailchimpactivitylog", Guid.NewGuid()) { ["createdon"] = createdOn, ["actualend"] = actualEnd };
+            Entity Party(Entity log) =>
+                new Entity("activityparty", Guid.NewGuid()) { ["activityid"] = log.ToEntityReference(), ["partyid"] = new EntityReference("list", list) };
+            Entity recent = Log(DateTime.UtcNow.AddMinutes(-10), DateTime.UtcNow.AddMinutes(-5)), old = Log(DateTime.UtcNow.AddDays(-2), DateTime.UtcNow.AddDays(-2)),
+                running = Log(DateTime.UtcNow.AddMinutes(-1), null);
+            var crm = Crm.WithProvider(store, Setting("FullSyncInterval", "60"), recent, Party(recent), old, Party(old), running, Party(running));
+            string partial = "marketingListGuid=" + list + "|isFullSync=false";
+
+            Assert.StartsWith("Existing sync initiated is not finalized", crm.RunExtension(E2 + "SyncMarketingList", partial));
+            crm.Service.Delete(running.LogicalName, running.Id);
+            Assert.Equal("Requested to initiate a FULL sync of the list and recently another FULL sync has been completed within the time interval.",
+                crm.RunExtension(E2 + "SyncMarketingList", partial));
+            Assert.Empty(store.Syncs);
         }
 
         [Fact]

@@ -49,6 +49,15 @@ namespace TelriNia.PowerMailChimp.Tests
         }
 
         [Fact]
+        public void MailChimpList_WithoutTheServiceUrlAnswersWithTheError()
+        {
+            var crm = new Crm();
+            JToken fields = JObject.Parse(crm.RunExtension(E2 + "MailChimpList", "PageNo=0|PageSize=2"))["Fields"];
+            Assert.Equal(0, (int)fields[1]["TotalItems"]);
+            Assert.StartsWith("An error has occurred while trying to process this request Error : ", (string)fields[2]["ExceptionString"]);
+        }
+
+        [Fact]
         public void MailChimpListOriginal_LeavesOutTheListsTheUsersFilterExcludes()
         {
             var crm = CrmWith(StoreWith("Sales", "Archive Sales", "Events"), ("cit_reportingvisibilityfilter", "!Archive"));
@@ -85,6 +94,7 @@ namespace TelriNia.PowerMailChimp.Tests
             JObject result = JObject.Parse(crm.RunExtension(E2 + "MergeTags.GetMergeTags", "entityids=1|mailchimplistid=l1"));
 
             Assert.Equal(new[] { "FNAME", "COMPANY" }, result["AllMailChimpMergeTags"].Select(t => (string)t["tag"]));
+            Assert.True((bool)result["AllMailChimpMergeTags"][0]["public"]);
             Assert.Equal("COMPANY", (string)Assert.Single(result["SelectedEntityMergeTags"])["MergeTag"]);
             Assert.Equal(1, (int)result["NotCrmMergeTagCount"]);
             Assert.Equal("The extension has received invalid parameters.", crm.RunExtension(E2 + "MergeTags.GetMergeTags", ""));
@@ -136,6 +146,13 @@ namespace TelriNia.PowerMailChimp.Tests
             Assert.Equal("Processing complete.", run(Tags("delete", record.Id.ToString(), "ACCNAME", "ACCNAME", "Name")));
             Assert.DoesNotContain(store.Lists[0].MergeVars, m => m.Tag == "ACCNAME");
             Assert.Empty(crm.Context.CreateQuery("po_mergetag"));
+
+            // A remote delete that fails keeps the record and says so.
+            Guid kept = crm.Service.Create(new Entity("po_mergetag"));
+            JObject failed = JObject.Parse(crm.RunExtension(E2 + "MergeTags.UpdateDeleteMergeTags", Tags("delete", kept.ToString(), "COMPANY", "OLDTAG", "Company")));
+            Assert.True((bool)failed["HasError"]);
+            Assert.Equal("Unable to delete tag \"COMPANY\" from MailChimp. ", (string)failed["ErrorDetail"]);
+            Assert.Single(crm.Context.CreateQuery("po_mergetag"));
         }
 
         [Fact]

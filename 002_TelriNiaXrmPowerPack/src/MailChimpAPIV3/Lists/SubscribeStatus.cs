@@ -3,7 +3,7 @@ namespace TelriNia.Xrm.PowerPack.MailChimpAPIV3.Lists
     using System.Runtime.Serialization;
 
     /// <summary>
-    /// Capitalised Unsubscribed serializes as written, unlike subscribed.
+    /// Unsubscribed serializes as the service's value, unsubscribed.
     /// </summary>
     [DataContract]
     public enum SubscribeStatus
@@ -11,7 +11,7 @@ namespace TelriNia.Xrm.PowerPack.MailChimpAPIV3.Lists
         [EnumMember]
         subscribed,
 
-        [EnumMember]
+        [EnumMember(Value = "unsubscribed")]
         Unsubscribed
     }
 }

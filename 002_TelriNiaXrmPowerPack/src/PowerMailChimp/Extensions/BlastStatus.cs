@@ -75,12 +75,12 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.Extensions
                 {
                     // A faulted channel cannot be closed cleanly, so it is aborted before the
                     // failure is rethrown to the platform.
-                    communicationObject.Abort();
+                    communicationObject?.Abort();
                     throw new Microsoft.Xrm.Sdk.InvalidPluginExecutionException("Service Abort", cex);
                 }
                 catch (TimeoutException tex)
                 {
-                    communicationObject.Close();
+                    communicationObject?.Close();
                     throw new Microsoft.Xrm.Sdk.InvalidPluginExecutionException("Operation to Fetch Audience takes too long, or request timed out", tex);
                 }
                 catch (Exception exp)
@@ -98,13 +98,13 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.Extensions
                     else
                         errorMsg = exp.ToString();
                     resultOutput.Message = $"Error in querying the Status of PowerMailChimp Campaign, Error Message: {errorMsg}";
-                    communicationObject.Close();
+                    communicationObject?.Close();
                 }
                 finally
                 {
                     // Guarantees the channel is released on every path: anything left open or
                     // faulted after the attempts above is aborted.
-                    if (communicationObject.State != CommunicationState.Closed)
+                    if (communicationObject != null && communicationObject.State != CommunicationState.Closed)
                     {
                         communicationObject.Abort();
                     }

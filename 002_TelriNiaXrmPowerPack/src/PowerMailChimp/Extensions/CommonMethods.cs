@@ -331,14 +331,14 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.Extensions
             }
             catch (CommunicationException commEx)
             {
-                // If channel creation fails before webSvcProxy is set, this call throws a
-                // NullReferenceException that replaces the original error.
-                webSvcProxy.Abort();
+                // webSvcProxy is null when channel setup failed before it was set.
+                webSvcProxy?.Abort();
                 throw new InvalidPluginExecutionException("A communication exception has occurred: ", commEx);
             }
             catch (TimeoutException timeoutEx)
             {
-                webSvcProxy.Close();
+                // A timed-out channel may be faulted, where Close would throw.
+                webSvcProxy?.Abort();
                 throw new InvalidPluginExecutionException("Service timed out. The task may or may not have been completed: ", timeoutEx);
             }
             catch (Exception ex)

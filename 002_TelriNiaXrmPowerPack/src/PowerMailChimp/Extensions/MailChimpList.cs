@@ -73,12 +73,12 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.Extensions
                 {
                     // A communication failure aborts the channel and rethrows, so the caller gets
                     // a plugin exception instead of JSON.
-                    channel.Abort();
+                    channel?.Abort();
                     throw new InvalidPluginExecutionException("CommunicationException : ", ex);
                 }
                 catch (TimeoutException ex)
                 {
-                    channel.Close();
+                    channel?.Close();
                     throw new InvalidPluginExecutionException("The response was not received within the timeout. If the problem persists, contact your system administrator.", ex);
                 }
                 catch (Exception ex)
@@ -99,13 +99,13 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.Extensions
                         message = ex.ToString();
                     }
                     mailChimpListsResult.Message = $"An error has occurred while trying to process this request Error : {message}";
-                    channel.Close();
+                    channel?.Close();
                 }
                 finally
                 {
                     // This runs on every path, including after a rethrow. A channel that did not
                     // reach Closed is aborted here.
-                    if (channel.State != CommunicationState.Closed)
+                    if (channel != null && channel.State != CommunicationState.Closed)
                     {
                         channel.Abort();
                     }
@@ -187,9 +187,8 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.Extensions
                         writer.WriteStartObject();
                         writer.WritePropertyName("TotalItems");
                         // This is the total reported by the service for the whole account, not the
-                        // filtered count on this page. If Data is null, this throws and the outer
-                        // catch returns the error JSON.
-                        writer.WriteValue(mailChimpListsResult.Data.TotalItems);
+                        // filtered count on this page; 0 when the call failed.
+                        writer.WriteValue(mailChimpListsResult.Data?.TotalItems ?? 0);
                         writer.WriteEndObject();
 
                         writer.WriteStartObject();

@@ -284,7 +284,7 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.Extensions
             {
                 // The channel may be faulted after a CommunicationException, where Close would
                 // throw again, so it is aborted instead.
-                closable.Abort();
+                closable?.Abort();
 
                 // Rethrowing as InvalidPluginExecutionException lets the platform show the message
                 // to the user. This exception escapes Execute's catch only if that catch is
@@ -293,7 +293,7 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.Extensions
             }
             catch (TimeoutException ex)
             {
-                closable.Close();
+                closable?.Close();
 
                 throw new InvalidPluginExecutionException("Connection Timeout Occurred", ex);
             }
@@ -308,13 +308,13 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.Extensions
                     msg = ex.ToString();
                 outResponse.Message = $"Unable to schedule MailChimp campaign: {msg}";
 
-                closable.Close();
+                closable?.Close();
             }
             finally
             {
                 // Any channel that did not reach Closed, for example after a throw inside Close,
                 // is aborted so it does not hold resources.
-                if (closable.State != CommunicationState.Closed)
+                if (closable != null && closable.State != CommunicationState.Closed)
                 {
                     closable.Abort();
                 }
@@ -350,13 +350,13 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.Extensions
             }
             catch (CommunicationException ex)
             {
-                closable.Abort();
+                closable?.Abort();
 
                 throw new InvalidPluginExecutionException("PowerMailChimp Service Error.", ex);
             }
             catch (TimeoutException ex)
             {
-                closable.Close();
+                closable?.Close();
 
                 throw new InvalidPluginExecutionException("Connection Timeout Occurred", ex);
             }
@@ -371,11 +371,11 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.Extensions
                     msg = ex.ToString();
                 outResponse.Message = $"Unable to schedule MailChimp campaign: {msg}";
 
-                closable.Close();
+                closable?.Close();
             }
             finally
             {
-                if (closable.State != CommunicationState.Closed)
+                if (closable != null && closable.State != CommunicationState.Closed)
                 {
                     closable.Abort();
                 }
@@ -411,13 +411,13 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.Extensions
             }
             catch (CommunicationException ex)
             {
-                closable.Abort();
+                closable?.Abort();
 
                 throw new InvalidPluginExecutionException("PowerMailChimp Service Error.", ex);
             }
             catch (TimeoutException ex)
             {
-                closable.Close();
+                closable?.Close();
 
                 throw new InvalidPluginExecutionException("Connection Timeout Occurred", ex);
             }
@@ -432,11 +432,11 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.Extensions
                     msg = ex.ToString();
                 response.Message = $"Error occurred reading campaign check list. {msg}";
 
-                closable.Close();
+                closable?.Close();
             }
             finally
             {
-                if (closable.State != CommunicationState.Closed)
+                if (closable != null && closable.State != CommunicationState.Closed)
                 {
                     closable.Abort();
                 }
@@ -645,13 +645,13 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.Extensions
             }
             catch (CommunicationException ex)
             {
-                closable.Abort();
+                closable?.Abort();
 
                 throw new InvalidPluginExecutionException("PowerMailChimp Service Error!", ex);
             }
             catch (TimeoutException ex)
             {
-                closable.Close();
+                closable?.Close();
 
                 throw new InvalidPluginExecutionException("Connection Timeout Occurred", ex);
             }
@@ -666,11 +666,11 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.Extensions
                     msg = ex.ToString();
                 outResponse.Message = $"Error checking MailChimp campaign status: {msg}";
 
-                closable.Close();
+                closable?.Close();
             }
             finally
             {
-                if (closable.State != CommunicationState.Closed)
+                if (closable != null && closable.State != CommunicationState.Closed)
                 {
                     closable.Abort();
                 }

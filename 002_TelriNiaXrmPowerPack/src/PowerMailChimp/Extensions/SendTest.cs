@@ -87,14 +87,14 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.Extensions
                 }
                 catch (CommunicationException ex)
                 {
-                    channel.Abort();
+                    channel?.Abort();
                     // This is thrown inside the outer try, so the outer catch turns it into the
                     // returned text "Error: Communication Exception occurred ...".
                     throw new InvalidPluginExecutionException("Communication Exception occurred while getting a response form proxy", ex);
                 }
                 catch (TimeoutException ex)
                 {
-                    channel.Close();
+                    channel?.Close();
                     // The outer catch turns this into the returned text "Error: timeout".
                     throw new InvalidPluginExecutionException("timeout", ex);
                 }
@@ -115,12 +115,12 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.Extensions
 
                     //pack the error up in the result message
                     result.Message = "Error Running Send Test Campaign: " + errorMsg;
-                    channel.Close();
+                    channel?.Close();
                 }
                 finally
                 {
                     // Aborts the channel if client is not closed yet - does nothing otherwise.
-                    if (channel.State != CommunicationState.Closed)
+                    if (channel != null && channel.State != CommunicationState.Closed)
                         channel.Abort();
                 }
 
@@ -225,14 +225,14 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.Extensions
                         }
                         catch (CommunicationException ex)
                         {
-                            channel2.Abort();
+                            channel2?.Abort();
                             // As with the first call, this ends up as a returned "Error: ..."
                             // string rather than a failed plugin step.
                             throw new InvalidPluginExecutionException("Communication Exception occurred while getting a response form proxy", ex);
                         }
                         catch (TimeoutException ex)
                         {
-                            channel2.Close();
+                            channel2?.Close();
                             throw new InvalidPluginExecutionException("timeout", ex);
                         }
                         catch (Exception ex)
@@ -249,12 +249,12 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.Extensions
 
                             //pack the error up in the result message
                             result.Message = "Error Sending Test Campaign: " + errorMsg;
-                            channel2.Close();
+                            channel2?.Close();
                         }
                         finally
                         {
                             // Aborts the channel if client is not closed yet - does nothing otherwise.
-                            if (channel2.State != CommunicationState.Closed)
+                            if (channel2 != null && channel2.State != CommunicationState.Closed)
                                 channel2.Abort();
                         }
                         TracingService.Trace("end send test pipeline");

@@ -82,8 +82,8 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.Extensions
             try
             {
                 var queryExpression = new QueryExpression("pmc_mailchimpactivitylog");
-                // With the flag false this query keeps only logs whose createdon is null, which
-                // are taken as syncs that have not finished.
+                // With the flag false this query keeps only logs whose actualend is null, which
+                // are syncs that have not finished.
                 EntityCollection ecForNotFinalizeRecords = RetrieveActivityLogs(marketingListId, validateForFullTriggerSync, service, tracingService);
                 if (ecForNotFinalizeRecords.Entities != null && ecForNotFinalizeRecords.Entities.Count > 0)
                 {
@@ -112,9 +112,9 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.Extensions
                             // the cutoff is 11:00.
                             DateTime currentUTCDateTime = DateTime.UtcNow.AddMinutes((getFullSyncIntervalInMinVal * -1));
                             tracingService.Trace("sync full time interval(UTC)" + currentUTCDateTime);
-                            // Uses the last entity in the result, which has no explicit sort
-                            // order, and parses createdon through its string form, so the result
-                            // depends on the current culture and time kind.
+                            // Uses the last entity in the result, the latest, as the logs come
+                            // oldest first, and parses createdon through its string form, so the
+                            // result depends on the current culture and time kind.
                             DateTime lastOngoingItrationTime = DateTime.Parse(ecForFinalizedRecords[ecForFinalizedRecords.Entities.Count - 1].Attributes["createdon"].ToString());
                             tracingService.Trace("The last person initiated the sync operation for the org so fetching the time" + lastOngoingItrationTime);
                             // A last sync at or after the cutoff, such as 11:30 against 11:00,
@@ -205,7 +205,7 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.Extensions
             var processCompletionCondExp = new ConditionExpression()
             {
                 Operator = ConditionOperator.Null,
-                AttributeName = "createdon"
+                AttributeName = "actualend"
             };
 
             var activityPartiesCondExp = new ConditionExpression()
@@ -222,8 +222,9 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.Extensions
             activityParty_LinkEntity.LinkCriteria = filterByMarketingListGuid;
             activityQueryExpression.LinkEntities.Add(activityParty_LinkEntity);
 
-            // The createdon-is-null filter is applied only when the flag is false; otherwise every
-            // log for the list is returned.
+            // The actualend-is-null filter is applied only when the flag is false; otherwise every
+            // log for the list is returned, oldest first.
+            activityQueryExpression.AddOrder("createdon", OrderType.Ascending);
             if (!validateForFullTriggerSync)
             {
                 var filterByProcessCompleted = new FilterExpression

@@ -78,13 +78,13 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.Extensions
                 {
                     // Abort is used instead of Close because a faulted channel cannot be closed
                     // cleanly.
-                    channel.Abort();
+                    channel?.Abort();
                     throw new InvalidPluginExecutionException("An error occurred when trying to execute the plug-in", cex);
                 }
                 catch (System.TimeoutException tex)
                 {
 
-                    channel.Close();
+                    channel?.Close();
                     throw new InvalidPluginExecutionException("A server time out occured", tex);
                 }
                 catch (Exception ex)
@@ -104,13 +104,13 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.Extensions
                         jsonMessage = ex.ToString();
                     }
                     checkCampaignResult.Message = "An error occurred while execution - " + jsonMessage;
-                    channel.Close();
+                    channel?.Close();
                 }
                 finally
                 {
                     // This releases the channel on every path that did not reach Closed, including
                     // a Close that threw.
-                    if (channel.State != CommunicationState.Closed)
+                    if (channel != null && channel.State != CommunicationState.Closed)
                     {
                         channel.Abort();
                     }
@@ -186,13 +186,13 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.Extensions
             }
             catch (CommunicationException cex)
             {
-                channel.Abort();
+                channel?.Abort();
                 throw new InvalidPluginExecutionException("An error occurred when trying to execute the plug-in", cex);
             }
             catch (System.TimeoutException tex)
             {
 
-                channel.Close();
+                channel?.Close();
                 throw new InvalidPluginExecutionException("A server time out occured", tex);
             }
             catch (Exception ex)
@@ -209,11 +209,11 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.Extensions
                     jsonMessage = ex.ToString();
                 }
                 unscheduleResult.Message = "An error occurred while execution - " + jsonMessage;
-                channel.Close();
+                channel?.Close();
             }
             finally
             {
-                if (channel.State != CommunicationState.Closed)
+                if (channel != null && channel.State != CommunicationState.Closed)
                 {
                     channel.Abort();
                 }

@@ -139,6 +139,7 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.Extensions.GetTime
             }
             catch (Exception)
             {
+                throw;
             }
 
             tracing.Trace("==Get IANATimeZone from SystemUser End==");

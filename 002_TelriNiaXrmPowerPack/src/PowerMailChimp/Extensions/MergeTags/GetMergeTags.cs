@@ -70,12 +70,12 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.Extensions.MergeTags
                 {
                     // Abort rather than Close after a communication fault, because Close on a
                     // faulted channel throws.
-                    channel.Abort();
+                    channel?.Abort();
                     throw new InvalidPluginExecutionException("An unknown email error has occurred.", ex);
                 }
                 catch (TimeoutException ex)
                 {
-                    channel.Close();
+                    channel?.Close();
                     throw new InvalidPluginExecutionException("An unknown email error has occurred.", ex);
                 }
                 catch (Exception e)
@@ -92,13 +92,13 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.Extensions.MergeTags
                     else
                         errorMessage = e.ToString();
                     result.Message = "Unable to find Mailchimp Custom Fields:" + errorMessage;
-                    channel.Close();
+                    channel?.Close();
                 }
                 finally
                 {
                     // Any path that did not reach Closed, such as a failed Close or an exception
                     // thrown before Close, is aborted here so the channel is not left open.
-                    if (channel.State != CommunicationState.Closed)
+                    if (channel != null && channel.State != CommunicationState.Closed)
                         channel.Abort();
                 }
 

@@ -55,7 +55,8 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.Extensions.MergeTags
                     {
                         // If the tag is no longer on the remote list, only the CRM record is
                         // removed. If it is still there, the CRM record is deleted only after the
-                        // remote delete succeeds, so a failed remote delete keeps both in place.
+                        // remote delete succeeds, so a failed remote delete keeps both in place
+                        // and is reported.
                         if (current.MergeFields.Any(mf => mf.Tag.Equals(tagObject.CurrentMergeTag)))
                         {
                             bool didTagUpdate = UpdateMailChimpMergeTag(
@@ -66,12 +67,14 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.Extensions.MergeTags
                                 tracingService);
                             if (didTagUpdate)
                                 service.Delete("po_mergetag", new Guid(tagObject.EntityID));
+                            else
+                                result.ErrorDetail += "Unable to delete tag \"" + tagObject.CurrentMergeTag + "\" from MailChimp. ";
                         }
                         else
                             service.Delete("po_mergetag", new Guid(tagObject.EntityID));
                     }
-                    result.HasError = false;
-                    result.ErrorDetail = "Processing complete.";
+                    result.HasError = !string.IsNullOrEmpty(result.ErrorDetail);
+                    result.ErrorDetail = result.HasError ? result.ErrorDetail : "Processing complete.";
                     tracingService.Trace("Done processing deletion.", new object[0]);
                 }
                 else // save operation
@@ -222,12 +225,12 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.Extensions.MergeTags
                     }
                     catch (CommunicationException ce)
                     {
-                        customer.Abort();
+                        customer?.Abort();
                         throw new InvalidPluginExecutionException($"WCF Service Communication Error: ", ce);
                     }
                     catch (TimeoutException te)
                     {
-                        customer.Close();
+                        customer?.Close();
                         throw new InvalidPluginExecutionException($"Operation Timeout Error: ", te);
                     }
                     catch (Exception ex)
@@ -246,12 +249,12 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.Extensions.MergeTags
                             message = ex.ToString();
                         }
                         result.Message = $"Something went wrong. {message}";
-                        customer.Close();
+                        customer?.Close();
                     }
                     finally
                     {
                         // If Close did not finish, Abort releases the channel.
-                        if (customer.State != CommunicationState.Closed)
+                        if (customer != null && customer.State != CommunicationState.Closed)
                         {
                             customer.Abort();
                         }
@@ -364,22 +367,22 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.Extensions.MergeTags
             }
             catch (CommunicationException ce)
             {
-                customer.Abort();
+                customer?.Abort();
                 throw new InvalidPluginExecutionException($"WCF Service Communication Error: ", ce);
             }
             catch (TimeoutException te)
             {
-                customer.Close();
+                customer?.Close();
                 throw new InvalidPluginExecutionException($"Operation Timeout Error: ", te);
             }
             catch (Exception)
             {
-                customer.Close();
+                customer?.Close();
                 throw;
             }
             finally
             {
-                if (customer.State != CommunicationState.Closed)
+                if (customer != null && customer.State != CommunicationState.Closed)
                 {
                     customer.Abort();
                 }
@@ -464,12 +467,12 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.Extensions.MergeTags
             }
             catch (CommunicationException ce)
             {
-                customer.Abort();
+                customer?.Abort();
                 throw new InvalidPluginExecutionException($"WCF Service Communication Error: ", ce);
             }
             catch (TimeoutException te)
             {
-                customer.Close();
+                customer?.Close();
                 throw new InvalidPluginExecutionException($"Operation Timeout Error: ", te);
             }
             catch (Exception ex)
@@ -485,11 +488,11 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.Extensions.MergeTags
                     message = ex.ToString();
                 }
                 result.Message = $"Something went wrong. {message}";
-                customer.Close();
+                customer?.Close();
             }
             finally
             {
-                if (customer.State != CommunicationState.Closed)
+                if (customer != null && customer.State != CommunicationState.Closed)
                 {
                     customer.Abort();
                 }
@@ -523,12 +526,12 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.Extensions.MergeTags
             }
             catch (CommunicationException ce)
             {
-                customer.Abort();
+                customer?.Abort();
                 throw new InvalidPluginExecutionException($"WCF Service Communication Error: ", ce);
             }
             catch (TimeoutException te)
             {
-                customer.Close();
+                customer?.Close();
                 throw new InvalidPluginExecutionException($"Operation Timeout Error: ", te);
             }
             catch (Exception ex)
@@ -544,11 +547,11 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.Extensions.MergeTags
                     message = ex.ToString();
                 }
                 result.Message = $"Something went wrong. {message}";
-                customer.Close();
+                customer?.Close();
             }
             finally
             {
-                if (customer.State != CommunicationState.Closed)
+                if (customer != null && customer.State != CommunicationState.Closed)
                 {
                     customer.Abort();
                 }

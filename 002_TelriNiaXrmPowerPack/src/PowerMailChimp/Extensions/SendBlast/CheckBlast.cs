@@ -80,14 +80,14 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.Extensions.SendBlast
                 }
                 catch (System.ServiceModel.CommunicationException e)
                 {
-                    obj.Abort();
+                    obj?.Abort();
                      throw new Microsoft.Xrm.Sdk.InvalidPluginExecutionException("A communication error occurred while trying to disptach to the pmc service.", e);
                 }
                 catch (System.TimeoutException e)
                 {
                     // Close is used on timeout rather than Abort; if Close fails, the finally
                     // block still aborts because the state is not Closed.
-                    obj.Close();
+                    obj?.Close();
                    throw new Microsoft.Xrm.Sdk.InvalidPluginExecutionException("The pmc service did not respond inside the alloted timeframe.", e);
   
                 }
@@ -108,12 +108,12 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.Extensions.SendBlast
                     }                    
 
                     result.Message = "internal error: " + reason;
-                    obj.Close();
+                    obj?.Close();
                     Tracer.Trace(string.Format("Disptach to PMC Timeout Exception: {0}", result.Message));
                 }
                 finally
                 {
-                    if (obj.State != System.ServiceModel.CommunicationState.Closed)
+                    if (obj != null && obj.State != System.ServiceModel.CommunicationState.Closed)
                     {
                         obj.Abort();
                     }

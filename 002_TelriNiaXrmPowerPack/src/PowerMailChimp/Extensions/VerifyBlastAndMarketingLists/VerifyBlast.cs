@@ -82,13 +82,13 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.Extensions.VerifyBlastAndMarketi
                 catch (CommunicationException cex)
                 {
                     // A faulted channel must be aborted, not closed.
-                    channel.Abort();
+                    channel?.Abort();
                     throw new InvalidPluginExecutionException("An error occurred when trying to execute the plug-in", cex);
                 }
                 catch (System.TimeoutException tex)
                 {
 
-                    channel.Close();
+                    channel?.Close();
                     throw new InvalidPluginExecutionException("A server time out occured", tex);
                 }
                 catch (Exception ex)
@@ -107,12 +107,12 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.Extensions.VerifyBlastAndMarketi
                         jsonMessage = ex.ToString();
                     }
                     checkCampaignResult.Message = "An error occurred while execution - " + jsonMessage;
-                    channel.Close();
+                    channel?.Close();
                 }
                 finally
                 {
                     // This aborts any channel left open, including one whose Close threw.
-                    if (channel.State != CommunicationState.Closed)
+                    if (channel != null && channel.State != CommunicationState.Closed)
                     {
                         channel.Abort();
                     }
@@ -199,13 +199,13 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.Extensions.VerifyBlastAndMarketi
             }
             catch (CommunicationException cex)
             {
-                channel.Abort();
+                channel?.Abort();
                 throw new InvalidPluginExecutionException("An error occurred when trying to execute the plug-in", cex);
             }
             catch (System.TimeoutException tex)
             {
 
-                channel.Close();
+                channel?.Close();
                 throw new InvalidPluginExecutionException("A server time out occured", tex);
             }
             catch (Exception ex)
@@ -222,11 +222,11 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.Extensions.VerifyBlastAndMarketi
                     jsonMessage = ex.ToString();
                 }
                 unscheduleResult.Message = "An error occurred while execution - " + jsonMessage;
-                channel.Close();
+                channel?.Close();
             }
             finally
             {
-                if (channel.State != CommunicationState.Closed)
+                if (channel != null && channel.State != CommunicationState.Closed)
                 {
                     channel.Abort();
                 }
