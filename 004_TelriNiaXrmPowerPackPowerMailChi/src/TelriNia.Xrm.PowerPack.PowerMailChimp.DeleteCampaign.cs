@@ -14,8 +14,11 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.DeleteCampaign
     /// </summary>
     public class DeleteCampaign : IPlugin
     {
-        private PluginLogger _logger;
-        private ITracingService _tracer;
+        // One per thread: the host may run one cached instance for several executions at once.
+        [ThreadStatic]
+        private static PluginLogger _logger;
+        [ThreadStatic]
+        private static ITracingService _tracer;
 
         public DeleteCampaign()
         {}

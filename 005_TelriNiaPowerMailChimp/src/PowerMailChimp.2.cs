@@ -51,9 +51,10 @@ namespace TelriNia.PowerMailChimp
             var MCParams = new Dictionary<string, string>();
             MCParams.Add("id", ListID.Trim());
             MCParams.Add("seg_id", Seg_ID.ToString().Trim());
-            MCParams.Add("batch", Batch.ToArray().ToString().Trim());
+            for (int i = 0; i < Batch.Count; i++)
+                MCParams.Add("batch[" + i + "][email]", Batch[i].Trim());
 
-            var Response = SendRequest("/lists/static-segment-add.json", MCParams);
+            var Response = SendRequest("/lists/static-segment-members-add.json", MCParams);
             var Results = new List<ListStaticSegmentAddMembersResults>();
 
             JArray MCResponse;
@@ -161,7 +162,7 @@ namespace TelriNia.PowerMailChimp
             // sent.
             if (types != null)
             {
-                MCParams.Add("user", string.IsNullOrWhiteSpace(types.User.ToString()) ? "true" : types.User.ToString());
+                MCParams.Add("types[user]", string.IsNullOrWhiteSpace(types.User.ToString()) ? "true" : types.User.ToString());
                 MCParams.Add("types[gallery]", string.IsNullOrWhiteSpace(types.Gallery.ToString()) ? "false" : types.Gallery.ToString());
                 MCParams.Add("types[base]", string.IsNullOrWhiteSpace(types.Base.ToString()) ? "false" : types.Base.ToString());
             }

@@ -20,9 +20,9 @@ namespace TelriNia.PowerMailChimp
             if (!string.IsNullOrWhiteSpace(Filters.CampaignID))
                 requestContent.Add("filters.campaign_id", Filters.CampaignID);
             if (Filters.SendtimeEnd != null)
-                requestContent.Add("filters.since_send_time", Filters.SendtimeEnd.Value.ToString("yyyy-MM-dd HH:mm:ss"));
+                requestContent.Add("filters.before_send_time", Filters.SendtimeEnd.Value.ToString("yyyy-MM-dd HH:mm:ss"));
             if (Filters.SendtimeStart != null)
-                requestContent.Add("filters.before_send_time", Filters.SendtimeStart.Value.ToString("yyyy-MM-dd HH:mm:ss"));
+                requestContent.Add("filters.since_send_time", Filters.SendtimeStart.Value.ToString("yyyy-MM-dd HH:mm:ss"));
             // A missing or negative start is sent as "0", so paging always begins at zero or
             // above.
             requestContent.Add("start", Start.HasValue ? (Start.Value > 0 ? Start.Value.ToString() : "0") : "0");

@@ -19,11 +19,10 @@ namespace TelriNia.PowerMailChimp
             var Input = new Dictionary<string, string>();
 
             Input.Add("id", ListID);
-            // bool.ToString() gives "True" or "False" with a capital letter, and these three flags
-            // are sent in that form.
-            Input.Add("double_optin", Double_Optin.ToString());
-            Input.Add("update_existing", Update_Existing.ToString());
-            Input.Add("replace_interests", Replace_Interests.ToString());
+            // The three flags are sent as "true" or "false", in lower case as in the other calls.
+            Input.Add("double_optin", Double_Optin.ToString().ToLower());
+            Input.Add("update_existing", Update_Existing.ToString().ToLower());
+            Input.Add("replace_interests", Replace_Interests.ToString().ToLower());
 
             foreach (var r in Batch)
                 Input.Add(r.Key, r.Value);
@@ -244,9 +243,9 @@ namespace TelriNia.PowerMailChimp
 
             Input.Add("id", ID);
             Input.Add("name", Name);
-            // The type is sent lowercased, so a GroupingType member name is expected to match the
-            // service's spelling apart from case.
-            Input.Add("type", Type.ToString().ToLower());
+            // The type is sent lowercased in the service's spelling: RadioButton is "radio", as
+            // ListInterestGroupings reads it.
+            Input.Add("type", Type.ToString().ToLower().Replace("radiobutton", "radio"));
 
             var Count = 0;
 

@@ -45,9 +45,9 @@ namespace TelriNia.PowerMailChimp
             if (string.IsNullOrWhiteSpace(Dc))
                 Dc = "api";
 
-            // For "Post" the arguments are appended straight onto the URI, so no '?' is added
-            // here. For any other method they become the form body and start with '?'.
-            URLArguments = method.Equals("Post") ? "apikey=" + ApiKey.Trim() : "?apikey=" + ApiKey.Trim();
+            // For "Post" the arguments are appended onto the URI as its query. For any other method
+            // they become the form body. Both start with '?'.
+            URLArguments = "?apikey=" + ApiKey.Trim();
 
             foreach (KeyValuePair<string, string> keyValue in arguments)
             {
@@ -123,16 +123,16 @@ namespace TelriNia.PowerMailChimp
         }
 
         /// <summary>
-        /// Segment is used as the argument dictionary itself, so "id" is added to the caller's
-        /// instance. If Segment already holds "id", Add throws. A merge field that repeats one of
-        /// the six built-in names also throws at the Add below.
+        /// The arguments are a copy of Segment (none when it is null), so "id" is not added to the
+        /// caller's instance. If Segment already holds "id", Add throws. A merge field that repeats
+        /// one of the six built-in names also throws at the Add below.
         /// </summary>
         public List<MCUserInformation> List(string ListID, Dictionary<string, string> Segment,List<string> MergeTagsFields)
         {
            
             Dictionary<string, string> args = new Dictionary<string, string>();
 
-                args = Segment;
+                args = Segment == null ? args : new Dictionary<string, string>(Segment);
                 
                 args.Add("id", ListID.Trim());
                 string MCResponse= SendRequest("Post", args);
@@ -211,9 +211,8 @@ namespace TelriNia.PowerMailChimp
                         string OptinIP = string.Empty;
                         string LeId = string.Empty;
                         
-                        // A built-in tag left at -1 would index output[-1], and the catch below
-                        // turns that into an empty list. Any row that fails to parse also discards
-                        // every user read so far.
+                        // A built-in tag left at -1 would index output[-1]; that, like a row that
+                        // fails to parse, is thrown to the caller.
                         foreach (var val in outputTagPair)
                         {
                             // Make sure to check if it was previously asigned by the BackUp Value or the normal one
@@ -260,7 +259,7 @@ namespace TelriNia.PowerMailChimp
             }
             catch
             {
-                return new List<MCUserInformation>();
+                throw;
             }
 
         }

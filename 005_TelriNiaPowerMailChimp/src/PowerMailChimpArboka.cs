@@ -68,11 +68,11 @@ namespace TelriNia.PowerMailChimp
                         s.Grouping_count = stats_token.SelectToken("grouping_count") != null ? Convert.ToInt32(stats_token.SelectToken("grouping_count").ToString()) : -1;
                         s.Group_count = stats_token.SelectToken("group_count") != null ? Convert.ToInt32(stats_token.SelectToken("group_count").ToString()) : -1;
                         s.Merge_var_count = stats_token.SelectToken("merge_var_count") != null ? Convert.ToInt32(stats_token.SelectToken("merge_var_count").ToString()) : -1;
-                        s.Avg_sub_rate = stats_token.SelectToken("avg_sub_rate") != null && stats_token.SelectToken("avg_sub_rate").HasValues ? Convert.ToInt32(stats_token.SelectToken("avg_sub_rate").ToString()) : -1;
-                        s.Avg_unsub_rate = stats_token.SelectToken("avg_unsub_rate") != null && stats_token.SelectToken("avg_unsub_rate").HasValues ? Convert.ToInt32(stats_token.SelectToken("avg_unsub_rate").ToString()) : -1;
-                        s.Target_sub_rate = stats_token.SelectToken("target_sub_rate") != null && stats_token.SelectToken("target_sub_rate").HasValues ? Convert.ToInt32(stats_token.SelectToken("target_sub_rate").ToString()) : -1;
-                        s.Open_rate = stats_token.SelectToken("open_rate") != null && stats_token.SelectToken("open_rate").HasValues ? Convert.ToInt32(stats_token.SelectToken("open_rate").ToString()) : -1;
-                        s.Click_rate = stats_token.SelectToken("click_rate") != null && stats_token.SelectToken("click_rate").HasValues ? Convert.ToInt32(stats_token.SelectToken("click_rate").ToString()) : -1;
+                        s.Avg_sub_rate = stats_token.SelectToken("avg_sub_rate") != null && stats_token.SelectToken("avg_sub_rate").Type != JTokenType.Null ? Convert.ToInt32((double)stats_token.SelectToken("avg_sub_rate")) : -1;
+                        s.Avg_unsub_rate = stats_token.SelectToken("avg_unsub_rate") != null && stats_token.SelectToken("avg_unsub_rate").Type != JTokenType.Null ? Convert.ToInt32((double)stats_token.SelectToken("avg_unsub_rate")) : -1;
+                        s.Target_sub_rate = stats_token.SelectToken("target_sub_rate") != null && stats_token.SelectToken("target_sub_rate").Type != JTokenType.Null ? Convert.ToInt32((double)stats_token.SelectToken("target_sub_rate")) : -1;
+                        s.Open_rate = stats_token.SelectToken("open_rate") != null && stats_token.SelectToken("open_rate").Type != JTokenType.Null ? Convert.ToInt32((double)stats_token.SelectToken("open_rate")) : -1;
+                        s.Click_rate = stats_token.SelectToken("click_rate") != null && stats_token.SelectToken("click_rate").Type != JTokenType.Null ? Convert.ToInt32((double)stats_token.SelectToken("click_rate")) : -1;
                     }
 
                     d.Stats.Add(s);
@@ -148,6 +148,11 @@ namespace TelriNia.PowerMailChimp
                     // Move to next member if error exists
                     continue;
                 }
+
+                // Geo, clients and static segments are this member's own, empty unless given below.
+                mi_Geo = null;
+                mi_Clients = new MCList<Types.List.Client>();
+                mi_StatSegment = new MCList<Types.List.MemberStaticSegment>();
 
                 // Make sure correct C# datetime object is returned for an empty date string
                 MCDateTime dtTimestamp = new MCDateTime();

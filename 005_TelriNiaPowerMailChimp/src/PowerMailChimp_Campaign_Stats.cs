@@ -37,9 +37,9 @@ namespace TelriNia.PowerMailChimp
                 Absplit Absplit = null;
                 MCDict<int, TimezoneStats> Timeblock = null;
                 // An empty "absplit" array means the campaign had no A/B split, and Absplit then
-                // stays null.
-                JArray jArrayAbsplit = JArray.Parse(jError.SelectToken("absplit").ToString());
-                if (jArrayAbsplit.Count > 0)
+                // stays null; a split campaign's "absplit" is an object with the counts.
+                JToken jArrayAbsplit = jError.SelectToken("absplit");
+                if (jArrayAbsplit.HasValues)
                 {
                     Absplit = new Absplit(
                         Convert.ToInt32(jArrayAbsplit.SelectToken("bounces_a")),
@@ -160,6 +160,7 @@ namespace TelriNia.PowerMailChimp
                 myReason = default(MCNull<UnsubscribeReason>);
                 foreach (JToken data in jArrayData)
                 {
+                    myReason = default(MCNull<UnsubscribeReason>);
                     // The reason is matched to UnsubscribeReason ignoring case. A text that names
                     // no member makes Enum.Parse throw ArgumentException.
                     if (!string.IsNullOrWhiteSpace(data.SelectToken("reason").ToString()))
@@ -212,7 +213,7 @@ namespace TelriNia.PowerMailChimp
             // "since" is left out of the request entirely when Since is null, rather than being
             // sent empty.
             if (Since != null)
-                PC.Add("since", string.Format("{0:yyyy-MM-dd kk:mm:ss}", Since.Value));
+                PC.Add("since", string.Format("{0:yyyy-MM-dd HH:mm:ss}", Since.Value));
 
             string xmlResult = SendRequest("campaignBounceMessages", PC);
 

@@ -33,6 +33,8 @@ public class ListData
     public string Id { get; set; } = "";
     public string Name { get; set; } = "";
     public string DateCreated { get; set; } = "";
+    /// <summary>The list's rates as MailChimp reports them in its stats, e.g. "open_rate": 23.4.</summary>
+    public Dictionary<string, double> Rates { get; set; } = new();
     public List<MergeVarData> MergeVars { get; set; } = new();
     public List<GroupingData> Groupings { get; set; } = new();
     public List<MemberData> Members { get; set; } = new();

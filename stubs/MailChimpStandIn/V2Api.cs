@@ -59,7 +59,8 @@ public static class V2Api
                         ["data"] = new JArray(store.Lists.Select(l => new JObject
                         {
                             ["id"] = l.Id, ["web_id"] = store.Lists.IndexOf(l) + 1, ["name"] = l.Name, ["date_created"] = l.DateCreated,
-                            ["stats"] = new JObject { ["member_count"] = l.Members.Count, ["grouping_count"] = l.Groupings.Count, ["merge_var_count"] = l.MergeVars.Count },
+                            ["stats"] = new JObject(new JObject { ["member_count"] = l.Members.Count, ["grouping_count"] = l.Groupings.Count, ["merge_var_count"] = l.MergeVars.Count }
+                                .Properties().Concat(l.Rates.Select(r => new JProperty(r.Key, r.Value)))),
                         })),
                     }.ToString();
 

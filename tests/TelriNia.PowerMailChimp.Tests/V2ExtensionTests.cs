@@ -65,6 +65,7 @@ namespace TelriNia.PowerMailChimp.Tests
         public void LoadHeader_GivesTheListsTheFieldsAndTheKey()
         {
             var list = ListWithMergeVars();
+            lock (StandIn.Store) list.Rates["open_rate"] = 23.4;
             Entity Setting(string name, string value) => new Entity("powermcsubscriptionbehaviorsetting", Guid.NewGuid()) { ["powermc_api_key"] = name, ["powermc_list_id"] = value };
             var crm = new Crm(Setting("powermc_api_key", Key), Setting("powermc_list_id", list.Id));
             foreach (string entity in new[] { "account", "contact", "lead" })
@@ -80,7 +81,7 @@ namespace TelriNia.PowerMailChimp.Tests
 
             Assert.False((bool)result["HasError"], (string)result["ErrorDetail"]);
             Assert.Equal(Key, (string)result["MailChimpAPIKey"]);
-            Assert.Contains(result["MailChimpListData"], l => (string)l["Id"] == list.Id);
+            Assert.Equal(23, (int)result["MailChimpListData"].Single(l => (string)l["Id"] == list.Id)["Stats"][0]["Open_rate"]);
             Assert.Equal("Name", (string)Assert.Single(result["LeadEntityMataData"])["SchemaName"]);
             Assert.Equal("Invalid Parameters", (string)JObject.Parse(crm.RunExtension(E6 + "MergeTags.LoadHeader", "DNSServiceProvider=A"))["ErrorDetail"]);
         }
