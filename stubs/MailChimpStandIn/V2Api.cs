@@ -179,14 +179,18 @@ public static class V2Api
                     return "true";
                 }
 
-                // Only the segment conditions are kept: value[conditions][i][field|op|value].
+                // Only the segment conditions are kept: value[conditions][i][field|op|value]; an
+                // interests-N field must name a grouping.
                 case "campaignupdate":
                 {
                     var campaign = store.Campaign(Arg("cid"));
                     if (campaign == null) return NoCampaign(Arg("cid"));
                     if (Arg("name") != "conditions") return Error("Unknown campaign option \"" + Arg("name") + "\"", 311);
-                    campaign.SegmentConditions = Enumerable.Range(0, 100).TakeWhile(i => args.ContainsKey("value[conditions][" + i + "][field]"))
+                    var conditions = Enumerable.Range(0, 100).TakeWhile(i => args.ContainsKey("value[conditions][" + i + "][field]"))
                         .Select(i => new[] { "field", "op", "value" }.ToDictionary(k => k, k => Arg("value[conditions][" + i + "][" + k + "]"))).ToList();
+                    var unknown = conditions.FirstOrDefault(c => c["field"].StartsWith("interests-") && !store.Lists.SelectMany(l => l.Groupings).Any(g => "interests-" + g.Id == c["field"]));
+                    if (unknown != null) return Error("Invalid segment condition field " + unknown["field"], -100);
+                    campaign.SegmentConditions = conditions;
                     return "true";
                 }
 

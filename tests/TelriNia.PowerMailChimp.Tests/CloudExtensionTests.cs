@@ -43,15 +43,17 @@ namespace TelriNia.PowerMailChimp.Tests
                 Setting("mailchimp.accountapikey", StandIn.ApiKey), Setting("mailchimp.powermailchimpapplicationurl", "app.example/pmc"), Setting("mailchimp.synctimeinmins", "5"),
                 new Entity("list", list), new Entity("contact", contact) { ["firstname"] = "Ann" },
                 new Entity("listmember", Guid.NewGuid()) { ["contactid"] = contact, ["listid"] = list },
-                new Entity("timezonedefinition", zone) { ["bias"] = -60 },
-                new Entity("timezonerule", Guid.NewGuid()) { ["bias"] = -60, ["standardname"] = "Central European Standard Time" });
-            string schedule = "Action=" + crmCampaign + "|List=" + list + "|Campaign=" + campaign.Id + "|Date=2027-01-15|Time=09:00|UserTimeZone=" + zone + "|AccountKey=app-key";
+                new Entity("timezonedefinition", zone) { ["bias"] = -120 },
+                new Entity("timezonerule", Guid.NewGuid()) { ["bias"] = -120, ["standardname"] = "South Africa Standard Time" },
+                new Entity("timezonerule", Guid.NewGuid()) { ["bias"] = -120, ["standardname"] = "Eastern European Standard Time", ["timezonedefinitionid"] = new EntityReference("timezonedefinition", zone) });
+            string schedule = "Action=" + crmCampaign + "|List=" + list + "|Campaign=" + campaign.Id + "|Date=2027-06-15|Time=09:00|UserTimeZone=" + zone + "|AccountKey=app-key";
 
             Assert.Equal("Campaign scheduled!", crm.RunExtension(E6 + "ScheduleBlast", schedule));
 
             lock (StandIn.Store)
             {
-                Assert.Equal(("schedule", "2027-01-15 08:00:00"), (campaign.Status, campaign.SendTime));
+                // Eastern European summer time is UTC+3.
+                Assert.Equal(("schedule", "2027-06-15 06:00:00"), (campaign.Status, campaign.SendTime));
                 Assert.Contains(StandIn.Store.Syncs, s => s.BlastId == crmCampaign && s.MarketingListId == contact);
             }
             Assert.True((bool)crm.Context.GetEntityById("list", list)["pmc_executionstatus"]);
@@ -59,7 +61,7 @@ namespace TelriNia.PowerMailChimp.Tests
             // The contact synced within the window: MailChimp reschedules the campaign directly.
             crm.Service.Create(new Entity("list") { ["pmc_mylist"] = new EntityReference("contact", contact) });
             Assert.Equal("Campaign scheduled!", crm.RunExtension(E6 + "ScheduleBlast", schedule.Replace("Time=09:00", "Time=10:00")));
-            lock (StandIn.Store) Assert.Equal(("schedule", "2027-01-15 09:00:00"), (campaign.Status, campaign.SendTime));
+            lock (StandIn.Store) Assert.Equal(("schedule", "2027-06-15 07:00:00"), (campaign.Status, campaign.SendTime));
             Assert.False((bool)crm.Context.GetEntityById("list", list)["pmc_executionstatus"]);
             Assert.Equal("Invalid action", crm.RunExtension(E6 + "ScheduleBlast", schedule.Replace("Action=" + crmCampaign, "Action=")));
         }

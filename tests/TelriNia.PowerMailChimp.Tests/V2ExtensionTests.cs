@@ -30,7 +30,7 @@ namespace TelriNia.PowerMailChimp.Tests
             Add(s => s.Lists, new ListData { Id = StandIn.NewId(), Name = prefix + " sales", DateCreated = "2024-05-01" });
             Add(s => s.Lists, new ListData { Id = StandIn.NewId(), Name = "other " + StandIn.NewId(), DateCreated = "2024-05-01" });
             var crm = new Crm(new Entity("connectionconfiguration", Guid.NewGuid()) { ["category"] = "3", ["connectionconfigurationname"] = Key });
-            crm.Service.Create(new Entity("systemuser", crm.UserId) { ["new_formextensionmcfilter"] = prefix });
+            crm.Service.Create(new Entity("systemuser", crm.UserId) { ["new_formextensionmcfilter"] = prefix.ToUpper() });
 
             JToken tasks = JObject.Parse(crm.RunExtension(E6 + "MailChimpList", null))["Tasks"];
 
@@ -170,6 +170,11 @@ namespace TelriNia.PowerMailChimp.Tests
             lock (StandIn.Store) Assert.Equal("save", campaign.Status);
             Assert.Equal("", crm.Context.GetEntityById("new_powermailchimpsentcampaign", sent.Id)["new_schedulestatus"]);
             Assert.Equal("Campaign is not scheduled", crm.RunExtension(E6 + "UnScheduleBlast", unschedule));
+
+            // With only the settings configuration row, its value is the API key.
+            campaign = Campaign("schedule");
+            crm = new Crm(sent, new Entity("new_configurationsetting", Guid.NewGuid()) { ["new_name"] = "MailChimp Settings Configuration", ["new_value"] = Key });
+            Assert.Equal("Campaign Un Scheduled Successfully.", crm.RunExtension(E6 + "UnScheduleBlast", "MailChimpCampaignID=" + campaign.Id + "|SentcampaignID=" + sent.Id));
         }
 
         [Fact]
@@ -191,7 +196,8 @@ namespace TelriNia.PowerMailChimp.Tests
             var crmList = new Entity("list", Guid.NewGuid());
             var crm = new Crm(crmList,
                 new Entity("powerpack_settingdefinition", Guid.NewGuid()) { ["powerpack_name"] = "PowerMailChimp_AddOn", ["powerpack_value"] = Key },
-                new Entity("pm_mailchimplistdetail", Guid.NewGuid()) { ["pm_listid"] = crmList.Id, ["pm_listdetailid"] = mailChimpList.Id, ["pm_interestingname"] = "North" });
+                new Entity("pm_mailchimplistdetail", Guid.NewGuid()) { ["pm_listid"] = crmList.Id, ["pm_listdetailid"] = mailChimpList.Id, ["pm_interestingname"] = "North" },
+                new Entity("pm_mailchimplistdetail", Guid.NewGuid()) { ["pm_listid"] = crmList.Id, ["pm_listdetailid"] = mailChimpList.Id, ["pm_interestingname"] = "South" });
 
             Assert.Equal("", crm.RunExtension(E6 + "VerifyBlastAndMarketingLists.VerifyBlast", "CampaignID=" + campaign.Id + "|blastEntityGuid=" + crmList.Id));
 
@@ -199,8 +205,13 @@ namespace TelriNia.PowerMailChimp.Tests
             {
                 Assert.Equal("save", campaign.Status);
                 var condition = Assert.Single(campaign.SegmentConditions);
-                Assert.Equal(("interests-7", "notmember", "North"), (condition["field"], condition["op"], condition["value"]));
+                Assert.Equal(("interests-7", "notmember", "North South"), (condition["field"], condition["op"], condition["value"]));
             }
+            var sent = Add(s => s.Campaigns, new CampaignData { Id = StandIn.NewId(), Title = "Spring", Status = "sent" });
+            Assert.Equal("Campaign is in progress", crm.RunExtension(E6 + "VerifyBlastAndMarketingLists.VerifyBlast", "CampaignID=" + sent.Id + "|blastEntityGuid=" + crmList.Id));
+            // Without a "tag" grouping MailChimp refuses the conditions, and VerifyBlast says so.
+            lock (StandIn.Store) mailChimpList.Groupings[0].Name = "region";
+            Assert.StartsWith("Unable to update the campaign's segment conditions: ", crm.RunExtension(E6 + "VerifyBlastAndMarketingLists.VerifyBlast", "CampaignID=" + Campaign("save").Id + "|blastEntityGuid=" + crmList.Id));
             Assert.Equal("Campaign ID value is missing", crm.RunExtension(E6 + "VerifyBlastAndMarketingLists.VerifyBlast", "CampaignID=|blastEntityGuid=" + crmList.Id));
         }
     }

@@ -55,6 +55,7 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.ExtensionPlugin
 
                 TelriNia.Xrm.PowerPack.PowerMailChimp.ExtensionPlugin.PMC.Cloud.MCIntegration2013Client proxy = new TelriNia.Xrm.PowerPack.PowerMailChimp.ExtensionPlugin.PMC.Cloud.MCIntegration2013Client(myBinding, myEndpoint);
                 TelriNia.Xrm.PowerPack.PowerMailChimp.ExtensionPlugin.PMC.Cloud.CloudResult crmResult = proxy.CheckCRMConnection(org_token.ToTokenString());
+                proxy.Close();
 
 
                 // If there is no error, the result stays empty, so an empty return means the

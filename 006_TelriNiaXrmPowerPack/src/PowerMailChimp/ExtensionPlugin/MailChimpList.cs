@@ -210,7 +210,8 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.ExtensionPlugin
             {
                 return OriginObj;
             }
-            string savedSearch = userretailstring;
+            // Matched in lower case, like the list names.
+            string savedSearch = userretailstring.ToLower();
             // Filters are joined with "&&" and any match adds lists, so "news && sales" keeps
             // lists containing either word; empty pieces are dropped.
             string[] searchquery = savedSearch.Split(new string[] { "&&", " && " }, StringSplitOptions.RemoveEmptyEntries);

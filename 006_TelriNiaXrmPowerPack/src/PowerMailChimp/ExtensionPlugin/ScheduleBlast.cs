@@ -781,14 +781,14 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.ExtensionPlugin
                 // The -1 start value marks "not found", which leaves the result empty.
                 if (retVal != -1)
                 {
-                    // Rules are matched by bias alone, and the first match's standard name is
+                    // The definition's own rules are read, and the first one's standard name is
                     // used.
                     QueryExpression subQueryExpression = new QueryExpression(Entities.TimeZoneRule);
                     ConditionExpression subCodeFilter = new ConditionExpression
                     {
                         Operator = ConditionOperator.Equal,
-                        AttributeName = CrmTimeZoneDefinitionBase.Columns.Bias,
-                        Values = { retVal }
+                        AttributeName = Entities.CrmTimeZoneDefinitionBase + "id",
+                        Values = { timeZoneId }
                     };
                     subQueryExpression.Criteria.AddCondition(subCodeFilter);
                     subQueryExpression.ColumnSet = new ColumnSet(new[] { TimeZoneRule.Columns.StandardName });

@@ -73,9 +73,8 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.ExtensionPlugin
                 }
                 if (string.IsNullOrWhiteSpace(settingsValue))
                     throw new Exception("Please configure MailChimp Settings in Dynamics");
-                // If only the settings-configuration row exists, an empty API key is returned
-                // instead of an error.
-                return string.Empty ;
+                // If only the settings-configuration row exists, its value is the API key.
+                return settingsValue;
             }
             throw new Exception("Please configure MailChimp Settings in Dynamics");
         }

@@ -91,15 +91,17 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.ExtensionPlugin.MergeTags
                     if (lstUpdateRecords.Count > 0)
                     {
                         List<string> lstUpdateFailed = ProcessUpdateCRM(lstUpdateRecords, OrgService);
+                        if (lstUpdateFailed.Count > 0) objResult.ErrorDetail += "Unable to update: " + string.Join(", ", lstUpdateFailed) + ". ";
                     }
 
                     if (lstCreateRecords.Count > 0)
                     {
                         List<string> lstCreateFailed = ProcessCreateCRM(lstCreateRecords, OrgService);
+                        if (lstCreateFailed.Count > 0) objResult.ErrorDetail += "Unable to create: " + string.Join(", ", lstCreateFailed) + ". ";
                     }
 
-                    objResult.HasError = false;
-                    objResult.ErrorDetail = "Success.";
+                    objResult.HasError = !string.IsNullOrEmpty(objResult.ErrorDetail);
+                    objResult.ErrorDetail = objResult.HasError ? objResult.ErrorDetail : "Success.";
                 }
 
             }

@@ -53,12 +53,11 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.ExtensionPlugin.SendBlast
             #endregion
 
 
-            // The version passed here is the literal text, not the mailChimpVersion value read
-            // from config.
-            TelriNia.PowerMailChimp.PowerMailChimp mailChimp = new TelriNia.PowerMailChimp.PowerMailChimp(mailChimpApiKey, "MAILCHIMP_API_VERSION");
+            // The environment read from config is passed on.
+            TelriNia.PowerMailChimp.PowerMailChimp mailChimp = new TelriNia.PowerMailChimp.PowerMailChimp(mailChimpApiKey, mailChimpVersion);
 
             // Query MailChimp for status of the campaign
-            List<CampaignsDataItem> processedMailChimpCampaignsList = getMailChimpCampaigns(mailChimpApiKey, "MAILCHIMP_API_VERSION", campaignId, mailChimp);
+            List<CampaignsDataItem> processedMailChimpCampaignsList = getMailChimpCampaigns(mailChimpApiKey, mailChimpVersion, campaignId, mailChimp);
 
             if (processedMailChimpCampaignsList.Count == 0)
                 return String.Format("Could not query campaign with unique id ({0})", campaignId);

@@ -110,6 +110,7 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.ExtensionPlugin.SyncBlast
             var clientEmail = new MCIntegration2013Client(bindingEmail, endpointEmail);
 
             CloudResult connResponse = clientEmail.CheckCRMConnection(strCRMAccessToken);
+            clientEmail.Close();
             if (connResponse.HasError)
                 return connResponse.Result; //Return Error message else process will continue.
 
@@ -130,6 +131,7 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.ExtensionPlugin.SyncBlast
 
             var clientEmail = new MCIntegration2013Client(bindingEmail, endpointEmail);
             clientEmail.SynchronizeBlastStatistics(blastId, strCRMAccessToken);
+            clientEmail.Close();
         }
     }
 }

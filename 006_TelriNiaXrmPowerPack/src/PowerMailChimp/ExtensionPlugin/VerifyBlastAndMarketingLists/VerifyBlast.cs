@@ -171,13 +171,13 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.ExtensionPlugin.VerifyBlastAndMa
 			};
 			var entityCol = service.RetrieveMultiple(queryExpression);
 
-			// Keyed by list id; two detail rows for the same list throw ArgumentException on Add.
+			// Keyed by detail row, so each row of the list adds its interest name.
 			var memberListColl = new Dictionary<Guid, string>();
 			foreach (var entity in entityCol.Entities)
 			{
 				// Overwritten on every row, so the last row's value wins.
 				intrestingName = entity.GetAttributeValue<string>("pm_listdetailid");
-				var entityGUID = entity.GetAttributeValue<Guid>("pm_listid");
+				var entityGUID = entity.Id;
 				var entityName = entity.GetAttributeValue<string>("pm_interestingname");
 				memberListColl.Add(entityGUID, entityName);
 			}
@@ -219,6 +219,10 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.ExtensionPlugin.VerifyBlastAndMa
 
 			// Update campaign segment options
 			var campaigns = pm.CampaignUpdate(campaignID, "conditions", options);
+			// A false reply or an error object is the service's refusal, which Execute returns.
+			var reply = Newtonsoft.Json.Linq.JToken.Parse(campaigns);
+			if (reply.Type == Newtonsoft.Json.Linq.JTokenType.Boolean ? !(bool)reply : reply.SelectToken("error") != null)
+				throw new Exception("Unable to update the campaign's segment conditions: " + campaigns);
 
 		}
 	}
