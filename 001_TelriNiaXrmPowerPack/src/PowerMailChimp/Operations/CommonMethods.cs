@@ -59,6 +59,15 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.Operations
         }
 
         /// <summary>
+        /// Closes a service channel, or aborts it when it has faulted, as closing it would throw.
+        /// </summary>
+        internal static void CloseChannel(object channel)
+        {
+            var client = (IClientChannel)channel;
+            if (client.State == CommunicationState.Faulted) client.Abort(); else client.Close();
+        }
+
+        /// <summary>
         /// The three ref values are changed only when a matching setting row exists. If a row is
         /// missing, the caller's value is left as it was. The return value is an error message, and
         /// it is empty on success.

@@ -156,7 +156,7 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.Operations
                             // faulted), so a failure in CreateChannel does not cause a second error here.
                             if (proxy != null)
                             {
-                                if (((IClientChannel)proxy).State == CommunicationState.Faulted) ((IClientChannel)proxy).Abort(); else ((IClientChannel)proxy).Close();
+                                CommonMethods.CloseChannel(proxy);
                             }
                         }
                     }

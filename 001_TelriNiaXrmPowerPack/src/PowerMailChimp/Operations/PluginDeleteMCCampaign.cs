@@ -123,7 +123,7 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.Operations
                         // as closing it would throw.
                         if (channel != null)
                         {
-                            if (((IClientChannel)channel).State == CommunicationState.Faulted) ((IClientChannel)channel).Abort(); else ((IClientChannel)channel).Close();
+                            CommonMethods.CloseChannel(channel);
                         }
                     }
                 }

@@ -101,7 +101,7 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.Operations
                     {
                         if (channel != null)
                         {
-                            if (((IClientChannel)channel).State == CommunicationState.Faulted) ((IClientChannel)channel).Abort(); else ((IClientChannel)channel).Close();
+                            CommonMethods.CloseChannel(channel);
                         }
                     }
                 }

@@ -105,7 +105,7 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.Operations
                             {
                                 if (proxy != null)
                                 {
-                                    if (((IClientChannel)proxy).State == CommunicationState.Faulted) ((IClientChannel)proxy).Abort(); else ((IClientChannel)proxy).Close();
+                                    CommonMethods.CloseChannel(proxy);
                                 }
                             }
                         }
