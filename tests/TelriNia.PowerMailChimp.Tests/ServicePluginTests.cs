@@ -9,7 +9,7 @@ namespace TelriNia.PowerMailChimp.Tests
 {
     using CampaignData = MailChimpStandIn.CampaignData;
 
-    /// <summary>The 001 plug-ins, which call the hosted service IPMCService (the stand-in, over https).</summary>
+    /// <summary>The Operations plug-ins, which call the hosted service IPMCService (the stand-in, over https).</summary>
     public class ServicePluginTests
     {
         private static Crm CrmWithServiceUrl() =>

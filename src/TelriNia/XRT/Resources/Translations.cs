@@ -1,6 +1,6 @@
 namespace TelriNia.XRT.Resources
 {
-    /// <summary>The messages that the 001 plug-ins trace and throw.</summary>
+    /// <summary>The messages that the Operations plug-ins trace and throw.</summary>
     public static class Translations
     {
         public const string ResourceNoData = "Unable to read the service settings: ";

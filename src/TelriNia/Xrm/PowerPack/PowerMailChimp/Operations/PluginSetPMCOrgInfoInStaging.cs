@@ -57,8 +57,7 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.Operations
                 // Name matching from here on does not care about case.
                 curName = curName.ToLower();
 
-                OrgToken Ot = new OrgToken(context.OrganizationId, context.OrganizationName);
-                string OrgToken = Ot.ToTokenString();
+                string OrgToken = new OrgToken(context.OrganizationId, context.OrganizationName).ToTokenString();
 
                 string externalURL = entOrgInfo.GetAttributeValue<string>("pmc_externalurl");
                 // offline - local

@@ -241,8 +241,7 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.Operations
             }
             else
             {
-                Exception generalEx = ex;
-                exceptionDetail += generalEx.Message;
+                exceptionDetail += ex.Message;
             }
             return exceptionDetail;
         }

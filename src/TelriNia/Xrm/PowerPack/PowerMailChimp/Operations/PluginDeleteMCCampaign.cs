@@ -36,36 +36,36 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.Operations
 
                 if (targetEntity == null || targetEntity.LogicalName.ToLower() != "lk_mc_campaign")
                 {
-                    tracer.Trace(Translations.ResourceInvalidEntityMessage, new object[0]);
+                    tracer.Trace(Translations.ResourceInvalidEntityMessage);
                     throw new InvalidPluginExecutionException(Translations.ResourceInvalidEntityMessage);
                 }
 
                 // Without the pre-image the remote campaign id cannot be read, so the delete is
                 // blocked rather than leaving the remote campaign orphaned.
-                if (!context.PreEntityImages.Contains("PreImage") || context.PreEntityImages["PreImage"] == null)
+                if (!context.PreEntityImages.Contains(Constants.PreImage) || context.PreEntityImages[Constants.PreImage] == null)
                 {
-                    tracer.Trace(Translations.ResourceNoPreEntityImage, new object[0]);
+                    tracer.Trace(Translations.ResourceNoPreEntityImage);
                     throw new InvalidPluginExecutionException(Translations.ResourceNoPreEntityImage);
                 }
             }
             else
             {
-                tracer.Trace(Translations.ResourceInvalidEntityMessage, new object[0]);
+                tracer.Trace(Translations.ResourceInvalidEntityMessage);
                 throw new InvalidPluginExecutionException(Translations.ResourceInvalidEntityMessage);
             }
 
             try
             {
                 // PreEntityImage Id
-                Entity preBpmCampaign = context.PreEntityImages["PreImage"];
+                Entity preBpmCampaign = context.PreEntityImages[Constants.PreImage];
 
-                tracer.Trace(Translations.ResourceEntityTrace, new object[0]);
+                tracer.Trace(Translations.ResourceEntityTrace);
 
                 // Records that never reached the remote service have no id. They are deleted
                 // locally with nothing to call.
                 if (!preBpmCampaign.Contains(ResourceMCCampaign.Id) || string.IsNullOrWhiteSpace(preBpmCampaign.GetAttributeValue<string>(ResourceMCCampaign.Id)))
                 {
-                    tracer.Trace(Translations.ResourceIdNoValue, new object[0]);
+                    tracer.Trace(Translations.ResourceIdNoValue);
                     return;
                 }
 
@@ -74,14 +74,13 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.Operations
                 Guid bpmCampaignId = targetEntity.Id;
 
                 // ------------------------------------------------
-                // #Section 3- Authenticate formation
+                // Authenticate formation
                 // ------------------------------------------------
 
-                var orgToken = new OrgToken(context.OrganizationId, context.OrganizationName);
-                var authenticationToken = orgToken.ToTokenString();
+                var authenticationToken = new OrgToken(context.OrganizationId, context.OrganizationName).ToTokenString();
 
                 // ------------------------------------------------
-                // #Section 4 -Use Endpoint Reference for WCF Service Endpoint
+                // Use Endpoint Reference for WCF Service Endpoint
                 // ------------------------------------------------  
                 Result<bool> response = new Result<bool>();
 
@@ -132,22 +131,22 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.Operations
                 {
                     var errorMsg = response == null ? Translations.ResourceNoWebServiceValue : response.Message;
 
-                    tracer.Trace(errorMsg, new object[0]);
+                    tracer.Trace(errorMsg);
                     throw new InvalidPluginExecutionException(errorMsg);
                 }
 
-                tracer.Trace("PowerMailChimp for PowerBPM --\nCampaign deleted successfully in MailChimp." + response.Message, new object[0]);
+                tracer.Trace("PowerMailChimp for PowerBPM --\nCampaign deleted successfully in MailChimp." + response.Message);
             }
             catch (InvalidPluginExecutionException ex)
             {
-                tracer.Trace("PowerMailChimp for PowerBPM --\nEncountered error while deleting Campaign in MailChimp." + ex.Message, new object[0]);
+                tracer.Trace("PowerMailChimp for PowerBPM --\nEncountered error while deleting Campaign in MailChimp." + ex.Message);
                 // Errors raised by this method are rethrown so the user sees them and the delete
                 // stops. Any other exception stops it too.
                 throw;
             }
             catch (Exception ex)
             {
-                tracer.Trace("PowerMailChimp for PowerBPM --\nEncountered error while deleting Campaign in MailChimp." + ex.Message, new object[0]);
+                tracer.Trace("PowerMailChimp for PowerBPM --\nEncountered error while deleting Campaign in MailChimp." + ex.Message);
                 throw new InvalidPluginExecutionException(ex.Message, ex);
             }
         }

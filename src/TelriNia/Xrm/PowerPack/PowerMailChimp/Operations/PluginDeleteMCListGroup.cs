@@ -29,7 +29,7 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.Operations
 
             if (!context.InputParameters.Contains("Target") || !(context.InputParameters["Target"] is EntityReference) || context.MessageName.ToLower() != "delete")
             {
-                tracer.Trace(Translations.ResourceInvalidEntityMessage, new object[0]);
+                tracer.Trace(Translations.ResourceInvalidEntityMessage);
                 // Wrong messages or targets return silently, so the record delete goes ahead.
                 return;
             }
@@ -38,13 +38,13 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.Operations
 
             if (targetEntity == null || targetEntity.LogicalName.ToLower() != "telrinia_bpm_interest")
             {
-                tracer.Trace(Translations.ResourceInvalidEntity, new object[0]);
+                tracer.Trace(Translations.ResourceInvalidEntity);
                 return;
             }
 
             try
             {
-                tracer.Trace(Translations.ResourceEntityTrace, new object[0]);
+                tracer.Trace(Translations.ResourceEntityTrace);
                 // A missing pre-image throws a key lookup error here. It lands in the catch-all,
                 // which only traces it, so the delete is not blocked.
                 Entity preBpmInterest = context.PreEntityImages[Constants.PreImage];
@@ -61,12 +61,11 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.Operations
 
                 if (string.IsNullOrWhiteSpace(mcInterestId) || string.IsNullOrWhiteSpace(mcCategoryId))
                 {
-                    tracer.Trace(Translations.ResourceHaveNoValue, new object[0]);
+                    tracer.Trace(Translations.ResourceHaveNoValue);
                     return;
                 }
 
-                var orgToken = new OrgToken(context.OrganizationId, context.OrganizationName);
-                var authenticationToken = orgToken.ToTokenString();
+                var authenticationToken = new OrgToken(context.OrganizationId, context.OrganizationName).ToTokenString();
 
                 Result<bool> response = new Result<bool>();
 
@@ -110,26 +109,26 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.Operations
                 {
                     var errorMsg = response == null ? Translations.ResourceNoWebServiceValue : response.Message;
 
-                    tracer.Trace(errorMsg, new object[0]);
+                    tracer.Trace(errorMsg);
                     throw new InvalidPluginExecutionException(errorMsg);
                 }
 
-                tracer.Trace("PowerMailChimp for PowerBPM --\nInterest deleted successfully in MailChimp." + response.Message, new object[0]);
+                tracer.Trace("PowerMailChimp for PowerBPM --\nInterest deleted successfully in MailChimp." + response.Message);
             }
             catch (FaultException<OrganizationServiceFault> ex)
             {
-                tracer.Trace(Translations.ResourceFaultException + ((object)ex.Detail).ToString(), new object[0]);
+                tracer.Trace(Translations.ResourceFaultException + ex.Detail.ToString());
             }
             catch (InvalidPluginExecutionException ex)
             {
-                tracer.Trace("PowerMailChimp for PowerBPM --\nEncountered error while deleting Interest in MailChimp." + ex.Message, new object[0]);
+                tracer.Trace("PowerMailChimp for PowerBPM --\nEncountered error while deleting Interest in MailChimp." + ex.Message);
                 // Only errors raised deliberately in this method reach the user and roll back the
                 // delete.
                 throw;
             }
             catch (Exception ex)
             {
-                tracer.Trace("PowerMailChimp for PowerBPM --\nEncountered error while deleting Interest in MailChimp." + ex.Message, new object[0]);
+                tracer.Trace("PowerMailChimp for PowerBPM --\nEncountered error while deleting Interest in MailChimp." + ex.Message);
             }
         }
     }
