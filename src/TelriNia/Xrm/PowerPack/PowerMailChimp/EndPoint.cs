@@ -16,8 +16,7 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp
         {
             // Reads the configuration record on every call; the static field just holds the last
             // value read.
-            string Host = GetHostUrlFromEntity(service);
-            host = Host;
+            host = GetHostUrlFromEntity(service);
             return host;
         }
         /// <summary>

@@ -43,10 +43,10 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.Extensions
                 // on x[1], and a repeated key throws in ToDictionary; both end up in the outer
                 // catch and come back as the returned text.
                 Dictionary<string, string> processConfigParam = strParams.Split('|').Select(x => x.Split('=')).ToDictionary(x => x[0], x => x[1]);
-                var blastId = processConfigParam[Keys.BlastId].ToString();
+                var blastId = processConfigParam[Keys.BlastId];
                 // BlastGuid is parsed before BlastId is checked, so a missing or malformed guid is
                 // reported through the outer catch rather than by the message below.
-                var blastGuid = new Guid(processConfigParam[Keys.BlastGuid].ToString());
+                var blastGuid = new Guid(processConfigParam[Keys.BlastGuid]);
                 if (string.IsNullOrWhiteSpace(blastId))
                 {
                         // Blank BlastId is returned as a message, not thrown, unlike an empty

@@ -42,7 +42,7 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.Extensions
                 // a duplicate key becomes the error text.
                 Dictionary<string, string> processConfigParam = strParams.Split('|').Select(x => x.Split('=')).ToDictionary(x => x[0], x => x[1]);
                 // Throws when the host key is missing, which also ends up as the error text.
-                var host = processConfigParam[Keys.host].ToString();
+                var host = processConfigParam[Keys.host];
                 OrgToken orgToken = new OrgToken(executionContext.OrganizationId, executionContext.OrganizationName);
                 sResult =  string.Empty;
             }

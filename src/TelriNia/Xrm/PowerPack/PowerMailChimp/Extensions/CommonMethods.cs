@@ -70,9 +70,9 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.Extensions
         /// when their records are missing. Key matching ignores case, and a later duplicate record
         /// overwrites an earlier one.
         /// </summary>
-        internal static string GetAPIInfo(out string an, out int id, out string apiKey, IOrganizationService crmSvc)
+        internal static string GetAPIInfo(out string userName, out int id, out string apiKey, IOrganizationService crmSvc)
         {
-            an = string.Empty;
+            userName = string.Empty;
             apiKey = string.Empty;
             id = 0;
 
@@ -94,7 +94,7 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.Extensions
                 // ToLower is called on the value before comparing.
                 if (entity.GetAttributeValue<string>("sc_name").ToLower() == "mailchimpusername")
                 {
-                    an = entity.GetAttributeValue<string>("sc_value");
+                    userName = entity.GetAttributeValue<string>("sc_value");
                 }
                 if (entity.GetAttributeValue<string>("sc_name").ToLower() == "mailchimppassword")
                 {
@@ -157,7 +157,7 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.Extensions
                 // count='1' takes one record, so with duplicate ProviderURL records which one is
                 // used is not defined by this query.
                 String fetchXmlString = "<fetch  count='1'><entity name='sc_powermailchimp_config'><attribute name='sc_value' /><filter><condition attribute='sc_name' operator='eq' value='ProviderURL' /></filter></entity></fetch>";
-                entityCol = XrmSvc.RetrieveMultiple((QueryBase)(new FetchExpression(fetchXmlString))).Entities;
+                entityCol = XrmSvc.RetrieveMultiple(new FetchExpression(fetchXmlString)).Entities;
                 if (entityCol != null && entityCol.Count > 0)
                 {
                     url = entityCol[0].Contains("sc_value") && entityCol[0].Attributes["sc_value"] != null ? entityCol[0].Attributes["sc_value"].ToString() : string.Empty;
@@ -174,7 +174,7 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.Extensions
         /// The minutes that a blast waits for a list's current sync before it is synced again (the
         /// WaitForTaskMinutes setting); returns an error text, or an empty string when the setting is there.
         /// </summary>
-        internal static string iwaitfortaskCurrentClickCount(IOrganizationService XrmSvc, out int minutes)
+        internal static string GetWaitForTaskMinutes(IOrganizationService XrmSvc, out int minutes)
         {
             return GetMinutesSetting(XrmSvc, "WaitForTaskMinutes", out minutes);
         }
@@ -233,7 +233,7 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.Extensions
                 </filter>
               </entity>
             </fetch>";
-                entityCol = XrmSvc.RetrieveMultiple((QueryBase)(new FetchExpression(fetchXmlString))).Entities;
+                entityCol = XrmSvc.RetrieveMultiple(new FetchExpression(fetchXmlString)).Entities;
                 if (entityCol != null && entityCol.Count > 0)
                 {
                     encodedSessionToken = entityCol[0].Contains("sc_value") && entityCol[0].Attributes["sc_value"] != null ? entityCol[0].Attributes["sc_value"].ToString() : string.Empty;
@@ -261,13 +261,13 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.Extensions
             link.LinkToEntityName = "sc_syncedsegment";
             link.LinkToAttributeName = "sc_mailchimpsegment";
 
-            var list1 = new ConditionExpression();
-            list1.Operator = ConditionOperator.In;
-            list1.AttributeName = "sc_mailchimpsegment";
+            var segmentCondition = new ConditionExpression();
+            segmentCondition.Operator = ConditionOperator.In;
+            segmentCondition.AttributeName = "sc_mailchimpsegment";
             // An In condition with no values is not a usable query, so callers should pass at
             // least one id.
             foreach (var g in segmentIds)
-                list1.Values.Add(g);
+                segmentCondition.Values.Add(g);
 
             var qCondition = new ConditionExpression();
             qCondition.Operator = ConditionOperator.Null;
@@ -275,7 +275,7 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.Extensions
 
             var qFilter = new FilterExpression();
             qFilter.FilterOperator = LogicalOperator.And;
-            qFilter.Conditions.Add(list1);
+            qFilter.Conditions.Add(segmentCondition);
             link.LinkCriteria = qFilter;
 
             query.LinkEntities.Add(link);

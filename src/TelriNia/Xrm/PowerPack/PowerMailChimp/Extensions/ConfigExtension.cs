@@ -93,8 +93,8 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.Extensions
             ICommunicationObject webSvcProxy = null;
             try
             {
-                var factory2 = ServiceHelper.GetChannelFactory<ICredentialService>(url);
-                dataService = factory2.CreateChannel();
+                var credentialFactory = ServiceHelper.GetChannelFactory<ICredentialService>(url);
+                dataService = credentialFactory.CreateChannel();
                 webSvcProxy = (ICommunicationObject)dataService;
 
                 var orgInfo = new OrgInfo()

@@ -28,7 +28,7 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.Extensions
                 // of the keys. A piece with no '=' or a repeated key throws, and the general catch
                 // reports that as a fatal error.
                 var strPrms = strParams.Split('|').Select(x => x.Split('=')).ToDictionary(x => x[0], x => x[1]);
-                var recieptId = new Guid(strPrms["recieptId"].ToString());
+                var recieptId = new Guid(strPrms["recieptId"]);
                 tracer.Trace("blastId: " + recieptId.ToString());
                 var postDetail = service.Retrieve("xf_p_blastpostsent", recieptId, new ColumnSet(true));
                 tracer.Trace("cm_xxx_BlastPostSent(" + recieptId.ToString() + ") retrieved.");
@@ -127,26 +127,26 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.Extensions
                 EntityName = "xf_p_blastpostsent"
             };
             query.ColumnSet.AddColumns("xf_p_blastpostsent_blastpostsent", "xf_l_lists_xf_p_blastpostsent", "xf_o_lists_xf_p_blastpostsent");
-            var link1 = new LinkEntity();
-            link1.LinkFromEntityName = "xf_p_blastpostsent";
-            link1.LinkFromAttributeName = "xf_p_blastpostsentid";
-            link1.LinkToEntityName = "xf_p_lists_xf_p_blastpostsent";
-            link1.LinkToAttributeName = "xf_p_blastpostsent_blastpostsent";
-            link1.Columns = new ColumnSet("xf_p_listsid");
-            link1.EntityAlias = "list";
-            var cond1 = new ConditionExpression();
-            cond1.Operator = ConditionOperator.NotNull;
-            cond1.AttributeName = "xf_p_lists_xf_p_blastpostsentid";
-            var cond2 = new ConditionExpression();
-            cond2.Operator = ConditionOperator.Equal;
-            cond2.AttributeName = "xf_p_blastpostsent_blastpostsent";
-            cond2.Values.Add(preSendingBlastId);
-            var filter2 = new FilterExpression();
-            filter2.FilterOperator = LogicalOperator.And;
-            filter2.Conditions.Add(cond1);
-            filter2.Conditions.Add(cond2);
-            link1.LinkCriteria = filter2;
-            query.LinkEntities.Add(link1);
+            var listLink = new LinkEntity();
+            listLink.LinkFromEntityName = "xf_p_blastpostsent";
+            listLink.LinkFromAttributeName = "xf_p_blastpostsentid";
+            listLink.LinkToEntityName = "xf_p_lists_xf_p_blastpostsent";
+            listLink.LinkToAttributeName = "xf_p_blastpostsent_blastpostsent";
+            listLink.Columns = new ColumnSet("xf_p_listsid");
+            listLink.EntityAlias = "list";
+            var listCondition = new ConditionExpression();
+            listCondition.Operator = ConditionOperator.NotNull;
+            listCondition.AttributeName = "xf_p_lists_xf_p_blastpostsentid";
+            var blastCondition = new ConditionExpression();
+            blastCondition.Operator = ConditionOperator.Equal;
+            blastCondition.AttributeName = "xf_p_blastpostsent_blastpostsent";
+            blastCondition.Values.Add(preSendingBlastId);
+            var listFilter = new FilterExpression();
+            listFilter.FilterOperator = LogicalOperator.And;
+            listFilter.Conditions.Add(listCondition);
+            listFilter.Conditions.Add(blastCondition);
+            listLink.LinkCriteria = listFilter;
+            query.LinkEntities.Add(listLink);
             var result = service.RetrieveMultiple(query);
             if (result == null) return false;
             tracer.Trace("System has traced target lists..");

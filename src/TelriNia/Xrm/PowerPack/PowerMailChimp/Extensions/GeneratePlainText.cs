@@ -67,19 +67,19 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.Extensions
                 }
 
                 POHtmlToText htmlToText = new POHtmlToText();
-                string htmlToPlaintTxt = htmlToText.Convert(parameters.Contents);
-                string plainText = string.Empty;
-                plainText += System.Environment.NewLine;
-                plainText += System.Environment.NewLine;
-                plainText += System.Environment.NewLine;
-                plainText += Environment.NewLine;
+                string htmlToPlainText = htmlToText.Convert(parameters.Contents);
+                string lineBreaks = string.Empty;
+                lineBreaks += System.Environment.NewLine;
+                lineBreaks += System.Environment.NewLine;
+                lineBreaks += System.Environment.NewLine;
+                lineBreaks += Environment.NewLine;
                 // Longer text is cut to its first 3877 characters and prefixed with four line
                 // breaks; shorter text is returned whole with no prefix. With a two-character
                 // NewLine, truncated output is 3885 characters long.
-                if (htmlToPlaintTxt.Length >= 3877)
-                    parameters.Contents = plainText + htmlToPlaintTxt.Substring(0, 3877);
+                if (htmlToPlainText.Length >= 3877)
+                    parameters.Contents = lineBreaks + htmlToPlainText.Substring(0, 3877);
                 else
-                    parameters.Contents = htmlToPlaintTxt;
+                    parameters.Contents = htmlToPlainText;
 
                 parameters.HasError = false;
                 return JsonConvert.SerializeObject(parameters);

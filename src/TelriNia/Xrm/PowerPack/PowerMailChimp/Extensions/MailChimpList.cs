@@ -42,31 +42,31 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.Extensions
                 var pluginExeCtx = (IPluginExecutionContext)serviceProvider.GetService(typeof(IPluginExecutionContext));
                 var tracingService = (ITracingService)serviceProvider.GetService(typeof(ITracingService));
 
-                tracingService.Trace($"MailChimp List start", new object[] { });
+                tracingService.Trace($"MailChimp List start");
                 // Parameters arrive as "Key=Value|Key=Value". A pair without '=' or a repeated key
                 // throws here, and the outer catch turns that into the error JSON.
                 var dicParams = strParams.Split('|').Select(pair => pair.Split('=')).ToDictionary(group => group[0], group => group[1]);
                 OrgToken orgToken = new OrgToken(pluginExeCtx.OrganizationId, pluginExeCtx.OrganizationName);
                 var strHashedOrgId = GetUniqueOrganizationId(service);
-                tracingService.Trace($"action parameter defined", new object[] { });
+                tracingService.Trace($"action parameter defined");
 
                 TelriNia.Xrm.PowerPack.PowerMailChimp.Models.Result<MailChimpAPIV3.Lists.ListOfLists> mailChimpListsResult = new TelriNia.Xrm.PowerPack.PowerMailChimp.Models.Result<MailChimpAPIV3.Lists.ListOfLists>();
                 ICommunicationObject channel = null;
-                IPMCService cInstance = null;
+                IPMCService proxy = null;
                 // Defaults are page 0 with 25 items per page. If a supplied value does not parse,
                 // TryParse still sets the variable to 0, so the default is lost.
                 int pageNo = 0, pageSize = 25;
                 if (dicParams != null && dicParams.ContainsKey("PageNo")) int.TryParse(Convert.ToString(dicParams["PageNo"]), out pageNo);
-                if (dicParams != null && dicParams.ContainsKey("PageSize")) { bool iRC1 = int.TryParse(Convert.ToString(dicParams["PageSize"]), out pageSize); }
+                if (dicParams != null && dicParams.ContainsKey("PageSize")) int.TryParse(Convert.ToString(dicParams["PageSize"]), out pageSize);
                 try
                 {
-                    ChannelFactory<IPMCService> cFactory = CommonMethods.GetChannelFactory(CommonMethods.GetMailChimpURL(service));
-                    tracingService.Trace($"Create session channel", new object[] { });
-                    cInstance = cFactory.CreateChannel();
-                    channel = (ICommunicationObject)cInstance;
+                    ChannelFactory<IPMCService> factory = CommonMethods.GetChannelFactory(CommonMethods.GetMailChimpURL(service));
+                    tracingService.Trace($"Create session channel");
+                    proxy = factory.CreateChannel();
+                    channel = (ICommunicationObject)proxy;
                     // The service token is the organization token, then "::", then the encrypted
                     // hex organization id.
-                    mailChimpListsResult = cInstance.RetrieveMailChimpListsPagedResult(orgToken.ToTokenString() + "::" + strHashedOrgId, pageNo, pageSize);
+                    mailChimpListsResult = proxy.RetrieveMailChimpListsPagedResult(orgToken.ToTokenString() + "::" + strHashedOrgId, pageNo, pageSize);
                     channel.Close();
                 }
                 catch (CommunicationException ex)
@@ -112,11 +112,11 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.Extensions
                 }
 
 
-                tracingService.Trace($"value retrieved from MC", new object[] { });
+                tracingService.Trace($"value retrieved from MC");
 
                 if (mailChimpListsResult.Success)
                 {
-                    tracingService.Trace($"list retrieved from MC", new object[] { });
+                    tracingService.Trace($"list retrieved from MC");
                     MailChimpAPIV3.Lists.ListOfLists arrayList = mailChimpListsResult.Data;
                     if (arrayList != null && arrayList.Lists.Count > 0)
                     {
@@ -137,7 +137,7 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.Extensions
                                     CreatedOn = item.CreatedOn
                                 });
                             }
-                            tracingService.Trace($"list returned from plugin", new object[] { });
+                            tracingService.Trace($"list returned from plugin");
                         }
                         else
                         {
@@ -217,7 +217,7 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.Extensions
         /// </summary>
         private MailChimpAPIV3.Lists.ListOfLists GetAllowedListFromPreferences(MailChimpAPIV3.Lists.ListOfLists originalListOfLists, IServiceProvider serviceProvider, IOrganizationService service, ITracingService tracingService)
         {
-            tracingService.Trace($"acquiring list from preferences", new object[] { });
+            tracingService.Trace($"acquiring list from preferences");
             TelriNia.Xrm.PowerPack.MailChimpAPIV3.Lists.ListOfLists lists = new MailChimpAPIV3.Lists.ListOfLists();
 
             var pluginExeCtx = (IPluginExecutionContext)serviceProvider.GetService(typeof(IPluginExecutionContext));
@@ -268,7 +268,7 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.Extensions
             // A list matched by more than one name is added more than once. Distinct removes those
             // repeats, which are the same objects taken from originalListOfLists.
             lists.Lists = lists.Lists.Distinct().ToList();
-            tracingService.Trace($"acquiring list from preferences", new object[] { });
+            tracingService.Trace($"acquiring list from preferences");
             return lists;
         }
         /// <summary>
@@ -365,11 +365,10 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.Extensions
             // convert to string
             string bString = ByteToString(bytes);
             // Converting to hex and back returns the same bytes as the encoding step.
-            byte[] buff2 = StringToByteArray(bString);
-            byte[] buff3 = EncryptString(buff2, "ENCRYPTION_PASSWORD_PLACEHOLDER");
-            string lastString = ByteToString(buff3);
+            byte[] idBytes = StringToByteArray(bString);
+            byte[] cipherBytes = EncryptString(idBytes, "ENCRYPTION_PASSWORD_PLACEHOLDER");
 
-            return lastString;
+            return ByteToString(cipherBytes);
         }
 
     }

@@ -136,30 +136,30 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.Extensions
             var returnListOfLists = new ListOfLists();
             var context = (IPluginExecutionContext)serviceProvider.GetService(typeof(IPluginExecutionContext));
             var userEntity = service.Retrieve("systemuser", context.UserId, new ColumnSet("cit_reportingvisibilityfilter"));
-            var onlyShowReadOnlyLists = userEntity.GetAttributeValue<string>("cit_reportingvisibilityfilter");
+            var visibilityFilter = userEntity.GetAttributeValue<string>("cit_reportingvisibilityfilter");
             // A blank or missing filter means no filtering: the lists from the service are
             // returned as they are.
-            if (string.IsNullOrWhiteSpace(onlyShowReadOnlyLists))
+            if (string.IsNullOrWhiteSpace(visibilityFilter))
             {
                 return lists;
             }
 
             // Entries may be separated by semicolons or commas, and empty pieces are dropped. For
             // "sales;;archive" the loop runs twice, once for "sales" and once for "archive".
-            var splitValues = onlyShowReadOnlyLists.Split(new string[] { ";", "," }, StringSplitOptions.RemoveEmptyEntries);
+            var splitValues = visibilityFilter.Split(new string[] { ";", "," }, StringSplitOptions.RemoveEmptyEntries);
             for (int i = 0; i < splitValues.Length; i++)
             {
-                var userName = splitValues[i].ToLower();
+                var filterEntry = splitValues[i].ToLower();
                 // An entry starting with "!" has the "!" removed, and lists whose lower-cased name
                 // does not contain the rest are added.
-                if (userName.Contains("!"))
+                if (filterEntry.Contains("!"))
                 {
-                    var excludeUserName = userName.Replace("!", "");
+                    var excludedName = filterEntry.Replace("!", "");
                     // The first matching entry sets the result list, and later entries append to
                     // it, so the result is the union of all entries' matches in entry order.
                     if (returnListOfLists.Lists != null && returnListOfLists.Lists.Count > 0)
                     {
-                        var filteredLists = ((List<List>)lists.Lists).Where(x => !x.Name.ToLower().Contains(excludeUserName)).ToList();
+                        var filteredLists = lists.Lists.Where(x => !x.Name.ToLower().Contains(excludedName)).ToList();
                         foreach (var list in filteredLists)
                         {
                             returnListOfLists.Lists.Add(list);
@@ -167,14 +167,14 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.Extensions
                     }
                     else
                     {
-                        returnListOfLists.Lists = ((List<List>)lists.Lists).Where(x => !x.Name.ToLower().Contains(excludeUserName)).ToList();
+                        returnListOfLists.Lists = lists.Lists.Where(x => !x.Name.ToLower().Contains(excludedName)).ToList();
                     }
                 }
                 else
                 {
                     if (returnListOfLists.Lists != null && returnListOfLists.Lists.Count > 0)
                     {
-                        var filteredLists = ((List<List>)lists.Lists).Where(x => x.Name.ToLower().Contains(userName)).ToList();
+                        var filteredLists = lists.Lists.Where(x => x.Name.ToLower().Contains(filterEntry)).ToList();
                         foreach (var list in filteredLists)
                         {
                             returnListOfLists.Lists.Add(list);
@@ -182,14 +182,14 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.Extensions
                     }
                     else
                     {
-                        returnListOfLists.Lists = ((List<List>)lists.Lists).Where(x => x.Name.ToLower().Contains(userName)).ToList();
+                        returnListOfLists.Lists = lists.Lists.Where(x => x.Name.ToLower().Contains(filterEntry)).ToList();
                     }
                 }
             }
 
             // A list matched by several entries appears once per matching entry before this point;
             // Distinct removes repeated entries before returning.
-            returnListOfLists.Lists = ((List<List>)returnListOfLists.Lists).Distinct().ToList();
+            returnListOfLists.Lists = returnListOfLists.Lists.Distinct().ToList();
             return returnListOfLists;
         }
 

@@ -34,7 +34,7 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.Extensions
             var pluginContext = (IPluginExecutionContext)serviceProvider.GetService(typeof(IPluginExecutionContext));
             // trace logger
             var tracingService = (ITracingService)serviceProvider.GetService(typeof(ITracingService));
-            tracingService.Trace("ScheduleBlast.Execute", new object[] { });
+            tracingService.Trace("ScheduleBlast.Execute");
             try
             {
                 string[] aryParams = strParams.Split('|');
@@ -46,20 +46,20 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.Extensions
 
                 // A missing key throws KeyNotFoundException, so every parameter read below must be
                 // present in strParams.
-                string strCampaignId = parameters["strCampaignId"].ToString();
+                string strCampaignId = parameters["strCampaignId"];
                 if (string.IsNullOrWhiteSpace(strCampaignId))
                 {
-                    tracingService.Trace("Unable to obtain mailChimpCampaignId from parameters", new object[] { });
+                    tracingService.Trace("Unable to obtain mailChimpCampaignId from parameters");
                     return "Unable to obtain mailChimpCampaignId from parameters";
                 }
 
-                Guid pmcCampaignId = new Guid(parameters["pmcCampaignId"].ToString());
-                tracingService.Trace($"ccId/cId: {strCampaignId}/{pmcCampaignId}", new object[] { });
+                Guid pmcCampaignId = new Guid(parameters["pmcCampaignId"]);
+                tracingService.Trace($"ccId/cId: {strCampaignId}/{pmcCampaignId}");
 
-                string strDate = parameters["strDate"].ToString();
-                string strTime = parameters["strTime"].ToString();
-                string strTimeZone = parameters["strTimeZone"].ToString();
-                bool bEnableSplitTest = Boolean.Parse(parameters["bEnableSplitTest"].ToString());
+                string strDate = parameters["strDate"];
+                string strTime = parameters["strTime"];
+                string strTimeZone = parameters["strTimeZone"];
+                bool bEnableSplitTest = Boolean.Parse(parameters["bEnableSplitTest"]);
 
                 // The date must be exactly "yyyy-MM-dd" in the invariant culture, or
                 // FormatException is thrown. The result is midnight with DateTimeKind.Unspecified.
@@ -71,19 +71,18 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.Extensions
                 dtDate = dtDate.Add(ts);
                 if (string.IsNullOrWhiteSpace(strDate) || string.IsNullOrWhiteSpace(strTime))
                 {
-                    tracingService.Trace($"Missing Date and Time Params", new object[] { });
+                    tracingService.Trace($"Missing Date and Time Params");
                     return "Missing Date and Time Params";
                 }
 
-                tracingService.Trace($"strDate/strTime/bEnableSplitTest: {strDate}/{strTime}/{bEnableSplitTest}", new object[] { });
+                tracingService.Trace($"strDate/strTime/bEnableSplitTest: {strDate}/{strTime}/{bEnableSplitTest}");
 
-                var orgToken = new OrgToken(pluginContext.OrganizationId, pluginContext.OrganizationName);
-                var token = orgToken.ToTokenString();
+                var token = new OrgToken(pluginContext.OrganizationId, pluginContext.OrganizationName).ToTokenString();
 
-                CommonMethods.GetAPIInfo(out string an, out int providerId, out string strApiKey, service);
+                CommonMethods.GetAPIInfo(out string userName, out int providerId, out string strApiKey, service);
 
                 strPmcServiceAddress = CommonMethods.GetMailChimpURL(service);
-                CommonMethods.iwaitfortaskCurrentClickCount(service, out int oppositeOrder);
+                CommonMethods.GetWaitForTaskMinutes(service, out int waitForTaskMinutes);
 
                 bool bSplit = false;
                 bool bSynchronous = false;
@@ -93,21 +92,21 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.Extensions
                     return "Missing MailChimp API Key or PMC External Endpoint. Please set in global settings or Power MailChimp configuration.";
                 }
 
-                // 2. Check if MC campaign sent/sending already
+                // Check if MC campaign sent/sending already
                 if (outResponse.Success)
                 {
-                    tracingService.Trace("Check MC Campaign Status...", new object[] { });
+                    tracingService.Trace("Check MC Campaign Status...");
                     // This overwrites outResponse. bSynchronous comes back true only when the
                     // remote campaign is already scheduled.
                     CheckMailChimpCampaignStatus(strCampaignId, strApiKey, token, tracingService, out outResponse, out bSynchronous);
                 }
 
 
-                tracingService.Trace($"Campaign Id {pmcCampaignId.ToString()} / {strCampaignId} Opp Order {oppositeOrder}", new object[] { });
-                // 4. Schedule MC Campaign via MailChimp APIs
+                tracingService.Trace($"Campaign Id {pmcCampaignId.ToString()} / {strCampaignId} Opp Order {waitForTaskMinutes}");
+                // Schedule MC Campaign via MailChimp APIs
                 if (outResponse.Success)
                 {
-                    tracingService.Trace("Schedule MC Campaign...", new object[] { });
+                    tracingService.Trace("Schedule MC Campaign...");
                     // get campaign timezone
                     string strCampaignTimeZoneCode, strCampaignTimeZoneName, strPrimaryUserTimeZoneName;
                     // strTimeZone must parse as a Guid, otherwise FormatException is thrown. The
@@ -127,14 +126,14 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.Extensions
 
                     string mailChimpTimeZone = emailTZ.Id;
 
-                    tracingService.Trace($"Get opposite campaigns", new object[] { });
+                    tracingService.Trace($"Get opposite campaigns");
                     // Returns only rows that have a linked schedule blast record for this campaign
                     // id. An empty result stops scheduling and records the failure on the
                     // campaign.
                     var oppositeCampaigns = GetOppositeCampaigns(pmcCampaignId, service, tracingService);
                     if (oppositeCampaigns == null || oppositeCampaigns.Entities == null || oppositeCampaigns.Entities.Count == 0)
                     {
-                        tracingService.Trace($"Scheduling Failed: No opposite campaigns", new object[] { });
+                        tracingService.Trace($"Scheduling Failed: No opposite campaigns");
                         UpdateScheduleStatus(pmcCampaignId, "Scheduling Failed: No opposite campaigns", service);
 
                         return "Scheduling Failed: No opposite campaigns";
@@ -145,13 +144,13 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.Extensions
                         oppositeCampaignIds.Add(opp.GetAttributeValue<Guid>(PmcCampaign.Pk));
                     if (oppositeCampaignIds.Count == 0)
                     {
-                        tracingService.Trace($"No opposite campaigns", new object[] { });
+                        tracingService.Trace($"No opposite campaigns");
                         UpdateScheduleStatus(pmcCampaignId, "Scheduling Failed: No opposite campaigns", service);
 
                         return "Scheduling Failed: No opposite campaigns";
                     }
 
-                    tracingService.Trace($"Get associated campaigns", new object[] { });
+                    tracingService.Trace($"Get associated campaigns");
                     // Campaign ids that already count as email campaigns are excluded from the
                     // associated-campaign lookup below.
                     var emailCampaignIds = CommonMethods.GetSegmentGuidsFromCrm(oppositeCampaignIds, service);
@@ -161,28 +160,28 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.Extensions
                     {
                         // Guid.Empty means the newest email group was modified too recently, so
                         // that campaign is left out of the associated list.
-                        var associatedCampaignId = GetAssociatedCampaignId(campaignId, oppositeOrder, service);
+                        var associatedCampaignId = GetAssociatedCampaignId(campaignId, waitForTaskMinutes, service);
                         if (associatedCampaignId != Guid.Empty)
                         {
-                            tracingService.Trace($"adding associated campaignId {associatedCampaignId.ToString()}", new object[] { });
+                            tracingService.Trace($"adding associated campaignId {associatedCampaignId.ToString()}");
                             associatedCampaignIds.Add(associatedCampaignId);
                         }
                     }
 
-                    tracingService.Trace($"get listItems from parent list!!!", new object[] { });
+                    tracingService.Trace($"get listItems from parent list!!!");
                     // Get campaign check list
                     Result<CampaignCheckList> campaignCheckList = RetrieveCampaignCheckList(strCampaignId, strApiKey, tracingService, token);
 
                     // validate campaign check listitems
                     if (campaignCheckList != null && campaignCheckList.Success)
                     {
-                        tracingService.Trace($"check check list items", new object[] { });
+                        tracingService.Trace($"check check list items");
                         IEnumerable<string> checkListErrors = null;
                         // Any associated or email campaign makes this a split send. In that case,
                         // checklist errors headed "Automation Email" are ignored.
                         if (associatedCampaignIds.Count > 0 || emailCampaignIds.Count > 0)
                         {
-                            tracingService.Trace($"asssociated campaign", new object[] { });
+                            tracingService.Trace($"asssociated campaign");
                             bSplit = true;
                             checkListErrors = campaignCheckList.Data.CheckListItems.Where(item => item.Type == "error" && item.Heading != "Automation Email").Select(item => item.Details);
                         }
@@ -251,7 +250,7 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.Extensions
                     outResponse = new Result<string>() { Success = false, Message = ex.Message };
             }
 
-            tracingService.Trace($"S41.Execute: {outResponse.Message}", new object[] { });
+            tracingService.Trace($"S41.Execute: {outResponse.Message}");
             return outResponse.Message;
         }
 
@@ -271,7 +270,7 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.Extensions
             {
                 var channelFactory = CommonMethods.GetChannelFactory(strPmcServiceAddress);
 
-                tracingService.Trace("Scheduling MailChimp campaign...", new object[] { });
+                tracingService.Trace("Scheduling MailChimp campaign...");
                 svc = channelFactory.CreateChannel();
                 closable = (ICommunicationObject)svc;
 
@@ -320,7 +319,7 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.Extensions
                 }
             }
 
-            tracingService.Trace($"Done ScheduleCampaign", new object[] { });
+            tracingService.Trace($"Done ScheduleCampaign");
             return outResponse;
         }
 
@@ -340,7 +339,7 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.Extensions
             {
                 var channelFactory = CommonMethods.GetChannelFactory(strPmcServiceAddress);
 
-                tracingService.Trace("Synchronizing campaign data to MailChimp...", new object[] { });
+                tracingService.Trace("Synchronizing campaign data to MailChimp...");
                 svc = channelFactory.CreateChannel();
                 closable = (ICommunicationObject)svc;
 
@@ -381,7 +380,7 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.Extensions
                 }
             }
 
-            tracingService.Trace("Synchronization, campaign scheduled to send successfully.", new object[] { });
+            tracingService.Trace("Synchronization, campaign scheduled to send successfully.");
             return outResponse;
         }
 
@@ -401,7 +400,7 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.Extensions
             {
                 var channelFactory = CommonMethods.GetChannelFactory(strPmcServiceAddress);
 
-                tracingService.Trace("Reading Campaign Check List...", new object[] { });
+                tracingService.Trace("Reading Campaign Check List...");
                 svc = channelFactory.CreateChannel();
                 closable = (ICommunicationObject)svc;
 
@@ -442,7 +441,7 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.Extensions
                 }
             }
 
-            tracingService.Trace("Done retreiving campaign check list.", new object[] { });
+            tracingService.Trace("Done retreiving campaign check list.");
             return response;
         }
 
@@ -452,7 +451,7 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.Extensions
         /// </summary>
         private EntityCollection GetOppositeCampaigns(Guid pmcCampaignId, IOrganizationService service, ITracingService tracingService)
         {
-            tracingService.Trace($"GetOppositeCampaigns: {pmcCampaignId.ToString()}", new object[] { });
+            tracingService.Trace($"GetOppositeCampaigns: {pmcCampaignId.ToString()}");
             QueryExpression query = new QueryExpression(PmcCampaign.EntityLogicalName);
             query.ColumnSet.AddColumns(new string[] { PmcCampaign.Pk, PmcCampaign.ScheduleBlast });
 
@@ -635,7 +634,7 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.Extensions
             {
                 var channelFactory = CommonMethods.GetChannelFactory(strPmcServiceAddress);
 
-                tracingService.Trace("Reading Campaign Status...", new object[] { });
+                tracingService.Trace("Reading Campaign Status...");
                 svc = channelFactory.CreateChannel();
                 closable = (ICommunicationObject)svc;
 
@@ -676,7 +675,7 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.Extensions
                 }
             }
 
-            tracingService.Trace("Done checking campaign status.", new object[] { });
+            tracingService.Trace("Done checking campaign status.");
             // If the service call failed, result keeps its initial Success false and the message
             // is taken from result.
             if (result.Success)
@@ -709,7 +708,7 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.Extensions
         /// Takes the email group for campaignId that was most recently modified. If there are no
         /// groups, campaignId itself is returned.
         /// </summary>
-        private Guid GetAssociatedCampaignId(Guid campaignId, int companyOrder, IOrganizationService service)
+        private Guid GetAssociatedCampaignId(Guid campaignId, int waitMinutes, IOrganizationService service)
         {
             QueryExpression query = new QueryExpression(PmcEmailGroup.EntityLogicalName);
             query.ColumnSet = new ColumnSet(new string[] { PmcEmailGroup.LegOrder, PmcEmailGroup.LastModifiedOn, PmcEmailGroup.CampaignId });
@@ -759,10 +758,10 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.Extensions
                 dtmEmailGroupLastModified = ConvertToUTC(dtmEmailGroupLastModified);
 
                 DateTime dtmNow = DateTime.Now;
-                // companyOrder is a number of minutes. With companyOrder 10 and the current time
+                // waitMinutes is a number of minutes. With waitMinutes 10 and the current time
                 // 12:00, the cutoff is 11:50. A group modified at 11:45 qualifies, while one
                 // modified at 11:55 yields Guid.Empty.
-                dtmNow = dtmNow.AddMinutes((-1) * (companyOrder));
+                dtmNow = dtmNow.AddMinutes(-waitMinutes);
                 dtmNow = ConvertToUTC(dtmNow);
 
                 // Both sides are in UTC before comparing, so the result does not depend on the
@@ -782,10 +781,7 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.Extensions
         /// </summary>
         private DateTime ConvertToUTC(DateTime dtmDate)
         {
-            TimeZoneInfo localZone = TimeZoneInfo.Local;
-            TimeZoneInfo utcZone = TimeZoneInfo.Utc;
-
-            return TimeZoneInfo.ConvertTime(dtmDate, utcZone);
+            return TimeZoneInfo.ConvertTime(dtmDate, TimeZoneInfo.Utc);
         }
     }
 }

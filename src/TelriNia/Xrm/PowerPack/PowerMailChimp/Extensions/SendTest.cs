@@ -42,11 +42,11 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.Extensions
                 var qsDictionary = strParams.Split('|').Select(t => t.Split('=')).ToDictionary(t => t[0], t => t[1]);
 
                 //Get key variables out of Parameters dictionary
-                string emails = qsDictionary["emails"].ToString();
-                string camaignID = qsDictionary["campaignID"].ToString();
+                string emails = qsDictionary["emails"];
+                string campaignID = qsDictionary["campaignID"];
 
                 //Make sure user has campaignId as parameter (Send Test requires)
-                if (string.IsNullOrWhiteSpace(camaignID))
+                if (string.IsNullOrWhiteSpace(campaignID))
                 {
                     TracingService.Trace("CampaignId parameter not defined");
                     return "CampaignId parameter not defined";
@@ -63,8 +63,7 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.Extensions
                 var context = (IPluginExecutionContext)serviceProvider.GetService(typeof(IPluginExecutionContext));
                 // The API key is derived from the organization's id and name, so every user of the
                 // same organization sends the same key.
-                OrgToken orgToke = new OrgToken(context.OrganizationId, context.OrganizationName);
-                string apiKey = orgToke.ToTokenString();
+                string apiKey = new OrgToken(context.OrganizationId, context.OrganizationName).ToTokenString();
 
 
                 //**************************Retreive Campaign Info************************************
@@ -79,7 +78,7 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.Extensions
                     channel = (ICommunicationObject)proxy;
 
                     //run request method
-                    result = proxy.CheckMailChimpCampaignStatus(camaignID, apiKey);
+                    result = proxy.CheckMailChimpCampaignStatus(campaignID, apiKey);
 
                     //close proxy channel
                     channel.Close();
@@ -217,7 +216,7 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.Extensions
                             channel2 = (ICommunicationObject)proxy2;
 
                             //run request method
-                            result = proxy2.SendMailChimpCampaignTest(camaignID, emailList, apiKey);
+                            result = proxy2.SendMailChimpCampaignTest(campaignID, emailList, apiKey);
 
                             //close proxy channel
                             channel2.Close();

@@ -23,7 +23,7 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.Extensions
             try
             {
                 IPluginExecutionContext context = (IPluginExecutionContext)serviceProvider.GetService(typeof(IPluginExecutionContext));
-                string orgaizationToken = new OrgToken(context.OrganizationId, context.OrganizationName).ToTokenString();
+                string organizationToken = new OrgToken(context.OrganizationId, context.OrganizationName).ToTokenString();
                 if (string.IsNullOrWhiteSpace(strParams))
                 {
                     tracingService.Trace("plugin execution failed because of either missing parameter passing");
@@ -34,10 +34,10 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.Extensions
                 // "marketingListGuid=...|isFullSync=false". A pair without '=' throws on s[1], and
                 // a repeated key throws in ToDictionary; both end in the catch below.
                 Dictionary<string, string> parameters = strParams.Split('|').Select(item => item.Split('=')).ToDictionary(s => s[0], s => s[1]);
-                string marketingListGuid = parameters["marketingListGuid"].ToString();
+                string marketingListGuid = parameters["marketingListGuid"];
                 // bool.Parse accepts only "true" or "false" in any case and throws on anything
                 // else.
-                bool isFullSync = bool.Parse(parameters["isFullSync"].ToString());
+                bool isFullSync = bool.Parse(parameters["isFullSync"]);
                 tracingService.Trace(string.Format("Params fetched: MarketingListGuid:{0} and IsFullSync:{1}", marketingListGuid, isFullSync));
                 // The Guid is parsed before the emptiness check below, so an empty or malformed
                 // value throws here and that check is never false.
@@ -57,7 +57,7 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.Extensions
                             return syncConfigurationString;
                     }
                     tracingService.Trace("Entered into the sync operation to initiate processing of allowed records");
-                    res = InitiateSync(marketingListId, orgaizationToken, service, tracingService);
+                    res = InitiateSync(marketingListId, organizationToken, service, tracingService);
                 }
             }
             catch (Exception exe)
@@ -81,7 +81,6 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.Extensions
             tracingService.Trace("entered into configuration validation logic");
             try
             {
-                var queryExpression = new QueryExpression("pmc_mailchimpactivitylog");
                 // With the flag false this query keeps only logs whose actualend is null, which
                 // are syncs that have not finished.
                 EntityCollection ecForNotFinalizeRecords = RetrieveActivityLogs(marketingListId, validateForFullTriggerSync, service, tracingService);
@@ -100,26 +99,26 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.Extensions
                     {
                         // A non-empty return means the interval setting could not be read; that
                         // message is passed back as the refusal.
-                        var syncConfigurationString = CommonMethods.GetFullSyncInterval(service, out int getFullSyncIntervalInMinVal);
+                        var syncConfigurationString = CommonMethods.GetFullSyncInterval(service, out int fullSyncIntervalMinutes);
                         if (!string.IsNullOrWhiteSpace(syncConfigurationString))
                         {
                             return syncConfigurationString;
                         }
                         else
                         {
-                            tracingService.Trace("Getting the full sync interval from config variable" + getFullSyncIntervalInMinVal);
+                            tracingService.Trace("Getting the full sync interval from config variable" + fullSyncIntervalMinutes);
                             // Cutoff is now minus the interval, e.g. with 60 minutes at 12:00 UTC
                             // the cutoff is 11:00.
-                            DateTime currentUTCDateTime = DateTime.UtcNow.AddMinutes((getFullSyncIntervalInMinVal * -1));
+                            DateTime currentUTCDateTime = DateTime.UtcNow.AddMinutes(-fullSyncIntervalMinutes);
                             tracingService.Trace("sync full time interval(UTC)" + currentUTCDateTime);
                             // Uses the last entity in the result, the latest, as the logs come
                             // oldest first, and parses createdon through its string form, so the
                             // result depends on the current culture and time kind.
-                            DateTime lastOngoingItrationTime = DateTime.Parse(ecForFinalizedRecords[ecForFinalizedRecords.Entities.Count - 1].Attributes["createdon"].ToString());
-                            tracingService.Trace("The last person initiated the sync operation for the org so fetching the time" + lastOngoingItrationTime);
+                            DateTime lastSyncTime = DateTime.Parse(ecForFinalizedRecords[ecForFinalizedRecords.Entities.Count - 1].Attributes["createdon"].ToString());
+                            tracingService.Trace("The last person initiated the sync operation for the org so fetching the time" + lastSyncTime);
                             // A last sync at or after the cutoff, such as 11:30 against 11:00,
                             // falls within the interval and refuses the request.
-                            if (currentUTCDateTime.CompareTo(lastOngoingItrationTime) <= 0)
+                            if (currentUTCDateTime.CompareTo(lastSyncTime) <= 0)
                             {
                                 return "Requested to initiate a FULL sync of the list and recently another FULL sync has been completed within the time interval.";
                             }
@@ -144,46 +143,46 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.Extensions
             {
                 Success = false
             };
-            ICommunicationObject communication_obj = null;
+            ICommunicationObject channel = null;
             IPMCService proxy = null;
             try
             {
                 ChannelFactory<IPMCService> channelFactory = CommonMethods.GetChannelFactory(CommonMethods.GetMailChimpURL(service));
                 tracingService.Trace("Initiate the WCF channel for sync processing");
                 proxy = channelFactory.CreateChannel();
-                communication_obj = (ICommunicationObject)proxy;
+                channel = (ICommunicationObject)proxy;
                 result = proxy.SyncMarketingList(marketingListGUID, organizationToken);
-                communication_obj.Close();
+                channel.Close();
             }
             catch (CommunicationException e)
             {
                 // A faulted channel can't be closed cleanly, so it is aborted before rethrowing.
-                communication_obj?.Abort();
+                channel?.Abort();
                 throw new InvalidPluginExecutionException("An error occured while connecting end point. Please try again after sometime.", e);
             }
             catch (TimeoutException e)
             {
-                communication_obj?.Close();
+                channel?.Close();
                 throw new InvalidPluginExecutionException("Timeout error occured while connecting the end point. Please try again after sometime.", e);
             }
             catch (Exception ex)
             {
                 result.Success = false;
-                string ex_string = string.Empty;
+                string errorDetail = string.Empty;
                 if (ex.ToString().ToLower().Contains("timeout"))
-                    ex_string = "Topaz didn't respond with in stipulated time. Please try again after sometime.";
+                    errorDetail = "Topaz didn't respond with in stipulated time. Please try again after sometime.";
                 else
-                    ex_string = ex.ToString();
-                result.Message = "Unable to process the sync operation: " + ex_string;
-                communication_obj?.Close();
+                    errorDetail = ex.ToString();
+                result.Message = "Unable to process the sync operation: " + errorDetail;
+                channel?.Close();
             }
             finally
             {
                 // A channel still open or faulted after any path is aborted so it isn't left
                 // holding resources.
-                if (communication_obj != null && communication_obj.State != CommunicationState.Closed)
+                if (channel != null && channel.State != CommunicationState.Closed)
                 {
-                    communication_obj.Abort();
+                    channel.Abort();
                 }
             }
             tracingService.Trace("Initial execution completed");

@@ -48,7 +48,7 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.Extensions
 
                 // A missing "templateid" key throws KeyNotFoundException, which is reported the
                 // same way as an empty template id.
-                string strTemplateId = dctParams["templateid"].ToString();
+                string strTemplateId = dctParams["templateid"];
                 if (string.IsNullOrWhiteSpace(strTemplateId))
                 {
                     throw new Exception("Template not available.");

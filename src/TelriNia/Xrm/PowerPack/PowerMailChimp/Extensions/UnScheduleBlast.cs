@@ -43,10 +43,10 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.Extensions
                 // A pair without '=' or a duplicate key throws here and is returned as exception
                 // text by the outer catch.
                 var dctParams = arrParams.Select(x => x.Split('=')).ToDictionary(x => x[0], x => x[1]);
-                string strMailChimpCampaignId = dctParams["m_campaignid"].ToString();
+                string strMailChimpCampaignId = dctParams["m_campaignid"];
                 // The blast id is parsed before the campaign id is checked, so a malformed
                 // "blastid" fails even when there is no campaign to unschedule.
-                Guid blastGuid = new Guid(dctParams["blastid"].ToString());
+                Guid blastGuid = new Guid(dctParams["blastid"]);
 
                 if (string.IsNullOrWhiteSpace(strMailChimpCampaignId))
                     return "Campaign is not available for the current blast.";
@@ -54,8 +54,7 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.Extensions
                 tracingService.Trace("strMailChimpCampaignId : " + strMailChimpCampaignId);
                 // The organisation token identifies this CRM organisation to the remote service on
                 // every call below.
-                OrgToken token = new OrgToken(context.OrganizationId, context.OrganizationName);
-                string key = token.ToTokenString();
+                string key = new OrgToken(context.OrganizationId, context.OrganizationName).ToTokenString();
 
                 Result<CampaignStatus> checkCampaignResult = new Result<CampaignStatus>();
                 ICommunicationObject channel = null;
@@ -94,16 +93,16 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.Extensions
                     // marker.
                     checkCampaignResult.Success = false;
 
-                    string jsonMessage = string.Empty;
+                    string errorDetail = string.Empty;
                     if (ex.ToString().ToLower().Contains("cannotrefreshcampaignexception"))
                     {
-                        jsonMessage = "cannotrefreshcampaignexception";
+                        errorDetail = "cannotrefreshcampaignexception";
                     }
                     else
                     {
-                        jsonMessage = ex.ToString();
+                        errorDetail = ex.ToString();
                     }
-                    checkCampaignResult.Message = "An error occurred while execution - " + jsonMessage;
+                    checkCampaignResult.Message = "An error occurred while execution - " + errorDetail;
                     channel?.Close();
                 }
                 finally
@@ -199,16 +198,16 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.Extensions
             {
                 unscheduleResult.Success = false;
 
-                string jsonMessage = string.Empty;
+                string errorDetail = string.Empty;
                 if (ex.ToString().ToLower().Contains("cannotrefreshcampaignexception"))
                 {
-                    jsonMessage = "cannotrefreshcampaignexception";
+                    errorDetail = "cannotrefreshcampaignexception";
                 }
                 else
                 {
-                    jsonMessage = ex.ToString();
+                    errorDetail = ex.ToString();
                 }
-                unscheduleResult.Message = "An error occurred while execution - " + jsonMessage;
+                unscheduleResult.Message = "An error occurred while execution - " + errorDetail;
                 channel?.Close();
             }
             finally

@@ -24,9 +24,9 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.Extensions.GetTime
             // ToDictionary throw. Both happen outside the try, so they propagate instead of being
             // returned as text. Any text after a second '=' in an item is dropped.
             Dictionary<string, string> parameters = strParams.Split('|').Select(item => item.Split('=')).ToDictionary(row => row[0], row => row[1]);
-            string _startdatetime = parameters["startdatetime"].ToString();
-            string _enddatetime = parameters["enddatetime"].ToString();
-            string _getuser = parameters["getuser"].ToString();
+            string _startdatetime = parameters["startdatetime"];
+            string _enddatetime = parameters["enddatetime"];
+            string _getuser = parameters["getuser"];
             tracing.Trace("_getuser:" + _getuser +" _strartdatetime:" + _startdatetime + " _enddatetime:" + _enddatetime);
             try
             {
@@ -74,18 +74,15 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.Extensions.GetTime
         }
         private DateTime ConvertToUTC(DateTime d)
         {
-            TimeZoneInfo localZone = TimeZoneInfo.Local;
-            TimeZoneInfo targetZone = TimeZoneInfo.Utc;
-            return TimeZoneInfo.ConvertTime(d, targetZone);
+            return TimeZoneInfo.ConvertTime(d, TimeZoneInfo.Utc);
 
         }
         private DateTime GetLocalDateTime(DateTime d, DateTime d1)
         {
             DateTime Time = new DateTime(d.Year, d.Month, d.Day,d1.Hour,d1.Minute,d1.Second);
-            TimeZoneInfo targetZone = TimeZoneInfo.Utc;
             // The new DateTime has Kind Unspecified, so ConvertTime treats it as server local time
             // when shifting it to UTC.
-            return TimeZoneInfo.ConvertTime(Time, targetZone);
+            return TimeZoneInfo.ConvertTime(Time, TimeZoneInfo.Utc);
         }
         private string GetandReturnIanaTimezone(IOrganizationService service, Guid systemUserId, ITracingService tracing)
         {
@@ -97,15 +94,15 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.Extensions.GetTime
 
             try
             {
-                QueryExpression qe = new QueryExpression("systemuser");
-                ConditionExpression c = new ConditionExpression();
-                c.Operator = ConditionOperator.Equal;
-                c.AttributeName = "systemuserid";
-                c.Values.Add(systemUserId);
-                qe.Criteria.AddCondition(c);
-                qe.ColumnSet = new ColumnSet(new string[] { "timezonecode" });
-                EntityCollection primarycolEnt = service.RetrieveMultiple(qe);
-                if (c != null)
+                QueryExpression userQuery = new QueryExpression("systemuser");
+                ConditionExpression userCondition = new ConditionExpression();
+                userCondition.Operator = ConditionOperator.Equal;
+                userCondition.AttributeName = "systemuserid";
+                userCondition.Values.Add(systemUserId);
+                userQuery.Criteria.AddCondition(userCondition);
+                userQuery.ColumnSet = new ColumnSet(new string[] { "timezonecode" });
+                EntityCollection primarycolEnt = service.RetrieveMultiple(userQuery);
+                if (userCondition != null)
                 {
                     if (primarycolEnt.Entities.Count > 0)
                     {
@@ -118,14 +115,14 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.Extensions.GetTime
                 }
                 if (timeZoneCode >= 0)
                 {
-                    ConditionExpression c2 = new ConditionExpression();
-                    c2.Operator = ConditionOperator.Equal;
-                    c2.AttributeName = "timezonecode";
-                    c2.Values.Add(timeZoneCode);
-                    QueryExpression qe2= new QueryExpression("timezonedefinition");
-                    qe2.Criteria.AddCondition(c2);
-                    qe2.ColumnSet = new ColumnSet(new string[] { "standardname" });
-                    EntityCollection colent = service.RetrieveMultiple(qe2);
+                    ConditionExpression zoneCondition = new ConditionExpression();
+                    zoneCondition.Operator = ConditionOperator.Equal;
+                    zoneCondition.AttributeName = "timezonecode";
+                    zoneCondition.Values.Add(timeZoneCode);
+                    QueryExpression zoneQuery= new QueryExpression("timezonedefinition");
+                    zoneQuery.Criteria.AddCondition(zoneCondition);
+                    zoneQuery.ColumnSet = new ColumnSet(new string[] { "standardname" });
+                    EntityCollection colent = service.RetrieveMultiple(zoneQuery);
                     if (colent != null)
                     {
                         if (colent.Entities.Count > 0)

@@ -41,13 +41,13 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.Extensions.MergeTags
                 // outer catch and come back as HasError JSON.
                 var requestParams = strParams.Split('|').Select(x => x.Split('=')).ToDictionary(x => x[0], y => y[1]);
                 // Set the selectedentity
-                var entityCode = Convert.ToInt32(requestParams[@"entityids"].ToString());
+                var entityCode = Convert.ToInt32(requestParams[@"entityids"]);
                 // The codes are LoadHeader's: 1 account, 2 contact, 4 lead; any other number falls
                 // through to "lead". A non-numeric "entityids" throws before this line.
                 selectedEntity = entityCode.Equals(1) ? "account" : entityCode.Equals(2) ? "contact" : "lead";
 
                 //Get the selected mailchimp List ID
-                var selectedMailChimpListID = requestParams[@"mailchimplistid"].ToString();
+                var selectedMailChimpListID = requestParams[@"mailchimplistid"];
 
                 //Get the Mailchimp List Merge tags first
                 Result<ListOfMergeFields> result = new Result<ListOfMergeFields>();
@@ -117,13 +117,13 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.Extensions.MergeTags
                     // matches "contact". Tags whose table attribute was absent carry an empty name
                     // and always count as out of context.
                     var selectedEntityMergeTags = crmMergeTags.Where(x => x.EntityName.ToLower().Trim().Equals(selectedEntity)).ToList();
-                    var countofoutOfContextMergeTags = crmMergeTags.Where(x => !x.EntityName.ToLower().Trim().Equals(selectedEntity)).ToList();
+                    var outOfContextMergeTags = crmMergeTags.Where(x => !x.EntityName.ToLower().Trim().Equals(selectedEntity)).ToList();
 
                     newMT.SelectedEntityMergeTags = selectedEntityMergeTags;
                     // Only the count of the other record types' mappings is returned, not the
                     // mappings themselves. For example, 5 stored tags with 2 on "contact" gives a
                     // count of 3 when "contact" is selected.
-                    newMT.NotCrmMergeTagCount = countofoutOfContextMergeTags.Count();
+                    newMT.NotCrmMergeTagCount = outOfContextMergeTags.Count();
                     newMT.AllCrmMergeTags = crmMergeTags;
                     newMT.AllMailChimpMergeTags = mailchimpMergeTagListOfMergeFields.MergeFields;
 
@@ -160,8 +160,6 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.Extensions.MergeTags
         private List<POPMCMergeTag> RetrieveRelatedMergeTags(string mailChimpListID, IOrganizationService service, ITracingService tracingService)
         {
             tracingService.Trace("Function Started");
-
-            var strFetchXml = string.Empty;
 
             var listIDCondition = new ConditionExpression
             {

@@ -142,11 +142,11 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.Extensions.MergeTags
 
                 // Expects "key=value|key=value". A pair without '=' or a repeated key throws, and
                 // text after a second '=' in a pair is dropped.
-                var jsonConfig = strParams.Split('|').Select(kvp => kvp.Split('=')).ToDictionary(s => s[0], s => s[1]);
+                var parameters = strParams.Split('|').Select(kvp => kvp.Split('=')).ToDictionary(s => s[0], s => s[1]);
 
                 // A missing ApiKey entry throws KeyNotFoundException, which the outer catch turns
                 // into an error result.
-                var apiKeyValue = jsonConfig["ApiKey"].ToString();
+                var apiKeyValue = parameters["ApiKey"];
 
                 if (apiKeyValue == "NOTFOUND") throw new Exception("Params invalid");
 
@@ -158,36 +158,36 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.Extensions.MergeTags
 
                 Result<TelriNia.Xrm.PowerPack.MailChimpAPIV3.Lists.ListOfLists> MailChimpList = new Result<TelriNia.Xrm.PowerPack.MailChimpAPIV3.Lists.ListOfLists>();
 
-                ICommunicationObject proxy = null;
+                ICommunicationObject channel = null;
 
-                IPMCService proxyChannel = null;
+                IPMCService proxy = null;
 
                 try
                 {
-                    var ex = CommonMethods.GetMailChimpURL(service);
+                    var serviceUrl = CommonMethods.GetMailChimpURL(service);
 
-                    ChannelFactory<IPMCService> channelFactory = CommonMethods.GetChannelFactory(ex);
+                    ChannelFactory<IPMCService> channelFactory = CommonMethods.GetChannelFactory(serviceUrl);
                     TRACE.Trace("channelFactory Created");
 
-                    proxyChannel = channelFactory.CreateChannel();
-                    proxy = proxyChannel as ICommunicationObject;
+                    proxy = channelFactory.CreateChannel();
+                    channel = proxy as ICommunicationObject;
 
                     // The service receives the organization token and the client licence token
                     // joined by '|'.
-                    MailChimpList = proxyChannel.RetrieveMailChimpLists($"{token.ToTokenString()}|{ClientLicenseToken}");
+                    MailChimpList = proxy.RetrieveMailChimpLists($"{token.ToTokenString()}|{ClientLicenseToken}");
 
-                    proxy.Close();
+                    channel.Close();
                 }
                 catch (CommunicationException communicationException)
                 {
-                    proxy?.Abort();
+                    channel?.Abort();
                     // This rethrow and the timeout one below are caught by the outer catch, so
                     // they also end up as ErrorDetail rather than leaving Execute.
                     throw new InvalidPluginExecutionException("Communication with the service failed", communicationException);
                 }
                 catch (TimeoutException timeoutException)
                 {
-                    proxy?.Close();
+                    channel?.Close();
                     throw new InvalidPluginExecutionException("The service request timed out", timeoutException);
                 }
                 catch (Exception serviceException)
@@ -207,15 +207,15 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.Extensions.MergeTags
                     }
 
                     MailChimpList.Message = "Retrieve MailChimp Lists failed: " + errorMessage;
-                    proxy?.Close();
+                    channel?.Close();
                 }
                 finally
                 {
                     // Any channel left open by a failed path is aborted here, so it is not left in
                     // the Opened or Faulted state.
-                    if (proxy != null && proxy.State != CommunicationState.Closed)
+                    if (channel != null && channel.State != CommunicationState.Closed)
                     {
-                        proxy.Abort();
+                        channel.Abort();
                     }
                 }
 
@@ -227,11 +227,11 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.Extensions.MergeTags
 
                     TelriNia.Xrm.PowerPack.MailChimpAPIV3.Lists.ListOfLists response = MailChimpList.Data;
 
-                    if (jsonConfig.ContainsKey("EntityAttributes"))
+                    if (parameters.ContainsKey("EntityAttributes"))
                     {
                         TRACE.Trace("EntityAttributes exists within config");
 
-                        var selectedEntitiesAndAttributes = JArray.Parse(jsonConfig["EntityAttributes"]);
+                        var selectedEntitiesAndAttributes = JArray.Parse(parameters["EntityAttributes"]);
 
                         // Each entry's "n" holds an entity logical name. An entry without "n"
                         // throws when the sequence is enumerated below. An empty array selects no
@@ -319,9 +319,7 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.Extensions.MergeTags
             }
 
             // The model is always serialized. Sections that were not filled are written as null.
-            string rtnMergeTagsString = Newtonsoft.Json.JsonConvert.SerializeObject(model);
-
-            return rtnMergeTagsString;
+            return Newtonsoft.Json.JsonConvert.SerializeObject(model);
         }
 
         #endregion Private Methods
@@ -370,18 +368,17 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.Extensions.MergeTags
         /// </summary>
         private static string GetStorageValue(IOrganizationService organizationService, ITracingService TRACE)
         {
-            string Filtertxt = CommonMethods.GetActiveUserID(organizationService);
-            byte[] stringToEncrypt = System.Text.Encoding.Default.GetBytes(Filtertxt);
+            string userId = CommonMethods.GetActiveUserID(organizationService);
+            byte[] stringToEncrypt = System.Text.Encoding.Default.GetBytes(userId);
             // The hex round trip gives back the same bytes, so the encrypted input equals
             // stringToEncrypt.
-            string stringFirstEncryptedToHex = ByteArrayToString(stringToEncrypt);
-            var stringToBytes = StringToByteArray(stringFirstEncryptedToHex);
+            string userIdHex = ByteArrayToString(stringToEncrypt);
+            var stringToBytes = StringToByteArray(userIdHex);
             // Rijndael defaults to 16-byte blocks with PKCS7 padding. A 36-byte input pads to 48
             // bytes, which is 96 hex characters.
             byte[] stringFinalEncrypted = EncryptData(stringToBytes, "CLIENT_TOKEN_PASSWORD_PLACEHOLDER");
-            string stringFinalEncryptedString = ByteArrayToString(stringFinalEncrypted);
             TRACE.Trace("Generated encrytion - LoadMergeTags");
-            return stringFinalEncryptedString;
+            return ByteArrayToString(stringFinalEncrypted);
         }
 
         #endregion Storage

@@ -32,26 +32,26 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.Extensions.MergeTags
                 IPluginExecutionContext context = (IPluginExecutionContext)serviceProvider.GetService(typeof(IPluginExecutionContext));
                 ITracingService tracingService = (ITracingService)serviceProvider.GetService(typeof(ITracingService));
 
-                tracingService.Trace("Parameters received:", new object[0]);
-                tracingService.Trace($"Parameters length: {strParams.Length}", new object[0]);
+                tracingService.Trace("Parameters received:");
+                tracingService.Trace($"Parameters length: {strParams.Length}");
 
                 // This token is passed to every remote call in this run.
                 string authToken = new OrgToken(context.OrganizationId, context.OrganizationName).ToTokenString();
 
-                List<TagObject> jsonForAPICall = JsonConvert.DeserializeObject<List<TagObject>>(strParams);
+                List<TagObject> tags = JsonConvert.DeserializeObject<List<TagObject>>(strParams);
 
                 // The list ID comes from the first entry only, and that one list is queried for
                 // every entry, so all entries in one call must target the same list.
-                ListOfMergeFields current = RetrieveMCMergeTags(service, jsonForAPICall[0].MailChimpListID, authToken, tracingService);
+                ListOfMergeFields current = RetrieveMCMergeTags(service, tags[0].MailChimpListID, authToken, tracingService);
 
-                tracingService.Trace("Successfully retrieved response!", new object[0]);
+                tracingService.Trace("Successfully retrieved response!");
 
                 // The Type of the first entry alone decides whether the whole batch is deleted or
                 // saved. Types on the other entries are ignored.
-                if (jsonForAPICall[0].Type.ToLower() == "delete")
+                if (tags[0].Type.ToLower() == "delete")
                 {
-                    tracingService.Trace("Processing deletion", new object[0]);
-                    foreach (TagObject tagObject in jsonForAPICall)
+                    tracingService.Trace("Processing deletion");
+                    foreach (TagObject tagObject in tags)
                     {
                         // If the tag is no longer on the remote list, only the CRM record is
                         // removed. If it is still there, the CRM record is deleted only after the
@@ -59,13 +59,13 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.Extensions.MergeTags
                         // and is reported.
                         if (current.MergeFields.Any(mf => mf.Tag.Equals(tagObject.CurrentMergeTag)))
                         {
-                            bool didTagUpdate = UpdateMailChimpMergeTag(
+                            bool isTagDeleted = DeleteMailChimpMergeTag(
                                 authToken,
                                 tagObject.MailChimpListID,
                                 string.IsNullOrWhiteSpace(tagObject.SavedMergeTag) ? tagObject.CurrentMergeTag : tagObject.SavedMergeTag,
                                 service,
                                 tracingService);
-                            if (didTagUpdate)
+                            if (isTagDeleted)
                                 service.Delete("po_mergetag", new Guid(tagObject.EntityID));
                             else
                                 result.ErrorDetail += "Unable to delete tag \"" + tagObject.CurrentMergeTag + "\" from MailChimp. ";
@@ -75,32 +75,32 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.Extensions.MergeTags
                     }
                     result.HasError = !string.IsNullOrEmpty(result.ErrorDetail);
                     result.ErrorDetail = result.HasError ? result.ErrorDetail : "Processing complete.";
-                    tracingService.Trace("Done processing deletion.", new object[0]);
+                    tracingService.Trace("Done processing deletion.");
                 }
                 else // save operation
                 {
-                    if (jsonForAPICall.Count <= 0)
+                    if (tags.Count <= 0)
                         throw new Exception("No data passed to internal method.");
 
                     // Entries without an EntityID have no po_mergetag record yet, so they go
                     // through CreateMergeTags. Entries with an EntityID go through
                     // UpdateMergeTags.
-                    List<TagObject> tagsToUpdate = jsonForAPICall.Where(tag => string.IsNullOrWhiteSpace(tag.EntityID)).ToList();
-                    List<TagObject> tagsToSave = jsonForAPICall.Where(tag => !string.IsNullOrWhiteSpace(tag.EntityID)).ToList();
+                    List<TagObject> tagsToCreate = tags.Where(tag => string.IsNullOrWhiteSpace(tag.EntityID)).ToList();
+                    List<TagObject> tagsToUpdate = tags.Where(tag => !string.IsNullOrWhiteSpace(tag.EntityID)).ToList();
 
                     // Only entries without an EntityID add new fields, so only they count against
                     // the 30-field limit. For example, 28 existing plus 3 new is 31 and is
                     // rejected, while 27 plus 3 is 30 and is allowed. The five default fields
                     // filtered out in RetrieveMCMergeTags are not counted.
-                    if (current.MergeFields.Count + tagsToUpdate.Count > 30)
+                    if (current.MergeFields.Count + tagsToCreate.Count > 30)
                     {
                         result.HasError = true;
                         result.ErrorDetail = "Maximum tags allowed per MailChimp list will be exceeded. Please delete existing tags to proceed.";
-                        tracingService.Trace($"{result}", new object[0]);
+                        tracingService.Trace($"{result}");
                         return JsonConvert.SerializeObject(result);
                     }
 
-                    foreach (TagObject tagObject in tagsToUpdate)
+                    foreach (TagObject tagObject in tagsToCreate)
                     {
                         if (current.MergeFields.Any(mf => mf.Tag.Equals(tagObject.CurrentMergeTag)))
                         {
@@ -117,7 +117,7 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.Extensions.MergeTags
 
                     // An existing record is also rejected when it changes its tag to one that
                     // already appears on the list.
-                    foreach (TagObject tagObject in tagsToSave)
+                    foreach (TagObject tagObject in tagsToUpdate)
                     {
                         if (tagObject.CurrentMergeTag != tagObject.SavedMergeTag && current.MergeFields.Any(mf => mf.Tag.Equals(tagObject.CurrentMergeTag)))
                         {
@@ -129,29 +129,29 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.Extensions.MergeTags
                     if (result.HasError)
                         return JsonConvert.SerializeObject(result);
 
-                    List<string> responseData = null;
-                    if (tagsToUpdate.Count > 0)
-                        responseData = CreateMergeTags(tagsToUpdate, service, authToken, tracingService);
+                    List<string> createErrors = null;
+                    if (tagsToCreate.Count > 0)
+                        createErrors = CreateMergeTags(tagsToCreate, service, authToken, tracingService);
 
-                    if (responseData != null && responseData.Count > 0)
+                    if (createErrors != null && createErrors.Count > 0)
                     {
                         result.HasError = true;
                         // Create errors replace the detail text. Update errors below are appended
                         // directly after them.
-                        result.ErrorDetail = string.Join(Environment.NewLine, responseData);
+                        result.ErrorDetail = string.Join(Environment.NewLine, createErrors);
                     }
 
-                    tracingService.Trace("Finished creating merge tags", new object[0]);
+                    tracingService.Trace("Finished creating merge tags");
 
 
-                    List<string> secondResponseData = null;
-                    if (tagsToSave.Count > 0)
-                        secondResponseData = UpdateMergeTags(tagsToSave, service, authToken, tracingService);
+                    List<string> updateErrors = null;
+                    if (tagsToUpdate.Count > 0)
+                        updateErrors = UpdateMergeTags(tagsToUpdate, service, authToken, tracingService);
 
-                    if (secondResponseData != null && secondResponseData.Count > 0)
+                    if (updateErrors != null && updateErrors.Count > 0)
                     {
                         result.HasError = true;
-                        result.ErrorDetail += string.Join(Environment.NewLine, secondResponseData);
+                        result.ErrorDetail += string.Join(Environment.NewLine, updateErrors);
                     }
 
                     // The success text is set only when neither step reported an error, so earlier
@@ -183,7 +183,7 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.Extensions.MergeTags
         /// </summary>
         List<string> UpdateMergeTags(List<TagObject> mctags, IOrganizationService service, string _authToken, ITracingService tracingService)
         {
-            tracingService.Trace("Udpating merge tag", new object[0]);
+            tracingService.Trace("Udpating merge tag");
             List<string> errList = new List<string>();
 
             foreach (TagObject mct in mctags)
@@ -208,29 +208,29 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.Extensions.MergeTags
                     mcFldObj.ListId = mct.MailChimpListID;
 
                     Result<MergeField> result = new Result<MergeField>();
-                    tracingService.Trace("Get service URL: ", new object[0]);
-                    ICommunicationObject customer = null;
-                    IPMCService customerProxy = null;
+                    tracingService.Trace("Get service URL: ");
+                    ICommunicationObject channel = null;
+                    IPMCService proxy = null;
 
                     try
                     {
-                        var customerClientFactory = CommonMethods.GetChannelFactory(CommonMethods.GetMailChimpURL(service));
-                        customerProxy = customerClientFactory.CreateChannel();
-                        customer = (ICommunicationObject)customerProxy;
+                        var factory = CommonMethods.GetChannelFactory(CommonMethods.GetMailChimpURL(service));
+                        proxy = factory.CreateChannel();
+                        channel = (ICommunicationObject)proxy;
                         // The saved tag identifies the existing remote field. The current tag is
                         // the value it receives.
-                        result = customerProxy.UpdateMailChimpMergeField(mcFldObj, mct.MailChimpListID, mct.SavedMergeTag, _authToken);
+                        result = proxy.UpdateMailChimpMergeField(mcFldObj, mct.MailChimpListID, mct.SavedMergeTag, _authToken);
 
-                        customer.Close();
+                        channel.Close();
                     }
                     catch (CommunicationException ce)
                     {
-                        customer?.Abort();
+                        channel?.Abort();
                         throw new InvalidPluginExecutionException($"WCF Service Communication Error: ", ce);
                     }
                     catch (TimeoutException te)
                     {
-                        customer?.Close();
+                        channel?.Close();
                         throw new InvalidPluginExecutionException($"Operation Timeout Error: ", te);
                     }
                     catch (Exception ex)
@@ -249,17 +249,17 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.Extensions.MergeTags
                             message = ex.ToString();
                         }
                         result.Message = $"Something went wrong. {message}";
-                        customer?.Close();
+                        channel?.Close();
                     }
                     finally
                     {
                         // If Close did not finish, Abort releases the channel.
-                        if (customer != null && customer.State != CommunicationState.Closed)
+                        if (channel != null && channel.State != CommunicationState.Closed)
                         {
-                            customer.Abort();
+                            channel.Abort();
                         }
                     }
-                    tracingService.Trace("Successfully retrieved response!", new object[0]);
+                    tracingService.Trace("Successfully retrieved response!");
 
                     // The CRM record is rewritten only after the remote update succeeds.
                     if (!result.Success)
@@ -279,7 +279,7 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.Extensions.MergeTags
                     {
                         // The CRM record is deleted and recreated only if the remote delete
                         // succeeds.
-                        if (UpdateMailChimpMergeTag(_authToken, mct.MailChimpListID, mct.SavedMergeTag, service, tracingService))
+                        if (DeleteMailChimpMergeTag(_authToken, mct.MailChimpListID, mct.SavedMergeTag, service, tracingService))
                         {
                             service.Delete("po_mergetag", new Guid(mct.EntityID));
                             List<TagObject> recreateTags = new List<TagObject>
@@ -297,7 +297,7 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.Extensions.MergeTags
                                     SchemaName = mct.SchemaName
                                 }
                             };
-                            List<string> recreateErrors = CreateMergeTags(recreateTags, service, _authToken, tracingService);
+                            CreateMergeTags(recreateTags, service, _authToken, tracingService);
                         }
                     }
                     else
@@ -315,18 +315,18 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.Extensions.MergeTags
         /// </summary>
         List<string> CreateMergeTags(List<TagObject> mctags, IOrganizationService service, string _authToken, ITracingService tracingService)
         {
-            tracingService.Trace("Creating merge tag", new object[0]);
+            tracingService.Trace("Creating merge tag");
             List<string> errList = new List<string>();
             List<TagObject> returnTags = new List<TagObject>();
-            ICommunicationObject customer = null;
-            IPMCService customerProxy = null;
+            ICommunicationObject channel = null;
+            IPMCService proxy = null;
 
             try
             {
-                var customerClientFactory = CommonMethods.GetChannelFactory(CommonMethods.GetMailChimpURL(service));
-                tracingService.Trace("Get service URL: ", new object[0]);
-                customerProxy = customerClientFactory.CreateChannel();
-                customer = (ICommunicationObject)customerProxy;
+                var factory = CommonMethods.GetChannelFactory(CommonMethods.GetMailChimpURL(service));
+                tracingService.Trace("Get service URL: ");
+                proxy = factory.CreateChannel();
+                channel = (ICommunicationObject)proxy;
 
                 foreach (TagObject mct in mctags)
                 {
@@ -336,7 +336,7 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.Extensions.MergeTags
                         Tag = mct.CurrentMergeTag,
                         ListId = mct.MailChimpListID
                     };
-                    tracingService.Trace("MergeField Name: " + mcFldObj.Name + " AttributeType: " + mct.AttributeType, new object[0]);
+                    tracingService.Trace("MergeField Name: " + mcFldObj.Name + " AttributeType: " + mct.AttributeType);
                     // Unlike UpdateMergeTags, datetime maps to date here.
                     if (mct.AttributeType.Equals("int") || mct.AttributeType.Equals("bigint") || mct.AttributeType.Equals("money") || mct.AttributeType.Equals("decimal"))
                     {
@@ -351,7 +351,7 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.Extensions.MergeTags
                         mcFldObj.Type = FieldType.text.ToString();
                     }
                     // A failed result is collected and the loop continues with the next tag.
-                    var result = customerProxy.CreateMailChimpMergeField(mcFldObj, mct.MailChimpListID, _authToken);
+                    var result = proxy.CreateMailChimpMergeField(mcFldObj, mct.MailChimpListID, _authToken);
 
                     //store in list to create custom field on this list for tags
                     if (!result.Success)
@@ -363,35 +363,35 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.Extensions.MergeTags
                         returnTags.Add(mct);
                     }
                 }
-                customer.Close();
+                channel.Close();
             }
             catch (CommunicationException ce)
             {
-                customer?.Abort();
+                channel?.Abort();
                 throw new InvalidPluginExecutionException($"WCF Service Communication Error: ", ce);
             }
             catch (TimeoutException te)
             {
-                customer?.Close();
+                channel?.Close();
                 throw new InvalidPluginExecutionException($"Operation Timeout Error: ", te);
             }
             catch (Exception)
             {
-                customer?.Close();
+                channel?.Close();
                 throw;
             }
             finally
             {
-                if (customer != null && customer.State != CommunicationState.Closed)
+                if (channel != null && channel.State != CommunicationState.Closed)
                 {
-                    customer.Abort();
+                    channel.Abort();
                 }
             }
             //Create all merge tags that are not there in CRM
-            tracingService.Trace("Creating non-existing merge tags", new object[0]);
+            tracingService.Trace("Creating non-existing merge tags");
             if (returnTags != null && returnTags.Count > 0)
             {
-                tracingService.Trace("Return tags updated", new object[0]);
+                tracingService.Trace("Return tags updated");
                 foreach (TagObject item in returnTags)
                 {
                     //create a custom attribute in po_mergetag 
@@ -419,7 +419,7 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.Extensions.MergeTags
             // The record name is the display name, followed by the merge tag in brackets.
             MCTagObj["po_name"] = mct.DisplayName + @" (" + mct.CurrentMergeTag + ")";
 
-            Guid id = service.Create(MCTagObj);
+            service.Create(MCTagObj);
         }
 
 
@@ -448,31 +448,31 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.Extensions.MergeTags
         /// This sends a delete for the field identified by savedMergeTag. It returns false on
         /// non-WCF errors and throws on communication or timeout errors.
         /// </summary>
-        bool UpdateMailChimpMergeTag(string _authToken, string _listId, string savedMergeTag, IOrganizationService service, ITracingService tracingService)
+        bool DeleteMailChimpMergeTag(string _authToken, string _listId, string savedMergeTag, IOrganizationService service, ITracingService tracingService)
         {
-            tracingService.Trace($"Deleting merge tag with saved tag id:{savedMergeTag}", new object[0]);
+            tracingService.Trace($"Deleting merge tag with saved tag id:{savedMergeTag}");
             var result = new Result<bool>();
-            ICommunicationObject customer = null;
-            IPMCService customerProxy = null;
+            ICommunicationObject channel = null;
+            IPMCService proxy = null;
 
             try
             {
-                var customerClientFactory = CommonMethods.GetChannelFactory(CommonMethods.GetMailChimpURL(service));
-                tracingService.Trace("Get service URL: ", new object[0]);
-                customerProxy = customerClientFactory.CreateChannel();
-                customer = (ICommunicationObject)customerProxy;
-                result = customerProxy.DeleteMailChimpMergeField(savedMergeTag, _listId, _authToken);
+                var factory = CommonMethods.GetChannelFactory(CommonMethods.GetMailChimpURL(service));
+                tracingService.Trace("Get service URL: ");
+                proxy = factory.CreateChannel();
+                channel = (ICommunicationObject)proxy;
+                result = proxy.DeleteMailChimpMergeField(savedMergeTag, _listId, _authToken);
 
-                customer.Close();
+                channel.Close();
             }
             catch (CommunicationException ce)
             {
-                customer?.Abort();
+                channel?.Abort();
                 throw new InvalidPluginExecutionException($"WCF Service Communication Error: ", ce);
             }
             catch (TimeoutException te)
             {
-                customer?.Close();
+                channel?.Close();
                 throw new InvalidPluginExecutionException($"Operation Timeout Error: ", te);
             }
             catch (Exception ex)
@@ -488,16 +488,16 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.Extensions.MergeTags
                     message = ex.ToString();
                 }
                 result.Message = $"Something went wrong. {message}";
-                customer?.Close();
+                channel?.Close();
             }
             finally
             {
-                if (customer != null && customer.State != CommunicationState.Closed)
+                if (channel != null && channel.State != CommunicationState.Closed)
                 {
-                    customer.Abort();
+                    channel.Abort();
                 }
             }
-            tracingService.Trace("Deleted result:" + savedMergeTag, new object[0]);
+            tracingService.Trace("Deleted result:" + savedMergeTag);
             // Callers delete the CRM record only when this is true.
             return result.Success;
         }
@@ -511,27 +511,27 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.Extensions.MergeTags
         {
             ListOfMergeFields currentFields = new ListOfMergeFields();
             Result<ListOfMergeFields> result = new Result<ListOfMergeFields>();
-            ICommunicationObject customer = null;
-            IPMCService customerProxy = null;
+            ICommunicationObject channel = null;
+            IPMCService proxy = null;
 
             try
             {
-                var customerClientFactory = CommonMethods.GetChannelFactory(CommonMethods.GetMailChimpURL(service));
-                tracingService.Trace("Get service URL", new object[0]);
-                customerProxy = customerClientFactory.CreateChannel();
-                customer = (ICommunicationObject)customerProxy;
-                result = customerProxy.RetrieveMailChimpListMergeFields(_listId, _authToken);
+                var factory = CommonMethods.GetChannelFactory(CommonMethods.GetMailChimpURL(service));
+                tracingService.Trace("Get service URL");
+                proxy = factory.CreateChannel();
+                channel = (ICommunicationObject)proxy;
+                result = proxy.RetrieveMailChimpListMergeFields(_listId, _authToken);
 
-                customer.Close();
+                channel.Close();
             }
             catch (CommunicationException ce)
             {
-                customer?.Abort();
+                channel?.Abort();
                 throw new InvalidPluginExecutionException($"WCF Service Communication Error: ", ce);
             }
             catch (TimeoutException te)
             {
-                customer?.Close();
+                channel?.Close();
                 throw new InvalidPluginExecutionException($"Operation Timeout Error: ", te);
             }
             catch (Exception ex)
@@ -547,16 +547,16 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.Extensions.MergeTags
                     message = ex.ToString();
                 }
                 result.Message = $"Something went wrong. {message}";
-                customer?.Close();
+                channel?.Close();
             }
             finally
             {
-                if (customer != null && customer.State != CommunicationState.Closed)
+                if (channel != null && channel.State != CommunicationState.Closed)
                 {
-                    customer.Abort();
+                    channel.Abort();
                 }
             }
-            tracingService.Trace("Successfully retrieved response!", new object[0]);
+            tracingService.Trace("Successfully retrieved response!");
 
             if (result != null && result.Success)
             {
@@ -616,12 +616,12 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.Extensions.MergeTags
             {
             }
 
-            bool _success;
-            string _text;
+            bool _hasError;
+            string _errorDetail;
 
             [System.ComponentModel.DefaultValue(false)]
-            public bool HasError { get { return _success; } set { _success = value; } }
-            public string ErrorDetail { get { return _text; } set { _text = value; } }
+            public bool HasError { get { return _hasError; } set { _hasError = value; } }
+            public string ErrorDetail { get { return _errorDetail; } set { _errorDetail = value; } }
         }
     }
 }

@@ -19,8 +19,7 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.Extensions.SendBlast
                 ITracingService Tracer = (ITracingService)serviceProvider.GetService(typeof(ITracingService));
                 Tracer.Trace("Start>>CheckMailChimpCampaignStatus");
 
-                var orgToken = new OrgToken(Context.OrganizationId, Context.OrganizationName);
-                string orgTokenStr = orgToken.ToTokenString();
+                string orgTokenStr = new OrgToken(Context.OrganizationId, Context.OrganizationName).ToTokenString();
 
                 // Expects "key=value" pairs joined by '|'. A pair without '=' throws
                 // IndexOutOfRange and a repeated key throws ArgumentException; both end in the
@@ -28,7 +27,7 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.Extensions.SendBlast
                 Dictionary<string, string> dictionaryInput = strParams.Split('|').Select(x => x.Split('=')).ToDictionary(halves => halves[0], halves => halves[1]);
                 // Throws KeyNotFoundException when the key is absent, which the outer catch
                 // likewise turns into a returned string.
-                var mailChimpCampaignId = dictionaryInput["MailChimpCampaingId"].ToString();
+                var mailChimpCampaignId = dictionaryInput["MailChimpCampaingId"];
 
                 Tracer.Trace("MailChimpCampaingId:" + mailChimpCampaignId);
                 if (String.IsNullOrWhiteSpace(mailChimpCampaignId))
@@ -38,15 +37,15 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.Extensions.SendBlast
                 }
 
                 dynamic result = null;
-                System.ServiceModel.ICommunicationObject obj = null;
+                System.ServiceModel.ICommunicationObject channel = null;
                 Services.IPMCService proxy = null;
                 try
                 {
-                    var channel = CommonMethods.GetChannelFactory(CommonMethods.GetMailChimpURL(service));
+                    var factory = CommonMethods.GetChannelFactory(CommonMethods.GetMailChimpURL(service));
                     Tracer.Trace("After GetChannelFactoryCallMCP");
-                    proxy = channel.CreateChannel();
+                    proxy = factory.CreateChannel();
 
-                    obj = (System.ServiceModel.ICommunicationObject)proxy;
+                    channel = (System.ServiceModel.ICommunicationObject)proxy;
 
                     result = proxy.CheckMailChimpCampaignStatus(mailChimpCampaignId, orgTokenStr);
 
@@ -76,18 +75,18 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.Extensions.SendBlast
 
                     // Closing here is what keeps the finally block from aborting the channel after
                     // a normal call.
-                    obj.Close();
+                    channel.Close();
                 }
                 catch (System.ServiceModel.CommunicationException e)
                 {
-                    obj?.Abort();
+                    channel?.Abort();
                      throw new Microsoft.Xrm.Sdk.InvalidPluginExecutionException("A communication error occurred while trying to disptach to the pmc service.", e);
                 }
                 catch (System.TimeoutException e)
                 {
                     // Close is used on timeout rather than Abort; if Close fails, the finally
                     // block still aborts because the state is not Closed.
-                    obj?.Close();
+                    channel?.Close();
                    throw new Microsoft.Xrm.Sdk.InvalidPluginExecutionException("The pmc service did not respond inside the alloted timeframe.", e);
   
                 }
@@ -108,14 +107,14 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.Extensions.SendBlast
                     }                    
 
                     result.Message = "internal error: " + reason;
-                    obj?.Close();
+                    channel?.Close();
                     Tracer.Trace(string.Format("Disptach to PMC Timeout Exception: {0}", result.Message));
                 }
                 finally
                 {
-                    if (obj != null && obj.State != System.ServiceModel.CommunicationState.Closed)
+                    if (channel != null && channel.State != System.ServiceModel.CommunicationState.Closed)
                     {
-                        obj.Abort();
+                        channel.Abort();
                     }
                 }
 

@@ -40,7 +40,7 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.Extensions.SendBlast
                 var parameters = strParams.Split('|')
                    .Select(x => x.Split('='))
                    .ToDictionary(x => x[0], x => x[1]);
-                var campaignKey = parameters["campaignKey"].ToString();
+                var campaignKey = parameters["campaignKey"];
                 if (string.IsNullOrWhiteSpace(campaignKey)) {
                     tracing.Trace("Missing campaignKey");
                     return "1001: Missing MailChimp Campaign Key.";
@@ -48,7 +48,7 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.Extensions.SendBlast
 
                 // A missing "Id" key or text that is not a GUID throws here, and the exception
                 // text is returned to the caller.
-                var campaignId = new Guid(parameters["Id"].ToString());
+                var campaignId = new Guid(parameters["Id"]);
 
                 // The license key sent to the remote service comes from the organization in the
                 // execution context. Any license key passed in the parameters is not read.
@@ -56,13 +56,13 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.Extensions.SendBlast
 
                 // A non-empty string from this call stops the run and is returned as the result.
                 // The out value is the wait window passed on to CheckWaitCurrentClick.
-                var iwaitinteger = CommonMethods.iwaitfortaskCurrentClickCount(service, out int iwaitForTaskCurrentClickCount);
-                if (!string.IsNullOrWhiteSpace(iwaitinteger))
+                var waitSettingError = CommonMethods.GetWaitForTaskMinutes(service, out int waitForTaskMinutes);
+                if (!string.IsNullOrWhiteSpace(waitSettingError))
                 {
-                    return iwaitinteger;
+                    return waitSettingError;
                 }
 
-                tracing.Trace(string.Format("5. Variables | CampaignId: {0}|CampaignKey: {1}|WaitFortask: {2}", campaignId.ToString(), campaignKey, iwaitForTaskCurrentClickCount));
+                tracing.Trace(string.Format("5. Variables | CampaignId: {0}|CampaignKey: {1}|WaitFortask: {2}", campaignId.ToString(), campaignKey, waitForTaskMinutes));
 
                 var campaignListsQuery = getCampaignList(campaignId, service, tracing);
 
@@ -98,7 +98,7 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.Extensions.SendBlast
                 // wait. They are passed separately to the sync as the excluded list ids.
                 foreach (var item in campaignListIds.Where(segmentId => !selectedSegments.Contains(segmentId)).ToList())
                 {
-                    var mcListId = CheckWaitCurrentClick(item, iwaitForTaskCurrentClickCount, service);
+                    var mcListId = CheckWaitCurrentClick(item, waitForTaskMinutes, service);
                     if (!mcListId.Equals(Guid.Empty))
                     {
                         tracing.Trace("MCSegment Id: " + mcListId.ToString());
@@ -387,21 +387,21 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.Extensions.SendBlast
             linkEntity.LinkToEntityName = "mc_mailchimpsegment";
             linkEntity.LinkToAttributeName = "mc_segment";
 
-            var ConditionExpression = new ConditionExpression();
+            var statecodeCondition = new ConditionExpression();
             // statecode NotNull is the only filter on the campaignlist rows themselves, so it
             // matches rows in any state.
-            ConditionExpression.Operator = ConditionOperator.NotNull;
-            ConditionExpression.AttributeName = "statecode";
+            statecodeCondition.Operator = ConditionOperator.NotNull;
+            statecodeCondition.AttributeName = "statecode";
 
             var linkEntityFilters = new FilterExpression();
             linkEntityFilters.FilterOperator = LogicalOperator.And;
 
-            var conditionLinkEntityEmailOptIn = new ConditionExpression();
-            conditionLinkEntityEmailOptIn.Operator = ConditionOperator.Equal;
-            conditionLinkEntityEmailOptIn.AttributeName = "mc_campaignid";
-            conditionLinkEntityEmailOptIn.Values.Add(campaignId);
+            var campaignCondition = new ConditionExpression();
+            campaignCondition.Operator = ConditionOperator.Equal;
+            campaignCondition.AttributeName = "mc_campaignid";
+            campaignCondition.Values.Add(campaignId);
 
-            linkEntityFilters.Conditions.Add(conditionLinkEntityEmailOptIn);
+            linkEntityFilters.Conditions.Add(campaignCondition);
 
             linkEntity.LinkCriteria = linkEntityFilters;
 
@@ -409,18 +409,18 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.Extensions.SendBlast
 
             var filter = new FilterExpression();
             filter.FilterOperator = LogicalOperator.And;
-            filter.Conditions.Add(ConditionExpression);
+            filter.Conditions.Add(statecodeCondition);
 
             query.Criteria = filter;
             return service.RetrieveMultiple(query);
         }
 
         /// <summary>
-        /// The Guid passed in is a segment id from campaignListIds, not a campaign id, and it is
-        /// used as the filter value on campaignlist.mc_segment. The return value is Guid.Empty when
-        /// the segment is still inside its wait window, and otherwise a non-empty id to include.
+        /// The segment id comes from campaignListIds and is the filter value on
+        /// campaignlist.mc_segment. The return value is Guid.Empty when the segment is still inside
+        /// its wait window, and otherwise a non-empty id to include.
         /// </summary>
-        private Guid CheckWaitCurrentClick(Guid campaignId, int intWaitSeconds, IOrganizationService service) {
+        private Guid CheckWaitCurrentClick(Guid segmentId, int waitMinutes, IOrganizationService service) {
             var query = new QueryExpression("mc_campaignextension");
             query.ColumnSet = new ColumnSet("mc_ccparent", "mc_currentclickts", "mc_currentclick");
 
@@ -430,15 +430,15 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.Extensions.SendBlast
             linkEntity.LinkToEntityName = "campaignlist";
             linkEntity.LinkToAttributeName = "mc_segment";
 
-            var ConditionExpression = new ConditionExpression();
+            var segmentCondition = new ConditionExpression();
             // The In operator with a single value acts as an equality match on mc_segment.
-            ConditionExpression.Operator = ConditionOperator.In;                        
-            ConditionExpression.AttributeName = "mc_segment";
-            ConditionExpression.Values.Add(campaignId);
+            segmentCondition.Operator = ConditionOperator.In;                        
+            segmentCondition.AttributeName = "mc_segment";
+            segmentCondition.Values.Add(segmentId);
 
             var linkEntityFilters = new FilterExpression();
             linkEntityFilters.FilterOperator = LogicalOperator.And;
-            linkEntityFilters.Conditions.Add(ConditionExpression);
+            linkEntityFilters.Conditions.Add(segmentCondition);
 
             linkEntity.LinkCriteria = linkEntityFilters;
 
@@ -465,29 +465,28 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.Extensions.SendBlast
                 if (result.Attributes.ContainsKey("mc_currentclickts") && result["mc_currentclickts"] != null)
                 {
                     var currentClickTS = (DateTime)result["mc_currentclickts"];
-                    var PreviousTime = DateTime.UtcNow.AddMinutes(intWaitSeconds * -1);
-                    // The wait is applied with AddMinutes although the parameter is named in
-                    // seconds, so a value of 5 means five minutes. The segment is returned only
-                    // when its last click is older than that window; a more recent click falls
-                    // through to Guid.Empty and the segment is skipped.
+                    var PreviousTime = DateTime.UtcNow.AddMinutes(-waitMinutes);
+                    // The segment is returned only when its last click is older than the wait
+                    // window; a more recent click falls through to Guid.Empty and the segment is
+                    // skipped.
                     if (PreviousTime.CompareTo(currentClickTS) > 0)
                     {
                         // The linked current-click reference is preferred; the segment id passed
                         // in is the fallback when that reference is missing.
-                        return  currentClickId != Guid.Empty ? currentClickId : campaignId;
+                        return  currentClickId != Guid.Empty ? currentClickId : segmentId;
                     }
                 }
                 else {
                     // No timestamp counts as never clicked, so the segment is used without any
                     // wait check.
-                    return currentClickId != Guid.Empty ? currentClickId : campaignId;
+                    return currentClickId != Guid.Empty ? currentClickId : segmentId;
                 }
 
                 return Guid.Empty;
             }
             // When no extension row links to this segment, the segment id itself is returned and
             // it is always included in the sync.
-            return campaignId;
+            return segmentId;
         }
 
         private void updateCurrentClick_Pass(Guid campaignExtensionId, IOrganizationService service) {

@@ -40,15 +40,14 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.Extensions.VerifyBlastAndMarketi
                 ITracingService tracingService = (ITracingService)serviceProvider.GetService(typeof(ITracingService));
                 tracingService.Trace("Custom Action Initialized...");
 
-                OrgToken token = new OrgToken(context.OrganizationId, context.OrganizationName);
-                string key = token.ToTokenString();
+                string key = new OrgToken(context.OrganizationId, context.OrganizationName).ToTokenString();
 
                 string[] arrParams = strParams.Split('|');
                 // Malformed pairs or duplicate keys throw here and come back as the exception
                 // message from the outer catch.
                 var dctParams = arrParams.Select(x => x.Split('=')).ToDictionary(x => x[0], x => x[1]);
 
-                string strMailChimpCampaignId = dctParams["m_campaignid"].ToString();
+                string strMailChimpCampaignId = dctParams["m_campaignid"];
                 // An empty result means "ok to send", so a missing campaign has to return a
                 // non-empty message.
                 if (string.IsNullOrWhiteSpace(strMailChimpCampaignId))
@@ -60,7 +59,7 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.Extensions.VerifyBlastAndMarketi
                 tracingService.Trace("strMailChimpCampaignId : " + strMailChimpCampaignId);
                 // The blast id is parsed only for validation; a malformed value still fails the
                 // action.
-                Guid blastGuid = new Guid(dctParams["blastid"].ToString());
+                Guid blastGuid = new Guid(dctParams["blastid"]);
 
                 string retMessage = string.Empty;
                 Result<CampaignStatus> checkCampaignResult = new Result<CampaignStatus>();
@@ -97,16 +96,16 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.Extensions.VerifyBlastAndMarketi
                     // returned as a message instead of being thrown.
                     checkCampaignResult.Success = false;
 
-                    string jsonMessage = string.Empty;
+                    string errorDetail = string.Empty;
                     if (ex.ToString().ToLower().Contains("cannotrefreshcampaignexception"))
                     {
-                        jsonMessage = "cannotrefreshcampaignexception";
+                        errorDetail = "cannotrefreshcampaignexception";
                     }
                     else
                     {
-                        jsonMessage = ex.ToString();
+                        errorDetail = ex.ToString();
                     }
-                    checkCampaignResult.Message = "An error occurred while execution - " + jsonMessage;
+                    checkCampaignResult.Message = "An error occurred while execution - " + errorDetail;
                     channel?.Close();
                 }
                 finally
@@ -212,16 +211,16 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.Extensions.VerifyBlastAndMarketi
             {
                 unscheduleResult.Success = false;
 
-                string jsonMessage = string.Empty;
+                string errorDetail = string.Empty;
                 if (ex.ToString().ToLower().Contains("cannotrefreshcampaignexception"))
                 {
-                    jsonMessage = "cannotrefreshcampaignexception";
+                    errorDetail = "cannotrefreshcampaignexception";
                 }
                 else
                 {
-                    jsonMessage = ex.ToString();
+                    errorDetail = ex.ToString();
                 }
-                unscheduleResult.Message = "An error occurred while execution - " + jsonMessage;
+                unscheduleResult.Message = "An error occurred while execution - " + errorDetail;
                 channel?.Close();
             }
             finally
