@@ -144,12 +144,12 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.DeleteCampaign
             qe.EntityName = "power_xrmconfigurations";
             qe.ColumnSet.AddColumns("power_name", "power_value");
 
-            var filter = new ConditionExpression();
-            filter.Operator = ConditionOperator.Equal;
-            filter.AttributeName = "power_name";
-            filter.Values.Add("power_mailchimpapikey");
+            var condition = new ConditionExpression();
+            condition.Operator = ConditionOperator.Equal;
+            condition.AttributeName = "power_name";
+            condition.Values.Add("power_mailchimpapikey");
 
-            qe.Criteria.AddCondition(filter);
+            qe.Criteria.AddCondition(condition);
 
             var ec = service.RetrieveMultiple(qe);
             if(ec!=null)
