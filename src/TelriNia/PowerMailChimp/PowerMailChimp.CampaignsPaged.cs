@@ -15,8 +15,6 @@ namespace TelriNia.PowerMailChimp
         public Types.Campaign.Campaigns Campaigns(Types.Campaign.Filter Filters, int? Start, int? Limit)
         {
             Dictionary<string, string> requestContent = new Dictionary<string, string>();
-            string username = string.Empty;
-            string password = string.Empty;
             if (!string.IsNullOrWhiteSpace(Filters.CampaignID))
                 requestContent.Add("filters.campaign_id", Filters.CampaignID);
             if (Filters.SendtimeEnd != null)
