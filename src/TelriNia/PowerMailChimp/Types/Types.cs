@@ -304,7 +304,7 @@ namespace TelriNia.PowerMailChimp.Types.List
 
 namespace TelriNia.PowerMailChimp.Types.Member
 {
-    /// <summary>The CRM entities of 006 VarifyListsAndSendBlast: members, their blast actions and queue, and the blast.</summary>
+    /// <summary>The CRM entities of ExtensionPlugin.SendBlast.VarifyListsAndSendBlast: members, their blast actions and queue, and the blast.</summary>
     public static class Member
     {
         public const string EntityLogicalName = "ba_member";

@@ -1,6 +1,6 @@
 namespace TelriNia.Xrm.PowerPack.PowerMailChimp.ExtensionPlugin
 {
-    /// <summary>Names shared by the 006 extensions.</summary>
+    /// <summary>Names shared by the extensions of this namespace.</summary>
     public static class Constants
     {
         /// <summary>The scheme the v2 client is built with.</summary>

@@ -1,6 +1,6 @@
 namespace TelriNia.Xrm.PowerPack.PowerMailChimp.Types
 {
-    /// <summary>The CRM entities that 006 ScheduleBlast reads and writes.</summary>
+    /// <summary>The CRM entities that ExtensionPlugin.ScheduleBlast reads and writes.</summary>
     public static class Entities
     {
         public const string PowerMailChimpSettings = "pmc_powermailchimpsettings";
