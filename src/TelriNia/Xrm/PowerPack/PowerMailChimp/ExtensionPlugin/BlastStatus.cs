@@ -29,12 +29,12 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.ExtensionPlugin
 
             // Expects "key=value" pairs joined by '|'. A pair without '=' throws on s[1], and a
             // repeated key throws in ToDictionary.
-            System.Collections.Generic.Dictionary<string, string> dictionary = strParams.Split(new char[] { '|' }).Select<string, string[]>(s => s.Split(new char[] { '=' })).ToDictionary<string[], string, string>(s => s[0], s => s[1]);
+            Dictionary<string, string> dictionary = strParams.Split('|').Select(s => s.Split('=')).ToDictionary(s => s[0], s => s[1]);
 
-            string campaign_id = dictionary["campaign_id"].ToString();
+            string campaign_id = dictionary["campaign_id"];
             // Both campaign_id and blast_id are required; a missing key throws, and blast_id must
             // parse as a Guid. None of these throws are caught below.
-            Guid blastid = new Guid(dictionary["blast_id"].ToString());
+            Guid blastid = new Guid(dictionary["blast_id"]);
 
             if (string.IsNullOrWhiteSpace(campaign_id))
                 return "CampaignID parameter not provided by powerAction'";
@@ -89,20 +89,20 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.ExtensionPlugin
         private string UpdateBlastCampaignStatus(string apikey, string campaign_Id, Guid blastid, IOrganizationService service)
         {
             PowerMailChimp mailchimp = new PowerMailChimp(apikey, "en-us");
-            global::TelriNia.PowerMailChimp.Types.Campaign.Campaigns campaigns = mailchimp.Campaigns(campaign_Id);
+            TelriNia.PowerMailChimp.Types.Campaign.Campaigns campaigns = mailchimp.Campaigns(campaign_Id);
 
             if (campaigns != null && campaigns.Data != null && campaigns.Data.Count > 0)
             {
 
                 // Only the first campaign returned is checked, and only the Sent status writes to
                 // CRM.
-                if (campaigns.Data[0].Status == global::TelriNia.PowerMailChimp.Types.Campaign.Status.Sent)
+                if (campaigns.Data[0].Status == TelriNia.PowerMailChimp.Types.Campaign.Status.Sent)
                 {
                     UpdateBlast(blastid, service);
                     return "You are receiving this because sent completely";
                 }
 
-                if (campaigns.Data[0].Status == global::TelriNia.PowerMailChimp.Types.Campaign.Status.Paused)
+                if (campaigns.Data[0].Status == TelriNia.PowerMailChimp.Types.Campaign.Status.Paused)
                     return "your campaign is paused";
 
                 return "Otherwise";

@@ -39,11 +39,11 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.ExtensionPlugin
 
                 // Same "key=value|key=value" format. Only "env" is used, and it is the host and
                 // path without a scheme.
-                System.Collections.Generic.Dictionary<string, string> dictionary = strParams.Split(new char[] { '|' }).Select<string, string[]>(s => s.Split(new char[] { '=' })).ToDictionary<string[], string, string>(s => s[0], s => s[1]);
+                System.Collections.Generic.Dictionary<string, string> dictionary = strParams.Split('|').Select(s => s.Split('=')).ToDictionary(s => s[0], s => s[1]);
 
-                string site = dictionary["env"].ToString();
+                string site = dictionary["env"];
               
-                Uri uri = new Uri(System.IO.Path.Combine(new string[] { "https://" + site }));
+                Uri uri = new Uri("https://" + site);
                 // Transport security requires the endpoint to use HTTPS.
                 BasicHttpBinding myBinding = new BasicHttpBinding(BasicHttpSecurityMode.Transport);
                 EndpointAddress myEndpoint = new EndpointAddress(uri);
@@ -53,8 +53,8 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.ExtensionPlugin
                 myBinding.ReceiveTimeout = new TimeSpan(6, 0, 0);
                 myBinding.SendTimeout = new TimeSpan(6, 0, 0);
 
-                TelriNia.Xrm.PowerPack.PowerMailChimp.ExtensionPlugin.PMC.Cloud.MCIntegration2013Client proxy = new TelriNia.Xrm.PowerPack.PowerMailChimp.ExtensionPlugin.PMC.Cloud.MCIntegration2013Client(myBinding, myEndpoint);
-                TelriNia.Xrm.PowerPack.PowerMailChimp.ExtensionPlugin.PMC.Cloud.CloudResult crmResult = proxy.CheckCRMConnection(org_token.ToTokenString());
+                MCIntegration2013Client proxy = new MCIntegration2013Client(myBinding, myEndpoint);
+                CloudResult crmResult = proxy.CheckCRMConnection(org_token.ToTokenString());
                 proxy.Close();
 
 

@@ -38,9 +38,9 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.ExtensionPlugin
                     {
                         //sort
                         outMCList.Data = outMCList.Data.OrderBy(m => m.Name).ToList();
-                        outMCList.Data.ForEach(DroppedData =>
+                        outMCList.Data.ForEach(list =>
                             {
-                                mcListCollection.Add(new MCListOutput() { Name = DroppedData.Name, Id = DroppedData.Id, DateCreated = DroppedData.Date_created });
+                                mcListCollection.Add(new MCListOutput() { Name = list.Name, Id = list.Id, DateCreated = list.Date_created });
                             });
                     }
                     else error = "No Data Found/Have Permisson";
@@ -127,25 +127,25 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.ExtensionPlugin
 
             // Category "3" is matched first in the loop below and returns at once, lowercased, as
             // the key.
-            var query_api_key = new ConditionExpression
+            var apiKeyCondition = new ConditionExpression
                 {
                     Operator = ConditionOperator.Equal,
                    
                     AttributeName = "category"
                 };
-            query_api_key.Values.Add("3");
+            apiKeyCondition.Values.Add("3");
 
             var query = new QueryExpression("connectionconfiguration");
             {
-                var conditionExpression = new ConditionExpression();
-                conditionExpression.Operator = ConditionOperator.Equal;
-                conditionExpression.AttributeName = "category";
-                conditionExpression.Values.Add("2");
+                var keyNameCondition = new ConditionExpression();
+                keyNameCondition.Operator = ConditionOperator.Equal;
+                keyNameCondition.AttributeName = "category";
+                keyNameCondition.Values.Add("2");
 
                 var filterExpression = new FilterExpression();
                 filterExpression.FilterOperator = LogicalOperator.Or;
-                filterExpression.Conditions.Add(query_api_key);
-                filterExpression.Conditions.Add(conditionExpression);
+                filterExpression.Conditions.Add(apiKeyCondition);
+                filterExpression.Conditions.Add(keyNameCondition);
 
                 query.ColumnSet = new ColumnSet(new string[] { "category", "connectionconfigurationname" });
                 query.Criteria = filterExpression;
@@ -194,24 +194,24 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.ExtensionPlugin
         private MCList RetrieveMCList(string apiKey)
         {
             // The second argument is passed as it stands to the PowerMailChimp constructor.
-            TelriNia.PowerMailChimp.PowerMailChimp mcLists = new TelriNia.PowerMailChimp.PowerMailChimp(apiKey, "root_lists");
-            return mcLists.Lists();
+            TelriNia.PowerMailChimp.PowerMailChimp mailChimp = new TelriNia.PowerMailChimp.PowerMailChimp(apiKey, "root_lists");
+            return mailChimp.Lists();
         }
         private MCList SetListPermission(MCList OriginObj, IServiceProvider serviceProvider, IOrganizationService serviceProxy)
         {
             MCList restrictedMCListView = new MCList();
             IPluginExecutionContext context = (IPluginExecutionContext)serviceProvider.GetService(typeof(IPluginExecutionContext));
            
-            Microsoft.Xrm.Sdk.Entity useretaildt = (Microsoft.Xrm.Sdk.Entity)serviceProxy.Retrieve("systemuser", context.UserId, new ColumnSet(new string[] { "new_formextensionmcfilter" }));
-            var userretailstring = useretaildt.GetAttributeValue<string>("new_formextensionmcfilter");
+            Entity user = serviceProxy.Retrieve("systemuser", context.UserId, new ColumnSet(new string[] { "new_formextensionmcfilter" }));
+            var userFilter = user.GetAttributeValue<string>("new_formextensionmcfilter");
 
             // A user with no filter sees every list unchanged.
-            if (string.IsNullOrWhiteSpace(userretailstring))
+            if (string.IsNullOrWhiteSpace(userFilter))
             {
                 return OriginObj;
             }
             // Matched in lower case, like the list names.
-            string savedSearch = userretailstring.ToLower();
+            string savedSearch = userFilter.ToLower();
             // Filters are joined with "&&" and any match adds lists, so "news && sales" keeps
             // lists containing either word; empty pieces are dropped.
             string[] searchquery = savedSearch.Split(new string[] { "&&", " && " }, StringSplitOptions.RemoveEmptyEntries);

@@ -55,19 +55,19 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.ExtensionPlugin
 
             // A missing key throws KeyNotFoundException here and in the reads below, also outside
             // the try block.
-            var actionValue = arrParams["Action"].ToString();
+            var actionValue = arrParams["Action"];
             if (string.IsNullOrWhiteSpace(actionValue))
             {
                 return "Invalid action";
             }
 
             // "List" must parse as a Guid or a FormatException escapes uncaught.
-            var listId = new Guid(arrParams["List"].ToString());
-            var blastId = arrParams["Campaign"].ToString();
-            var date = arrParams["Date"].ToString();
-            var time = arrParams["Time"].ToString();
-            var timeZone = arrParams["UserTimeZone"].ToString();
-            var apiKey = arrParams["AccountKey"].ToString();
+            var listId = new Guid(arrParams["List"]);
+            var blastId = arrParams["Campaign"];
+            var date = arrParams["Date"];
+            var time = arrParams["Time"];
+            var timeZone = arrParams["UserTimeZone"];
+            var apiKey = arrParams["AccountKey"];
 
             string apiKeyValue = string.Empty;
             string appUrl = string.Empty;
@@ -75,10 +75,10 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.ExtensionPlugin
             try
             {
                 // get API Key
-                var sendValdation = this.GetMCAccountInformation(ref apiKeyValue, ref syncTimeInMins, ref appUrl,orgService);
-                if (!string.IsNullOrWhiteSpace(sendValdation))
+                var settingsError = this.GetMCAccountInformation(ref apiKeyValue, ref syncTimeInMins, ref appUrl,orgService);
+                if (!string.IsNullOrWhiteSpace(settingsError))
                 {
-                    return sendValdation;
+                    return settingsError;
                 }
 
                 var objPowerMailChimp = new TelriNia.PowerMailChimp.PowerMailChimp(apiKeyValue, "<api-client-name>");
@@ -103,23 +103,23 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.ExtensionPlugin
                 
                  // On these early exits the reason is written to the list's sent status before it
                  // is returned.
-                 var campaigns = this.GetContacts(listId, orgService);
+                 var contacts = this.GetContacts(listId, orgService);
                
-                if (campaigns == null || campaigns.Entities.Count == 0)
+                if (contacts == null || contacts.Entities.Count == 0)
                 {
                     SetCampaignPlugInRecord(listId, "Contact not found.", orgService);
                     return "Contact not found.";
                 }
 
-                var lstMemberEmail = new List<Guid>();
-                foreach (var record in campaigns.Entities)
+                var contactIds = new List<Guid>();
+                foreach (var record in contacts.Entities)
                 {
-                    lstMemberEmail.Add(record.GetAttributeValue<Guid>("contactid"));
+                    contactIds.Add(record.GetAttributeValue<Guid>("contactid"));
                 }
 
                 // This guarantees GetSyncMemberList never receives an empty id list for its In
                 // condition.
-                if (lstMemberEmail.Count == 0)
+                if (contactIds.Count == 0)
                 {
                     SetCampaignPlugInRecord(listId, "Contact not found.", orgService);
                     return "Contact not found.";
@@ -127,7 +127,7 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.ExtensionPlugin
 
                 var syncedMemberList = new List<Guid>();
                 // Seeds the result with list ids from records that have no created-on value.
-                var syncMemberList = GetSyncMemberList(lstMemberEmail, orgService);
+                var syncMemberList = GetSyncMemberList(contactIds, orgService);
                 if (syncMemberList != null && syncMemberList.Count > 0)
                 {
                     syncedMemberList = syncMemberList;
@@ -136,9 +136,9 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.ExtensionPlugin
                 // Each contact adds either its newest list id, its own contact id when it has no
                 // list record, or nothing when that record is newer than the sync window. The same
                 // id can therefore appear more than once.
-                foreach (var toLstId in lstMemberEmail)
+                foreach (var contactId in contactIds)
                 {
-                    var myMailListId = GetMyMailingList(toLstId, syncTimeInMins, orgService);
+                    var myMailListId = GetMyMailingList(contactId, syncTimeInMins, orgService);
                     if (!myMailListId.Equals(Guid.Empty))
                     {
                         syncedMemberList.Add(myMailListId);
@@ -153,11 +153,11 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.ExtensionPlugin
                 // Unspecified and is treated as local to the user's time zone.
                 var scheduledDate = SetScheduleTime(Convert.ToDateTime(date), Convert.ToDateTime(time));
                 // This yields the zone's standard name, or an empty string when the lookup fails.
-                var campaignUtcDate = GetUserTimeZone(orgService, new Guid(timeZone));
+                var timeZoneName = GetUserTimeZone(orgService, new Guid(timeZone));
                 // When no system zone matches, GetTimeZone returns null. ConvertTimeToUtc then
                 // throws ArgumentNullException, which the catch below turns into the returned
                 // message.
-                var scheduledDateTime = System.TimeZoneInfo.ConvertTimeToUtc(scheduledDate,GetTimeZone(campaignUtcDate));
+                var scheduledDateTime = System.TimeZoneInfo.ConvertTimeToUtc(scheduledDate,GetTimeZone(timeZoneName));
 
                 // Any synced member sends the whole run to the cloud service. The direct
                 // mail-service path is used only when the list is empty.
@@ -244,8 +244,7 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.ExtensionPlugin
                     string synctime = entity.GetAttributeValue<string>(PowerMailChimpSettings.Columns.PowerMailChimpSettingsValue);
                     // A non-numeric sync time falls back to 0, which makes every existing list
                     // record count as older than the window.
-                    var SyncTime = Int32.TryParse(synctime, out syncTimeInMins);
-                    if (!SyncTime)
+                    if (!Int32.TryParse(synctime, out syncTimeInMins))
                         syncTimeInMins = 0;
                 }
             }
@@ -366,27 +365,27 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.ExtensionPlugin
 
             #region Link Entity
 
-            LinkEntity EntityLoan = new LinkEntity();
+            LinkEntity contactLink = new LinkEntity();
 
-            EntityLoan.LinkFromEntityName = PowerMailChimpList.EntityLogicalName;
-            EntityLoan.LinkFromAttributeName = ListMember.Columns.MyList;
-            EntityLoan.LinkToEntityName = Contact.EntityLogicalName;
-            EntityLoan.LinkToAttributeName = Contact.Columns.Id;
+            contactLink.LinkFromEntityName = PowerMailChimpList.EntityLogicalName;
+            contactLink.LinkFromAttributeName = ListMember.Columns.MyList;
+            contactLink.LinkToEntityName = Contact.EntityLogicalName;
+            contactLink.LinkToAttributeName = Contact.Columns.Id;
 
-            ConditionExpression conditionExpressionEntityLoan = new ConditionExpression();
-            conditionExpressionEntityLoan.Operator = ConditionOperator.In;
-            conditionExpressionEntityLoan.AttributeName = Contact.Columns.Id;
+            ConditionExpression contactCondition = new ConditionExpression();
+            contactCondition.Operator = ConditionOperator.In;
+            contactCondition.AttributeName = Contact.Columns.Id;
             // The caller guarantees at least one id, so the In condition is never empty.
-            foreach (var contactName in memberContact)
+            foreach (var contactId in memberContact)
             {
-                conditionExpressionEntityLoan.Values.Add(contactName);
+                contactCondition.Values.Add(contactId);
             }
 
             FilterExpression filterEntityMembers = new FilterExpression();
             filterEntityMembers.FilterOperator = LogicalOperator.And;
-            filterEntityMembers.Conditions.Add(conditionExpressionEntityLoan);
-            EntityLoan.LinkCriteria = filterEntityMembers;
-            queryExpression.LinkEntities.Add(EntityLoan);
+            filterEntityMembers.Conditions.Add(contactCondition);
+            contactLink.LinkCriteria = filterEntityMembers;
+            queryExpression.LinkEntities.Add(contactLink);
 
             #endregion            
 
@@ -408,7 +407,7 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.ExtensionPlugin
                 return new List<Guid>();
             }
 
-            List<Guid> lstMemberEmail = new List<Guid>();
+            List<Guid> listIds = new List<Guid>();
             foreach (var record in collection.Entities)
             {
                 Guid myListId = Guid.Empty;
@@ -422,11 +421,11 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.ExtensionPlugin
                 // Records without a list reference are dropped, so only non-empty list ids come
                 // back.
                 if (myListId != Guid.Empty)
-                    lstMemberEmail.Add(myListId);
+                    listIds.Add(myListId);
 
             }
 
-            return lstMemberEmail;
+            return listIds;
         }
 
         /// <summary>
@@ -454,23 +453,23 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.ExtensionPlugin
 
             #region Link Entity
 
-            LinkEntity EntityLoan = new LinkEntity();
+            LinkEntity contactLink = new LinkEntity();
 
-            EntityLoan.LinkFromEntityName = PowerMailChimpList.EntityLogicalName;
-            EntityLoan.LinkFromAttributeName = ListMember.Columns.MyList;
-            EntityLoan.LinkToEntityName = Contact.EntityLogicalName;
-            EntityLoan.LinkToAttributeName = Contact.Columns.Id;
+            contactLink.LinkFromEntityName = PowerMailChimpList.EntityLogicalName;
+            contactLink.LinkFromAttributeName = ListMember.Columns.MyList;
+            contactLink.LinkToEntityName = Contact.EntityLogicalName;
+            contactLink.LinkToAttributeName = Contact.Columns.Id;
 
-            ConditionExpression conditionExpressionEntityLoan = new ConditionExpression();
-            conditionExpressionEntityLoan.Operator = ConditionOperator.In;
-            conditionExpressionEntityLoan.AttributeName = Contact.Columns.Id;
-            conditionExpressionEntityLoan.Values.Add(Contactid);
+            ConditionExpression contactCondition = new ConditionExpression();
+            contactCondition.Operator = ConditionOperator.In;
+            contactCondition.AttributeName = Contact.Columns.Id;
+            contactCondition.Values.Add(Contactid);
 
             FilterExpression filterEntityMembers = new FilterExpression();
             filterEntityMembers.FilterOperator = LogicalOperator.And;
-            filterEntityMembers.Conditions.Add(conditionExpressionEntityLoan);
-            EntityLoan.LinkCriteria = filterEntityMembers;
-            queryExpression.LinkEntities.Add(EntityLoan);
+            filterEntityMembers.Conditions.Add(contactCondition);
+            contactLink.LinkCriteria = filterEntityMembers;
+            queryExpression.LinkEntities.Add(contactLink);
 
             #endregion
 
@@ -531,10 +530,9 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.ExtensionPlugin
         /// </returns>
         private DateTime ConvertLocalTimeToUTC(DateTime serverTime)
         {
-            var utc = TimeZoneInfo.Utc;
             // DateTime.Now and AddMinutes keep Kind Local, so ConvertTime shifts by the server's
             // offset.
-            return TimeZoneInfo.ConvertTime(serverTime, utc);
+            return TimeZoneInfo.ConvertTime(serverTime, TimeZoneInfo.Utc);
         }
 
         /// <summary>
@@ -551,7 +549,7 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.ExtensionPlugin
         /// </returns>
         private string GetAPIToken(string url, OrgToken token)
         {
-            Uri plugInUri = new Uri(Path.Combine(new string[] { "https://" + url}));
+            Uri plugInUri = new Uri("https://" + url);
 
             BasicHttpBinding basicHttpBinding = new BasicHttpBinding(BasicHttpSecurityMode.Transport);
             EndpointAddress endpointAddress = new EndpointAddress(plugInUri);
@@ -562,11 +560,11 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.ExtensionPlugin
             basicHttpBinding.ReceiveTimeout = new TimeSpan(6, 0, 0);
             basicHttpBinding.SendTimeout = new TimeSpan(6, 0, 0);
             MCIntegration2013Client client = new MCIntegration2013Client(basicHttpBinding, endpointAddress);
-            var test = client.CheckCRMConnection(token.ToTokenString());
+            var connection = client.CheckCRMConnection(token.ToTokenString());
             // Only an error result is surfaced. On success the caller proceeds with an empty
             // string.
-            if (test.HasError)
-                return test.Result;
+            if (connection.HasError)
+                return connection.Result;
             return string.Empty;
         }
 
@@ -602,7 +600,7 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.ExtensionPlugin
             // The caller passes the account key as appkey and the CRM campaign's id. Both the UTC
             // time and the unconverted local time are sent.
             BasicHttpBinding binding = new BasicHttpBinding(BasicHttpSecurityMode.Transport);
-            Uri plugInUri = new Uri(Path.Combine(new string[] { "https://" + url }));
+            Uri plugInUri = new Uri("https://" + url);
             EndpointAddress endpointAddress = new EndpointAddress(plugInUri);
             binding.OpenTimeout = new TimeSpan(6, 0, 0);
             binding.CloseTimeout = new TimeSpan(6, 0, 0);
@@ -704,8 +702,7 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.ExtensionPlugin
         private DateTime SetScheduleTime(DateTime scheduleDate, DateTime scheduleTime)
         {
             // Seconds come from the time value, and any milliseconds are dropped.
-            var dateTime = new DateTime(scheduleDate.Year, scheduleDate.Month, scheduleDate.Day, scheduleTime.Hour, scheduleTime.Minute, scheduleTime.Second);
-            return dateTime;
+            return new DateTime(scheduleDate.Year, scheduleDate.Month, scheduleDate.Day, scheduleTime.Hour, scheduleTime.Minute, scheduleTime.Second);
         }
 
         /// <summary>
@@ -714,10 +711,10 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.ExtensionPlugin
         /// <param name="listId">
         /// The list id.
         /// </param>
-        /// <param name="exectionStatus">
-        /// The exection status.
+        /// <param name="executionStatus">
+        /// The execution status.
         /// </param>
-        /// <param name="sentMessageStatus">
+        /// <param name="scheduledStatus">
         /// The scheduled status.
         /// </param>
         /// <param name="createdon">
@@ -726,12 +723,12 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.ExtensionPlugin
         /// <param name="orgService">
         /// The org service.
         /// </param>
-        private void SetCampaignPlugInRecord(Guid listId, bool exectionStatus, bool sentMessageStatus, DateTime createdon, IOrganizationService orgService)
+        private void SetCampaignPlugInRecord(Guid listId, bool executionStatus, bool scheduledStatus, DateTime createdon, IOrganizationService orgService)
         {
             var entity = new Entity(Entities.PowerMailChimpList);
             entity.Id = listId;
-            entity.Attributes[PowerMailChimpList.Columns.ExecutionStatus] = exectionStatus;
-            entity.Attributes[PowerMailChimpList.Columns.ScheduledStatus] = sentMessageStatus;
+            entity.Attributes[PowerMailChimpList.Columns.ExecutionStatus] = executionStatus;
+            entity.Attributes[PowerMailChimpList.Columns.ScheduledStatus] = scheduledStatus;
             entity.Attributes[PowerMailChimpList.Columns.ScheduledTime] = createdon;
             // Clears a message left by an earlier failed run.
             entity.Attributes[PowerMailChimpList.Columns.SentStatus] = "";
@@ -754,8 +751,8 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.ExtensionPlugin
         {
             // An empty result means no zone was resolved. The caller cannot convert in that case
             // and fails with a returned message.
-            string strDate = string.Empty;
-            int retVal = -1;
+            string standardName = string.Empty;
+            int bias = -1;
             try
             {
                 // The timeZone value is the id of the time zone definition.
@@ -774,12 +771,12 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.ExtensionPlugin
                     var ent = entResult[0];
                     if (ent.Contains(CrmTimeZoneDefinitionBase.Columns.Bias))
                     {
-                        retVal = ((int)ent.Attributes[CrmTimeZoneDefinitionBase.Columns.Bias]);
+                        bias = ((int)ent.Attributes[CrmTimeZoneDefinitionBase.Columns.Bias]);
                     }
                 }
 
                 // The -1 start value marks "not found", which leaves the result empty.
-                if (retVal != -1)
+                if (bias != -1)
                 {
                     // The definition's own rules are read, and the first one's standard name is
                     // used.
@@ -799,7 +796,7 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.ExtensionPlugin
                         var subEnt = subEntCollection[0];
                         if (subEnt.Contains(TimeZoneRule.Columns.StandardName))
                         {
-                            strDate = subEnt.Attributes[TimeZoneRule.Columns.StandardName].ToString();
+                            standardName = subEnt.Attributes[TimeZoneRule.Columns.StandardName].ToString();
                         }
                     }
                 }
@@ -807,7 +804,7 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.ExtensionPlugin
             catch (Exception)
             {
             }
-            return strDate;
+            return standardName;
         }
 
         /// <summary>
@@ -829,13 +826,13 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.ExtensionPlugin
 
             // The standard name is compared case-insensitively, and the first matching system zone
             // wins.
-            var campaignDateTime = timeZones.Where(rec => rec.StandardName.ToUpper().Equals(standardName.ToUpper())).ToList();
-            if (campaignDateTime == null || campaignDateTime.Count < 1)
+            var matchingZones = timeZones.Where(rec => rec.StandardName.ToUpper().Equals(standardName.ToUpper())).ToList();
+            if (matchingZones == null || matchingZones.Count < 1)
             {
                 return null;
             }
 
-            return TimeZoneInfo.FindSystemTimeZoneById(campaignDateTime[0].Id);
+            return TimeZoneInfo.FindSystemTimeZoneById(matchingZones[0].Id);
         }
 
         /// <summary>
@@ -859,14 +856,14 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.ExtensionPlugin
             }
 
             // When no zone matches, the input time is returned unconverted.
-            var campaignDateTime = timeZones.Where(rec => rec.StandardName.ToUpper().Equals(standardName.ToUpper())).ToList();
-            if (campaignDateTime == null || campaignDateTime.Count < 1)
+            var matchingZones = timeZones.Where(rec => rec.StandardName.ToUpper().Equals(standardName.ToUpper())).ToList();
+            if (matchingZones == null || matchingZones.Count < 1)
             {
                 return serverUtcTime;
             }
 
-            TimeZoneInfo tzi2 = TimeZoneInfo.FindSystemTimeZoneById(campaignDateTime[0].Id);
-            return TimeZoneInfo.ConvertTimeFromUtc(serverUtcTime, tzi2);
+            TimeZoneInfo timeZone = TimeZoneInfo.FindSystemTimeZoneById(matchingZones[0].Id);
+            return TimeZoneInfo.ConvertTimeFromUtc(serverUtcTime, timeZone);
         }
 
         #endregion

@@ -40,8 +40,8 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.ExtensionPlugin
                 var paramarray = strParams.Split('|').Select(a => a.Split('=')).ToDictionary(b => b[0], b => b[1]);
                 // A missing listId or contactGuid key throws KeyNotFoundException, which is
                 // returned as error text rather than thrown.
-                var mcListId = paramarray["listId"].ToString();
-                var contactGuid = paramarray["contactGuid"].ToString();
+                var mcListId = paramarray["listId"];
+                var contactGuid = paramarray["contactGuid"];
 
                 // An empty contactGuid skips both calls, so the method returns an empty string.
                 if (!string.IsNullOrEmpty(contactGuid))
@@ -81,9 +81,9 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.ExtensionPlugin
                 link.LinkFromAttributeName = "parentcustomerid";
                 link.LinkToEntityName = "account";
                 link.LinkToAttributeName = "accountid";
-                var attr = new ConditionExpression();
-                attr.Operator = ConditionOperator.NotNull;
-                attr.AttributeName = "telrinia_mailchimp_pmc_groupuid";
+                var groupCondition = new ConditionExpression();
+                groupCondition.Operator = ConditionOperator.NotNull;
+                groupCondition.AttributeName = "telrinia_mailchimp_pmc_groupuid";
 
                 var condition = new ConditionExpression();
                 condition.Operator = ConditionOperator.Equal;
@@ -93,21 +93,21 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.ExtensionPlugin
 
                 var filter = new FilterExpression();
                 filter.FilterOperator = LogicalOperator.And;
-                filter.Conditions.Add(attr);
+                filter.Conditions.Add(groupCondition);
 
                 link.LinkCriteria = filter;
                 query.LinkEntities.Add(link);
 
-                FilterExpression filter2 = new FilterExpression();
-                filter2.Conditions.Add(condition);
+                FilterExpression criteria = new FilterExpression();
+                criteria.Conditions.Add(condition);
 
                 // Top-level criteria keep only the contact passed in.
-                query.Criteria = filter2;
+                query.Criteria = criteria;
 
-                EntityCollection entity = s.RetrieveMultiple(query);
+                EntityCollection contacts = s.RetrieveMultiple(query);
 
                 // No row means the account is not linked, and the sync is skipped.
-                if (entity.Entities == null || entity.Entities.Count == 0)
+                if (contacts.Entities == null || contacts.Entities.Count == 0)
                     return "Skipping contact sync, Account for this contact is not linked with MC Group.";
             }
             catch (Exception exception)
@@ -128,11 +128,9 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.ExtensionPlugin
             {
                 OrgToken orgToken = new OrgToken(pluginContext.OrganizationId, pluginContext.OrganizationName);
 
-                // The address is the base URL and the list id joined by string concatenation.
-                // Path.Combine gets a single argument, so it adds no separator.
-                Uri uri = new Uri(Path.Combine(Constants.CloudServiceBaseURL + mcListId));
-                System.ServiceModel.BasicHttpSecurityMode securityMode = BasicHttpSecurityMode.Transport;
-                var httpBinding = new BasicHttpBinding(securityMode);
+                // The address is the base URL and the list id joined with no separator.
+                Uri uri = new Uri(Constants.CloudServiceBaseURL + mcListId);
+                var httpBinding = new BasicHttpBinding(BasicHttpSecurityMode.Transport);
                 var identity = new SpnEndpointIdentity(Constants.KyID);
                 var endpoint = new EndpointAddress(uri, identity);
                 // All four binding timeouts are six hours.
@@ -141,15 +139,14 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.ExtensionPlugin
                 httpBinding.ReceiveTimeout = new TimeSpan(6, 0, 0);
                 httpBinding.SendTimeout = new TimeSpan(6, 0, 0);
 
-                MCIntegration2013Client service = new MCIntegration2013Client(httpBinding, endpoint);
-                service.SynchronizeMarketingList(contactGuid, orgToken.ToTokenString());
+                MCIntegration2013Client client = new MCIntegration2013Client(httpBinding, endpoint);
+                client.SynchronizeMarketingList(contactGuid, orgToken.ToTokenString());
 
                 return Constants.CloudServiceMessage;
             }
             catch (Exception exception)
             {
-                var msg = "Error while processing:";
-                return msg + exception.Message;
+                return "Error while processing:" + exception.Message;
             }
         }
 

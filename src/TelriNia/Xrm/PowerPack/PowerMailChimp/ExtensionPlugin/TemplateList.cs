@@ -168,14 +168,14 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.ExtensionPlugin
 
         private string GetApiKey(IOrganizationService service)
         {
-            var condExpression = new ConditionExpression
+            var serverCondition = new ConditionExpression
             {
                 Operator = ConditionOperator.Equal,
                 AttributeName = "pow_record",
                 Values = { "Server" }
             };
 
-            var condExpression2 = new ConditionExpression
+            var apiKeyCondition = new ConditionExpression
             {
                 Operator = ConditionOperator.Equal,
                 AttributeName = "pow_record",
@@ -185,7 +185,7 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.ExtensionPlugin
             var filterExpression = new FilterExpression
             {
                 FilterOperator = LogicalOperator.Or,
-                Conditions = { condExpression, condExpression2 }
+                Conditions = { serverCondition, apiKeyCondition }
             };
             var configQry = new QueryExpression("pow_powerpackconfiguration")
             {
@@ -223,7 +223,6 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.ExtensionPlugin
 
         private string GetApiUser(IServiceProvider xrmServices, IOrganizationService xrmService)
         {
-            var user = new MCList();
             var execution = (IPluginExecutionContext)xrmServices.GetService(typeof(IPluginExecutionContext));
 
             // Retrieve looks up a configuration row whose id is the calling user's id. If that row
@@ -237,10 +236,8 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.ExtensionPlugin
 
         private MCList<FolderListResult> GetFolderTemplates(string strKey)
         {
-            var pmc = new TelriNia.PowerMailChimp.PowerMailChimp(strKey.ToString(), "");
-            var fromFolders = pmc.FoldersList(Folder.Type.Template);
-
-            return fromFolders;
+            var pmc = new TelriNia.PowerMailChimp.PowerMailChimp(strKey, "");
+            return pmc.FoldersList(Folder.Type.Template);
 
         }
 
@@ -250,9 +247,7 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.ExtensionPlugin
             // Category is left null so that no category filter is applied to the full listing.
             const bool includeDragDrop = true;
             const string category = null;
-            var templates = pmc.TemplatesList(new TemplateFilters {IncludeDragDrop = includeDragDrop, Category = category});
-
-            return templates;
+            return pmc.TemplatesList(new TemplateFilters {IncludeDragDrop = includeDragDrop, Category = category});
 
         }
         

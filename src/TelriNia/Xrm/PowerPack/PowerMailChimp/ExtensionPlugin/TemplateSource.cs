@@ -30,7 +30,7 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.ExtensionPlugin
                 Dictionary<string,string> inputParamsDict = strParams.Split('|').Select(x =>x.Split('=')).ToDictionary(x => x[0], x => x[1]);
                 // A missing TemplateID key throws KeyNotFoundException, which the catch below also
                 // turns into an error packet.
-                string templateID = inputParamsDict["TemplateID"].ToString();
+                string templateID = inputParamsDict["TemplateID"];
                 if (string.IsNullOrWhiteSpace(templateID))
                     throw (new Exception("Please provide MailchimpTemplateID"));
                 
@@ -95,21 +95,21 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.ExtensionPlugin
         /// </summary>
         private string ReadApikeyFromSettings(IOrganizationService service)
         {
-            ConditionExpression condition1 = new ConditionExpression();
-            condition1.Operator = ConditionOperator.Equal;
-            condition1.AttributeName = "new_name";
-            condition1.Values.Add("MailChimp API Key");
-            ConditionExpression condition2 = new ConditionExpression();
-            condition2.Operator = ConditionOperator.Equal;
-            condition2.AttributeName = "new_name";
-            condition2.Values.Add("Mailchimp Settings Configuration");
-            FilterExpression filter1 = new FilterExpression();
-            filter1.FilterOperator = LogicalOperator.Or;
-            filter1.Conditions.Add(condition1);
-            filter1.Conditions.Add(condition2);
+            ConditionExpression apiKeyCondition = new ConditionExpression();
+            apiKeyCondition.Operator = ConditionOperator.Equal;
+            apiKeyCondition.AttributeName = "new_name";
+            apiKeyCondition.Values.Add("MailChimp API Key");
+            ConditionExpression settingsCondition = new ConditionExpression();
+            settingsCondition.Operator = ConditionOperator.Equal;
+            settingsCondition.AttributeName = "new_name";
+            settingsCondition.Values.Add("Mailchimp Settings Configuration");
+            FilterExpression filter = new FilterExpression();
+            filter.FilterOperator = LogicalOperator.Or;
+            filter.Conditions.Add(apiKeyCondition);
+            filter.Conditions.Add(settingsCondition);
             QueryExpression query = new QueryExpression("new_configurationsetting");
             query.ColumnSet = new ColumnSet(new string[] { "new_name", "new_value" });
-            query.Criteria = filter1;
+            query.Criteria = filter;
             EntityCollection ec = service.RetrieveMultiple(query);
             if (ec != null)
             {
@@ -143,14 +143,13 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.ExtensionPlugin
         private List<string> QueryMailchimpForTemplate(string templateID, string apiKey)
         {
             var templateInfo = new List<string>();
-            var myHelper = new Common.POHtmlToText();
+            var htmlToText = new Common.POHtmlToText();
             TelriNia.PowerMailChimp.PowerMailChimp powermailchimp = new TelriNia.PowerMailChimp.PowerMailChimp(apiKey, Constants.ApiEndpoint);
-            TelriNia.PowerMailChimp.TemplateInfo templateResult = new TemplateInfo();
             // Int32.Parse throws FormatException or OverflowException for a non-numeric or
             // out-of-range ID.
-            templateResult = powermailchimp.GetTemplateInfo(Int32.Parse(templateID), new Template_Info_Types_Options());
+            TelriNia.PowerMailChimp.TemplateInfo templateResult = powermailchimp.GetTemplateInfo(Int32.Parse(templateID), new Template_Info_Types_Options());
             string source = templateResult.Source;
-             string previewtext=myHelper.Convert(source);
+             string previewtext=htmlToText.Convert(source);
              // The preview is capped at 4000 characters; shorter text is left as is.
              if (previewtext.Length > 4000)
                  previewtext = previewtext.Substring(0, 4000);

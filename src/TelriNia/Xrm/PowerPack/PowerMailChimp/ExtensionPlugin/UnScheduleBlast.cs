@@ -21,10 +21,10 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.ExtensionPlugin
             //Index 0 : MailChimpCampaignID
             var inputParamsDic = strParams.Split('|').Select(x => x.Split('=')).ToDictionary(x => x[0], x => x[1]);
             string endpoint = Constants.ApiEndpoint;
-            var mailchimpCampaignId = inputParamsDic["MailChimpCampaignID"].ToString();
+            var mailchimpCampaignId = inputParamsDic["MailChimpCampaignID"];
             // These parsing steps sit outside the try, so a missing key or a malformed GUID throws
             // to the caller instead of returning a message.
-            Guid sentCampaignId = new Guid(inputParamsDic["SentcampaignID"].ToString());
+            Guid sentCampaignId = new Guid(inputParamsDic["SentcampaignID"]);
             // This check runs after the SentcampaignID parse, so an empty campaign ID is reported
             // only when that GUID is valid.
             if (string.IsNullOrWhiteSpace(mailchimpCampaignId))
@@ -37,7 +37,7 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.ExtensionPlugin
             TelriNia.PowerMailChimp.PowerMailChimp powerMailChimp = new TelriNia.PowerMailChimp.PowerMailChimp(apiKey, endpoint);
             if ( IsCampaignSchedule(mailchimpCampaignId, powerMailChimp))
             {
-                return UnscheduleCampiagnInMailChimp(mailchimpCampaignId, sentCampaignId, powerMailChimp, orgService);
+                return UnscheduleCampaignInMailChimp(mailchimpCampaignId, sentCampaignId, powerMailChimp, orgService);
             }
             return "Campaign is not scheduled";
             }
@@ -54,8 +54,7 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.ExtensionPlugin
             // case-insensitively.
             QueryExpression  query=new QueryExpression ();
             query.EntityName="new_configurationsetting";
-            ColumnSet col=query.ColumnSet;
-            col.AddColumns(new string[]{"new_name","new_value"});
+            query.ColumnSet.AddColumns(new string[]{"new_name","new_value"});
             EntityCollection ec = orgService.RetrieveMultiple(query);
 
             if (ec != null && !ec.Entities.Count.Equals(0))
@@ -80,14 +79,14 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.ExtensionPlugin
         }
         private bool IsCampaignSchedule(string mailchimpCampaignId,TelriNia.PowerMailChimp.PowerMailChimp powerMailChimp)
         {
-            var theCampaign=powerMailChimp.Campaigns(mailchimpCampaignId);
+            var campaigns=powerMailChimp.Campaigns(mailchimpCampaignId);
             // Only the first returned campaign's status is checked; a null or empty result counts
             // as not scheduled.
-            if (theCampaign != null && theCampaign.Data != null && theCampaign.Data.Count > 0)
-                return theCampaign.Data[0].Status == TelriNia.PowerMailChimp.Types.Campaign.Status.Schedule;
+            if (campaigns != null && campaigns.Data != null && campaigns.Data.Count > 0)
+                return campaigns.Data[0].Status == TelriNia.PowerMailChimp.Types.Campaign.Status.Schedule;
             return false;
         }
-        private string UnscheduleCampiagnInMailChimp(string mailchimpCampaignId, Guid sentCampaignId, TelriNia.PowerMailChimp.PowerMailChimp powerMailChimp, IOrganizationService orgService)
+        private string UnscheduleCampaignInMailChimp(string mailchimpCampaignId, Guid sentCampaignId, TelriNia.PowerMailChimp.PowerMailChimp powerMailChimp, IOrganizationService orgService)
         {
                 // The CRM record is updated only after the service reports success, so a failed
                 // unschedule leaves it unchanged.

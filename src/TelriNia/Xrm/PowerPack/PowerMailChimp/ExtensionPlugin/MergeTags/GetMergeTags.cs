@@ -32,15 +32,15 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.ExtensionPlugin.MergeTags
                     .ToDictionary(x => x[0], x => x[1]);
 
                 // Missing keys or a non-numeric MergeType throw here and end up in ErrorDetail.
-                var type = Convert.ToInt32(dataParams["MergeType"].ToString());
+                var type = Convert.ToInt32(dataParams["MergeType"]);
                 // The codes are LoadHeader's (1 account, 2 contact, 4 lead), compared in lower case
                 // like the entity names. Any other MergeType yields an empty string, which matches
                 // only mappings with an empty entity name.
                 var mergeType = (type.Equals(1) ? MergeType.ACCOUNT.ToString() :
                     type.Equals(2) ? MergeType.CONTACT.ToString() :
                     type.Equals(4) ? MergeType.LEAD.ToString() : string.Empty).ToLower();
-                var apiKey = dataParams["APIKey"].ToString();
-                var listId = dataParams["MailChimpListID"].ToString();
+                var apiKey = dataParams["APIKey"];
+                var listId = dataParams["MailChimpListID"];
 
                 // The list id is lower-cased for the Mailchimp call but passed unchanged to the
                 // CRM query, so the stored mapping ids must match the casing the caller sends.
@@ -52,11 +52,11 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.ExtensionPlugin.MergeTags
 
                 // Counts every mapping for the list that belongs to another record type; it feeds
                 // NotCrmMergeTagCount.
-                var notSameEntityMergeTags = allCrmMergeTags
-                    .Where(x => !x.EntityName.ToLower().Trim().Equals(mergeType)).ToList().Count();
+                var notSameEntityMergeTagCount = allCrmMergeTags
+                    .Where(x => !x.EntityName.ToLower().Trim().Equals(mergeType)).Count();
 
                 response.SelectedEntityMergeTags = sameEntityMergeTags;
-                response.NotCrmMergeTagCount = notSameEntityMergeTags;
+                response.NotCrmMergeTagCount = notSameEntityMergeTagCount;
                 response.AllCrmMergeTags = allCrmMergeTags;
                 response.AllMailChimpMergeTags = mailChimpMergeTags;
                 response.HasError = false;
@@ -68,7 +68,7 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.ExtensionPlugin.MergeTags
             }
             // Reached on both success and failure; on failure the lists stay null and only
             // HasError and ErrorDetail are set.
-            return JsonConvert.SerializeObject(response); ;
+            return JsonConvert.SerializeObject(response);
         }
 
 
@@ -76,10 +76,7 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.ExtensionPlugin.MergeTags
         {
             var mailChimp = new TelriNia.PowerMailChimp.PowerMailChimp(apiKey, "false");
 
-            var mergeResponse =
-                   mailChimp.ListMergeVars(listId);
-
-            return mergeResponse;
+            return mailChimp.ListMergeVars(listId);
         }
 
         /// <summary>

@@ -20,11 +20,11 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.ExtensionPlugin.MergeTags
             {
                 if (string.IsNullOrWhiteSpace(strParams)) throw new Exception("Invalid Parameters");
                 var Params = strParams.Split('|').Select(o => o.Split('=')).ToDictionary(s => s[0], s => s[1]);
-                var provider = Params["DNSServiceProvider"].ToString();
+                var provider = Params["DNSServiceProvider"];
                 if (provider != "MX") throw new Exception("Invalid Parameters");           
                 var APIKey = _getAPIKeyOptions(OrgService);                              
 
-                MCList mailChimpListData = _LoadMailChmipList(APIKey);
+                MCList mailChimpListData = _LoadMailChimpList(APIKey);
 
                 List<_FieldLoader.CRMAttributes> accountEntityMetaData = this._LoadEntityData(Constants.ACCOUNT_ENTITY, OrgService);
                 List<_FieldLoader.CRMAttributes> contactEntityMetaData = this._LoadEntityData(Constants.CONTACT_ENTITY, OrgService);
@@ -60,13 +60,13 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.ExtensionPlugin.MergeTags
                 RetrieveAsIfPublished = false
             };
             RetrieveEntityResponse retrieveEntityResponse = (RetrieveEntityResponse)organizationService.Execute(retrieveEntityRequest);
-            var AcountEntityMetaData = new List<_FieldLoader.CRMAttributes>();
+            var entityMetaData = new List<_FieldLoader.CRMAttributes>();
 
             foreach (var attribute in retrieveEntityResponse.EntityMetadata.Attributes)
             {
                 if (attribute.DisplayName.UserLocalizedLabel != null && attribute.IsCustomizable.Value.Equals(true))
                 {
-                    AcountEntityMetaData.Add(new _FieldLoader.CRMAttributes
+                    entityMetaData.Add(new _FieldLoader.CRMAttributes
                     {
                         DisplayName = attribute.DisplayName.UserLocalizedLabel.Label,
                         EntityName = retrieveEntityResponse.EntityMetadata.LogicalName,
@@ -75,7 +75,7 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.ExtensionPlugin.MergeTags
                     });
                 }
             }
-            return AcountEntityMetaData.OrderBy(x => x.DisplayName).ToList();
+            return entityMetaData.OrderBy(x => x.DisplayName).ToList();
         }
 
         private string _getAPIKeyOptions(IOrganizationService organizationService)
@@ -85,20 +85,20 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.ExtensionPlugin.MergeTags
             query.ColumnSet.AddColumns("powermc_api_key", "powermc_list_id");
             var queryResult = organizationService.RetrieveMultiple(query);
             if (queryResult == null || queryResult.Entities.Count.Equals(0)) throw new POExtensionException("API Key or List Id Not Found");
-            string API = string.Empty;
+            string apiKey = string.Empty;
             string listId = string.Empty;
 
             foreach (var entity in queryResult.Entities)
             {
-                if (entity.GetAttributeValue<string>("powermc_api_key").ToLower() == "powermc_api_key") API = entity.GetAttributeValue<string>("powermc_list_id");
+                if (entity.GetAttributeValue<string>("powermc_api_key").ToLower() == "powermc_api_key") apiKey = entity.GetAttributeValue<string>("powermc_list_id");
                 if (entity.GetAttributeValue<string>("powermc_api_key").ToLower() == "powermc_list_id") listId = entity.GetAttributeValue<string>("powermc_list_id");
             }
-            if (string.IsNullOrWhiteSpace(API)) throw new POExtensionException("Invalid API Key =");
+            if (string.IsNullOrWhiteSpace(apiKey)) throw new POExtensionException("Invalid API Key =");
             if (string.IsNullOrWhiteSpace(listId)) throw new POExtensionException("API Key or List Id Not Found");
-            return API;
+            return apiKey;
         }
 
-        private MCList _LoadMailChmipList(string mailChimpAPIkey)
+        private MCList _LoadMailChimpList(string mailChimpAPIkey)
         {
             var mc = new TelriNia.PowerMailChimp.PowerMailChimp(mailChimpAPIkey, "default");
             return mc.Lists();

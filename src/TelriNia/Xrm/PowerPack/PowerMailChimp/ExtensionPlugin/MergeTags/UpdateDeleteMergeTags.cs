@@ -177,7 +177,7 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.ExtensionPlugin.MergeTags
                                 SchemaName = objData.SchemaName
                             });
 
-                            List<string> lstCreateFailed = ProcessCreateCRM(lstComplete, objOrg);
+                            ProcessCreateCRM(lstComplete, objOrg);
                         }
                     }
                     else
@@ -227,7 +227,7 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.ExtensionPlugin.MergeTags
             // Record name example: display name "Age" with tag "AGE" gives "Age Tag AGE".
             objEntity["zipwhipsf_name"] = objData.DisplayName + " Tag " + objData.CurrentMergeTag;
 
-            var _objGuid = objOrg.Create(objEntity);
+            objOrg.Create(objEntity);
         }
 
         private void UpdateCRM(MergeData objData, IOrganizationService objOrg)

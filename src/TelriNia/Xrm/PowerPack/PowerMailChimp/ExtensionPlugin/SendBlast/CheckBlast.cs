@@ -32,7 +32,7 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.ExtensionPlugin.SendBlast
 
             // Throws KeyNotFoundException when campaignId is absent; only a present but blank
             // value reaches the check below.
-            String campaignId = args["campaignId"].ToString();
+            String campaignId = args["campaignId"];
 
             if(String.IsNullOrWhiteSpace(campaignId))
                 return "CheckBlast: campaignId was null or empty! Could not query MailChimp with empty campaignId.";

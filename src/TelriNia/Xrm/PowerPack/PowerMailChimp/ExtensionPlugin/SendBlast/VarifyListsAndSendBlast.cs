@@ -25,112 +25,112 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.ExtensionPlugin.SendBlast
             if (string.IsNullOrWhiteSpace(strParams))
                 throw new POExtensionException("missing parameters");
 
-            var cDictionary = from c in strParams.Split(('|'))
+            var pairs = from c in strParams.Split(('|'))
                               let v = c.Split('=')
                               select new { Key = v[0], Value = v[1] };
 
-            var tempDic = cDictionary.ToDictionary(c => c.Key, c => c.Value);
+            var parameters = pairs.ToDictionary(c => c.Key, c => c.Value);
 
-            var C_BlastId = tempDic["BlastId"].ToString();
+            var blastId = parameters["BlastId"];
 
-            if (string.IsNullOrWhiteSpace(C_BlastId))
+            if (string.IsNullOrWhiteSpace(blastId))
                 return "BlastId Parameter is missing!";
 
-            Guid CRMInstanceId = new Guid(tempDic["CRMInstanceId"].ToString());
-            string userId = tempDic["UserId"].ToString();
+            Guid CRMInstanceId = new Guid(parameters["CRMInstanceId"]);
+            string userId = parameters["UserId"];
 
             string dbName = string.Empty;
             string apiKey = string.Empty;
             int minusMinutes = 0;
 
-            var connnectionString = GetConnectionString(ref dbName, ref minusMinutes, ref apiKey, orgService);
+            var settingsError = GetConnectionString(ref dbName, ref minusMinutes, ref apiKey, orgService);
 
-            if (!string.IsNullOrWhiteSpace(connnectionString))
-                return connnectionString;
+            if (!string.IsNullOrWhiteSpace(settingsError))
+                return settingsError;
 
 
             var mailChimp = new TelriNia.PowerMailChimp.PowerMailChimp(apiKey, "PLACEHOLDER_VALUE");
 
-            var nextAccessBlast = GetBlasts(CRMInstanceId, orgService);
+            var blastMembers = GetBlasts(CRMInstanceId, orgService);
 
-            if (nextAccessBlast == null || nextAccessBlast.Entities.Count == 0)
+            if (blastMembers == null || blastMembers.Entities.Count == 0)
             {
                 UpdateBlast(CRMInstanceId, "Ready to send", orgService);
                 return "Ready to send";
             }
 
-            var MemberIdsForList = new List<Guid>();
+            var memberIds = new List<Guid>();
 
-            foreach (var temp in nextAccessBlast.Entities)
-                MemberIdsForList.Add(temp.GetAttributeValue<Guid>("ba_memberid"));
+            foreach (var member in blastMembers.Entities)
+                memberIds.Add(member.GetAttributeValue<Guid>("ba_memberid"));
 
-            if (MemberIdsForList.Count == 0)
+            if (memberIds.Count == 0)
             {
                 UpdateBlast(CRMInstanceId, "Ready to send", orgService);
                 return "Ready to send";
             }
 
             //check campaign Status
-            var Campaignlist = DoCampaigns(dbName, C_BlastId, mailChimp);
+            var campaigns = DoCampaigns(dbName, blastId, mailChimp);
 
-            if (Campaignlist.Count == 0)
+            if (campaigns.Count == 0)
                 return "Campaign retrieving Failed";
 
-            if (Campaignlist[0].Status == TelriNia.PowerMailChimp.Types.Campaign.Status.Sending ||
-                 Campaignlist[0].Status == TelriNia.PowerMailChimp.Types.Campaign.Status.Sent)
+            if (campaigns[0].Status == TelriNia.PowerMailChimp.Types.Campaign.Status.Sending ||
+                 campaigns[0].Status == TelriNia.PowerMailChimp.Types.Campaign.Status.Sent)
                 return "This blast already send!";
 
             //If this campaign already schedule, change to save as and send
-            if (Campaignlist[0].Status == TelriNia.PowerMailChimp.Types.Campaign.Status.Schedule)
+            if (campaigns[0].Status == TelriNia.PowerMailChimp.Types.Campaign.Status.Schedule)
             {
-                var unscheduleResult = mailChimp.CampaignUnSchedule(C_BlastId);
+                var unscheduleResult = mailChimp.CampaignUnSchedule(blastId);
                 if (!unscheduleResult.Success)
                     return unscheduleResult.Message;
             }
 
-            var existingMembers = new List<Guid>();
+            var membersToSync = new List<Guid>();
 
             //Get the member not in the processed list from the processed
-            var notExistingMembers = GetMembersProcessed(MemberIdsForList, orgService);
-            if (notExistingMembers != null && notExistingMembers.Count > 0)
+            var processedMembers = GetMembersProcessed(memberIds, orgService);
+            if (processedMembers != null && processedMembers.Count > 0)
             {
-                existingMembers = notExistingMembers;
+                membersToSync = processedMembers;
             }
 
-            foreach (var Id in MemberIdsForList)
+            foreach (var memberId in memberIds)
             {
-                var NAMId = DoChecExistingMember(Id, minusMinutes, orgService);
-                if (!NAMId.Equals(Guid.Empty))
-                    existingMembers.Add(NAMId);
+                var memberToSync = DoCheckExistingMember(memberId, minusMinutes, orgService);
+                if (!memberToSync.Equals(Guid.Empty))
+                    membersToSync.Add(memberToSync);
             }
 
-            if (existingMembers.Count > 0)
+            if (membersToSync.Count > 0)
             {
-                var c = (IPluginExecutionContext)serviceProvider.GetService(typeof(IPluginExecutionContext));
+                var context = (IPluginExecutionContext)serviceProvider.GetService(typeof(IPluginExecutionContext));
 
-                OrgToken org = new OrgToken(c.OrganizationId, c.OrganizationName);
-                string resultCRM = do_Check_connection(dbName, org);
+                OrgToken orgToken = new OrgToken(context.OrganizationId, context.OrganizationName);
+                string connectionError = do_Check_connection(dbName, orgToken);
 
-                if (!string.IsNullOrWhiteSpace(resultCRM))
-                    return resultCRM;
+                if (!string.IsNullOrWhiteSpace(connectionError))
+                    return connectionError;
 
-                var result = do_SynchronizeAndUpdateStatus(dbName,
-                            C_BlastId, CRMInstanceId, existingMembers.ToArray(),
-                          org.ToTokenString());
+                do_SynchronizeAndUpdateStatus(dbName,
+                            blastId, CRMInstanceId, membersToSync.ToArray(),
+                          orgToken.ToTokenString());
 
                 UpdateCallStatus(CRMInstanceId, orgService);
                 return "Sync complete, campaign sent";
             }
             else
             {
-                var checkResutl = mailChimp.CampaignSendNow(C_BlastId);
-                if (checkResutl.Success)
+                var sendResult = mailChimp.CampaignSendNow(blastId);
+                if (sendResult.Success)
                 {
                     UpdateStatusWithError(CRMInstanceId, orgService);
                     return "No synch needed, campaign sent";
                 }
                 else
-                    return checkResutl.Message;
+                    return sendResult.Message;
             }
 
         }
@@ -186,23 +186,23 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.ExtensionPlugin.SendBlast
                 LinkToEntityName = BlastAction.EntityLogicalName,
                 LinkToAttributeName = "ba_memberid"
             };
-            var tConditionExpression = new ConditionExpression();
-            tConditionExpression.Operator = ConditionOperator.NotNull;
-            tConditionExpression.AttributeName = "ba_memberstatus";
-            var ConditionExpression = new ConditionExpression();
-            ConditionExpression.Operator = ConditionOperator.Equal;
-            ConditionExpression.AttributeName = "ba_campaignid";
-            ConditionExpression.Values.Add(CampaignId);
+            var statusCondition = new ConditionExpression();
+            statusCondition.Operator = ConditionOperator.NotNull;
+            statusCondition.AttributeName = "ba_memberstatus";
+            var campaignCondition = new ConditionExpression();
+            campaignCondition.Operator = ConditionOperator.Equal;
+            campaignCondition.AttributeName = "ba_campaignid";
+            campaignCondition.Values.Add(CampaignId);
 
             var filter = new FilterExpression { FilterOperator = LogicalOperator.And };
 
-            filter.Conditions.Add(ConditionExpression);
+            filter.Conditions.Add(campaignCondition);
             linkEntity.LinkCriteria = filter;
 
             queryCondition.LinkEntities.Add(linkEntity);
-            var Filter = new FilterExpression { FilterOperator = LogicalOperator.And };
-            Filter.Conditions.Add(tConditionExpression);
-            queryCondition.Criteria = Filter;
+            var criteria = new FilterExpression { FilterOperator = LogicalOperator.And };
+            criteria.Conditions.Add(statusCondition);
+            queryCondition.Criteria = criteria;
             return orgService.RetrieveMultiple(queryCondition);
 
 
@@ -222,41 +222,41 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.ExtensionPlugin.SendBlast
                 LinkToEntityName = Member.EntityLogicalName,
                 LinkToAttributeName = "ba_memberid"
             };
-            var tConditionExpression = new ConditionExpression();
-            tConditionExpression.Operator = ConditionOperator.Null;
-            tConditionExpression.AttributeName = "createdon";
-            var ConditionExpression = new ConditionExpression();
-            ConditionExpression.Operator = ConditionOperator.In;
-            ConditionExpression.AttributeName = "ba_memberid";
-            foreach (var b in MemberIdsForList) ConditionExpression.Values.Add(b);
+            var createdOnCondition = new ConditionExpression();
+            createdOnCondition.Operator = ConditionOperator.Null;
+            createdOnCondition.AttributeName = "createdon";
+            var memberCondition = new ConditionExpression();
+            memberCondition.Operator = ConditionOperator.In;
+            memberCondition.AttributeName = "ba_memberid";
+            foreach (var b in MemberIdsForList) memberCondition.Values.Add(b);
 
             var filter = new FilterExpression { FilterOperator = LogicalOperator.And };
 
-            filter.Conditions.Add(ConditionExpression);
+            filter.Conditions.Add(memberCondition);
             linkEntity.LinkCriteria = filter;
 
             queryCondition.LinkEntities.Add(linkEntity);
-            var Filter = new FilterExpression { FilterOperator = LogicalOperator.Or };
-            Filter.Conditions.Add(tConditionExpression);
-            queryCondition.Criteria = Filter;
+            var criteria = new FilterExpression { FilterOperator = LogicalOperator.Or };
+            criteria.Conditions.Add(createdOnCondition);
+            queryCondition.Criteria = criteria;
 
 
 
 
-            var temp = orgService.RetrieveMultiple(queryCondition);
-            if (temp == null || temp.Entities.Count == 0)
+            var queued = orgService.RetrieveMultiple(queryCondition);
+            if (queued == null || queued.Entities.Count == 0)
                 return new List<Guid>();
 
             List<Guid> returnValue = new List<Guid>();
-            foreach (var t in temp.Entities)
+            foreach (var row in queued.Entities)
             {
-                Guid Id = Guid.Empty;
-                if (t.Attributes.ContainsKey("ba_memberid") && t["ba_memberid"] != null)
+                Guid memberId = Guid.Empty;
+                if (row.Attributes.ContainsKey("ba_memberid") && row["ba_memberid"] != null)
                 {
-                    var temp1 = (EntityReference)t["ba_memberid"];
-                    Id = temp1.Id;
-                    if (Id != Guid.Empty)
-                        returnValue.Add(Id);
+                    var memberRef = (EntityReference)row["ba_memberid"];
+                    memberId = memberRef.Id;
+                    if (memberId != Guid.Empty)
+                        returnValue.Add(memberId);
                 }
             }
 
@@ -264,7 +264,7 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.ExtensionPlugin.SendBlast
 
         }
 
-        private Guid DoChecExistingMember(Guid MemberId, int minusMinutes, IOrganizationService orgService)
+        private Guid DoCheckExistingMember(Guid MemberId, int minusMinutes, IOrganizationService orgService)
         {
             var queryCondition = new QueryExpression
             {
@@ -278,52 +278,50 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.ExtensionPlugin.SendBlast
                 LinkToEntityName = Member.EntityLogicalName,
                 LinkToAttributeName = "ba_memberid"
             };
-            var ConditionExpression = new ConditionExpression();
-            ConditionExpression.Operator = ConditionOperator.In;
-            ConditionExpression.AttributeName = "ba_memberid";
-            ConditionExpression.Values.Add(MemberId);
+            var memberCondition = new ConditionExpression();
+            memberCondition.Operator = ConditionOperator.In;
+            memberCondition.AttributeName = "ba_memberid";
+            memberCondition.Values.Add(MemberId);
 
             var filter = new FilterExpression { FilterOperator = LogicalOperator.And };
 
-            filter.Conditions.Add(ConditionExpression);
+            filter.Conditions.Add(memberCondition);
             linkEntity.LinkCriteria = filter;
             queryCondition.LinkEntities.Add(linkEntity);
             queryCondition.Orders.Add(new OrderExpression { AttributeName = "createdon", OrderType = OrderType.Descending });
 
-            var temp = orgService.RetrieveMultiple(queryCondition);
+            var queued = orgService.RetrieveMultiple(queryCondition);
 
-            if (temp.Entities == null || temp.Entities.Count == 0)
+            if (queued.Entities == null || queued.Entities.Count == 0)
                 return MemberId;
 
-            var t = temp.Entities[0];
-            Guid Id = Guid.Empty;
+            var latest = queued.Entities[0];
+            Guid queuedMemberId = Guid.Empty;
 
-            if (t.Attributes.ContainsKey("ba_memberid") && t["ba_memberid"] != null)
+            if (latest.Attributes.ContainsKey("ba_memberid") && latest["ba_memberid"] != null)
             {
-                var temp1 = (EntityReference)t["ba_memberid"];
-                Id = temp1.Id;
+                var memberRef = (EntityReference)latest["ba_memberid"];
+                queuedMemberId = memberRef.Id;
             }
 
-            if (t.Attributes.ContainsKey("createdon") && t["createdon"] != null)
+            if (latest.Attributes.ContainsKey("createdon") && latest["createdon"] != null)
             {
-                var createdon = (DateTime)t["createdon"];
+                var createdon = (DateTime)latest["createdon"];
                 var now = DateTime.Now;
-                now = now.AddMinutes(minusMinutes * (-1));
+                now = now.AddMinutes(-minusMinutes);
                 now = ConvertCurrentTimeToUniversal(now);
                 if (now.CompareTo(createdon) > 0)
-                    return Id != Guid.Empty ? Id : MemberId;
+                    return queuedMemberId != Guid.Empty ? queuedMemberId : MemberId;
             }
             else
-                return Id != Guid.Empty ? Id : MemberId;
+                return queuedMemberId != Guid.Empty ? queuedMemberId : MemberId;
 
             return Guid.Empty;
         }
 
         private DateTime ConvertCurrentTimeToUniversal(DateTime currentTime)
         {
-            TimeZoneInfo localZone = TimeZoneInfo.Local;
-            TimeZoneInfo utcZone = TimeZoneInfo.Utc;
-            return TimeZoneInfo.ConvertTime(currentTime, utcZone);
+            return TimeZoneInfo.ConvertTime(currentTime, TimeZoneInfo.Utc);
         }
 
         private string do_SynchronizeAndUpdateStatus(string BaseUrl,
@@ -333,7 +331,7 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.ExtensionPlugin.SendBlast
             BasicHttpBinding myBinding =
                   new BasicHttpBinding(BasicHttpSecurityMode.Transport);
 
-            var Endpoint = new EndpointAddress(new Uri(Path.Combine("https://" + BaseUrl)));
+            var Endpoint = new EndpointAddress(new Uri("https://" + BaseUrl));
 
             myBinding.OpenTimeout = new TimeSpan(2, 0, 0);
             myBinding.CloseTimeout = new TimeSpan(2, 0, 0);
@@ -360,9 +358,9 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.ExtensionPlugin.SendBlast
 
 
 
-        private string do_Check_connection(string ApiKey, OrgToken orgToken)
+        private string do_Check_connection(string baseUrl, OrgToken orgToken)
         {
-            var url = new Uri(Path.Combine("https://" + ApiKey));
+            var url = new Uri("https://" + baseUrl);
 
             BasicHttpBinding myBinding =
                 new BasicHttpBinding(BasicHttpSecurityMode.Transport);
@@ -375,7 +373,7 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.ExtensionPlugin.SendBlast
             myBinding.SendTimeout = new TimeSpan(6, 0, 0);
 
             var ws = new TelriNia.Xrm.PowerPack.PowerMailChimp.ExtensionPlugin.PMC.Cloud.MCIntegration2013Client(myBinding, endpoint);
-            TelriNia.Xrm.PowerPack.PowerMailChimp.ExtensionPlugin.PMC.Cloud.CloudResult result = ws.CheckCRMConnection(orgToken.ToTokenString());
+            var result = ws.CheckCRMConnection(orgToken.ToTokenString());
 
             if (result.HasError)
                 return result.Result;
@@ -417,15 +415,15 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.ExtensionPlugin.SendBlast
         private List<CampaignsDataItem> DoCampaigns(string DBName, string CampaignId,
             TelriNia.PowerMailChimp.PowerMailChimp MailChimp)
         {
-            var return_Valuse = new List<CampaignsDataItem>();
+            var campaignItems = new List<CampaignsDataItem>();
             var campaigns = MailChimp.Campaigns(CampaignId);
             if (campaigns != null && campaigns.Data != null)
             {
                 foreach (CampaignsDataItem campaign in campaigns.Data)
-                    return_Valuse.Add(campaign);
+                    campaignItems.Add(campaign);
             }
 
-            return return_Valuse;
+            return campaignItems;
         }
     }
 }

@@ -27,32 +27,32 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.ExtensionPlugin.SyncBlast
             var dicParams = parameters.Select(s => s.Split('=')).ToDictionary(s => s[0], s => s[1]);
 
             // A missing key throws KeyNotFoundException, also outside the try.
-            string instanceId = dicParams["instanceId"].ToString();
+            string instanceId = dicParams["instanceId"];
 
             if (string.IsNullOrWhiteSpace(instanceId))
                 return "Please activate your organization with a valid token before synchronizing Blast reports.";
 
-            Guid blastId = new Guid(dicParams["blastId"].ToString());
-            string otherParam = dicParams["action"].ToString();
+            Guid blastId = new Guid(dicParams["blastId"]);
+            string action = dicParams["action"];
 
             // From here on, any exception is turned into its message and returned as the result
             // string.
             try
             {
                 // Need to check connection before running the full report
-                string connResult = CheckConnection(orgService);
+                CheckConnection(orgService);
 
                 var context = (IPluginExecutionContext) serviceProvider.GetService(typeof (IPluginExecutionContext));
                 string token = new OrgToken(context.OrganizationId, context.OrganizationName).ToTokenString();
 
                 // The action value is passed as the first argument, so it becomes the path
                 // appended to the cloud base URI.
-                string result = CheckCloudConnection(otherParam, token);
+                string result = CheckCloudConnection(action, token);
 
                 // A non-empty result is the cloud's error text, and synchronization is skipped.
                 if (!string.IsNullOrWhiteSpace(result)) return result;
 
-                ExecuteSynchronize(blastId, otherParam, token);
+                ExecuteSynchronize(blastId, action, token);
                 return "File has been saved successfully."; //Default Response
             }
             catch (Exception ex)
@@ -94,44 +94,44 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.ExtensionPlugin.SyncBlast
             return string.Empty;
         }
 
-        private string CheckCloudConnection(string token, string strCRMAccessToken)
+        private string CheckCloudConnection(string path, string strCRMAccessToken)
         {
             string strCloudURI = "https://cloud.example/";
-            Uri uriEmail = new Uri(System.IO.Path.Combine(strCloudURI + token));
+            Uri uri = new Uri(strCloudURI + path);
 
-            var bindingEmail = new BasicHttpBinding(BasicHttpSecurityMode.Transport);
-            var endpointEmail = new EndpointAddress(uriEmail);
+            var binding = new BasicHttpBinding(BasicHttpSecurityMode.Transport);
+            var endpoint = new EndpointAddress(uri);
             // Six-hour timeouts leave room for long report runs.
-            bindingEmail.OpenTimeout = TimeSpan.FromHours(6);
-            bindingEmail.CloseTimeout = TimeSpan.FromHours(6);
-            bindingEmail.ReceiveTimeout = TimeSpan.FromHours(6);
-            bindingEmail.SendTimeout = TimeSpan.FromHours(6);
+            binding.OpenTimeout = TimeSpan.FromHours(6);
+            binding.CloseTimeout = TimeSpan.FromHours(6);
+            binding.ReceiveTimeout = TimeSpan.FromHours(6);
+            binding.SendTimeout = TimeSpan.FromHours(6);
 
-            var clientEmail = new MCIntegration2013Client(bindingEmail, endpointEmail);
+            var client = new MCIntegration2013Client(binding, endpoint);
 
-            CloudResult connResponse = clientEmail.CheckCRMConnection(strCRMAccessToken);
-            clientEmail.Close();
+            CloudResult connResponse = client.CheckCRMConnection(strCRMAccessToken);
+            client.Close();
             if (connResponse.HasError)
                 return connResponse.Result; //Return Error message else process will continue.
 
             return string.Empty; //Default response if everything checks out.
         }
 
-        private void ExecuteSynchronize(Guid blastId, string token, string strCRMAccessToken)
+        private void ExecuteSynchronize(Guid blastId, string path, string strCRMAccessToken)
         {
-            var bindingEmail = new BasicHttpBinding(BasicHttpSecurityMode.Transport);
+            var binding = new BasicHttpBinding(BasicHttpSecurityMode.Transport);
             string strCloudURI = "https://cloud.example/";
             // This must build the same endpoint as CheckCloudConnection, so the sync goes to the
             // service whose connection was just checked.
-            var endpointEmail = new EndpointAddress(new Uri(System.IO.Path.Combine(strCloudURI + token)));
-            bindingEmail.OpenTimeout = TimeSpan.FromHours(6);
-            bindingEmail.CloseTimeout = TimeSpan.FromHours(6);
-            bindingEmail.ReceiveTimeout = TimeSpan.FromHours(6);
-            bindingEmail.SendTimeout = TimeSpan.FromHours(6);
+            var endpoint = new EndpointAddress(new Uri(strCloudURI + path));
+            binding.OpenTimeout = TimeSpan.FromHours(6);
+            binding.CloseTimeout = TimeSpan.FromHours(6);
+            binding.ReceiveTimeout = TimeSpan.FromHours(6);
+            binding.SendTimeout = TimeSpan.FromHours(6);
 
-            var clientEmail = new MCIntegration2013Client(bindingEmail, endpointEmail);
-            clientEmail.SynchronizeBlastStatistics(blastId, strCRMAccessToken);
-            clientEmail.Close();
+            var client = new MCIntegration2013Client(binding, endpoint);
+            client.SynchronizeBlastStatistics(blastId, strCRMAccessToken);
+            client.Close();
         }
     }
 }

@@ -28,13 +28,13 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.ExtensionPlugin.SyncOldBlasts
             // Parsing works as in SyncMarketingList, but nothing here catches errors. A malformed
             // pair, a duplicate key or a missing key propagates to the caller.
             var paramarray = strParams.Split('|').Select(a => a.Split('=')).ToDictionary(b => b[0], b => b[1]);
-            var accountId = paramarray["accountId"].ToString();
+            var accountId = paramarray["accountId"];
 
             // An empty accountId returns the skip text before any service call.
             if (string.IsNullOrWhiteSpace(accountId))
                 return "Skip- Account is not integrated with MC";
 
-            var blastOldStaticsData = paramarray["blastOldStaticsData"].ToString();
+            var blastOldStaticsData = paramarray["blastOldStaticsData"];
 
 
             var pluginContext = (IPluginExecutionContext)serviceProvider.GetService(typeof(IPluginExecutionContext));
@@ -47,7 +47,7 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.ExtensionPlugin.SyncOldBlasts
 
             // The return value is discarded. Success text is returned whenever no exception was
             // thrown.
-            string sync = SyncBlastOldToAzure(accountId, blastOldStaticsData, orgToken.ToTokenString());
+            SyncBlastOldToAzure(accountId, blastOldStaticsData, orgToken.ToTokenString());
 
             return "Success-OldBlastsToAzure";
         }
@@ -58,16 +58,16 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.ExtensionPlugin.SyncOldBlasts
         /// </summary>
         private string CheckCRMConnection(string accountId, OrgToken orgToken)
         {
-            var remoteAddress = new Uri(Path.Combine(Constants.CloudServiceBaseURL + accountId));
+            var remoteAddress = new Uri(Constants.CloudServiceBaseURL + accountId);
             var httpBinding = new BasicHttpBinding(BasicHttpSecurityMode.Transport);
             var endpoint = new EndpointAddress(remoteAddress);
             httpBinding.OpenTimeout = new TimeSpan(6, 0, 0);
             httpBinding.CloseTimeout = new TimeSpan(6, 0, 0);
             httpBinding.ReceiveTimeout = new TimeSpan(6, 0, 0);
             httpBinding.SendTimeout = new TimeSpan(6, 0, 0);
-            var service = new MCIntegration2013Client(httpBinding, endpoint);
+            var client = new MCIntegration2013Client(httpBinding, endpoint);
 
-            var connectionState = service.CheckCRMConnection(orgToken.ToTokenString());
+            var connectionState = client.CheckCRMConnection(orgToken.ToTokenString());
             if (connectionState.HasError)
                 return connectionState.Result;
 
@@ -81,16 +81,16 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.ExtensionPlugin.SyncOldBlasts
         private string SyncBlastOldToAzure(string accountId, string blastOldStaticsData, string token)
         {
             var httpBinding = new BasicHttpBinding(BasicHttpSecurityMode.Transport);
-            var endpoint = new EndpointAddress(new Uri(Path.Combine(Constants.CloudServiceBaseURL + accountId)));
+            var endpoint = new EndpointAddress(new Uri(Constants.CloudServiceBaseURL + accountId));
             // This call uses two-hour timeouts, against six hours for the connection check.
             httpBinding.OpenTimeout = new TimeSpan(2, 0, 0);
             httpBinding.CloseTimeout = new TimeSpan(2, 0, 0);
             httpBinding.ReceiveTimeout = new TimeSpan(2, 0, 0);
             httpBinding.SendTimeout = new TimeSpan(2, 0, 0);
-            var service = new MCIntegration2013Client(httpBinding, endpoint);
+            var client = new MCIntegration2013Client(httpBinding, endpoint);
 
 
-            service.UpdateStaticsToAzure(blastOldStaticsData, token);
+            client.UpdateStaticsToAzure(blastOldStaticsData, token);
             return string.Empty;
         }
 

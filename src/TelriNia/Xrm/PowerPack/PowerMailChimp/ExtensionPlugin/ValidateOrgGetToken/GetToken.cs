@@ -27,7 +27,7 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.ExtensionPlugin.ValidateOrgGetTo
 				// error result.
 				var requestParameters = strParams.Split('|').Select(pair => pair.Split('='))
 					.ToDictionary(parameters => parameters[0], parameters => parameters[1]);
-				var callType = requestParameters["CallType"].ToString();
+				var callType = requestParameters["CallType"];
 				// Any CallType other than ValidateOrg (case-insensitive) returns an empty string
 				// rather than a JSON result.
 				if (callType.ToLower() != "validateorg")
@@ -38,10 +38,10 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.ExtensionPlugin.ValidateOrgGetTo
 				var secret = string.Empty;
 				// Throws when no setting records exist; that surfaces as ErrorDetail through the
 				// catch below.
-				var exception = RetrieveAddOnSettings(ref clientID, ref secret, orgService);
-				if (!string.IsNullOrWhiteSpace(exception))
+				var settingsError = RetrieveAddOnSettings(ref clientID, ref secret, orgService);
+				if (!string.IsNullOrWhiteSpace(settingsError))
 				{
-					return exception;
+					return settingsError;
 				}
 
 				if (string.IsNullOrWhiteSpace(clientID))

@@ -20,17 +20,17 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.ExtensionPlugin.VerifyBlastAndMa
 				// blastEntityGuid key throws KeyNotFoundException, returned as its message.
 				var requestParameters = strParams.Split('|').Select(pair => pair.Split('='))
 					.ToDictionary(parameters => parameters[0], parameters => parameters[1]);
-				var campaignID = requestParameters["CampaignID"].ToString();
+				var campaignID = requestParameters["CampaignID"];
 
 				if (string.IsNullOrWhiteSpace(campaignID)) return "Campaign ID value is missing";
 				// A malformed GUID throws FormatException, caught below and returned as text.
-				var blastEntityGuid = new Guid(requestParameters["blastEntityGuid"].ToString());
+				var blastEntityGuid = new Guid(requestParameters["blastEntityGuid"]);
 
 				// get api key
 				var apiKey = RetrieveAPIKey(service);
 				if (string.IsNullOrWhiteSpace(apiKey)) return "API Key not found in CRM System";
 
-				var dc = string.Empty;
+				var mailChimpListId = string.Empty;
 				var pm = new TelriNia.PowerMailChimp.PowerMailChimp(apiKey, "dc");
 				var campaignsDataItems = RetrieveCampaigns(apiKey, "dc", campaignID, pm);
 
@@ -47,17 +47,17 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.ExtensionPlugin.VerifyBlastAndMa
 					if (!campaignResult.Success) return campaignResult.Message;
 				}
 				/*retrieve list of entities */
-				var crmEntityValues = RetrieveCRMEntityValues(blastEntityGuid, ref dc, service);
+				var crmEntityValues = RetrieveCRMEntityValues(blastEntityGuid, ref mailChimpListId, service);
 
-				// dc was filled by the CRM query with the last row's MailChimp list id; it stays empty
+				// mailChimpListId was filled by the CRM query with the last row's MailChimp list id; it stays empty
 				// when no rows came back.
-				var interestGrouping = RetrieveIntrestGrouping(dc, pm);
+				var interestGrouping = RetrieveInterestGrouping(mailChimpListId, pm);
 				// Zero is used when no grouping named "tag" exists.
-				var maibigs = interestGrouping != null ? interestGrouping.ID : 0;
+				var groupingId = interestGrouping != null ? interestGrouping.ID : 0;
 
 				/* add conditions to campaign*/
 				if (crmEntityValues.Count < 1) return "No Members found in list";
-				UpdateCampaign(crmEntityValues, maibigs, campaignID, pm);
+				UpdateCampaign(crmEntityValues, groupingId, campaignID, pm);
 				return string.Empty;
 			}
 			catch (POExtensionException ex)
@@ -128,7 +128,7 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.ExtensionPlugin.VerifyBlastAndMa
 		}
 
 		/*retrieve list of entities */
-		private Dictionary<Guid, string> RetrieveCRMEntityValues(Guid blastEntityGuid, ref string intrestingName, IOrganizationService service)
+		private Dictionary<Guid, string> RetrieveCRMEntityValues(Guid blastEntityGuid, ref string mailChimpListId, IOrganizationService service)
 		{
 			var queryExpression = new QueryExpression
 			{
@@ -176,7 +176,7 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.ExtensionPlugin.VerifyBlastAndMa
 			foreach (var entity in entityCol.Entities)
 			{
 				// Overwritten on every row, so the last row's value wins.
-				intrestingName = entity.GetAttributeValue<string>("pm_listdetailid");
+				mailChimpListId = entity.GetAttributeValue<string>("pm_listdetailid");
 				var entityGUID = entity.Id;
 				var entityName = entity.GetAttributeValue<string>("pm_interestingname");
 				memberListColl.Add(entityGUID, entityName);
@@ -186,16 +186,16 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.ExtensionPlugin.VerifyBlastAndMa
 		}
 
 		/* retrieving interest grouping*/
-		private InterestGrouping RetrieveIntrestGrouping(string pm_intrestinggroupingid, TelriNia.PowerMailChimp.PowerMailChimp pm)
+		private InterestGrouping RetrieveInterestGrouping(string listId, TelriNia.PowerMailChimp.PowerMailChimp pm)
 		{
-			var listInterestGroupings = pm.ListInterestGroupings(pm_intrestinggroupingid);
+			var listInterestGroupings = pm.ListInterestGroupings(listId);
 			// Matching is exact and case-sensitive; a grouping with a null Name throws.
 			return listInterestGroupings.Find(x => x.Name.Equals("tag"));
 
 		}
 
 		/*update campaign*/
-		private void UpdateCampaign(Dictionary<Guid, string> crmEntityValues, int maibigs, string campaignID, TelriNia.PowerMailChimp.PowerMailChimp pm)
+		private void UpdateCampaign(Dictionary<Guid, string> crmEntityValues, int groupingId, string campaignID, TelriNia.PowerMailChimp.PowerMailChimp pm)
 		{
 			var conditions = new List<SegmentCondition>();
 			var value = string.Empty;
@@ -209,20 +209,17 @@ namespace TelriNia.Xrm.PowerPack.PowerMailChimp.ExtensionPlugin.VerifyBlastAndMa
 			}
 
 			// Exactly one condition: exclude members of any of the joined interests.
-			conditions.Add(new SegmentCondition(maibigs.ToString(), "notmember", value));
+			conditions.Add(new SegmentCondition(groupingId.ToString(), "notmember", value));
 
-			// Create campaign segment options
-			var segmentOption = new SegmentOptions(Match.OR, conditions);
-
-			// The update sends this dictionary; segmentOption above is not passed.
+			// The update sends the conditions as a dictionary keyed by their match.
 			var options = new Dictionary<Match, List<SegmentCondition>> { { Match.OR, conditions } };
 
 			// Update campaign segment options
-			var campaigns = pm.CampaignUpdate(campaignID, "conditions", options);
+			var updateReply = pm.CampaignUpdate(campaignID, "conditions", options);
 			// A false reply or an error object is the service's refusal, which Execute returns.
-			var reply = Newtonsoft.Json.Linq.JToken.Parse(campaigns);
+			var reply = Newtonsoft.Json.Linq.JToken.Parse(updateReply);
 			if (reply.Type == Newtonsoft.Json.Linq.JTokenType.Boolean ? !(bool)reply : reply.SelectToken("error") != null)
-				throw new Exception("Unable to update the campaign's segment conditions: " + campaigns);
+				throw new Exception("Unable to update the campaign's segment conditions: " + updateReply);
 
 		}
 	}
