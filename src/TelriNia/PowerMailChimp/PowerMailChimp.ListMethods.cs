@@ -40,27 +40,25 @@ namespace TelriNia.PowerMailChimp
 
             // Each entry gets a fresh BatchError after it is added, so the list never holds one
             // shared object that the next loop pass would overwrite.
-            var Error_Joken = new BatchError();
+            var ErrorEntry = new BatchError();
 
             if (JsonResponse.SelectToken("errors") != null)
             {
                 foreach (var error in JsonResponse.SelectToken("errors"))
                 {
-                    Error_Joken.Email = error.SelectToken("email").ToString();
-                    Error_Joken.Code = (int)error.SelectToken("code");
-                    Error_Joken.Message = error.SelectToken("error").ToString();
+                    ErrorEntry.Email = error.SelectToken("email").ToString();
+                    ErrorEntry.Code = (int)error.SelectToken("code");
+                    ErrorEntry.Message = error.SelectToken("error").ToString();
 
-                    Errors.Add(Error_Joken);
+                    Errors.Add(ErrorEntry);
 
-                    Error_Joken = new BatchError();
+                    ErrorEntry = new BatchError();
                 }
             }
 
             // The three counts are read as required fields; a success response without any of them
             // makes the cast throw.
-            var Results = new BatchSubscribe((int)JsonResponse.SelectToken("add_count"), (int)JsonResponse.SelectToken("update_count"), (int)JsonResponse.SelectToken("error_count"), Errors);
-
-            return Results;
+            return new BatchSubscribe((int)JsonResponse.SelectToken("add_count"), (int)JsonResponse.SelectToken("update_count"), (int)JsonResponse.SelectToken("error_count"), Errors);
         }
 
         /// <summary>

@@ -102,8 +102,8 @@ namespace TelriNia.PowerMailChimp
         public Types.List.MemberInfo ListMemberInfo(string ListID, IEnumerable<string> Emails)
         {
             Dictionary<string, string> postvars = new Dictionary<string, string>();
-            JToken jtMember = (JToken)string.Empty;
-            JToken jib = (JToken)string.Empty;
+            JToken clientsNode = string.Empty;
+            JToken staticSegments = string.Empty;
             JObject jo_mergeVars = new JObject();
             JObject jo_location = new JObject();
             MCList<Types.List.MemberInfoDataItem> mi_DataItems = new MCList<Types.List.MemberInfoDataItem>();
@@ -198,8 +198,8 @@ namespace TelriNia.PowerMailChimp
                 if (member.SelectToken("clients").HasValues && !member.SelectToken("clients").ToString().Contains("_empty_"))
                 {
                     mi_Clients = new MCList<Types.List.Client>();
-                    jtMember = JObject.Parse(member.SelectToken("clients").ToString());
-                    mi_Clients.Add(new Types.List.Client( jtMember.SelectToken("name").ToString(), jtMember.SelectToken("icon_url").ToString()));
+                    clientsNode = JObject.Parse(member.SelectToken("clients").ToString());
+                    mi_Clients.Add(new Types.List.Client( clientsNode.SelectToken("name").ToString(), clientsNode.SelectToken("icon_url").ToString()));
                 }
 
                 // Static segments arrive as an array. Each element gives one MemberStaticSegment
@@ -207,13 +207,13 @@ namespace TelriNia.PowerMailChimp
                 if (member.SelectToken("static_segment_members").HasValues && !member.SelectToken("static_segment_members").ToString().Contains("_empty_"))
                 {
                     mi_StatSegment = new MCList<Types.List.MemberStaticSegment>();
-                    jib = JArray.Parse(member.SelectToken("static_segment_members").ToString());
+                    staticSegments = JArray.Parse(member.SelectToken("static_segment_members").ToString());
 
-                    foreach (JToken sb in jib)
+                    foreach (JToken segment in staticSegments)
                     {
-                        mi_StatSegment.Add(new Types.List.MemberStaticSegment(Convert.ToInt32(sb.SelectToken("id").ToString()), 
-                                                                    sb.SelectToken("name").ToString(), 
-                                                                    sb.SelectToken("date_added").ToString()));
+                        mi_StatSegment.Add(new Types.List.MemberStaticSegment(Convert.ToInt32(segment.SelectToken("id").ToString()), 
+                                                                    segment.SelectToken("name").ToString(), 
+                                                                    segment.SelectToken("date_added").ToString()));
                     }
                 }
 
@@ -242,12 +242,12 @@ namespace TelriNia.PowerMailChimp
             // Value 3 and HasValue true, while 0 gives Value 0 and HasValue false.
             MCNull<int> successCount = new MCNull<int>();
             successCount.Value = Convert.ToInt32(jo.SelectToken("success_count").ToString());
-            successCount.HasValue = successCount.Value > 0 ? true : false;
+            successCount.HasValue = successCount.Value > 0;
 
             MCNull<int> errorCount = new MCNull<int>();
             // Same rule as the success count: a zero error_count reads as having no value.
             errorCount.Value = Convert.ToInt32(jo.SelectToken("error_count").ToString());
-            errorCount.HasValue = errorCount.Value > 0 ? true : false;
+            errorCount.HasValue = errorCount.Value > 0;
 
 
 
