@@ -6,7 +6,7 @@ namespace TelriNia.PowerMailChimp.Tests
 {
     using CampaignData = MailChimpStandIn.CampaignData;
 
-    /// <summary>The Extensions blast extensions, through the hosted-service stand-in (a private one per test).</summary>
+    /// <summary>The blast extensions of the Extensions namespace, through the hosted-service stand-in (a private one per test).</summary>
     public class BlastTests
     {
         private const string E2 = "TelriNia.Xrm.PowerPack.PowerMailChimp.Extensions.";

@@ -6,7 +6,7 @@ namespace TelriNia.PowerMailChimp.Tests
 {
     using CampaignData = MailChimpStandIn.CampaignData;
 
-    /// <summary>The ExtensionPlugin extensions on the cloud integration service, against the shared stand-in (PMC_CLOUD_ROOT).</summary>
+    /// <summary>The extensions of the ExtensionPlugin namespace on the cloud integration service, against the shared stand-in (PMC_CLOUD_ROOT).</summary>
     public class CloudExtensionTests
     {
         private const string E6 = "TelriNia.Xrm.PowerPack.PowerMailChimp.ExtensionPlugin.";

@@ -8,7 +8,7 @@ using Xunit;
 
 namespace TelriNia.PowerMailChimp.Tests
 {
-    /// <summary>The Extensions extensions on lists and merge tags, through the hosted-service stand-in (a private one per test).</summary>
+    /// <summary>The extensions of the Extensions namespace on lists and merge tags, through the hosted-service stand-in (a private one per test).</summary>
     public class ListAndMergeTagTests
     {
         private const string E2 = "TelriNia.Xrm.PowerPack.PowerMailChimp.Extensions.";

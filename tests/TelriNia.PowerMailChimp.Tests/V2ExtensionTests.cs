@@ -9,7 +9,7 @@ namespace TelriNia.PowerMailChimp.Tests
 {
     using CampaignData = MailChimpStandIn.CampaignData;
 
-    /// <summary>The ExtensionPlugin extensions on the v2 client, against the shared stand-in (each test on data of its own ids).</summary>
+    /// <summary>The extensions of the ExtensionPlugin namespace on the v2 client, against the shared stand-in (each test on data of its own ids).</summary>
     public class V2ExtensionTests
     {
         private const string E6 = "TelriNia.Xrm.PowerPack.PowerMailChimp.ExtensionPlugin.";
